@@ -1,0 +1,28 @@
+using System.Linq;
+using CommonAPI.Systems;
+using UnityEngine;
+using UnityEngine.UI;
+namespace JalsaTec {
+internal static class DefaultLayout36H {
+ /// <summary>
+ /// Each entry is "recipe=code": code/1000 picks a tab and code%1000 is the slot in it. "9264=7401"
+ /// goes to the astral tab, slot 401.
+ /// </summary>
+ internal const string Positions="28=1706;29=1806;31=1703;32=1803;33=1704;35=1804;36=1511;37=1702;51=1709;52=1510;60=1701;61=1801;62=1802;68=1707;69=1807;70=1712;71=2815;72=2814;74=1710;78=1711;79=1811;80=1714;81=1713;82=2816;83=3301;97=1401;98=1403;99=1708;100=1808;101=1412;103=1404;104=1411;112=2115;113=2112;115=1410;132=5211;338=3307;372=3507;373=3611;375=2616;401=1111;519=1809;541=1810;547=1617;709=1805;714=1705;754=1305;795=1512;9264=7401;9290=1901;9291=1902;9292=1903;9293=1904;9294=1905;9295=1906;9296=1907;9297=1908;9298=1909;9299=1910;9301=1812;9306=8307;9308=8309;9317=4106;9330=1813;9333=8301;9334=8306;9340=3407;9343=3401;9344=7106;9345=7107;9360=7205;9362=7301;9363=7204;9366=1402;9367=1601;9368=7501;9370=1308;9371=1205;9372=7410;9373=7310;9374=7411;9375=7311;9400=7110;9401=7115;9402=7111;9403=7212;9405=4403;9406=4404;9407=7215;9408=8305;9409=7113;9417=2506;9432=1814;9440=7213;9441=7307;9442=7112;9443=7315";
+ /// <summary>
+ /// Codes 1 and 2 are fixed tabs, 3 to 8 come from the arguments, and anything else gives 0, which
+ /// Apply skips.
+ /// </summary>
+ internal static int Resolve(int source,int astral,int chemical,int matrices,int mega,int defense,int fuel){return source==1?1:source==2?2:source==3?mega:source==4?chemical:source==5?defense:source==6?fuel:source==7?astral:source==8?matrices:0;}
+ /// <summary>
+ /// The mega tab is the grid of the first recipe below ID 9000 that yields item 9488. With no such
+ /// recipe it is 0, so code-3 entries are skipped.
+ /// </summary>
+ internal static void Apply(){var p=Plugin.Instance;if(p==null)return;int chemical=TabSystem.GetTabId("org.LoShin.GenesisBook:org.LoShin.GenesisBookTab2");int defense=TabSystem.GetTabId("org.LoShin.GenesisBook:org.LoShin.GenesisBookTab3");var grid21=LDB.recipes.dataArray.FirstOrDefault(r=>((Proto)r).ID<9000&&r.Results.Contains(9488)&&Plugin.CatalogGrid21a(r.GridIndex));Apply(p.AstralTab29,chemical,p.matrixTab,grid21==null?0:grid21.GridIndex/1000,defense,p.FuelTab29);}
+ /// <summary>
+ /// Missing, out-of-catalog and retired recipes are skipped. A malformed entry makes int.Parse
+ /// throw.
+ /// </summary>
+ internal static void Apply(int astral,int chemical,int matrices,int mega,int defense,int fuel){foreach(string rule in Positions.Split(';')){string[] item=rule.Split('=');int id=int.Parse(item[0]);int source=int.Parse(item[1]);var recipe=LDB.recipes.Select(id);if(recipe==null||!Plugin.CatalogGrid21a(recipe.GridIndex)||Plugin.RetiredRecipes.Contains(id))continue;int resolved=Resolve(source/1000,astral,chemical,matrices,mega,defense,fuel);if(resolved<=0)continue;LayoutEditor.Move(id,resolved*1000+source%1000);}}
+}
+}
