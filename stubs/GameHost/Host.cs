@@ -1,0 +1,92 @@
+// The host program (stand-in, not the real game or mod loader): the start of the project. It lays
+// out a mod-loader folder under a run folder, copies the built mod files in and runs the
+// preloader patchers as the mod loader does.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Mono.Cecil;
+
+namespace GameHost
+{
+    public sealed class Host
+    {
+        public readonly string RunDir;
+        public readonly TextWriter Out;
+        public string PatchersDir => Path.Combine(RunDir, "BepInEx", "patchers");
+        public string PluginsDir => Path.Combine(RunDir, "BepInEx", "plugins");
+        public string ConfigDir => Path.Combine(RunDir, "BepInEx", "config");
+
+        /// <summary>Where the build put the patcher, the bridge and the plugins (GameHost.csproj).</summary>
+        public static string ModsDir => typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .First(a => a.Key == "ModsDir").Value;
+
+        public Host(string runDir, TextWriter output)
+        {
+            RunDir = Path.GetFullPath(runDir);
+            Out = output;
+        }
+
+        /// <summary>Creates the mod-loader folders and copies the patcher in; with installPlugins, the
+        /// built plugins too (a test may lay out its own plugins folder instead).</summary>
+        public void Layout(bool installPlugins)
+        {
+            foreach (string dir in new[] { PatchersDir, PluginsDir, ConfigDir })
+                Directory.CreateDirectory(dir);
+            Copy(Path.Combine(ModsDir, "patchers"), PatchersDir);
+            if (installPlugins)
+                Copy(Path.Combine(ModsDir, "plugins"), PluginsDir);
+            BepInEx.Paths.PluginPath = PluginsDir;
+        }
+
+        void Copy(string from, string to)
+        {
+            foreach (string file in Directory.GetFiles(from, "*.dll"))
+            {
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
+                Out.WriteLine("copied " + Path.GetFileName(file) + " -> " + Path.GetRelativePath(RunDir, to));
+            }
+        }
+
+        /// <summary>The preloader stage: each patcher's TargetDLLs, Patch for each assembly named, then
+        /// Finish. A patcher that throws stops the start; returns false then.</summary>
+        public bool RunPatchers()
+        {
+            foreach (string file in Directory.GetFiles(PatchersDir, "*.dll"))
+            {
+                Assembly asm = Assembly.LoadFrom(file);
+                foreach (Type type in asm.GetExportedTypes())
+                {
+                    PropertyInfo targets = type.GetProperty("TargetDLLs", BindingFlags.Public | BindingFlags.Static);
+                    MethodInfo patch = type.GetMethod("Patch", BindingFlags.Public | BindingFlags.Static, new[] { typeof(AssemblyDefinition) });
+                    if (targets == null || patch == null)
+                        continue;
+                    try
+                    {
+                        foreach (string target in (IEnumerable<string>)targets.GetValue(null))
+                        {
+                            string path = Path.Combine(AppContext.BaseDirectory, target);
+                            Out.WriteLine("patcher " + type.FullName + ": patching " + target);
+                            using (AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(path))
+                                patch.Invoke(null, new object[] { assembly });
+                        }
+                        MethodInfo finish = type.GetMethod("Finish", BindingFlags.Public | BindingFlags.Static, Type.EmptyTypes);
+                        finish?.Invoke(null, null);
+                        Out.WriteLine("patcher " + type.FullName + ": finished");
+                    }
+                    catch (TargetInvocationException e)
+                    {
+                        Out.WriteLine("patcher " + type.FullName + " failed: " + e.InnerException.GetType().Name + ": " + e.InnerException.Message);
+                        Out.WriteLine("start stopped");
+                        return false;
+                    }
+                }
+            }
+            Type bridge = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && a.Location.StartsWith(RunDir))
+                .Select(a => a.GetType("Astral.GenesisBridge.BridgeBootstrap")).FirstOrDefault(t => t != null);
+            Out.WriteLine(bridge == null ? "bridge: not loaded" : "bridge: loaded from " + bridge.Assembly.Location + ", Active=" + bridge.GetField("Active").GetValue(null));
+            return true;
+        }
+    }
+}
