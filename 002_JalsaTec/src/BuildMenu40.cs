@@ -38,6 +38,15 @@ namespace JalsaTec{internal static partial class BuildMenu40{
         ApplyPages();
     }
     /// <summary>
+    /// Every building with a build slot, grouped by its category (BuildIndex / 100) in the order
+    /// of BuildIndex, then ID, so 1201 comes before 1205. Retired items are left out. Buildings
+    /// that share a slot or pass the end of the row are all kept; the pages show them.
+    /// </summary>
+    internal static Dictionary<int,List<ItemProto>> Arrange(ItemProto[] items){
+        return items.Where(i=>i!=null&&i.BuildIndex>0&&!Plugin.RetiredItems.Contains(i.ID)).OrderBy(i=>i.BuildIndex).ThenBy(i=>i.ID)
+            .GroupBy(i=>i.BuildIndex/100).ToDictionary(g=>g.Key,g=>g.ToList());
+    }
+    /// <summary>
     /// StaticLoad refills the table, so pages are reapplied, but only once Configure has built
     /// them.
     /// </summary>

@@ -99,6 +99,10 @@ namespace JalsaTec
     internal static class IngredientMigration37G
     {
         internal sealed class Snapshot{internal int Recipe;internal int[] Items;internal int[] Counts;internal int[] Inc;internal int[] Products;internal int[] Produced;}
+        /// <summary>
+        /// A refund holds an ingredient whose slot vanished from its recipe. It stays pending until the
+        /// inventory takes it all.
+        /// </summary>
         private sealed class Refund{internal int Item;internal int Count;internal int Inc;}
         private static readonly List<Refund> Pending=new List<Refund>();
         internal static void Install(Harmony h)
@@ -217,7 +221,13 @@ namespace JalsaTec
             Pending.RemoveAll(x=>x.Count<=0);
             if(delivered>0)UIRealtimeTip.Popup(L10n.Text("Astral: previous recipe ingredients returned to your inventory."),true,0);
         }
+        /// <summary>
+        /// -120 means the first Deliver after a reset is not throttled.
+        /// </summary>
         internal static void Reset(){Pending.Clear();lastFrame=-120;}
+        /// <summary>
+        /// Format: count, then item, count and inc per refund. Import must read the same order.
+        /// </summary>
         internal static void Export(System.IO.BinaryWriter writer)
         {
             // Migration can occur while the delayed refund list is non-empty.
@@ -227,6 +237,10 @@ namespace JalsaTec
                 writer.Write(item.Item);writer.Write(item.Count);writer.Write(item.Inc);
             }
         }
+        /// <summary>
+        /// Reset first so a load replaces refunds instead of appending. Counts outside 0–1,000,000 and
+        /// negative fields abort the load.
+        /// </summary>
         internal static void Import(System.IO.BinaryReader reader)
         {
             // Reset first, so refunds left from a previously loaded save never merge into this

@@ -22,6 +22,10 @@ internal static class DefaultLayout36H {
         var coil=LDB.recipes.dataArray.FirstOrDefault(r=>r.ID<9000 && r.Results.Contains(9488) && Plugin.CatalogGrid21a(r.GridIndex));
         Apply(p.AstralTab29,chem,p.matrixTab,coil==null?0:coil.GridIndex/1000,def,p.FuelTab29);
     }
+    /// <summary>
+    /// Missing, out-of-catalog and retired recipes are skipped. A malformed entry makes int.Parse
+    /// throw.
+    /// </summary>
     internal static void Apply(int astral,int chemical,int matrices,int mega,int defense,int fuel) {
         foreach(var pair in Positions.Split(';')) {
             var p=pair.Split('=');int id=int.Parse(p[0]),pos=int.Parse(p[1]);

@@ -46,6 +46,8 @@ namespace JalsaTec
             if (Times.Count > 0) return;
             // Recipes with TimeSpend below 1 get no baseline and are never scaled.
             foreach (var r in LDB.recipes.dataArray) { if (r.TimeSpend < 1) continue; Times[r.ID] = r.TimeSpend; }
+            // Several items can share one PrefabDesc. The first entry wins, so each desc is
+            // scaled once per Apply.
             foreach (var it in LDB.items.dataArray) if (it.prefabDesc != null && !Powers.ContainsKey(it.prefabDesc)) Powers[it.prefabDesc] = new[] { it.prefabDesc.workEnergyPerTick, it.prefabDesc.idleEnergyPerTick };
         }
         internal static void RefreshMegaNormal()
@@ -53,6 +55,8 @@ namespace JalsaTec
             // §29.2A: Mega Assembler gearing depends on the explicitly selected
             // difficulty.  Preserve 1.1/1.25/1.5, but under Normal capture those
             // three recipe speeds as the active baseline before factoring them.
+            // Outside Normal the live TimeSpend is already scaled, so reading it would corrupt the
+            // baseline.
             if (Current != 1 || Times.Count == 0) return;
             foreach (int recipeId in Plugin.MegaRecipeIds21)
             {
@@ -94,6 +98,7 @@ namespace JalsaTec
         internal static void SyncExecutionTime(RecipeProto recipe)
         {
             if (RecipeProto.recipeExecuteData == null || !RecipeProto.recipeExecuteData.TryGetValue(recipe.ID, out var execute)) return;
+            // The cached execute data keeps its own copy of the time, scaled by 10000 and 100000.
             // A TimeSpend of 60 stores 600000 and 6000000; checked throws instead of wrapping once
             // TimeSpend exceeds 21474.
             ExecutionTime.SetValue(execute, checked(recipe.TimeSpend * 10000));
@@ -110,6 +115,7 @@ namespace JalsaTec
                 for (int i = 1; i < pool.Length; i++)
                 {
                     int eid = pool[i].entityId;
+                    // Entity ids outside the pool are skipped rather than indexed.
                     if (pool[i].id != i || eid <= 0 || eid >= f.entityPool.Length) continue;
                     var proto = LDB.items.Select(f.entityPool[eid].protoId)?.prefabDesc;
                     if (proto == null) continue;
@@ -130,6 +136,7 @@ namespace JalsaTec
             h.PatchAll(typeof(DifficultyMenu29B));
             // Virtual-machine identity refresh may run both AddPlayer and AddStarData;
             // changing configuration there leaves the current factories half-normal.
+            // Runs before NewGame so the new world starts with the pending mode already applied.
             h.Patch(AccessTools.Method(typeof(GameData), "NewGame"), prefix: new HarmonyMethod(typeof(Difficulty29B), "NewWorld") { priority = Priority.Last });
             if (AccessTools.TypeByName("NebulaAPI.NebulaModAPI") != null) DifficultyNetwork29B.Install();
         }
@@ -147,6 +154,9 @@ namespace JalsaTec
     [HarmonyPatch(typeof(UIGalaxySelect), "_OnOpen")]
     internal static class DifficultyMenu29B
     {
+        /// <summary>
+        /// Runs after the listed patches so the button is placed against their layout.
+        /// </summary>
         [HarmonyPostfix, HarmonyPriority(Priority.Last), HarmonyAfter("org.LoShin.GenesisBook", "dsp.galactic-scale.2")]
         private static void Open(UIGalaxySelect __instance)
         {

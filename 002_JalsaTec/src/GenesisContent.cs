@@ -1,7 +1,7 @@
 using BepInEx;
 using CommonAPI;
 using CommonAPI.Systems;
-using DSPModSave;
+using crecheng.DSPModSave;
 using HarmonyLib;
 using NebulaAPI;
 using System;

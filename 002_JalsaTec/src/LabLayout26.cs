@@ -3,7 +3,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Reflection;
 using HarmonyLib;
-using SyteTo;
+using MellatiaLocalization;
 using UnityEngine;
 using UnityEngine.UI;
 namespace JalsaTec {

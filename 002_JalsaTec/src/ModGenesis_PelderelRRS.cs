@@ -155,6 +155,10 @@ namespace JalsaTec
     internal static partial class TreeConnections38A
     {
         internal static bool Astral(TechProto t) { return t != null && t.ID < 2000 && (t.ID == 1202 || t.ID == 1901 || (t.ID >= 1964 && t.ID <= 1999)); }
+        /// <summary>
+        /// The edge from 1900 to 1964 is always shown. Astral edges appear only when both ends sit
+        /// on the same side of the gate, 10 past the entrance's y (or -53 without it).
+        /// </summary>
         internal static bool VisibleEdge(TechProto from, TechProto to)
         {
             if (from == null || to == null) return false;
@@ -170,6 +174,9 @@ namespace JalsaTec
             // as -63, so the line sits at -53.
             return (!Astral(from) && !Astral(to)) || (from.Position.y < y) == (to.Position.y < y);
         }
+        /// <summary>
+        /// Priority 800 runs this before most prefixes, so positions are set before the tree builds.
+        /// </summary>
         internal static void Install(HarmonyLib.Harmony h)
         {
             h.Patch(AccessTools.Method(typeof(UITechTree), "_OnInit"),

@@ -13,6 +13,10 @@ namespace JalsaTec
 
     static class TreeEntrance38B
     {
+        /// <summary>
+        /// Moves the low techs so the entrance is 4 right of 1900. It makes 1900 an explicit prerequisite,
+        /// and Distinct keeps repeated calls from adding it twice.
+        /// </summary>
         internal static void AlignAndConnect()
         {
             TechProto m = LDB.techs.Select(1900), n = LDB.techs.Select(1964);

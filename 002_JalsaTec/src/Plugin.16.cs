@@ -11,7 +11,7 @@ using CommonAPI;
 using CommonAPI.Patches;
 using CommonAPI.Systems;
 using CommonAPI.Systems.ModLocalization;
-using DSPModSave;
+using crecheng.DSPModSave;
 using HarmonyLib;
 using NebulaAPI;
 using UnityEngine;

@@ -41,7 +41,7 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
             foreach (var recipe in catalogue.Where(r => r.Results.Contains(item.ID) && !RetiredRecipes.Contains(r.ID))) recipe.Name = Text(name);
         }
         ArrangeBuildings();
-        ArrangeItems(excluded);
+        ArrangeItems11b(excluded);
         ArrangeIndustry29();
         ArrangeActinides29A();
         ArrangeIndustry29B();

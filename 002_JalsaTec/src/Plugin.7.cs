@@ -123,7 +123,7 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
  }
  void PolishTree38(){
   AlignLaboratory37H();AlignConstruction38A();
-  var root=LDB.techs.Select(1901),horizon=LDB.techs.Select(1968),sail=LDB.techs.Select(PrecisionTech);root.Position=new Vector2(horizon.Position.x+4f,horizon.Position.y-8f);
+  TechProto root=LDB.techs.Select(1901),horizon=LDB.techs.Select(1968),sail=LDB.techs.Select(PrecisionTech);root.Position=new Vector2(horizon.Position.x+4f,horizon.Position.y-8f);
   int[] promote={1902,1903,1962,1904,1152};Vector2[] at={new Vector2(sail.Position.x+8f,root.Position.y),new Vector2(sail.Position.x+16f,root.Position.y),new Vector2(root.Position.x+8f,root.Position.y-4f),new Vector2(root.Position.x+8f,root.Position.y-8f),new Vector2(root.Position.x+16f,root.Position.y-8f)};
   for(int i=0;i<promote.Length;i++){var t=LDB.techs.Select(promote[i]);if(t!=null)t.Position=at[i];}
   var combatParent=LDB.techs.Select(1996);

@@ -155,9 +155,6 @@ namespace JalsaTec
         internal const int ThoriumCeramic29A = 8356; internal const int ActinicGlass29A = 8357; internal const int IrradiationCell29A = 8358; internal const int RadiometricCircuit29A = 8359;
         private const int JoseRoot13 = 1964;
         private static readonly string[] TreeFields13 = { "Pre Techs", "Pre Techs Implicit", "Pre Item", "Items", "Item Points", "Hash Needed", "Level Coef 1", "Level Coef 2", "Unlock Recipes", "Unlock Functions", "Unlock Values", "Add Items", "Add Item Counts", "Icon Path", "Desc", "Conclusion" };
-        private readonly List<ItemProto> items = new List<ItemProto>();
-        private readonly Dictionary<int, Dictionary<string, object>> genesisTree13 =
-            new Dictionary<int, Dictionary<string, object>>();
         internal const int Electro31 = 8374; internal const int ThermalGlass31 = 8375; internal const int GeCircuit31 = 8376; internal const int ZrCoat31 = 8377; internal const int Tritium31 = 8378;
         private const int PrecisionTech = 1988;
         private const int UniversalEfficiencyTech = 1989;

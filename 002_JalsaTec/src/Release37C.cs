@@ -24,6 +24,10 @@ namespace JalsaTec
                 prefix: new HarmonyMethod(typeof(Release37C), nameof(BeforeSet)));
         }
 
+        /// <summary>
+        /// Only techs 1988, 1203 and 1987 trigger a sync. The flag stops a nested NotifyTechUnlock during
+        /// the sync from syncing again.
+        /// </summary>
         private static void Unlocked(GameHistoryData __instance, int __0)
         {
             if (!mirroring && (__0 == 1988 || __0 == 1203 || __0 == 1987))
@@ -40,6 +44,10 @@ namespace JalsaTec
             }
         }
 
+        /// <summary>
+        /// IDs with no stellar original are always available. Mapped ones need tech 1967 and the original
+        /// recipe unlocked, and a null history fails.
+        /// </summary>
         internal static bool RocketAvailable(GameHistoryData history, int id)
         {
             // IDs without an entry are always allowed. Mapped IDs are refused when there is no
@@ -55,6 +63,9 @@ namespace JalsaTec
                 __result = RocketAvailable(__instance, __0);
         }
 
+        /// <summary>
+        /// Returning false skips SetRecipe, so a locked rocket recipe is never assigned.
+        /// </summary>
         private static bool BeforeSet(int __0)
         {
             // Returning false skips SetRecipe, so the assembler keeps its current recipe.

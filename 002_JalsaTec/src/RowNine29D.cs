@@ -77,6 +77,7 @@ internal static class RowNine29D
         Text[] labels = __instance.recipeGroup.GetComponentsInChildren<Text>(true); Text marker = labels.FirstOrDefault(t => t.text.Trim() == "IX"); if (marker != null) marker.gameObject.SetActive(true); else { Text source = labels.FirstOrDefault(t => t.text.Trim() == "VIII") ?? labels.FirstOrDefault(t => t.text.Trim() == "VII"); if (source == null) return; GameObject gameObject = UnityEngine.Object.Instantiate(source.gameObject, source.transform.parent, false); gameObject.name = "Astral row IX"; gameObject.GetComponent<Text>().text = L10n.Text("IX"); gameObject.GetComponent<RectTransform>().anchoredPosition = source.rectTransform.anchoredPosition + new Vector2(0, source.text.Trim() == "VIII" ? -46 : -92); gameObject.SetActive(true); } }
     /// <summary>
     /// A missing "content" child gives null, which HeightFromTop ignores.
+    /// Any other component falls back to its own transform.
     /// </summary>
     private static void Picker(Component __instance) { RectTransform panel = __instance.transform.Find("content") as RectTransform; HeightFromTop(panel, 414); RectTransform rect = __instance is UIRecipePicker rp ? rp.pickerTrans : __instance is UIItemPicker ip ? ip.pickerTrans : __instance.transform as RectTransform; HeightFromTop(rect, 568); }
 }

@@ -1,4 +1,4 @@
-using BepInEx; using CommonAPI; using CommonAPI.Systems; using DSPModSave; using HarmonyLib; using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Reflection; using System.Runtime.CompilerServices; using System.Runtime.Serialization; using System.Runtime.Serialization.Json; using System.Text; using UnityEngine; using UnityEngine.UI; using xiaoye97;
+using BepInEx; using CommonAPI; using CommonAPI.Systems; using crecheng.DSPModSave; using HarmonyLib; using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Reflection; using System.Runtime.CompilerServices; using System.Runtime.Serialization; using System.Runtime.Serialization.Json; using System.Text; using UnityEngine; using UnityEngine.UI; using xiaoye97;
 namespace JalsaTec {
     internal static partial class TechNodeCache401
     {
@@ -39,6 +39,24 @@ namespace JalsaTec {
         }
 
         private static void BeforeInfo(TechProto ___techProto) => RefreshCosts(___techProto);
+
+        /// <summary>
+        /// Rebuilds the link arrays of every technology in the catalogue from PreTechs, as the
+        /// fallback in BeforeNode does: preTechArray holds the listed prerequisites found in the
+        /// catalogue, and postTechArray every technology that lists this one, in catalogue order.
+        /// Implicit prerequisites draw no line, so they are ignored.
+        /// </summary>
+        internal static void Rebuild(TechProto[] catalog)
+        {
+            var map = new Dictionary<int, TechProto>(); var post = new Dictionary<int, List<TechProto>>();
+            foreach (var t in catalog) if (t != null) { map[t.ID] = t; post[t.ID] = new List<TechProto>(); }
+            foreach (var t in catalog) if (t != null) foreach (var id in (t.PreTechs ?? new int[0]).Distinct()) if (post.TryGetValue(id, out var children)) children.Add(t);
+            foreach (var t in catalog) if (t != null)
+            {
+                t.preTechArray = (t.PreTechs ?? new int[0]).Where(map.ContainsKey).Select(id => map[id]).ToArray();
+                t.postTechArray = post[t.ID].ToArray();
+            }
+        }
 
         /// <summary>
         /// Links are rebuilt only when either array is missing.

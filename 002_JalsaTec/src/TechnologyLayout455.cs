@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
-using DSPModSave;
+using crecheng.DSPModSave;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
@@ -107,6 +107,38 @@ namespace JalsaTec
             {2930,new Vector2(52.5f,-60)},{2931,new Vector2(62.5f,-60)},{1901,new Vector2(56.5f,-96.5f)},{1902,new Vector2(66,-88.5f)},
             {1903,new Vector2(70,-88.5f)},{1962,new Vector2(66,-96.5f)},{1904,new Vector2(66,-105)},{1152,new Vector2(70,-105)}
         };
+
+        /// <summary>
+        /// Places every research of Lanes at its authored position and records its matrix band:
+        /// the matrix of the last CubeResearch at or left of it, so 1983 at x 39 falls in the band
+        /// of 1991 (x 29.5) and 8252. A drawn prerequisite that another prerequisite already
+        /// requires moves to PreTechsImplicit, so it stays required but draws no line; the entrance
+        /// link from 1900 to 1964 stays drawn. A second run changes nothing.
+        /// </summary>
+        internal static void Apply()
+        {
+            var map = new Dictionary<int, TechProto>(); foreach (var t in LDB.techs.dataArray) map[t.ID] = t;
+            CubeBand.Clear(); bool changed = false;
+            foreach (var id in Lanes.SelectMany(lane => lane))
+            {
+                TechProto tech; if (!map.TryGetValue(id, out tech)) continue;
+                tech.Position = AuthoredPositions458[id];
+                int band = -1; for (int i = 0; i < CubeResearch.Length; i++) if (AuthoredPositions458[CubeResearch[i]].x <= tech.Position.x) band = i;
+                if (band >= 0) CubeBand[id] = CubeItems[band];
+            }
+            foreach (var id in Lanes.SelectMany(lane => lane))
+            {
+                TechProto tech; if (!map.TryGetValue(id, out tech)) continue;
+                var essential = EssentialParents(tech, map);
+                var redundant = (tech.PreTechs ?? new int[0]).Where(p => !essential.Contains(p) && !(id == 1964 && p == 1900)).ToArray();
+                if (redundant.Length == 0) continue;
+                tech.PreTechs = tech.PreTechs.Where(p => !redundant.Contains(p)).ToArray();
+                tech.PreTechsImplicit = (tech.PreTechsImplicit ?? new int[0]).Concat(redundant).Distinct().ToArray();
+                changed = true;
+            }
+            // postTechArray was built from the old PreTechs, so it is dropped.
+            if (changed) foreach (var t in LDB.techs.dataArray) t.postTechArray = null;
+        }
         private static readonly FieldInfo Nodes = AccessTools.Field(typeof(UITechTree), "nodes");
         private static readonly FieldInfo Group = AccessTools.Field(typeof(UITechTree), "graphGroup0");
         private static readonly FieldInfo Arrows = AccessTools.Field(typeof(UITechNode), "arrows");
@@ -286,10 +318,12 @@ namespace JalsaTec
         }
     }
 
+    /// <summary>The game rewrites version text, so the persistent label belongs at its final write.</summary>
     internal static class VersionLabel38
     {
         /// <summary>
-        /// Earlier "Astral " lines are removed first, so repeated Refresh calls keep exactly one.
+        /// Earlier "Astral " lines and trailing blanks are removed first, so repeated Refresh calls
+        /// keep exactly one.
         /// For example, "v1\r\nAstral · 0.9\r\n" becomes "v1\r\nAstral · 1.0.0".
         /// </summary>
         internal static string Append(string text)

@@ -30,6 +30,9 @@ internal static class TechnologyTooltip37E
         });
     }
 
+    /// <summary>
+    /// Priority.Last runs this after other postfixes have written the tooltip.
+    /// </summary>
     internal static void Install(Harmony h)
     {
         h.Patch(AccessTools.Method(typeof(UIItemTip), nameof(UIItemTip.SetTip)),

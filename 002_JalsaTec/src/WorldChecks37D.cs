@@ -9,7 +9,15 @@ using UnityEngine;
 
 namespace JalsaTec {
     internal static class WorldChecks37D {
+        /// <summary>
+        /// Holds the last galaxy generated or shown in the selector. A start is checked only when its
+        /// seed matches this one.
+        /// </summary>
         private static volatile GalaxyData preview;
+        /// <summary>
+        /// Returns "" when nothing is missing or there are no stars. Otherwise the missing types are
+        /// joined with " and ".
+        /// </summary>
         internal static string Missing(GalaxyData galaxy) {
             // An empty result means no warning is shown.
             if (galaxy?.stars == null || ResourceBalance45.ForceRare) return "";
@@ -18,6 +26,10 @@ namespace JalsaTec {
             if (!galaxy.stars.Any(s => s != null && s.type == EStarType.NeutronStar)) missing.Add("a neutron star (Neutronite)");
             return string.Join(" and ", missing);
         }
+        /// <summary>
+        /// The hash gives a raw value of 4 to 20, scaled by oilSpeedMultiplier. Raw 10 with a multiplier
+        /// of 2 gives 5. The conversion throws instead of wrapping.
+        /// </summary>
         internal static int FluidAmount(int seed, int type, int vein) {
             uint h = unchecked((uint)seed * 747796405U + (uint)type * 2891336453U + (uint)vein * 277803737U);
             h ^= h >> 16; h *= 2246822519U; h ^= h >> 13;
@@ -34,6 +46,10 @@ namespace JalsaTec {
         }
         private static void Generated(GalaxyData __result) { if (__result != null) preview = __result; }
         private static void Preview(GalaxyData __0) { preview = __0; }
+        /// <summary>
+        /// Returning false cancels this start. "Start anyway" records the seed and calls the original
+        /// method again, and the matching acceptedSeed then lets that call through.
+        /// </summary>
         private static bool BeforeStart(GameDesc __0, MethodBase __originalMethod) {
             // Starts are checked only when the previewed galaxy matches the seed being started.
             if (preview == null || preview.seed != __0.galaxySeed) return true;
@@ -56,6 +72,7 @@ namespace JalsaTec {
             return false;
         }
         /// <summary>
+        /// The seed the player confirmed with "Start anyway". int.MinValue means none.
         /// This sentinel means no seed has been accepted.
         /// </summary>
         private static int acceptedSeed = int.MinValue;

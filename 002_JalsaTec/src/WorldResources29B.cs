@@ -3,6 +3,9 @@ using System; using System.Collections; using System.Collections.Generic; using 
 
 internal static class WorldResources29B
 {
+ /// <summary>
+ /// Ordering by id keeps the seeded choice stable whatever order the star lists its planets.
+ /// </summary>
  internal static PlanetData[] Secondary(PlanetData p)
  {
   PlanetData birth = p?.galaxy?.PlanetById(p.galaxy.birthPlanetId);
@@ -71,6 +74,7 @@ internal static class WorldResources29B
    // Skipping planets that already hold the type lets this run again on the same data without
    // converting more veins.
    if(!want || Active(raw.veinPool,raw.veinCursor).Any(v=>(int)v.type==id))continue;
+   // Only groups of at least two iron, copper, stone or coal veins qualify.
    IGrouping<short,VeinData>[] groups=Active(raw.veinPool,raw.veinCursor).Where(v=>v.type==EVeinType.Iron || v.type==EVeinType.Copper || v.type==EVeinType.Stone || v.type==EVeinType.Coal).GroupBy(v=>v.groupIndex).Where(g=>g.Count()>=2).OrderBy(g=>g.Key).ToArray();
    if(groups.Length==0){Debug.LogError("Astral29B: sin grupo sólido convertible en "+p.id); continue;}
    // The largest groups come first, with ties going to the lower key. Type 25 spreads over up to
@@ -79,12 +83,17 @@ internal static class WorldResources29B
    // Ores take half of each group, at least one, so a group of 5 gives 2. Fluids take one vein,
    // and the rest stay in the old group.
    VeinData[] selected=chosen.SelectMany(group=>group.Take(id>=27?1:Math.Max(1,group.Count()/2))).ToArray();
+   // Recomputed for each type, because an earlier conversion raises the maximum, so each
+   // new type gets its own group.
    // Each chosen group gets a fresh index above the current maximum, so converted veins never
    // share a group with the veins left behind.
    short groupIndex=(short)(Active(raw.veinPool,raw.veinCursor).Max(v=>v.groupIndex)+1); Dictionary<short,short> mapping=chosen.Select((group,index)=>new{Key=group.Key,Index=(short)(groupIndex+index)}).ToDictionary(g=>g.Key,g=>g.Index);
+   // Spreads models across the template range, e.g. ModelIndex 40, ModelCount 3, vein 10
+   // → 41.
    // Max(1,…) avoids a zero divisor when ModelCount is 0.
    VeinProto vp=LDB.veins.Select(id); if(vp==null)throw new InvalidOperationException("Astral: vein definition "+id+" is missing after catalog initialization; planet="+p.id+". Check the startup log for catalog errors."); foreach(VeinData source in selected){int t=source.id;raw.veinPool[t].groupIndex=mapping[source.groupIndex];raw.veinPool[t].type=(EVeinType)(byte)id;raw.veinPool[t].productId=vp.MiningItem;if(id>=27)raw.veinPool[t].amount=WorldChecks37D.FluidAmount(p.seed,id,t);raw.veinPool[t].modelIndex=(short)(vp.ModelIndex+source.id%Math.Max(1,vp.ModelCount));}
   }
+  // Separate runs first so the group summary uses the moved positions.
   Separate(p); p.SummarizeVeinGroups();
  }
  internal static IEnumerable<VeinData> Loaded(PlanetData p)

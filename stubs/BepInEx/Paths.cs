@@ -5,5 +5,8 @@ namespace BepInEx
     public static class Paths
     {
         public static string PluginPath { get; set; }
+
+        /// <summary>BepInEx/config: where each plugin's GUID.cfg lives.</summary>
+        public static string ConfigPath { get; set; }
     }
 }

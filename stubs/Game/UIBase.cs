@@ -1,0 +1,237 @@
+// Stand-in for the game's UI base classes (not the real game): ManualBehaviour and its lifecycle,
+// UIButton, UIRoot, UIGame (the in-game windows), UIRealtimeTip and UIMessageBox.
+// Written from what the mod's code calls; plain bodies, nothing is drawn.
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.UI;
+
+/// <summary>
+/// A behaviour whose lifecycle is driven by its owner rather than by the engine: _Create once,
+/// _Init with its data, then _Open/_Close, and _Update/_LateUpdate while open. Each step runs the
+/// matching _On* hook that the windows override.
+/// </summary>
+public class ManualBehaviour : MonoBehaviour
+{
+    public bool created;
+    public bool inited;
+    public bool active;
+    public object data;
+
+    public void _Create()
+    {
+        if (created)
+            return;
+        created = true;
+        _OnCreate();
+    }
+
+    public void _Destroy()
+    {
+        _OnDestroy();
+        created = false;
+    }
+
+    public void _Init(object _data)
+    {
+        data = _data;
+        inited = true;
+        _OnInit();
+    }
+
+    public void _Free()
+    {
+        _OnFree();
+        inited = false;
+        data = null;
+    }
+
+    public void _Open()
+    {
+        active = true;
+        gameObject.SetActive(true);
+        _OnOpen();
+    }
+
+    public void _Close()
+    {
+        active = false;
+        _OnClose();
+        gameObject.SetActive(false);
+    }
+
+    public void _Update()
+    {
+        if (active)
+            _OnUpdate();
+    }
+
+    public void _LateUpdate()
+    {
+        if (active)
+            _OnLateUpdate();
+    }
+
+    // The hooks do nothing by default; each window overrides the ones it needs.
+    protected virtual void _OnCreate() { }
+    protected virtual void _OnDestroy() { }
+    protected virtual void _OnInit() { }
+    protected virtual void _OnFree() { }
+    protected virtual void _OnOpen() { }
+    protected virtual void _OnClose() { }
+    protected virtual void _OnUpdate() { }
+    protected virtual void _OnLateUpdate() { }
+}
+
+/// <summary>The game's button wrapper: the engine Button it drives.</summary>
+public class UIButton : MonoBehaviour
+{
+    public Button button;
+}
+
+/// <summary>Root of the game's UI: the overlay canvas and the in-game window set.</summary>
+public class UIRoot : MonoBehaviour
+{
+    public static UIRoot instance;
+
+    public Canvas overlayCanvas;
+    public UIGame uiGame;
+
+    private void Awake()
+    {
+        instance = this;
+    }
+}
+
+/// <summary>The in-game UI: owns the windows and drives their lifecycle.</summary>
+public class UIGame : ManualBehaviour
+{
+    public UIReplicatorWindow replicator;
+    public UIRecipePicker recipePicker;
+    public UIItemPicker itemPicker;
+    public UIAssemblerWindow assemblerWindow;
+    public UILabWindow labWindow;
+    public UIItemTip itemTip;
+    public UITechTree techTree;
+    public UIBuildMenu buildMenu;
+    public UIMilestonePanel milestonePanel;
+    public UIPlanetDetail planetDetail;
+    public UIStarDetail starDetail;
+    public UIProductEntryList productEntryList;
+
+    /// <summary>Every window of the set, in a fixed order; missing ones are skipped.</summary>
+    private IEnumerable<ManualBehaviour> Windows()
+    {
+        ManualBehaviour[] all = { replicator, recipePicker, itemPicker, assemblerWindow, labWindow, techTree, buildMenu, milestonePanel, planetDetail, starDetail, productEntryList };
+        foreach (ManualBehaviour window in all)
+            if (window != null)
+                yield return window;
+    }
+
+    protected override void _OnCreate()
+    {
+        foreach (ManualBehaviour window in Windows())
+            window._Create();
+    }
+
+    protected override void _OnInit()
+    {
+        foreach (ManualBehaviour window in Windows())
+            window._Init(data);
+    }
+
+    protected override void _OnUpdate()
+    {
+        foreach (ManualBehaviour window in Windows())
+            window._Update();
+    }
+
+    protected override void _OnLateUpdate()
+    {
+        foreach (ManualBehaviour window in Windows())
+            window._LateUpdate();
+    }
+}
+
+/// <summary>
+/// Short floating messages. Popup shows one (here: logs it and keeps it in the list of shown tips
+/// with the frame delay it was asked for).
+/// </summary>
+public class UIRealtimeTip : MonoBehaviour
+{
+    public sealed class Shown
+    {
+        public string text;
+        public bool sound;
+        public int delay;
+    }
+
+    public static readonly List<Shown> shown = new List<Shown>();
+
+    public static void Popup(string text, bool sound = true, int delay = 0)
+    {
+        shown.Add(new Shown { text = text, sound = sound, delay = delay });
+        Debug.Log("[tip] " + text);
+    }
+}
+
+/// <summary>
+/// A modal box with a title, a message and one or two buttons. Show opens one and returns it; a
+/// button click runs that button's response and closes the box.
+/// </summary>
+public class UIMessageBox : MonoBehaviour
+{
+    public const int WARNING = 1;
+
+    public delegate void Response();
+
+    public static readonly List<UIMessageBox> opened = new List<UIMessageBox>();
+
+    public string title;
+    public string message;
+    public string button1Text;
+    public string button2Text;
+    public int type;
+    public Response response1;
+    public Response response2;
+
+    public static UIMessageBox Show(string title, string message, string button1, int type)
+    {
+        return Show(title, message, button1, null, type, null, null);
+    }
+
+    public static UIMessageBox Show(string title, string message, string button1, string button2, int type, Response response1, Response response2)
+    {
+        GameObject go = new GameObject("message-box", typeof(RectTransform));
+        UIMessageBox box = go.AddComponent<UIMessageBox>();
+        box.title = title;
+        box.message = message;
+        box.button1Text = button1;
+        box.button2Text = button2;
+        box.type = type;
+        box.response1 = response1;
+        box.response2 = response2;
+        opened.Add(box);
+        Debug.Log("[message] " + title + " | " + message);
+        return box;
+    }
+
+    public void OnButton1Click()
+    {
+        Close();
+        if (response1 != null)
+            response1();
+    }
+
+    public void OnButton2Click()
+    {
+        Close();
+        if (response2 != null)
+            response2();
+    }
+
+    private void Close()
+    {
+        opened.Remove(this);
+        Destroy(gameObject);
+    }
+}
