@@ -1,6 +1,6 @@
 // The host program (stand-in, not the real game or mod loader): the start of the project. It lays
-// out a mod-loader folder under a run folder, copies the built mod files in and runs the
-// preloader patchers as the mod loader does.
+// out a mod-loader folder under a run folder, copies the built mod files in, runs the preloader
+// patchers and the plugins as the mod loader does, then the game's data load.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,7 +10,7 @@ using Mono.Cecil;
 
 namespace GameHost
 {
-    public sealed class Host
+    public sealed partial class Host
     {
         public readonly string RunDir;
         public readonly TextWriter Out;
@@ -19,8 +19,27 @@ namespace GameHost
         public string ConfigDir => Path.Combine(RunDir, "BepInEx", "config");
 
         /// <summary>Where the build put the patcher, the bridge and the plugins (GameHost.csproj).</summary>
-        public static string ModsDir => typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
-            .First(a => a.Key == "ModsDir").Value;
+        public static string ModsDir => Metadata("ModsDir");
+
+        /// <summary>The base catalog (stubs/Game/data), the default of the --data option.</summary>
+        public static string DefaultDataDir => Metadata("DataDir");
+
+        static string Metadata(string key) => typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
+            .First(a => a.Key == key).Value;
+
+        /// <summary>The whole start: layout, patchers, plugins, data load. False when it stopped.</summary>
+        public bool Start(bool installPlugins, string dataDir)
+        {
+            Console.SetOut(Out);
+            Layout(installPlugins);
+            if (!RunPatchers())
+                return false;
+            LoadPlugins();
+            Catalog.Load(dataDir, Out);
+            Out.WriteLine("data load");
+            xiaoye97.LDBTool.LoadData();
+            return true;
+        }
 
         public Host(string runDir, TextWriter output)
         {

@@ -69,21 +69,40 @@ namespace UnityEngine
         public static void Log(object message)
         {
             Console.WriteLine("[Info   :   Unity Log] " + message);
+            Application.Raise(message + "", "", LogType.Log);
         }
 
         public static void LogWarning(object message)
         {
             Console.WriteLine("[Warning:   Unity Log] " + message);
+            Application.Raise(message + "", "", LogType.Warning);
         }
 
         public static void LogError(object message)
         {
             Console.WriteLine("[Error  :   Unity Log] " + message);
+            Application.Raise(message + "", "", LogType.Error);
         }
 
         public static void LogException(Exception exception)
         {
             Console.WriteLine("[Error  :   Unity Log] " + exception);
+            Application.Raise(exception.GetType().Name + ": " + exception.Message, exception.StackTrace, LogType.Exception);
+        }
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+    /// <summary>The log event the host listens to, e.g. to see that a plugin's Awake threw.</summary>
+    public static class Application
+    {
+        public static event LogCallback logMessageReceived;
+
+        internal static void Raise(string condition, string stackTrace, LogType type)
+        {
+            logMessageReceived?.Invoke(condition, stackTrace, type);
         }
     }
 

@@ -1,6 +1,6 @@
 // Stand-in for the CommonAPI library's window patches (not the real thing): when the replicator
 // window or an item/recipe picker initialises, a tab button (UITabButton, with an icon image) is
-// added under it for each registered tab. The host installs the patch once at start with Install.
+// added under it for each registered tab. CommonAPIPlugin installs the patch at its Awake.
 using System.Reflection;
 using CommonAPI.Systems;
 using HarmonyLib;

@@ -1,0 +1,81 @@
+// The host's commands (host actions only, stand-in for a player at the game): run frames, show a
+// catalog entry, quit. One a line; Command returns false on quit.
+using System;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+namespace GameHost
+{
+    public sealed partial class Host
+    {
+        public bool Command(string line)
+        {
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            try
+            {
+                switch (words[0])
+                {
+                    case "quit":
+                        return false;
+                    case "frames":
+                        Frames(int.Parse(words[1]));
+                        break;
+                    case "show":
+                        Show(words[1], int.Parse(words[2]));
+                        break;
+                    default:
+                        Out.WriteLine("unknown command " + words[0]);
+                        break;
+                }
+            }
+            catch (Exception e) when (!(e is OutOfMemoryException))
+            {
+                Out.WriteLine("command failed: " + e.GetType().Name + ": " + e.Message);
+            }
+            return true;
+        }
+
+        /// <summary>Runs frames: the engine's Update and LateUpdate on every active behaviour.</summary>
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++)
+            {
+                Time.Advance(1f / 60f);
+                MonoBehaviour.RunFrame();
+                Input.EndFrame();
+            }
+            Out.WriteLine("frame " + Time.frameCount);
+        }
+
+        /// <summary>Prints a catalog entry's public fields and properties as they stand.</summary>
+        public void Show(string kind, int id)
+        {
+            Proto proto = kind switch
+            {
+                "item" => LDB.items.Select(id),
+                "recipe" => LDB.recipes.Select(id),
+                "tech" => LDB.techs.Select(id),
+                "vein" => LDB.veins.Select(id),
+                "model" => LDB.models.Select(id),
+                _ => throw new ArgumentException("show item|recipe|tech|vein|model ID")
+            };
+            if (proto == null)
+            {
+                Out.WriteLine(kind + " " + id + ": none");
+                return;
+            }
+            Out.WriteLine(kind + " " + id + ":");
+            foreach (MemberInfo m in proto.GetType().GetMembers(BindingFlags.Public | BindingFlags.Instance)
+                         .Where(m => m is FieldInfo || m is PropertyInfo p && p.GetIndexParameters().Length == 0).OrderBy(m => m.Name))
+            {
+                object value;
+                try { value = m is FieldInfo f ? f.GetValue(proto) : ((PropertyInfo)m).GetValue(proto); }
+                catch (TargetInvocationException) { continue; }
+                if (value is System.Collections.IEnumerable list && !(value is string))
+                    value = "[" + string.Join(",", list.Cast<object>()) + "]";
+                Out.WriteLine("  " + m.Name + " = " + value);
+            }
+        }
+    }
+}
