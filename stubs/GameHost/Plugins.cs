@@ -123,7 +123,12 @@ namespace GameHost
         public void Quit()
         {
             foreach (BaseUnityPlugin plugin in Plugins)
+            {
+                string guid = plugin.Info.Metadata.GUID;
                 UnityEngine.Object.Destroy(plugin.gameObject);
+                int left = HarmonyLib.Harmony.GetAllPatchedMethods().Count(m => HarmonyLib.Harmony.GetPatchInfo(m).Owners.Contains(guid));
+                Out.WriteLine("destroyed " + guid + ", methods still patched by it: " + left);
+            }
             Plugins.Clear();
             Out.WriteLine("quit");
         }

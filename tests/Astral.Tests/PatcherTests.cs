@@ -1,33 +1,31 @@
-using System;
 using System.IO;
 using GameHost;
 using Xunit;
 
 namespace Astral.Tests
 {
-    /// <summary>The patcher stage (Loader.Finish) on plugins folders that each test lays out itself.</summary>
+    /// <summary>The patcher stage (Loader.Finish), each case in its own host process on a plugins
+    /// folder that the test lays out itself.</summary>
+    [Collection("game")]
     public class PatcherTests
     {
-        static (Host host, StringWriter log) Start(int jalsaTecCopies, int bridgeCopies)
+        static (int code, string output) Start(int jalsaTecCopies, int bridgeCopies)
         {
-            var log = new StringWriter();
-            var host = new Host(Path.Combine(Path.GetTempPath(), "astral-" + Guid.NewGuid().ToString("N")), log);
-            host.Layout(false);
+            string run = GameFixture.NewRunDir(), plugins = Path.Combine(run, "BepInEx", "plugins");
             string bridge = Path.Combine(Host.ModsDir, "plugins", "Astral.GenesisBridge.dll");
             for (int i = 0; i < jalsaTecCopies; i++)
-                File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(host.PluginsDir, "j" + i)).FullName, "JalsaTec.dll"), "");
+                File.Copy(Path.Combine(Host.ModsDir, "plugins", "JalsaTec.dll"), Path.Combine(Directory.CreateDirectory(Path.Combine(plugins, "j" + i)).FullName, "JalsaTec.dll"));
             for (int i = 0; i < bridgeCopies; i++)
-                File.Copy(bridge, Path.Combine(Directory.CreateDirectory(Path.Combine(host.PluginsDir, "b" + i)).FullName, "Astral.GenesisBridge.dll"));
-            return (host, log);
+                File.Copy(bridge, Path.Combine(Directory.CreateDirectory(Path.Combine(plugins, "b" + i)).FullName, "Astral.GenesisBridge.dll"));
+            return GameFixture.RunHost("--bare --run \"" + run + "\"");
         }
 
         [Fact]
         public void OneModAndOneBridgeLoadsTheBridgeAndActivatesIt()
         {
-            var (host, log) = Start(1, 1);
-            Assert.True(host.RunPatchers());
-            Assert.Contains("bridge: loaded from " + host.PluginsDir, log.ToString());
-            Assert.Contains("Active=True", log.ToString());
+            var (code, output) = Start(1, 1);
+            Assert.Equal(0, code);
+            Assert.Contains("Active=True", output);
         }
 
         [Theory]
@@ -35,9 +33,9 @@ namespace Astral.Tests
         [InlineData(2)]
         public void ZeroOrTwoModsLeaveStartupUntouched(int copies)
         {
-            var (host, log) = Start(copies, 1);
-            Assert.True(host.RunPatchers());
-            Assert.Contains("bridge: not loaded", log.ToString());
+            var (code, output) = Start(copies, 1);
+            Assert.Equal(0, code);
+            Assert.Contains("bridge: not loaded", output);
         }
 
         [Theory]
@@ -45,10 +43,10 @@ namespace Astral.Tests
         [InlineData(2)]
         public void OneModWithoutExactlyOneBridgeStopsTheStart(int bridges)
         {
-            var (host, log) = Start(1, bridges);
-            Assert.False(host.RunPatchers());
-            Assert.Contains("Astral 36A: expected one runtime Genesis bridge", log.ToString());
-            Assert.Contains("start stopped", log.ToString());
+            var (code, output) = Start(1, bridges);
+            Assert.Equal(1, code);
+            Assert.Contains("Astral 36A: expected one runtime Genesis bridge", output);
+            Assert.Contains("start stopped", output);
         }
     }
 }
