@@ -9,32 +9,33 @@ namespace GameHost
 {
     public sealed partial class Host
     {
+        /// <summary>Runs one command line: the word names a method Cmd_word(string[] words) of the
+        /// host (each part of the host adds its own in its file). False on quit.</summary>
         public bool Command(string line)
         {
             string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (words[0] == "quit")
+                return false;
+            MethodInfo command = typeof(Host).GetMethod("Cmd_" + words[0], BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            if (command == null)
+            {
+                Out.WriteLine("unknown command " + words[0]);
+                return true;
+            }
             try
             {
-                switch (words[0])
-                {
-                    case "quit":
-                        return false;
-                    case "frames":
-                        Frames(int.Parse(words[1]));
-                        break;
-                    case "show":
-                        Show(words[1], int.Parse(words[2]));
-                        break;
-                    default:
-                        Out.WriteLine("unknown command " + words[0]);
-                        break;
-                }
+                command.Invoke(this, new object[] { words });
             }
-            catch (Exception e) when (!(e is OutOfMemoryException))
+            catch (TargetInvocationException e)
             {
-                Out.WriteLine("command failed: " + e.GetType().Name + ": " + e.Message);
+                Out.WriteLine("command failed: " + e.InnerException.GetType().Name + ": " + e.InnerException.Message);
             }
             return true;
         }
+
+        void Cmd_frames(string[] words) => Frames(int.Parse(words[1]));
+
+        void Cmd_show(string[] words) => Show(words[1], int.Parse(words[2]));
 
         /// <summary>Runs frames: the engine's Update and LateUpdate on every active behaviour.</summary>
         public void Frames(int count)
