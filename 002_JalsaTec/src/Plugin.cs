@@ -37,19 +37,14 @@ namespace JalsaTec
         /// <summary>
         /// TierNames and TierColors are parallel, one entry per tier.
         /// </summary>
-        private static readonly string[] TierNames = { "Amarillo", "Azul", "Rojo" };
+        private static readonly string[] TierNames = { "Amarillo", "Morado", "Azul", "Rojo", "Blanco" };
         private static readonly string[] FamilyNames = { "combustión", "deuterio", "cohete plasmado", "pila de fisión", "warp" };
-        private static readonly Color32[] TierColors = { new Color32(255,212,66,255), new Color32(70,145,255,255), new Color32(225,80,90,255) };
+        private static readonly Color32[] TierColors = { new Color32(255,212,66,255), new Color32(160,90,230,255), new Color32(70,145,255,255), new Color32(225,80,90,255), new Color32(235,240,245,255) };
         internal const int HorizonOre = 8276; internal const int NeutronOre = 8277; internal const int Singularity = 8282;
 
         internal static readonly int[] ExtendedMatrices =
         {
-            14,21,31,120,122,124,201,204,205,1103,1203,1204,2104,6001,6002,6003,6004,6005,6006,6007,6008,
-            6012,6013,6014,6015,8254,
-            Plugin.Mineral,Plugin.Alloy,Plugin.Matrix,Plugin.Prism,Plugin.Argon,Plugin.Neon,Plugin.Xenon,Plugin.Diamond,
-            Plugin.Lattice,Plugin.Magnet,Plugin.Armor,Plugin.Superconductor,Plugin.GasCell,Plugin.Containment,8267,8268,
-            8269,8270,8271,8272,8273,8274,8283,8293,8294,8295,8296,8297,8298,8299,8300,8301,8350,8351,8352,8353,8354,
-            8355,8356,8357,8358,8359,8360,8361,8362,8363,8364,8365,8366,8367,8368,8369,8370,8371,8374,8375,8376,8377,8378
+            Plugin.Matrix,Plugin.Photon,Plugin.Gravity,Plugin.Singularity,8298,8299,8370
         };
 
         private const int StellarTech = 1997;
@@ -57,27 +52,24 @@ namespace JalsaTec
         private const int EquipmentTech = 1999;
         private const int SailRecipe = 9301;
         private const int UniversalRecipe = 9308;
-        private static readonly int[] AdvancedEquipment = { 8831,8832,8852,8841,8847,8850,8851,8833,8862,8863,8864,8839,8869,8865,8848,8857,8828,8826,8821,8840,8846,8824,8837 };
-        internal static readonly HashSet<int> RetiredRecipes = new HashSet<int> { 9257,9260,9261,9303,9304,9305,9306,9312,9313,9503,9508,9509 };
-        internal static readonly HashSet<int> RetiredItems = new HashSet<int> { 8262,6005,6006,6007,6008 };
+        private static readonly int[] AdvancedEquipment = { 8283,8284,8285 };
+        internal static readonly HashSet<int> RetiredRecipes = new HashSet<int> { 9257,9503,9508,9509 };
+        internal static readonly HashSet<int> RetiredItems = new HashSet<int> { 6007,6008 };
         internal static readonly HashSet<int> RetiredTechs = new HashSet<int> { 1938,1963,1964,1996,1993,1994,1995,1948,1990,1987,1936,1918,1493 };
         /// <summary>
-        /// Its keys are the same 12 IDs as RetiredRecipes.
+        /// Its keys are the same 4 IDs as RetiredRecipes.
         /// </summary>
-        private static readonly Dictionary<int,int> RecipeOwners = new Dictionary<int,int> { {9257,4},{9260,14},{9261,32},{9303,6008},{9304,6006},{9305,6007},{9306,24},{9312,8},{9313,203},{9503,1202},{9508,1205},{9509,1130} };
+        private static readonly Dictionary<int,int> RecipeOwners = new Dictionary<int,int> { {9257,4},{9503,1202},{9508,1205},{9509,1130} };
         internal static readonly int[][] MachineLines =
         {
-            new[] { 6001,6002,6003,6004,6005,6006,6007,6008,6012,6013,6014,6015,Plugin.Singularity },
-            new[] { 1103,1203,1204,2104 },
-            new[] { 14,21,31,120 },
-            new[] { 122,124 },
-            new[] { 2105,2101,2102,2106,2107,2108 },
-            new[] { 201,204,205 },
-            new[] { 6004,Plugin.Singularity }
+            new[] { 2303,8269,2304,8270,2305 },
+            new[] { 2302,8253,2315,8271,8272 },
+            new[] { 2001,2002,2003,8273,8274 },
+            new[] { 2011,2012,2013,2014,8275 }
         };
-        private static readonly int[] BaseAlternatives = { Plugin.Prism,Plugin.Argon,Plugin.Neon,Plugin.Xenon,Plugin.Diamond,Plugin.Lattice,Plugin.Magnet,Plugin.Armor,Plugin.Superconductor };
-        private static readonly int[] RareAlternatives = { Plugin.HorizonOre,Plugin.NeutronOre,Plugin.Singularity,8301,8268 };
-        private static readonly string[] AlternativeNames = { "Prisma transparente","Temple de argón","Temple de neón","Temple de xenón","Diamante de trillium","Celosía de cristal de estrella enana","Radiador magnético","Blindaje de acero de trillium","Acero superconductor","Celda de gas reactivo","Jaula de contención","Ore horizonte","Ore neutrón","Singularidad","Residuo petroquímico","Gravedad sobrecargada" };
+        private static readonly int[] BaseAlternatives = { 60,37,31,33,714,28,68,99,51,74,78 };
+        private static readonly int[] RareAlternatives = { 61,62,32,35,709,29,69,100,519,541,79 };
+        private static readonly string[] AlternativeNames = { "Diamante","Silicio cristalino","Grafeno","Nanotubos de carbono","Cristal de titanio","Cristal de Casimir","Combinador de fotones","Contenedor de particulas","Procesador","Almacenamiento masa-energia","Distorsionador espacial" };
 
         internal int matrixTab;
         private static readonly Color[] EquipmentColors =
@@ -95,7 +87,7 @@ namespace JalsaTec
         internal static readonly HashSet<int> HiddenNodes32 = new HashSet<int>
         {
             6003,1104,1103,1108,1203,1204,5803,2104,1910,1240,1409,1304,9456,1501,1502,1105,5601,5602,5603,
-            Plugin.StellarTech,1402,1604,Plugin.EquipmentTech,1919,1952,6006,6007,6008,1001,1002,1003,1126,
+            1402,1604,1919,1952,6006,6007,6008,1001,1002,1003,1126,
             1127,1128,3402,3403,6013,5801,5802,5803,1203
         };
 
@@ -146,25 +138,25 @@ namespace JalsaTec
         internal static readonly int[] MegaRecipeIds21 = { 234,235 };
         internal static readonly Dictionary<int,int> StellarOriginals37C = new Dictionary<int,int>();
         internal const int ResonatorAdvanced40 = 9455;
-        internal static readonly int[] Mega42 = { 12,34,59,71,201,203,204,205,215,236,237,238,203};
+        internal static readonly int[] Mega42 = { 6257,6258,6259,6264,6260,6265 };
         internal const int Salts29 = 8300;
         internal const int PetroCrystal29 = 8301;
         internal const int NebCon29 = 8350; internal const int Insulator29 = 8351; internal const int Additive29 = 8352; internal const int Glass29 = 8353; internal const int HorizonMetal29 = 8354; internal const int NeutronMetal29 = 8355;
         private static readonly Dictionary<int,int> TimeBases29 = new Dictionary<int,int>();
-        internal static readonly int[] SlowRecipes29;
+        internal static readonly int[] SlowRecipes29 = { 13, 9369 };
         internal const int ThoriumCeramic29A = 8356; internal const int ActinicGlass29A = 8357; internal const int IrradiationCell29A = 8358; internal const int RadiometricCircuit29A = 8359;
         private const int JoseRoot13 = 1964;
-        private static readonly string[] TreeFields13 = { "Pre Techs", "Pre Techs Implicit", "Pre Item", "Items", "Item Points", "Hash Needed", "Level Coef 1", "Level Coef 2", "Unlock Recipes", "Unlock Functions", "Unlock Values", "Add Items", "Add Item Counts", "Icon Path", "Desc", "Conclusion" };
+        private static readonly string[] TreeFields13 = { "PreTechs", "PreTechsImplicit", "PreItem", "Items", "ItemPoints", "HashNeeded", "LevelCoef1", "LevelCoef2", "UnlockRecipes", "UnlockFunctions", "UnlockValues", "AddItems", "AddItemCounts", "IconPath", "Desc", "Conclusion", "Position" };
         internal const int Electro31 = 8374; internal const int ThermalGlass31 = 8375; internal const int GeCircuit31 = 8376; internal const int ZrCoat31 = 8377; internal const int Tritium31 = 8378;
         private const int PrecisionTech = 1988;
         private const int UniversalEfficiencyTech = 1989;
         private const int Prism = 8287;private const int Argon = 8288;private const int Neon = 8289;private const int Xenon = 8290;private const int Diamond = 8291;private const int Lattice = 8292;private const int Magnet = 8293;private const int Armor = 8294;private const int Superconductor = 8295;private const int GasCell = 8296;private const int Containment = 8297;
-        internal static readonly double[] MainSpeeds = { 180,250,400,600,1200,1600,2000,2400,3000 };
+        internal static readonly double[] MainSpeeds = { 1.5,3,4.5,7,10 };
         internal const int Aurorite = 8254; internal const int Photon = 8267; internal const int Gravity = 8268; internal const int Assembler = 8269;
-        internal static readonly int[] JoseMatrices = { Matrix,8271,8272,8273,8274,8283,Prism,Argon,Neon,Xenon,Diamond,Lattice,Magnet,Armor,Superconductor,GasCell,Containment,8298,8299 };
+        internal static readonly int[] JoseMatrices = { Matrix,8298,8299 };
         private static readonly Dictionary<int,string> IconNames = new Dictionary<int,string>{
-            {8250,"IconMineral"},{8251,"IconAlloy"},{8252,"IconMatrix_of_silicon"},{6012,"IconMiner_of_silicon"},
-            {6013,"IconFoundry_of_silicon"},{6014,"IconProcessor_of_silicon"},{804,"IconLab2Model"},{Foundry,"IconFoundryModel"}};
+            {8250,"IconMineral.png"},{8251,"IconAlloy.png"},{8252,"IconMatrix_of_silicon.png"},{6012,"IconMiner_of_silicon.png"},
+            {6013,"IconFoundry_of_silicon.png"},{6014,"IconProcessor_of_silicon.png"},{804,"IconLab2Model.png"},{Foundry,"IconFoundryModel.png"}};
 
         internal static TechProto CloneDriveStage20(TechProto template, int level)
         {
