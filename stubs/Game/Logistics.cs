@@ -30,23 +30,55 @@ public class CargoPath
     public int[] chunks = new int[0];
     public int chunkCount;
 
-    // Moves every cargo chunk forward by its speed, stopping at the end of the path.
-    // chunks holds (begin, length, speed) triples.
+    // Moves the cargo along the path for one tick. chunks holds (begin, length, speed) triples: the
+    // stretches of the path that run at one belt speed, rear first. A cargo is a non-zero cell of
+    // buffer.
     public void Update()
     {
-        for (int c = chunkCount - 1; c >= 0; c--)
+        int count = chunkCount;
+        int length = bufferLength;
+        if (count == 0 || length == 0)
+            return;
+        byte[] cells = buffer;
+        // The path's end speeds follow the stretches at its rear and at its head.
+        int headIndex = (count - 1) * 3;
+        rearSpeed = chunks[2];
+        headSpeed = chunks[headIndex + 2];
+        // Cargo on the last cell leaves first: a closed path carries it round to its first cell,
+        // an open one hands it to its output path, when that path's first cell is free.
+        int last = length - 1;
+        byte leaving = cells[last];
+        CargoPath next = closed ? this : outputPath;
+        bool canLeave = next != null && next.bufferLength > 0 && next.buffer[0] == 0;
+        if (leaving != 0 && canLeave)
         {
-            int begin = chunks[c * 3];
-            int length = chunks[c * 3 + 1];
-            int speed = chunks[c * 3 + 2];
-            int limit = c == chunkCount - 1 ? bufferLength : chunks[(c + 1) * 3];
-            int room = limit - (begin + length);
-            int step = Math.Min(speed, Math.Max(0, room));
-            if (step <= 0)
-                continue;
-            Array.Copy(buffer, begin, buffer, begin + step, length);
-            Array.Clear(buffer, begin, step);
-            chunks[c * 3] = begin + step;
+            next.buffer[0] = leaving;
+            cells[last] = 0;
+        }
+        // From the head back to the rear, each cargo moves forward by its stretch's speed as far
+        // as the cells ahead of it are free. updateEnd is the first cell cargo may not enter: the
+        // end of the path, then the cell of the rearmost cargo already placed.
+        for (int updateEnd = length, c = count - 1; c >= 0; c--)
+        {
+            int index = c * 3;
+            int chunkStart = chunks[index];
+            int lastFree = updateEnd - 1;
+            for (int cell = chunkStart + chunks[index + 1] - 1; cell >= chunkStart; cell--)
+            {
+                byte cargo = cells[cell];
+                int dest = cell;
+                if (cargo == 0)
+                    continue;
+                if (cell < lastFree)
+                {
+                    int speed = chunks[index + 2];
+                    dest = cell + (speed < lastFree - cell ? speed : lastFree - cell);
+                    cells[cell] = 0;
+                    cells[dest] = cargo;
+                }
+                lastFree = dest - 1;
+            }
+            updateEnd = lastFree + 1;
         }
     }
 }
@@ -205,16 +237,22 @@ public class CargoTraffic
     }
 
     // Adds the belt's anchor points to the batch of its material: 4 variants per speed tier.
+    // Nothing is drawn while the planet's factory is not loaded, unless forced, nor for a free
+    // belt slot.
     public void AlterBeltRenderer(int beltId, bool forceAdd)
     {
+        if (!planet.factoryLoaded && !forceAdd)
+            return;
         BeltComponent belt = beltPool[beltId];
         int tier = belt.speed <= 1 ? 0 : belt.speed <= 3 ? 1 : 2;
         int variant = belt.segIndex % 4;
-        int batch = tier * 4 + variant;
-        Vector3 pos = factory.entityPool[belt.entityId].pos;
-        tmpBeltAnchors[0] = pos;
-        tmpBeltAnchors[1] = pos;
-        beltRenderingBatch[batch].AddAnchors(tmpBeltAnchors, 2);
+        if (belt.id == beltId)
+        {
+            int batch = tier * 4 + variant;
+            tmpBeltAnchors[0] = factory.entityPool[belt.entityId].pos;
+            tmpBeltAnchors[1] = tmpBeltAnchors[0];
+            beltRenderingBatch[batch].AddAnchors(tmpBeltAnchors, 2);
+        }
     }
 
     // Adds the end pieces of a path: a head node, and a rear node when nothing follows.
@@ -265,20 +303,46 @@ public class StationComponent
         return (long)(cost * (maxSpeed / 600.0 + 1.0));
     }
 
-    // One tick of local (drone) logistics: a drone is sent when enough energy is stored, and the
-    // station pays an idle upkeep.
+    // One tick of local (drone) logistics. The station pays an idle upkeep every tick. On its tick
+    // slot a working drone lands back, and an idle drone flies to the nearest other station within
+    // drone range if the station holds the energy for a trip of full range: 20000 J to take off
+    // and 800000 J per unit of range (distance over the planet's radius). The trip is then paid on
+    // its real length.
     public void InternalTickLocal(PlanetFactory factory, int timeGene, float dt, float power, float droneSpeed, int droneCarries)
     {
-        double takeoff = 20000.0 * tripRangeDrones;
-        if (idleDroneCount > 0 && energy >= takeoff)
-        {
-            energy -= (long)takeoff;
-            idleDroneCount--;
-            workDroneCount++;
-        }
         energy -= 1000L;
         if (energy < 0L)
             energy = 0L;
+        if (timeGene != id % 60)
+            return;
+        if (workDroneCount > 0)
+        {
+            workDroneCount--;
+            idleDroneCount++;
+        }
+        if (idleDroneCount == 0 || energy < 20000.0 + 800000.0 * tripRangeDrones)
+            return;
+        Vector3 pos = factory.entityPool[entityId].pos;
+        PlanetTransport transport = factory.transport;
+        double nearest = tripRangeDrones;
+        bool found = false;
+        for (int i = 1; i < transport.stationCursor; i++)
+        {
+            StationComponent other = transport.stationPool[i];
+            if (other == null || other == this)
+                continue;
+            double distance = (factory.entityPool[other.entityId].pos - pos).magnitude / factory.planet.radius;
+            if (distance <= nearest)
+            {
+                nearest = distance;
+                found = true;
+            }
+        }
+        if (!found)
+            return;
+        energy -= (long)(20000.0 + 800000.0 * nearest);
+        idleDroneCount--;
+        workDroneCount++;
     }
 }
 

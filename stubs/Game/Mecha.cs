@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using UnityEngine;
 
 public class StorageComponent
 {
@@ -347,6 +348,8 @@ public class Player
     public Mecha mecha;
     public PlayerMove_Sail movement_sail;
     public int inhandItemId;
+    // Where the player is in space; sailing moves it.
+    public Vector3 position;
 
     public static Player Create(GameData _gameData)
     {
@@ -373,13 +376,15 @@ public class Player
 }
 
 // Flight in space: thrust forward and sideways up to the mecha's sail speed limit, paid with core
-// energy; braking slows down.
+// energy; boosting multiplies the thrust and its cap sevenfold; braking slows down. Each tick
+// (1/60 s) moves the player by its speed.
 public class PlayerMove_Sail
 {
     public Player player;
     public double max_acc = 1.0;
     public double forwardInput;
     public double sideInput;
+    public bool boostInput;
     public bool brakeInput;
     public double forwardSpeed;
     public double sideSpeed;
@@ -396,18 +401,28 @@ public class PlayerMove_Sail
         if (forwardInput != 0.0)
         {
             double acc = 0.02 * forwardInput;
-            double thrust = Math.Min(acc * 7.0, max_acc);
-            double boost = Math.Min(thrust * 7.0, max_acc);
-            forwardSpeed += thrust + boost;
-            UseSailEnergy(thrust + boost, 1.0);
+            double cap = max_acc;
+            if (boostInput)
+            {
+                acc *= 7.0;
+                cap = max_acc * 7.0;
+            }
+            acc = Math.Clamp(acc, -cap, cap);
+            forwardSpeed += acc;
+            UseSailEnergy(Math.Abs(acc), 1.0);
         }
         if (sideInput != 0.0)
         {
             double acc = 0.02 * sideInput;
-            double thrust = Math.Min(acc * 7.0, max_acc);
-            double boost = Math.Min(thrust * 7.0, max_acc);
-            sideSpeed += thrust + boost;
-            UseSailEnergy(thrust + boost, 1.0);
+            double cap = max_acc;
+            if (boostInput)
+            {
+                acc *= 7.0;
+                cap = max_acc * 7.0;
+            }
+            acc = Math.Clamp(acc, -cap, cap);
+            sideSpeed += acc;
+            UseSailEnergy(Math.Abs(acc), 1.0);
         }
         if (brakeInput)
         {
@@ -421,6 +436,7 @@ public class PlayerMove_Sail
             forwardSpeed *= limit / speed;
             sideSpeed *= limit / speed;
         }
+        player.position += new Vector3((float)sideSpeed, 0f, (float)forwardSpeed) * (1f / 60f);
     }
 
     // Pays the energy of an acceleration `acc`, scaled by `factor`.

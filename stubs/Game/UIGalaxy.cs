@@ -72,6 +72,13 @@ public class UIPlanetDetail : ManualBehaviour
         }
         resourceText.text = text.ToString();
     }
+
+    // While open, the panel follows the planet's veins as they are mined.
+    protected override void _OnUpdate()
+    {
+        if (_planet != null && _planet.data != null)
+            OnPlanetDataSet();
+    }
 }
 
 /// <summary>The detail panel of the selected star: its type and the veins of its loaded planets by
@@ -116,5 +123,12 @@ public class UIStarDetail : ManualBehaviour
             text.Append(Localization.Translate(LDB.veins.Select(type).Name)).Append("  ").Append(value).Append('\n');
         }
         resourceText.text = text.ToString();
+    }
+
+    // While open, the panel follows the veins of the star's planets as they are mined.
+    protected override void _OnUpdate()
+    {
+        if (_star != null)
+            OnStarDataSet();
     }
 }
