@@ -28,10 +28,10 @@ namespace GameHost
             .First(a => a.Key == key).Value;
 
         /// <summary>The whole start: layout, patchers, plugins, data load. False when it stopped.</summary>
-        public bool Start(bool installPlugins, string dataDir)
+        public bool Start(bool installPlugins, string dataDir, bool installPatchers = true)
         {
             Console.SetOut(Out);
-            Layout(installPlugins);
+            Layout(installPlugins, installPatchers);
             if (!RunPatchers())
                 return false;
             LoadPlugins();
@@ -47,13 +47,15 @@ namespace GameHost
             Out = output;
         }
 
-        /// <summary>Creates the mod-loader folders and copies the patcher in; with installPlugins, the
-        /// built plugins too (a test may lay out its own plugins folder instead).</summary>
-        public void Layout(bool installPlugins)
+        /// <summary>Creates the mod-loader folders and copies the patcher in (unless a player left it
+        /// out); with installPlugins, the built plugins too (a test may lay out its own plugins folder
+        /// instead).</summary>
+        public void Layout(bool installPlugins, bool installPatchers = true)
         {
             foreach (string dir in new[] { PatchersDir, PluginsDir, ConfigDir })
                 Directory.CreateDirectory(dir);
-            Copy(Path.Combine(ModsDir, "patchers"), PatchersDir);
+            if (installPatchers)
+                Copy(Path.Combine(ModsDir, "patchers"), PatchersDir);
             if (installPlugins)
                 Copy(Path.Combine(ModsDir, "plugins"), PluginsDir);
             BepInEx.Paths.PluginPath = PluginsDir;
