@@ -13,6 +13,8 @@ namespace GameHost
     public sealed partial class Host
     {
         public readonly string RunDir;
+        /// <summary>Optional mods to install too (the option --with NAME: mods/optional/NAME.dll).</summary>
+        public readonly List<string> With = new List<string>();
         public readonly TextWriter Out;
         public string PatchersDir => Path.Combine(RunDir, "BepInEx", "patchers");
         public string PluginsDir => Path.Combine(RunDir, "BepInEx", "plugins");
@@ -58,6 +60,11 @@ namespace GameHost
                 Copy(Path.Combine(ModsDir, "patchers"), PatchersDir);
             if (installPlugins)
                 Copy(Path.Combine(ModsDir, "plugins"), PluginsDir);
+            foreach (string mod in With)
+            {
+                File.Copy(Path.Combine(ModsDir, "optional", mod + ".dll"), Path.Combine(PluginsDir, mod + ".dll"), true);
+                Out.WriteLine("copied " + mod + ".dll -> BepInEx/plugins");
+            }
             BepInEx.Paths.PluginPath = PluginsDir;
         }
 

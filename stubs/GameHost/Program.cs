@@ -12,16 +12,19 @@ namespace GameHost
             string run = Path.Combine(Directory.GetCurrentDirectory(), "run");
             string data = Host.DefaultDataDir, script = null;
             bool bare = false, patchers = true;
+            var with = new System.Collections.Generic.List<string>();
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--run" && i + 1 < args.Length) run = args[++i];
                 else if (args[i] == "--data" && i + 1 < args.Length) data = args[++i];
                 else if (args[i] == "--script" && i + 1 < args.Length) script = args[++i];
+                else if (args[i] == "--with" && i + 1 < args.Length) with.Add(args[++i]);
                 else if (args[i] == "--bare") bare = true;
                 else if (args[i] == "--no-patchers") patchers = false;
                 else { Console.Error.WriteLine("unknown option " + args[i]); return 2; }
             }
             var host = new Host(run, Console.Out);
+            host.With.AddRange(with);
             if (!host.Start(!bare, data, patchers))
                 return 1;
             TextReader commands = script != null ? new StreamReader(script) : Console.In;
