@@ -1,7 +1,8 @@
 // The host's base catalog loader (stand-in for the game's own data load, not the real thing): it
 // reads the JSON files of stubs/Game/data into the LDB proto sets and gives each proto what the game
-// would have loaded with it from its resources: a blank icon, a model's prefab (PrefabLibrary: a
-// one-box mesh and a material), and the links that the protos' Preload methods build.
+// would have loaded with it from its resources (stubs/Game/CatalogSupport.cs): a blank icon for each
+// icon path, a model's prefab (a one-box mesh and a material), and the links that the protos'
+// Preload methods build.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,21 +36,20 @@ namespace GameHost
             LDB.milestones.OnAfterDeserialize();
             LDB.journalPatterns.OnAfterDeserialize();
 
-            // A model's prefabDesc in the file describes the prefab at its PrefabPath; the model then
-            // loads its own copy, as models that mods add later do.
+            // A model's prefabDesc in the file describes the prefab at its PrefabPath, and each
+            // IconPath names an icon of the game's resources; the game's preload then gives each proto
+            // its own prefab and icon from them (GamePreload.Run, below).
             foreach (ModelProto model in LDB.models.dataArray)
             {
-                PrefabLibrary.Add(model.PrefabPath, Prefab(model.prefabDesc ?? new PrefabDesc(), model.PrefabPath));
+                GameResources.AddPrefab(model.PrefabPath, Prefab(model.prefabDesc ?? new PrefabDesc(), model.PrefabPath));
+                model.prefabDesc = null;
+            }
+            foreach (string path in LDB.items.dataArray.Select(p => p.IconPath).Concat(LDB.recipes.dataArray.Select(p => p.IconPath))
+                .Concat(LDB.techs.dataArray.Select(p => p.IconPath)).Concat(LDB.veins.dataArray.Select(p => p.IconPath))
+                .Concat(LDB.milestones.dataArray.Select(p => p.IconPath)).Where(p => p != "").Distinct())
+                GameResources.AddIcon(path, Icon(path));
+            foreach (ModelProto model in LDB.models.dataArray)
                 model.Preload();
-            }
-            foreach (Proto proto in LDB.items.dataArray.Concat<Proto>(LDB.recipes.dataArray).Concat(LDB.techs.dataArray)
-                .Concat(LDB.veins.dataArray).Concat(LDB.milestones.dataArray))
-            {
-                Sprite icon = Icon((string)proto.GetType().GetField("IconPath").GetValue(proto));
-                proto.GetType().GetField("_iconSprite", Fields).SetValue(proto, icon);
-            }
-            foreach (VeinProto vein in LDB.veins.dataArray)
-                typeof(VeinProto).GetField("_iconSprite80px", Fields).SetValue(vein, vein.iconSprite);
 
             // The game's own Preload pass: recipes first, so that items find the recipes that make them.
             for (int i = 0; i < LDB.recipes.dataArray.Length; i++)
@@ -66,6 +66,14 @@ namespace GameHost
                 milestone.Preload();
             foreach (JournalPatternProto pattern in LDB.journalPatterns.dataArray)
                 pattern.Preload();
+            GamePreload.Run();
+
+            // The game's built-in config asset: belt materials and meshes (three tiers of four
+            // variants) and the two path ones.
+            Configs.builtin.beltMat = Enumerable.Range(0, 12).Select(i => Material("belt-" + i)).ToArray();
+            Configs.builtin.beltMesh = Enumerable.Range(0, 12).Select(i => new Mesh { name = "belt-" + i }).ToArray();
+            Configs.builtin.pathMat = Enumerable.Range(0, 2).Select(i => Material("path-" + i)).ToArray();
+            Configs.builtin.pathMesh = Enumerable.Range(0, 2).Select(i => new Mesh { name = "path-" + i }).ToArray();
 
             log.WriteLine("catalog: " + LDB.items.Length + " items, " + LDB.recipes.Length + " recipes, "
                 + LDB.techs.Length + " techs, " + LDB.models.Length + " models, " + LDB.veins.Length + " veins, "
@@ -141,18 +149,36 @@ namespace GameHost
                 new Vector3(-1, 4, -1), new Vector3(1, 4, -1), new Vector3(1, 4, 1), new Vector3(-1, 4, 1) };
             mesh.normals = mesh.vertices.Select(v => new Vector3(v.x, v.y - 2, v.z).normalized).ToArray();
             mesh.RecalculateBounds();
-            var material = new Material((Shader)null) { name = path };
-            material.SetColor("_Color", Color.white);
+            Material material = Material(path);
             desc.lodMeshes = new[] { mesh };
             desc.lodMaterials = new[] { new[] { material } };
             desc.materials = new[] { material };
             return desc;
         }
 
-        // The blank 80x80 placeholder for the icon the game would load from IconPath.
+        // The game's materials: a colour, an emission colour and a main texture.
+        static Material Material(string name)
+        {
+            if (shader == null)
+            {
+                shader = new Shader("Standard");
+                shader.AddProperty("_Color", UnityEngine.Rendering.ShaderPropertyType.Color);
+                shader.AddProperty("_EmissionColor", UnityEngine.Rendering.ShaderPropertyType.Color);
+                shader.AddProperty("_MainTex", UnityEngine.Rendering.ShaderPropertyType.Texture);
+            }
+            var material = new Material(shader) { name = name };
+            material.SetColor("_Color", new Color(0.6f, 0.6f, 0.6f, 1f));
+            material.SetColor("_EmissionColor", new Color(0f, 0f, 0f, 1f));
+            material.SetTexture("_MainTex", new Texture2D(8, 8, TextureFormat.RGBA32, false) { name = name });
+            return material;
+        }
+
+        static Shader shader;
+
+        // The blank 80x80 placeholder for the icon at path.
         static Sprite Icon(string path)
         {
-            var texture = new Texture2D(80, 80, TextureFormat.RGBA32, false) { name = path ?? "" };
+            var texture = new Texture2D(80, 80, TextureFormat.RGBA32, false) { name = path };
             return Sprite.Create(texture, new Rect(0, 0, 80, 80), new Vector2(0.5f, 0.5f), 100f);
         }
     }
