@@ -4,7 +4,6 @@
 // icon path, a model's prefab (a one-box mesh and a material), and the links that the protos'
 // Preload methods build.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
