@@ -49,7 +49,7 @@ namespace JalsaTec {
   /// </summary>
   void ApplyIndustryPolicy(){
    changedRecipes.Clear();
-   ApplySession10Recipes();ApplyBalance11();ApplyRecipes14();ApplyAlternatives15();ApplyAstral25Recipes();ApplyIndustry29Recipes();ApplyIndustry29D();ApplyRecipes31();ApplyRecipes33();ApplyRecipes35B();ApplyRecipes35C();ApplyRecipes37();ApplyUnitMatrices37B();ApplyRecipes410();
+   ApplySession10Recipes();ApplyBalance11();ApplyRecipes14();ApplyAlternatives15();ApplyAstral25Recipes();ApplyIndustry29Recipes();ApplyIndustry29D();ApplyRecipes31();ApplyRecipes33();ApplyRecipes35B();ApplyRecipes35C();ApplyRecipes37();ApplyUnitMatrices37B();ApplyRecipes410();OrganizePresentation();
    Logger.LogInfo("ASTRAL INDUSTRIA | política aplicada | recetas modificadas="+changedRecipes.Distinct().Count()+" | Pro="+stellarRecipes.Count);
   }
   /// <summary>

@@ -1,7 +1,7 @@
 // Stand-in for the LDBTool library (not the real thing): plugins queue new catalog entries
 // (protos) with PreAddProto, and the game's data load adds them to the catalog (LDB). The host
 // runs the data load with LoadData: PreAddDataAction, then every queued proto is added to the
-// proto set of its type, then PostAddDataAction.
+// proto set of its type and preloaded, then PostAddDataAction.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,6 +39,8 @@ namespace xiaoye97
                 }
             }
             queue.Clear();
+            // The game then preloads what it holds: prefabs, icons and links of the new protos.
+            GamePreload.Run();
             PostAddDataAction?.Invoke();
         }
 
