@@ -146,7 +146,7 @@ public struct VeinData
     public int minerCount;
 }
 
-public class PlanetRawData
+public partial class PlanetRawData
 {
     public VeinData[] veinPool = new VeinData[64];
     public int veinCursor = 1;
@@ -162,15 +162,15 @@ public class PlanetRawData
         return veinCursor++;
     }
 
-    // Surface height in the direction of vpos.
+    // Surface height in the direction of vpos: the radius plus the terrain's height there.
     public float QueryHeight(Vector3 vpos)
     {
-        return radius;
+        return radius + heightData[TerrainCell(vpos)];
     }
 }
 
 // Planet generators: each fills a planet's raw data; GenerateVeins places its veins.
-public class PlanetAlgorithm
+public partial class PlanetAlgorithm
 {
     protected DotNet35Random random;
     protected PlanetData planet;
@@ -248,6 +248,7 @@ public static class PlanetModelingManager
         planet.data.radius = planet.radius;
         PlanetAlgorithm algorithm = new PlanetAlgorithm();
         algorithm.Reset(planet.seed, planet);
+        algorithm.GenerateTerrain();
         algorithm.GenerateVeins();
     }
 

@@ -265,6 +265,7 @@ public static class DSPGame
         GameDesc = gameDesc;
         IsMenuDemo = false;
         LoadDemoIndex = 0;
+        PlanetModelingManager.PrepareWorks();
         GameMain.data = new GameData();
         GameMain.data.NewGame(gameDesc);
         if (GameMain.instance == null)
