@@ -31,6 +31,16 @@ namespace Astral.Tests
         }
 
         [Fact]
+        public void WorldChecksRefuseAGalaxyWithoutTheRareStarsOrAZirconiteTargetAndStartAGoodOne()
+        {
+            string shown = game.Run("galaxy 2 3", "start", "box 1", "galaxy 2 1", "start", "box 1", "galaxy 4242", "start");
+            Assert.Contains("MISSING A BLACK HOLE (HORIZONITE) AND A NEUTRON STAR (NEUTRONITE)", shown);
+            Assert.Contains("a solid planet outside the starting star system for Zirconite", shown);
+            Assert.Equal(2, Regex.Matches(shown, "start refused").Count);
+            Assert.Contains("game: seed=4242", shown);
+        }
+
+        [Fact]
         public void AfterAFailedLoadTheFirstFrameOfAGameShowsTheReasonOnce()
         {
             string empty = Directory.CreateDirectory(GameFixture.NewRunDir()).FullName;
