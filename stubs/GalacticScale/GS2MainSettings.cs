@@ -13,7 +13,8 @@ namespace GalacticScale
     {
         public GSPreferences Preferences;
         public List<GSUI> Options { get; private set; } = new List<GSUI>();
-        /// <summary>The vein labels shown on the local planet: vein type and its group's position.</summary>
+        /// <summary>The vein labels shown on the local planet: the vein's name (PatchOnUIPlanetDetail.VeinName)
+        /// and its group's position.</summary>
         public readonly List<string> VeinLabels = new List<string>();
 
         public GS2MainSettings(string preferencesFile)
@@ -99,8 +100,8 @@ namespace GalacticScale
             Dictionary<int, bool> tips = VeinTips;
             foreach (VeinGroup group in planet.veinGroups)
                 if (group.count > 0 && tips.TryGetValue((int)group.type, out bool on) && on)
-                    VeinLabels.Add((int)group.type + "@" + group.pos);
-            GalacticScalePlugin.Log.LogInfo("GS2 vein labels | planet=" + planet.id + " types=" + string.Join(",", VeinLabels.Select(l => l.Split('@')[0]).Distinct()));
+                    VeinLabels.Add(PatchOnUIPlanetDetail.VeinName((int)group.type) + "@" + group.pos);
+            GalacticScalePlugin.Log.LogInfo("GS2 vein labels | planet=" + planet.id + " | " + string.Join(", ", VeinLabels.Select(l => l.Split('@')[0]).Distinct()));
         }
     }
 

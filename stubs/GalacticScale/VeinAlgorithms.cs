@@ -156,7 +156,7 @@ namespace GalacticScale
                     {
                         type = vein.type,
                         groupIndex = group,
-                        amount = (int)(vein.richness * weight * (1000 + gsPlanet.random.Next(0, 1000))),
+                        amount = (int)(vein.richness * weight * gsPlanet.random.Next(60000, 120000)),
                         productId = proto == null ? 0 : proto.MiningItem,
                         modelIndex = (short)(proto == null ? 0 : proto.ModelIndex),
                         pos = dir * raw.QueryHeight(dir)
