@@ -22,7 +22,7 @@ namespace JalsaTec
             new[] { 2308, 8284 }, new[] { 2310, 8285 },
         };
         private const string Guid = "lltcggie.DSP.plugin.AssemblerVerticalConstruction";
-        private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        private const BindingFlags Flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         /// <summary>
         /// Does nothing when the stacking mod is not loaded; any failure is logged as a warning and

@@ -29,7 +29,8 @@ namespace GameHost
         static string Metadata(string key) => typeof(Host).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .First(a => a.Key == key).Value;
 
-        /// <summary>The whole start: layout, patchers, plugins, data load. False when it stopped.</summary>
+        /// <summary>The whole start: layout, patchers, plugins, data load, end of the load work. False
+        /// when it stopped.</summary>
         public bool Start(bool installPlugins, string dataDir, bool installPatchers = true)
         {
             Console.SetOut(Out);
@@ -40,6 +41,8 @@ namespace GameHost
             Catalog.Load(dataDir, Out);
             Out.WriteLine("data load");
             xiaoye97.LDBTool.LoadData();
+            // The game's load work ends (its preload is done): the listeners and their patches run.
+            VFPreload.InvokeOnLoadWorkEnded();
             return true;
         }
 

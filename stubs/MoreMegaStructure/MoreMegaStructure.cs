@@ -36,7 +36,7 @@ namespace MoreMegaStructure
             Item(9488, "Megastructure frame", 101);
             Recipe(234, "Megastructure frame", new[] { 1107, 1303 }, new[] { 4, 2 }, 9488, 1, 600, 101);
             Recipe(235, "Megastructure frame (quick)", new[] { 1125, 1210 }, new[] { 2, 1 }, 9488, 2, 1200, 102);
-            string[] rockets = { "Decompressor rocket", "Science nexus rocket", "Resonant generator rocket", "Interstellar assembler rocket", "Crystal reconstructor rocket", "Star cannon rocket" };
+            string[] rockets = { "Matter decompressor rocket", "Science nexus rocket", "Resonant generator rocket", "Interstellar assembler rocket", "Crystal reconstructor rocket", "Star cannon rocket" };
             int[] rocketRecipes = { 338, 339, 340, 341, 342, 372 };
             for (int i = 0; i < rockets.Length; i++)
             {
@@ -51,7 +51,7 @@ namespace MoreMegaStructure
         {
             var item = new ItemProto { ID = id, Name = name, Description = name, Type = EItemType.Component, StackSize = 50, GridIndex = tab * 1000 + cell, IconPath = "MoreMegaStructure/item-" + id };
             Add(LDB.items, item);
-            item.Preload(LDB.items.Length - 1);
+            GameResources.AddIcon(item.IconPath, Icon(item.IconPath));
         }
 
         void Recipe(int id, string name, int[] items, int[] counts, int result, int count, int time, int cell)
@@ -59,6 +59,16 @@ namespace MoreMegaStructure
             var recipe = new RecipeProto { ID = id, Name = name, Description = name, Type = ERecipeType.Assemble, Items = items, ItemCounts = counts, Results = new[] { result }, ResultCounts = new[] { count }, TimeSpend = time, GridIndex = tab * 1000 + cell, IconPath = "MoreMegaStructure/recipe-" + id };
             Add(LDB.recipes, recipe);
             recipe.Preload(LDB.recipes.Length - 1);
+            GameResources.AddIcon(recipe.IconPath, Icon(recipe.IconPath));
+        }
+
+        // The mod's own icons (blank, named by their path); the game's preload gives them to the
+        // protos.
+        static Sprite Icon(string path)
+        {
+            Sprite sprite = Sprite.Create(new Texture2D(80, 80, TextureFormat.RGBA32, false) { name = path }, new Rect(0, 0, 80, 80), new Vector2(0.5f, 0.5f), 100f);
+            sprite.name = path;
+            return sprite;
         }
 
         static void Add<T>(ProtoSet<T> set, T proto) where T : Proto
