@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using GameHost;
+using HarmonyLib;
+using Mono.Cecil;
+using Xunit;
+
+namespace Astral.Tests
+{
+    /// <summary>The plugin's parts for the optional mods MoreMegaStructure and
+    /// AssemblerVerticalConstruction: with a mod (child hosts started with --with NAME) and without
+    /// either (the shared game).</summary>
+    [Collection("game")]
+    public class OptionalModsTests
+    {
+        readonly GameFixture game;
+
+        public OptionalModsTests(GameFixture game) => this.game = game;
+
+        /// <summary>The lines that a show command printed for one entry, e.g. "recipe 9340".</summary>
+        static string Entry(string output, string entry)
+        {
+            int at = output.IndexOf("\n" + entry + ":\n", StringComparison.Ordinal);
+            return output.Substring(at, output.IndexOf("\n> ", at, StringComparison.Ordinal) - at);
+        }
+
+        [Fact]
+        public void MegaStructureRocketsGetStellarRoutesAndTheMegaTimesScaleWithTheDifficulty()
+        {
+            var (code, output) = GameFixture.RunHost("--with MoreMegaStructure --run \"" + GameFixture.NewRunDir() + "\"",
+                "show recipe 9340", "show tech 1967", "galaxy", "difficulty Hard", "start", "show recipe 234", "quit");
+            Assert.Equal(0, code);
+            Assert.Contains("JOSE21 MEGA | MoreMegaStructure detectado | cohetes estelares=9340,9341,9342,9343,9452,9453,9454 | tech=1967", output);
+            Assert.Contains("ASTRAL37C COHETES | tech=1967 | estelares=9340<-338,9341<-341,9342<-342,9343<-83,9452<-339,9453<-340,9454<-372", output);
+            Assert.Contains("JOSE21 MEGA FINAL | cohetes estelares=7 | recetas 234,235 capturadas para la dificultad", output);
+            string stellar = Entry(output, "recipe 9340");
+            Assert.Contains("  Items = [9488,1502,8282]", stellar);
+            Assert.Contains("  ResultCounts = [3]", stellar);
+            Assert.Contains("  iconSprite = MoreMegaStructure/recipe-338 ", stellar);
+            string tech = Entry(output, "tech 1967");
+            Assert.Contains("  UnlockRecipes = [9340,9341,9342,9343,9452,9453,9454]", tech);
+            Assert.Contains("  PreTechs = [1998]", tech);
+            Assert.Contains("  TimeSpend = 900", Entry(output, "recipe 234"));
+        }
+
+        [Fact]
+        public void VerticalStackingConfiguresTheFourAssemblerFamilies()
+        {
+            var (code, output) = GameFixture.RunHost("--with AssemblerVerticalConstruction --run \"" + GameFixture.NewRunDir() + "\"", "quit");
+            Assert.Equal(0, code);
+            Assert.Contains("JOSE19 VERTICAL READY | AVC=1.0.0 | edificios configurados=14 | sin modificar la DLL externa", output);
+        }
+
+        [Fact]
+        public void AStackingModWithARenamedSettingFieldOnlyWarnsAndTheLoadGoesOn()
+        {
+            string run = GameFixture.NewRunDir(), plugins = Path.Combine(run, "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
+            foreach (string file in Directory.GetFiles(Path.Combine(Host.ModsDir, "plugins")))
+                File.Copy(file, Path.Combine(plugins, Path.GetFileName(file)));
+            using (var avc = AssemblyDefinition.ReadAssembly(Path.Combine(Host.ModsDir, "optional", "AssemblerVerticalConstruction.dll")))
+            {
+                avc.MainModule.GetType("AssemblerVerticalConstruction.ModelSetting").Fields.Single(f => f.Name == "lapJoint").Name = "lapJointOffset";
+                avc.Write(Path.Combine(plugins, "AssemblerVerticalConstruction.dll"));
+            }
+            var (code, output) = GameFixture.RunHost("--bare --run \"" + run + "\"", "quit");
+            Assert.Equal(0, code);
+            Assert.Contains("JOSE19 VERTICAL NO APLICADO | System.InvalidOperationException: AVC: falta campo ModelSetting.lapJoint", output);
+            Assert.Contains("ASTRAL READY", output);
+        }
+
+        [Fact]
+        public void WithoutEitherModTheStepsLeaveTheCatalogAsItIs()
+        {
+            Assert.DoesNotContain("JOSE21", game.Log.ToString());
+            Assert.DoesNotContain("JOSE19", game.Log.ToString());
+            Assert.False(LDB.techs.Exist(1967));
+            Type plugin = AccessTools.TypeByName("JalsaTec.Plugin");
+            object instance = plugin.GetField("Instance", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            string Catalog() => string.Join(";", LDB.recipes.dataArray.Select(r => r.ID + "@" + r.GridIndex + "/" + r.TimeSpend + "/" + string.Join(",", r.Items) + "/" + r.iconSprite?.name))
+                + string.Join(";", LDB.items.dataArray.Select(i => i.ID + "@" + i.GridIndex + "/" + i.prefabDesc.multiLevel));
+            string before = Catalog();
+            foreach (string step in new[] { "RegisterMega21", "ConfigureMegaRecipes21", "MoveCarrierToMega21a", "HideExternalTowers21a", "FinalizeMega21" })
+                AccessTools.Method(plugin, step).Invoke(instance, null);
+            var messages = new System.Collections.Generic.List<string>();
+            AccessTools.Method(AccessTools.TypeByName("JalsaTec.VerticalCompatibility19"), "TryConfigure").Invoke(null, new object[] { (Action<string>)messages.Add, (Action<string>)messages.Add });
+            Assert.Empty(messages);
+            Assert.Equal(before, Catalog());
+        }
+    }
+}
