@@ -53,11 +53,11 @@ namespace JalsaTec
         private const int SailRecipe = 9301;
         private const int UniversalRecipe = 9308;
         private static readonly int[] AdvancedEquipment = { 8283,8284,8285 };
-        internal static readonly HashSet<int> RetiredRecipes = new HashSet<int> { 9257,9503,9508,9509 };
+        internal static readonly HashSet<int> RetiredRecipes = new HashSet<int> { 9252,9253,9255,9257,9285,9300,9503,9508,9509 };
         internal static readonly HashSet<int> RetiredItems = new HashSet<int> { 6007,6008 };
         internal static readonly HashSet<int> RetiredTechs = new HashSet<int> { 1938,1963,1964,1996,1993,1994,1995,1948,1990,1987,1936,1918,1493 };
         /// <summary>
-        /// Its keys are the same 4 IDs as RetiredRecipes.
+        /// Its keys are four of the IDs in RetiredRecipes.
         /// </summary>
         private static readonly Dictionary<int,int> RecipeOwners = new Dictionary<int,int> { {9257,4},{9503,1202},{9508,1205},{9509,1130} };
         internal static readonly int[][] MachineLines =

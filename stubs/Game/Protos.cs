@@ -160,7 +160,7 @@ public class ItemProto : Proto
         maincraftProductCount = 0;
         if (maincraft != null)
             maincraftProductCount = maincraft.ResultCounts[Array.IndexOf(maincraft.Results, ID)];
-        isRaw = recipes.Count == 0;
+        isRaw = Type == EItemType.Resource;
     }
 
     // Fills fuelNeeds: for each fuel type, the bit set of fuel types that type accepts.
