@@ -73,10 +73,17 @@ namespace GameHost
                 object value;
                 try { value = m is FieldInfo f ? f.GetValue(proto) : ((PropertyInfo)m).GetValue(proto); }
                 catch (TargetInvocationException) { continue; }
-                if (value is System.Collections.IEnumerable list && !(value is string))
-                    value = "[" + string.Join(",", list.Cast<object>()) + "]";
-                Out.WriteLine("  " + m.Name + " = " + value);
+                Out.WriteLine("  " + m.Name + " = " + Shown(value));
             }
         }
+
+        // A linked proto shows as its ID, an item count as ID x count, a list as its entries.
+        static object Shown(object value) => value switch
+        {
+            Proto p => p.ID,
+            IDCNT c => c.id + "x" + c.count,
+            System.Collections.IEnumerable list when !(value is string) => "[" + string.Join(",", list.Cast<object>().Select(Shown)) + "]",
+            _ => value
+        };
     }
 }
