@@ -77,11 +77,11 @@ namespace GameHost
             }
         }
 
-        // A linked proto shows as its ID, an item count as ID x count, a list as its entries.
+        // A linked proto shows as its ID, an item count as ID×count, a list as its entries.
         static object Shown(object value) => value switch
         {
             Proto p => p.ID,
-            IDCNT c => c.id + "x" + c.count,
+            IDCNT c => c.id + "×" + c.count,
             System.Collections.IEnumerable list when !(value is string) => "[" + string.Join(",", list.Cast<object>().Select(Shown)) + "]",
             _ => value
         };
