@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using GameHost;
 using HarmonyLib;
 using Mono.Cecil;
@@ -19,10 +20,12 @@ namespace Astral.Tests
 
         public OptionalModsTests(GameFixture game) => this.game = game;
 
-        /// <summary>The lines that a show command printed for one entry, e.g. "recipe 9340".</summary>
-        static string Entry(string output, string entry)
+        /// <summary>The lines that a show command printed for one entry, e.g. "recipe 9340" (its first
+        /// or last showing).</summary>
+        static string Entry(string output, string entry, bool last = false)
         {
-            int at = output.IndexOf("\n" + entry + ":\n", StringComparison.Ordinal);
+            string key = "\n" + entry + ":\n";
+            int at = last ? output.LastIndexOf(key, StringComparison.Ordinal) : output.IndexOf(key, StringComparison.Ordinal);
             return output.Substring(at, output.IndexOf("\n> ", at, StringComparison.Ordinal) - at);
         }
 
@@ -30,7 +33,7 @@ namespace Astral.Tests
         public void MegaStructureRocketsGetStellarRoutesAndTheMegaTimesScaleWithTheDifficulty()
         {
             var (code, output) = GameFixture.RunHost("--with MoreMegaStructure --run \"" + GameFixture.NewRunDir() + "\"",
-                "show recipe 9340", "show tech 1967", "galaxy", "difficulty Hard", "start", "show recipe 234", "quit");
+                "show recipe 9340", "show tech 1967", "show recipe 234", "galaxy", "difficulty Hard", "start", "show recipe 234", "quit");
             Assert.Equal(0, code);
             Assert.Contains("JOSE21 MEGA | MoreMegaStructure detectado | cohetes estelares=9340,9341,9342,9343,9452,9453,9454 | tech=1967", output);
             Assert.Contains("ASTRAL37C COHETES | tech=1967 | estelares=9340<-338,9341<-341,9342<-342,9343<-83,9452<-339,9453<-340,9454<-372", output);
@@ -42,7 +45,8 @@ namespace Astral.Tests
             string tech = Entry(output, "tech 1967");
             Assert.Contains("  UnlockRecipes = [9340,9341,9342,9343,9452,9453,9454]", tech);
             Assert.Contains("  PreTechs = [1998]", tech);
-            Assert.Contains("  TimeSpend = 900", Entry(output, "recipe 234"));
+            int normal = int.Parse(Regex.Match(Entry(output, "recipe 234"), "TimeSpend = (\\d+)").Groups[1].Value);
+            Assert.Contains("  TimeSpend = " + (int)Math.Round(normal * 1.5) + "\n", Entry(output, "recipe 234", true));
         }
 
         [Fact]
