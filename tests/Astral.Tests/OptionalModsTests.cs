@@ -33,7 +33,7 @@ namespace Astral.Tests
         public void MegaStructureRocketsGetStellarRoutesAndTheMegaTimesScaleWithTheDifficulty()
         {
             var (code, output) = GameFixture.RunHost("--with MoreMegaStructure --run \"" + GameFixture.NewRunDir() + "\"",
-                "show recipe 9340", "show tech 1967", "show recipe 234", "galaxy", "difficulty Hard", "start", "show recipe 234", "quit");
+                "show recipe 9340", "show tech 1967", "show recipe 234", "show recipe 72", "show item 1503", "galaxy", "difficulty Hard", "start", "show recipe 234", "quit");
             Assert.Equal(0, code);
             Assert.Contains("JOSE21 MEGA | MoreMegaStructure detectado | cohetes estelares=9340,9341,9342,9343,9452,9453,9454 | tech=1967", output);
             Assert.Contains("ASTRAL37C COHETES | tech=1967 | estelares=9340<-338,9341<-341,9342<-342,9343<-83,9452<-339,9453<-340,9454<-372", output);
@@ -45,6 +45,10 @@ namespace Astral.Tests
             string tech = Entry(output, "tech 1967");
             Assert.Contains("  UnlockRecipes = [9340,9341,9342,9343,9452,9453,9454]", tech);
             Assert.Contains("  PreTechs = [1998]", tech);
+            int megaTab = int.Parse(Regex.Match(Entry(output, "recipe 234"), "GridIndex = (\\d+)").Groups[1].Value) / 1000;
+            string carrierCell = Regex.Match(Entry(output, "recipe 72"), "GridIndex = (\\d+)").Groups[1].Value;
+            Assert.Equal(megaTab, int.Parse(carrierCell) / 1000);
+            Assert.Contains("  GridIndex = " + carrierCell + "\n", Entry(output, "item 1503"));
             int normal = int.Parse(Regex.Match(Entry(output, "recipe 234"), "TimeSpend = (\\d+)").Groups[1].Value);
             Assert.Contains("  TimeSpend = " + (int)Math.Round(normal * 1.5) + "\n", Entry(output, "recipe 234", true));
         }
