@@ -70,7 +70,7 @@ namespace GameHost
 
         void Copy(string from, string to)
         {
-            foreach (string file in Directory.GetFiles(from, "*.dll"))
+            foreach (string file in Directory.GetFiles(from, "*.dll").Concat(Directory.GetFiles(from, "*.json")))
             {
                 File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
                 Out.WriteLine("copied " + Path.GetFileName(file) + " -> " + Path.GetRelativePath(RunDir, to));

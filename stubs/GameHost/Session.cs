@@ -130,16 +130,17 @@ namespace GameHost
                 Out.WriteLine("message box: " + box.title + " [" + box.button1Text + (box.button2Text == null ? "" : "|" + box.button2Text) + "]");
         }
 
-        /// <summary>package: the player's package, item×count per used slot.</summary>
+        /// <summary>package: the player's package, item×count (over all its slots).</summary>
         void Cmd_package(string[] words)
         {
-            StorageComponent package = GameMain.mainPlayer.package;
-            Out.WriteLine("package: " + string.Join(" ", package.grids.Where(g => g.itemId > 0 && g.count > 0).Select(g => g.itemId + "x" + g.count)));
+            var used = GameMain.mainPlayer.package.grids.Where(g => g.itemId > 0 && g.count > 0);
+            Out.WriteLine("package: " + string.Join(" ", used.GroupBy(g => g.itemId).Select(g => g.Key + "x" + g.Sum(x => x.count))));
         }
 
-        /// <summary>history key K | level TECH LEVEL | research TECH | tech TECH | recipe RECIPE:
-        /// registers a feature key, sets a tech's state to a level (not yet researched), researches a
-        /// tech to its last level, or shows a tech's state or whether a recipe is unlocked.</summary>
+        /// <summary>history key K | tech TECH [LEVEL [researched]] | research TECH | recipe RECIPE:
+        /// registers a feature key; shows a tech's state, or first sets it to a level as a save holds
+        /// it (no unlocks applied); researches a tech to its last level as the game does (its unlocks
+        /// applied); shows whether a recipe is unlocked.</summary>
         void Cmd_history(string[] words)
         {
             GameHistoryData history = GameMain.history;
@@ -148,24 +149,26 @@ namespace GameHost
             {
                 case "key":
                     history.RegFeatureKey(id);
-                    break;
-                case "level":
-                    TechProto proto = LDB.techs.Select(id);
-                    int level = int.Parse(words[3]);
-                    history.techStates[id] = new TechState(false, level, proto.MaxLevel, 0L, proto.GetHashNeeded(level), 0);
-                    break;
+                    Out.WriteLine("feature key " + id + ": registered");
+                    return;
+                case "recipe":
+                    Out.WriteLine("recipe " + id + ": " + (history.RecipeUnlocked(id) ? "unlocked" : "locked"));
+                    return;
                 case "research":
                     while (!history.TechUnlocked(id, true))
                         history.UnlockTechUnlimited(id, true);
                     break;
-                case "recipe":
-                    Out.WriteLine("recipe " + id + ": " + (history.RecipeUnlocked(id) ? "unlocked" : "locked"));
-                    return;
+                case "tech" when words.Length > 3:
+                    TechProto proto = LDB.techs.Select(id);
+                    int level = int.Parse(words[3]);
+                    long hash = proto.GetHashNeeded(level);
+                    bool done = words.Length > 4 && words[4] == "researched";
+                    history.techStates[id] = new TechState(done, level, proto.MaxLevel, done ? hash : 0L, hash, 0);
+                    break;
             }
             TechState state = history.TechState(id);
-            if (words[1] != "key")
-                Out.WriteLine("tech " + id + ": " + (state.unlocked ? "researched" : "not researched") + " level=" + state.curLevel + "/" + state.maxLevel
-                    + " hash=" + state.hashUploaded + "/" + state.hashNeeded);
+            Out.WriteLine("tech " + id + ": " + (state.unlocked ? "researched" : "not researched") + " level=" + state.curLevel + "/" + state.maxLevel
+                + " hash=" + state.hashUploaded + "/" + state.hashNeeded);
         }
 
         /// <summary>sandbox on|off: the game's sandbox tools flag.</summary>
