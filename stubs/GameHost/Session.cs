@@ -114,6 +114,19 @@ namespace GameHost
                 + " sandbox tools=" + GameMain.sandboxToolsEnabled + " cruise=" + data.mainPlayer.mecha.maxSailSpeed);
         }
 
+        /// <summary>planet ID: loads the planet as the game does when the player reaches it (its
+        /// terrain and veins, then its factory) and shows its veins by type: nodes and amount.</summary>
+        void Cmd_planet(string[] words)
+        {
+            PlanetData planet = GameMain.galaxy.PlanetById(int.Parse(words[1]));
+            while (!PlanetModelingManager.LoadingPlanetFactoryMain(planet))
+            {
+            }
+            var veins = planet.factory.veinPool.Take(planet.factory.veinCursor).Where((v, i) => i > 0 && v.id == i);
+            Out.WriteLine("planet " + planet.id + " (" + planet.type + "): " + string.Join(", ", veins.GroupBy(v => (int)v.type).OrderBy(g => g.Key)
+                .Select(g => "vein " + g.Key + ": " + g.Count() + " nodes, amount " + g.Sum(v => (long)v.amount))));
+        }
+
         /// <summary>box: lists the open message boxes; box N clicks button N of the newest.</summary>
         void Cmd_box(string[] words)
         {

@@ -41,6 +41,18 @@ namespace Astral.Tests
         }
 
         [Fact]
+        public void StarterResourcesBringTheBirthPlanetsVeins21And22ToFiftyNodesOncePerSave()
+        {
+            string shown = game.Run("galaxy 4242", "start", "planet 101", "planet 102");
+            foreach (int vein in new[] { 21, 22 })
+            {
+                Assert.Single(Regex.Matches(shown, "ASTRAL34C STARTER \\| planet=101 vein=" + vein + " "));
+                Assert.True(int.Parse(Regex.Match(shown, "planet 101 .*vein " + vein + ": (\\d+) nodes").Groups[1].Value) >= 50);
+            }
+            Assert.DoesNotMatch("ASTRAL34C STARTER \\| planet=102", shown);
+        }
+
+        [Fact]
         public void AfterAFailedLoadTheFirstFrameOfAGameShowsTheReasonOnce()
         {
             string empty = Directory.CreateDirectory(GameFixture.NewRunDir()).FullName;
