@@ -268,8 +268,7 @@ public static class DSPGame
         PlanetModelingManager.PrepareWorks();
         GameMain.data = new GameData();
         GameMain.data.NewGame(gameDesc);
-        if (GameMain.instance == null)
-            GameMain.instance = new GameMain();
+        GameMain.instance = new GameMain();
         GameMain.isRunning = true;
     }
 }
