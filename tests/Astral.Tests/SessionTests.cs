@@ -100,6 +100,18 @@ namespace Astral.Tests
             Assert.Contains("ASTRAL29E GEO DIAGNOSTIC", on);
             Assert.Contains("Astral: diagnostic report written", on);
             Assert.Contains("game: seed=4242 stars=64 fast start=False tick=8 ", on);
+            string full = game.Run(Enumerable.Repeat("key F7", 8).ToArray());
+            Assert.Equal(7, Regex.Matches(full, "Astral: queued ").Count);
+            Assert.Matches("Astral: check the research queue and prerequisites\\.\\s+frame \\d+\\s*$", full);
+        }
+
+        [Fact]
+        public void WithGalacticScaleAGalaxyWithoutTheRareStarsStartsOnlyWhenThePlayerStartsAnyway()
+        {
+            var (_, output) = GameFixture.RunHost("--with GalacticScale --run \"" + GameFixture.NewRunDir() + "\"", "galaxy 2 3", "start", "box 2", "game");
+            Assert.Contains("start refused: Astral: Galactic Scale configuration", output);
+            Assert.Contains("clicked Start anyway", output);
+            Assert.Contains("game: seed=2 stars=3", output);
         }
 
         [Fact]
