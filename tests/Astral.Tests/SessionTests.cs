@@ -71,7 +71,9 @@ namespace Astral.Tests
         public void TheFirstFrameMovesOldDriveStatesTo2909AndCruiseSpeedFollows()
         {
             string shown = game.Run("galaxy 4242", "start", "history key 1948318020", "history tech 2911 14", "history tech 2902 1 researched",
-                "game", "frames 1", "history tech 2909", "game");
+                "history tech 1202 0 researched", "history recipe 116", "game", "frames 1", "history tech 2909", "game", "history recipe 116");
+            Assert.Contains("recipe 116: locked", shown);
+            Assert.Contains("recipe 116: unlocked", shown);
             Assert.Contains("cruise=1000", shown);
             Assert.Contains("tech 2909: not researched level=12/", shown);
             Assert.Contains("cruise=2000", shown);
