@@ -529,6 +529,7 @@ public struct AssemblerComponent
             recipeId = 0;
             return;
         }
+        requires = recipe.Items;
         requireCounts = recipe.ItemCounts;
         needs = new int[requires.Length];
         SetTimeSpend(recipe);

@@ -1,0 +1,152 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Astral.Tests
+{
+    /// <summary>Saves (the game's data and the mod's section), old saves, and multiplayer between two
+    /// host processes.</summary>
+    [Collection("game")]
+    public class SaveTests
+    {
+        readonly GameFixture game;
+
+        public SaveTests(GameFixture game) => this.game = game;
+
+        static FieldInfo Field(string type, string field) => AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "JalsaTec")
+            .GetType("JalsaTec." + type).GetField(field, BindingFlags.Static | BindingFlags.NonPublic);
+
+        static object Plugin(string type, string field) => Field(type, field).GetValue(null);
+
+        static int Refunds => ((System.Collections.ICollection)Plugin("IngredientMigration37G", "Pending")).Count;
+
+        string SaveFile(string name) => Path.Combine(game.Host.RunDir, "saves", name);
+
+        /// <summary>Writes the mod's section of a save (FILE.mods) as the given values.</summary>
+        void Section(string name, params int[] values)
+        {
+            var body = new MemoryStream();
+            using (var w = new BinaryWriter(body))
+                foreach (int value in values)
+                    w.Write(value);
+            using var file = new BinaryWriter(File.Create(SaveFile(name) + ".mods"));
+            file.Write(1);
+            file.Write("com.jose.modjose.genesistest");
+            file.Write(body.ToArray().Length);
+            file.Write(body.ToArray());
+        }
+
+        [Fact]
+        public void ASaveKeepsTheDifficultyAndForceRareOfTheGameItWasWrittenIn()
+        {
+            game.Run("galaxy 4242", "difficulty Hard", "start");
+            Field("ResourceBalance45", "SavedForceRare").SetValue(null, true);
+            game.Run("save hard", "galaxy 4242", "difficulty Normal", "start");
+            Assert.Equal(1, Plugin("Difficulty29B", "Current"));
+            string shown = game.Run("load hard");
+            Assert.Contains("loaded hard", shown);
+            Assert.Equal(2, Plugin("Difficulty29B", "Current"));
+            Assert.Equal(true, Plugin("ResourceBalance45", "SavedForceRare"));
+        }
+
+        [Fact]
+        public void OlderMarkersLoadTheirShorterForms()
+        {
+            game.Run("galaxy 4242", "start", "save old");
+            Section("old", 2913, 0, 1, 1101, 5, 0);
+            game.Run("load old");
+            Assert.Equal(0, Plugin("Difficulty29B", "Current"));
+            Assert.Equal(1, Refunds);
+            Assert.Null(Plugin("ResourceBalance45", "SavedForceRare"));
+            Section("old", 2912, 2);
+            game.Run("load old");
+            Assert.Equal(2, Plugin("Difficulty29B", "Current"));
+            Assert.Equal(0, Refunds);
+        }
+
+        [Fact]
+        public void AnUnknownMarkerOrDifficultyIsRefusedAndTheGameGoesOn()
+        {
+            game.Run("galaxy 4242", "start", "save bad");
+            object before = typeof(GameMain).GetField("data").GetValue(null);
+            Section("bad", 2915, 1);
+            Assert.Contains("load refused: InvalidDataException: Astral29B: formato de dificultad desconocido", game.Run("load bad"));
+            Section("bad", 2912, 3);
+            Assert.Contains("load refused: InvalidDataException: Astral: dificultad inválida", game.Run("load bad"));
+            Assert.Same(before, GameMain.data);
+        }
+
+        [Fact]
+        public void AnOldAssemblerGetsItsInputsInTheNewOrderAndItsDroppedInputRefunded()
+        {
+            game.Run("galaxy 4242", "start", "place 2303 46");
+            var system = GameMain.data.localLoadedPlanetFactory.factorySystem;
+            ref AssemblerComponent old = ref system.assemblerPool[system.assemblerCursor - 1];
+            old.requires = new[] { 1302, 8269, 1101 };
+            old.served = new[] { 4, 3, 7 };
+            old.incServed = new int[3];
+            string shown = game.Run("save migrated", "load migrated", "factory", "save refunds", "load refunds");
+            Assert.Contains("recipe=46 speed=7500 power=4500 inputs=8269x3,6501x0,1302x4,8301x0,8351x0", shown);
+            Assert.Equal(1, Refunds);
+        }
+
+        [Fact]
+        public void LoadingAFactoryRefreshesPowerAndLiftsStackSizesToWhatTheyHold()
+        {
+            game.Run("galaxy 4242", "start", "place 2303 46");
+            PlanetFactory factory = GameMain.data.localLoadedPlanetFactory;
+            factory.powerSystem.consumerPool[factory.powerSystem.consumerCursor - 1].workEnergyPerTick = 1;
+            GameMain.mainPlayer.package.grids[0] = new StorageComponent.GRID { itemId = 1101, count = 500, stackSize = 100 };
+            game.Run("save stale", "load stale");
+            factory = GameMain.data.localLoadedPlanetFactory;
+            Assert.Equal(LDB.items.Select(2303).prefabDesc.workEnergyPerTick, factory.powerSystem.consumerPool[factory.powerSystem.consumerCursor - 1].workEnergyPerTick);
+            Assert.Equal(500, GameMain.mainPlayer.package.grids[0].stackSize);
+        }
+
+        static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public async Task AClientJoinsTakesTheHostsSettingsAndDifficultyAndDropsAPacketOfAnotherBuild()
+        {
+            int port = FreePort();
+            var host = Task.Run(() => GameFixture.RunHost("--run \"" + GameFixture.NewRunDir() + "\"", "galaxy 4242", "difficulty Hard", "start", "mp host " + port,
+                "mp receive 1", "mp send JalsaTec.AstralDifficultyPacket29B Schema=2912 Mode=0 ForceRare=False Build=0.9.0", "mp receive 2", "mp serve"));
+            var (_, client) = GameFixture.RunHost("--run \"" + GameFixture.NewRunDir() + "\"", "mp join " + port, "mp receive 3",
+                "mp send JalsaTec.AstralDifficultyPacket29B Schema=2911 Mode=-1 ForceRare=False Build=1.0.0");
+            string served = (await host).output;
+            Assert.Contains("mp: settings of com.jose.modjose.genesistest imported", client);
+            Assert.Contains("mp: received AstralDifficultyPacket29B {Schema=2912, Mode=-1, ForceRare=False, Build=1.0.0} from player 1\n"
+                + "mp: sent AstralDifficultyPacket29B {Schema=2912, Mode=2, ForceRare=False, Build=1.0.0} to player 1", served);
+            Assert.Single(Regex.Matches(served, "sent AstralDifficultyPacket29B .* to player 1"));
+            Assert.Contains("dificultad incompatible", served);
+            Assert.Contains("dificultad incompatible", client);
+            Assert.Contains("mp: clients connected 1, left 1", served);
+        }
+
+        [Fact]
+        public async Task AClientWithoutTheModIsRefused()
+        {
+            string run = GameFixture.NewRunDir(), plugins = Directory.CreateDirectory(Path.Combine(run, "BepInEx", "plugins")).FullName;
+            foreach (string file in Directory.GetFiles(Path.Combine(GameHost.Host.ModsDir, "plugins")).Where(f => !f.EndsWith("JalsaTec.dll")))
+                File.Copy(file, Path.Combine(plugins, Path.GetFileName(file)));
+            int port = FreePort();
+            var host = Task.Run(() => GameFixture.RunHost("--run \"" + GameFixture.NewRunDir() + "\"", "mp host " + port, "mp serve"));
+            var (_, client) = GameFixture.RunHost("--bare --run \"" + run + "\"", "mp join " + port);
+            Assert.Contains("mp: join refused: com.jose.modjose.genesistest 1.0.0 on the host, none on the client", client);
+            Assert.Contains("mp: clients connected 1, left 1", (await host).output);
+        }
+    }
+}
