@@ -83,29 +83,43 @@ namespace Astral.Tests
         }
 
         [Fact]
-        public void AnOldAssemblerGetsItsInputsInTheNewOrderAndItsDroppedInputRefunded()
+        public void ASaveWithoutTheModsSectionClearsItsStateAndTakesNormal()
         {
-            game.Run("galaxy 4242", "start", "place 2303 46");
+            game.Run("galaxy 4242", "difficulty Hard", "start", "frames 1", "save other", "galaxy 4242", "difficulty Normal");
+            File.Delete(SaveFile("other") + ".mods");
+            Field("ResourceBalance45", "SavedForceRare").SetValue(null, true);
+            game.Run("load other");
+            Assert.Equal(1, Plugin("Difficulty29B", "Current"));
+            Assert.Null(Plugin("ResourceBalance45", "SavedForceRare"));
+        }
+
+        [Fact]
+        public void AnOldAssemblerGetsItsInputsInTheNewOrderAndItsDroppedInputRefundedAfterASaveAndLoad()
+        {
+            game.Run("galaxy 4242", "start", "frames 1", "place 2303 46");
             var system = GameMain.data.localLoadedPlanetFactory.factorySystem;
             ref AssemblerComponent old = ref system.assemblerPool[system.assemblerCursor - 1];
             old.requires = new[] { 1302, 8269, 1101 };
             old.served = new[] { 4, 3, 7 };
             old.incServed = new int[3];
             string shown = game.Run("save migrated", "load migrated", "factory", "save refunds", "load refunds");
-            Assert.Contains("recipe=46 speed=7500 power=4500 inputs=8269x3,6501x0,1302x4,8301x0,8351x0", shown);
+            Assert.Contains("recipe=46 speed=15000 power=" + LDB.items.Select(2303).prefabDesc.workEnergyPerTick + " inputs=8269x3,1302x4,8301x0,8351x0 ", shown);
             Assert.Equal(1, Refunds);
+            int before = GameMain.mainPlayer.package.GetItemCount(1101);
+            shown = game.Run("frames 120");
+            Assert.Equal(before + 7, GameMain.mainPlayer.package.GetItemCount(1101));
+            Assert.Contains("[tip] Astral: previous recipe ingredients returned to your inventory.", shown);
         }
 
         [Fact]
-        public void LoadingAFactoryRefreshesPowerAndLiftsStackSizesToWhatTheyHold()
+        public void LoadingAFactoryRefreshesPowerAndSpeedAndLiftsStackSizesToWhatTheyHold()
         {
-            game.Run("galaxy 4242", "start", "place 2303 46");
+            game.Run("galaxy 4242", "start", "frames 1", "place 2303 46");
             PlanetFactory factory = GameMain.data.localLoadedPlanetFactory;
             factory.powerSystem.consumerPool[factory.powerSystem.consumerCursor - 1].workEnergyPerTick = 1;
+            factory.factorySystem.assemblerPool[1].speed = 1;
             GameMain.mainPlayer.package.grids[0] = new StorageComponent.GRID { itemId = 1101, count = 500, stackSize = 100 };
-            game.Run("save stale", "load stale");
-            factory = GameMain.data.localLoadedPlanetFactory;
-            Assert.Equal(LDB.items.Select(2303).prefabDesc.workEnergyPerTick, factory.powerSystem.consumerPool[factory.powerSystem.consumerCursor - 1].workEnergyPerTick);
+            Assert.Contains("assembler 1: item=2303 recipe=46 speed=15000 power=" + LDB.items.Select(2303).prefabDesc.workEnergyPerTick + " ", game.Run("save stale", "load stale", "factory"));
             Assert.Equal(500, GameMain.mainPlayer.package.grids[0].stackSize);
         }
 
@@ -119,13 +133,17 @@ namespace Astral.Tests
         }
 
         [Fact]
-        public async Task AClientJoinsTakesTheHostsSettingsAndDifficultyAndDropsAPacketOfAnotherBuild()
+        public async Task AClientJoinsTakesTheHostsSettingsAndDifficultyKeepsItOnASaveWithoutTheSectionAndDropsAPacketOfAnotherBuild()
         {
+            game.Run("galaxy 4242", "start", "save plain");
+            string run = GameFixture.NewRunDir();
+            Directory.CreateDirectory(Path.Combine(run, "saves"));
+            File.Copy(SaveFile("plain"), Path.Combine(run, "saves", "plain"));
             int port = FreePort();
             var host = Task.Run(() => GameFixture.RunHost("--run \"" + GameFixture.NewRunDir() + "\"", "galaxy 4242", "difficulty Hard", "start", "mp host " + port,
                 "mp receive 1", "mp send JalsaTec.AstralDifficultyPacket29B Schema=2912 Mode=0 ForceRare=False Build=0.9.0", "mp receive 2", "mp serve"));
-            var (_, client) = GameFixture.RunHost("--run \"" + GameFixture.NewRunDir() + "\"", "mp join " + port, "mp receive 3",
-                "mp send JalsaTec.AstralDifficultyPacket29B Schema=2911 Mode=-1 ForceRare=False Build=1.0.0");
+            var (_, client) = GameFixture.RunHost("--run \"" + run + "\"", "mp join " + port, "mp receive 3",
+                "mp send JalsaTec.AstralDifficultyPacket29B Schema=2911 Mode=-1 ForceRare=False Build=1.0.0", "load plain", "frames 1");
             string served = (await host).output;
             Assert.Contains("mp: settings of com.jose.modjose.genesistest imported", client);
             Assert.Contains("mp: received AstralDifficultyPacket29B {Schema=2912, Mode=-1, ForceRare=False, Build=1.0.0} from player 1\n"
@@ -133,6 +151,8 @@ namespace Astral.Tests
             Assert.Single(Regex.Matches(served, "sent AstralDifficultyPacket29B .* to player 1"));
             Assert.Contains("dificultad incompatible", served);
             Assert.Contains("dificultad incompatible", client);
+            Assert.Equal(new[] { "2" }, Regex.Matches(client, @"ASTRAL DIFFICULTY \| mode=(\d)").Select(m => m.Groups[1].Value).Distinct());
+            Assert.Contains("> frames 1", client.Substring(client.LastIndexOf("ASTRAL DIFFICULTY") - 200));
             Assert.Contains("mp: clients connected 1, left 1", served);
         }
 
