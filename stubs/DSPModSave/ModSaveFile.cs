@@ -1,6 +1,6 @@
 // Stand-in for the DSPModSave library's save handling (not the real thing): the mod-save file
 // that sits next to a game save and holds one section per loaded plugin that implements
-// IModCanSave. The host calls Save when it saves a game and Load when it loads or starts one.
+// IModCanSave. The host calls Save when it saves a game and Load when it loads one.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
