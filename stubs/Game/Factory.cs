@@ -151,10 +151,13 @@ public class PlanetFactory
         int lab = entityPool[entityId].labId;
         if (lab > 0)
         {
-            int index = Array.IndexOf(LabComponent.matrixIds, itemId);
-            if (index < 0 || factorySystem.labPool[lab].matrixServed == null)
+            // A research lab takes matrices; a producing lab the inputs of its recipe.
+            bool research = factorySystem.labPool[lab].researchMode;
+            int[] slots = research ? LabComponent.matrixIds : factorySystem.labPool[lab].requires;
+            int index = slots == null ? -1 : Array.IndexOf(slots, itemId);
+            if (index < 0)
                 return 0;
-            factorySystem.labPool[lab].matrixServed[index] += itemCount;
+            (research ? factorySystem.labPool[lab].matrixServed : factorySystem.labPool[lab].served)[index] += itemCount;
             remainInc = 0;
             return itemCount;
         }
@@ -275,19 +278,29 @@ public class FactorySystem
         planet = _factory.planet;
     }
 
+    // What the machines made in a tick, by item; it goes into the production statistics.
+    private int[] productRegister = new int[12000];
+
     public void GameTick(long time)
     {
         for (int i = 1; i < assemblerCursor; i++)
         {
             if (assemblerPool[i].id == i)
-                assemblerPool[i].InternalUpdate(1f, null, null);
+                assemblerPool[i].InternalUpdate(1f, productRegister, null);
         }
         for (int i = 1; i < labCursor; i++)
         {
             if (labPool[i].id == i && !labPool[i].researchMode)
-                labPool[i].InternalUpdateAssemble(1f, null, null);
+                labPool[i].InternalUpdateAssemble(1f, productRegister, null);
         }
         GameTickLabResearchMode(time);
+        for (int item = 1; item < productRegister.Length; item++)
+        {
+            if (productRegister[item] == 0)
+                continue;
+            factory.gameData.statistics.production.AddProduct(factory.index, item, productRegister[item]);
+            productRegister[item] = 0;
+        }
     }
 
     // Research labs work on the current tech: each lab consumes its matrices and adds hashes.
@@ -417,14 +430,15 @@ public struct AssemblerComponent
             return 0U;
         if (!replicating)
         {
+            // Each input short of its count is asked for (needs); the cycle waits for all.
+            bool ready = true;
             for (int i = 0; i < requires.Length; i++)
             {
-                if (served[i] < requireCounts[i])
-                {
-                    needs[i] = requires[i];
-                    return 0U;
-                }
+                needs[i] = served[i] < requireCounts[i] ? requires[i] : 0;
+                ready &= needs[i] == 0;
             }
+            if (!ready)
+                return 0U;
             for (int i = 0; i < requires.Length; i++)
             {
                 served[i] -= requireCounts[i];

@@ -75,6 +75,7 @@ public class GameData
     public PlanetData localPlanet;
     public GameStatData statistics;
     public SpaceSector spaceSector;
+    public MilestoneSystem milestoneSystem;
 
     public PlanetFactory localLoadedPlanetFactory
     {
@@ -94,6 +95,8 @@ public class GameData
         factoryCount = 0;
         mainPlayer = Player.Create(this);
         SetForNewGame();
+        milestoneSystem = new MilestoneSystem();
+        milestoneSystem.Init(this);
     }
 
     public void SetForNewGame()
@@ -137,6 +140,33 @@ public class GameData
 public class GameStatData
 {
     public ProductionStatistics production = new ProductionStatistics();
+
+    // The all-time production totals: per factory, item and count.
+    public void Export(System.IO.BinaryWriter w)
+    {
+        FactoryProductionStat[] pool = production.factoryStatPool;
+        w.Write(pool.Length);
+        for (int i = 0; i < pool.Length; i++)
+        {
+            w.Write(pool[i] == null ? 0 : pool[i].productCursor - 1);
+            for (int p = 1; pool[i] != null && p < pool[i].productCursor; p++)
+            {
+                w.Write(pool[i].productPool[p].itemId);
+                w.Write(pool[i].productPool[p].total[6]);
+            }
+        }
+    }
+
+    public void Import(System.IO.BinaryReader r)
+    {
+        production = new ProductionStatistics();
+        int factories = r.ReadInt32();
+        for (int i = 0; i < factories; i++)
+        {
+            for (int p = r.ReadInt32(); p > 0; p--)
+                production.AddProduct(i, r.ReadInt32(), (int)r.ReadInt64());
+        }
+    }
 }
 
 public class ProductionStatistics
@@ -213,9 +243,11 @@ public class MilestoneData
 {
     public int protoId;
     public bool unlocked;
+    public long unlockTick;
 }
 
-// The milestone condition "first production of an item": the event fires once the item is made.
+// The milestone condition "first production of an item": the event fires once the item is made,
+// which reaches the milestone; then it listens no more.
 public class MST_ItemFirstProduction
 {
     private int itemId;
@@ -236,8 +268,11 @@ public class MST_ItemFirstProduction
 
     private void OnItemProduced(int id)
     {
-        if (id == itemId)
-            milestone.unlocked = true;
+        if (id != itemId)
+            return;
+        milestone.unlocked = true;
+        milestone.unlockTick = GameMain.instance.timei;
+        gameData.statistics.production.onItemProduced -= OnItemProduced;
     }
 }
 

@@ -85,7 +85,8 @@ public class StorageComponent
     }
 
     // Puts items into the grid: first onto stacks of the same item, then into empty slots.
-    // Returns how many were added; remainInc is the proliferator share that did not fit.
+    // Returns how many were added; remainInc is the proliferator share that did not fit. Room is
+    // the grid's stack size less its count, below zero on a grid holding more than its size.
     public int AddItem(int itemId, int count, int inc, out int remainInc, bool useBan = false)
     {
         int added = 0;
@@ -97,8 +98,6 @@ public class StorageComponent
             int max = grids[i].stackSize;
             int room = max - grids[i].count;
             int put = Math.Min(room, count - added);
-            if (put <= 0)
-                continue;
             grids[i].count += put;
             added += put;
         }

@@ -58,6 +58,7 @@ namespace GameHost
                     data.factories[i].Export(w);
                 }
                 w.Write(data.localPlanet == null ? 0 : data.localPlanet.id);
+                data.statistics.Export(w);
             }
             ModSaveFile.Save(path + ".mods");
             Out.WriteLine("saved " + words[1] + ": tick=" + GameMain.instance.timei + " factories=" + data.factoryCount);
@@ -118,7 +119,11 @@ namespace GameHost
                     factory.Import(i, data, r);
                 }
                 data.localPlanet = data.galaxy.PlanetById(r.ReadInt32());
+                data.statistics.Import(r);
             }
+            // The game's milestones are set up anew on a load, against the statistics loaded.
+            data.milestoneSystem = new MilestoneSystem();
+            data.milestoneSystem.Init(data);
             DSPGame.GameDesc = data.gameDesc;
             if (GameMain.instance == null)
                 GameMain.instance = new GameMain();
@@ -138,21 +143,10 @@ namespace GameHost
             PlanetFactory factory = GameMain.data.localLoadedPlanetFactory;
             ItemProto item = LDB.items.Select(int.Parse(words[1]));
             PrefabDesc desc = item.prefabDesc;
-            int entity = factory.entityCursor++;
-            if (entity >= factory.entityPool.Length)
-            {
-                Array.Resize(ref factory.entityPool, entity * 2);
-                Array.Resize(ref factory.entitySignPool, entity * 2);
-            }
+            int entity = Build(factory, item, Vector3.zero);
             FactorySystem system = factory.factorySystem;
-            PowerSystem power = factory.powerSystem;
-            int assembler = system.assemblerCursor++, consumer = power.consumerCursor++;
-            if (assembler >= system.assemblerPool.Length)
-                Array.Resize(ref system.assemblerPool, assembler * 2);
-            if (consumer >= power.consumerPool.Length)
-                Array.Resize(ref power.consumerPool, consumer * 2);
-            factory.entityPool[entity] = new EntityData { id = entity, protoId = (short)item.ID, modelIndex = (short)item.ModelIndex, assemblerId = assembler, powerConId = consumer };
-            power.consumerPool[consumer] = new PowerConsumerComponent { id = consumer, entityId = entity, workEnergyPerTick = desc.workEnergyPerTick, idleEnergyPerTick = desc.idleEnergyPerTick };
+            int assembler = Slot(ref system.assemblerPool, ref system.assemblerCursor);
+            factory.entityPool[entity].assemblerId = assembler;
             system.assemblerPool[assembler] = new AssemblerComponent { id = assembler, entityId = entity, speed = desc.assemblerSpeed };
             system.assemblerPool[assembler].SetRecipe(int.Parse(words[2]), factory.entitySignPool);
             Cmd_factory(words);

@@ -208,14 +208,14 @@ namespace ProjectGenesis.Patches
         }
 
         /// <summary>
-        /// -1 when the entity is no lab; else the count a research lab took into the slot of
+        /// -1 when the entity is no research lab; else the count a research lab took into the slot of
         /// matrixId (first id plus index), 0 when the slot is outside its buffers.
         /// </summary>
         private static int InsertIntoLab(PlanetFactory factory, int entityId, int matrixId, byte itemCount, byte itemInc, ref byte remainInc)
         {
             remainInc = itemInc;
             int lab = factory.entityPool[entityId].labId;
-            if (lab <= 0)
+            if (lab <= 0 || !factory.factorySystem.labPool[lab].researchMode)
                 return -1;
             int[] served = factory.factorySystem.labPool[lab].matrixServed;
             int slot = matrixId - LabComponent.matrixIds[0];
