@@ -51,7 +51,7 @@ public class PlanetHashSystem
     public int[] hashPool = new int[0];
 }
 
-public class PlanetFactory
+public partial class PlanetFactory
 {
     public GameData gameData;
     public PlanetData planet;
@@ -256,7 +256,7 @@ public class PlanetFactory
     }
 }
 
-public class FactorySystem
+public partial class FactorySystem
 {
     public PlanetFactory factory;
     public PlanetData planet;
@@ -286,6 +286,11 @@ public class FactorySystem
         {
             if (labPool[i].id == i && !labPool[i].researchMode)
                 labPool[i].InternalUpdateAssemble(1f, null, null);
+        }
+        for (int i = 1; i < minerCursor; i++)
+        {
+            if (minerPool[i].id == i)
+                minerPool[i].InternalUpdate(factory.veinPool, 1f);
         }
         GameTickLabResearchMode(time);
     }
@@ -717,7 +722,7 @@ public struct LabComponent
     }
 }
 
-public struct MinerComponent
+public partial struct MinerComponent
 {
     public int id;
     public int entityId;

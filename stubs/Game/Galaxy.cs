@@ -181,8 +181,8 @@ public partial class PlanetAlgorithm
         planet = _planet;
     }
 
-    // Places the theme's vein groups: for each vein type, VeinSpot[type] groups of veins around
-    // random directions on the surface.
+    // Places the theme's vein groups: for each vein type, VeinSpot[type - 1] groups of veins
+    // around random directions on the surface, the veins of a group a little apart.
     public virtual void GenerateVeins()
     {
         PlanetRawData raw = planet.data;
@@ -190,10 +190,10 @@ public partial class PlanetAlgorithm
         if (raw == null || theme == null || theme.VeinSpot == null)
             return;
         short group = 0;
-        for (int type = 1; type < theme.VeinSpot.Length; type++)
+        for (int type = 1; type <= theme.VeinSpot.Length; type++)
         {
             VeinProto proto = LDB.veins.Select(type);
-            for (int g = 0; g < theme.VeinSpot[type]; g++)
+            for (int g = 0; g < theme.VeinSpot[type - 1]; g++)
             {
                 group++;
                 Vector3 dir = new Vector3((float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.5f).normalized;
@@ -205,7 +205,8 @@ public partial class PlanetAlgorithm
                     vein.amount = 1000 + random.Next(0, 1000);
                     vein.productId = proto == null ? 0 : proto.MiningItem;
                     vein.modelIndex = (short)(proto == null ? 0 : proto.ModelIndex);
-                    vein.pos = dir * raw.QueryHeight(dir);
+                    Vector3 at = (dir + new Vector3(k % 2, k / 2 % 2, k / 4) * 0.008f).normalized;
+                    vein.pos = at * raw.QueryHeight(at);
                     raw.AddVeinData(vein);
                 }
             }

@@ -64,7 +64,7 @@ public class GameDesc
     public bool isInfiniteResource;
 }
 
-public class GameData
+public partial class GameData
 {
     public GameDesc gameDesc;
     public GameHistoryData history;
