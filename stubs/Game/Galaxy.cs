@@ -182,7 +182,7 @@ public partial class PlanetAlgorithm
     }
 
     // Places the theme's vein groups: for each vein type, VeinSpot[type - 1] groups of veins
-    // around random directions on the surface, the veins of a group a little apart.
+    // around random directions on land, the veins of a group a little apart.
     public virtual void GenerateVeins()
     {
         PlanetRawData raw = planet.data;
@@ -196,7 +196,10 @@ public partial class PlanetAlgorithm
             for (int g = 0; g < theme.VeinSpot[type - 1]; g++)
             {
                 group++;
-                Vector3 dir = new Vector3((float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.5f).normalized;
+                Vector3 dir;
+                do
+                    dir = new Vector3((float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.5f, (float)random.NextDouble() - 0.5f).normalized;
+                while (raw.QueryHeight(dir) < raw.radius);
                 for (int k = 0; k < 5; k++)
                 {
                     VeinData vein = new VeinData();

@@ -37,13 +37,18 @@ namespace GameHost
             return planet;
         }
 
-        /// <summary>veins PLANET: the planet's veins as the game holds them (its factory's, or its raw
-        /// data's before it has one), by type: nodes, groups, amount, mined item, models, the state
-        /// the vein is drawn with (VeinAnimStates), nodes off the surface and the nearest vein of
-        /// another type.</summary>
+        /// <summary>veins PLANET [load]: the planet's veins as the game holds them (its factory's, or
+        /// its raw data's before it has one), by type: nodes, groups, amount, mined item, models, the
+        /// state the vein is drawn with (VeinAnimStates), nodes off the surface and the nearest vein
+        /// of another type. With load, the planet's factory is loaded first, as when the player
+        /// arrives.</summary>
         void Cmd_veins(string[] words)
         {
             PlanetData planet = Modelled(int.Parse(words[1]));
+            if (words.Length > 2)
+                while (!PlanetModelingManager.LoadingPlanetFactoryMain(planet))
+                {
+                }
             PlanetFactory factory = planet.factory;
             VeinData[] pool = factory != null ? factory.veinPool : planet.data.veinPool;
             int cursor = factory != null ? factory.veinCursor : planet.data.veinCursor;
@@ -53,7 +58,9 @@ namespace GameHost
             {
                 int first = type.First().id;
                 uint state = factory != null ? VeinAnimStates.FactoryVeinState(factory, first) : VeinAnimStates.RawVeinState(planet.data, first);
-                int offSurface = type.Count(v => Math.Abs(v.pos.magnitude - planet.data.QueryHeight(v.pos)) > 0.01f);
+                // Off the surface: under the ground, or more than a little above the ground or the sea.
+                int offSurface = type.Count(v => v.pos.magnitude < planet.data.QueryHeight(v.pos) - 0.01f
+                    || v.pos.magnitude > Math.Max(planet.data.QueryHeight(v.pos), planet.radius) + 0.25f);
                 float nearest = type.Min(v => veins.Where(o => o.type != v.type).Select(o => (o.pos - v.pos).magnitude).DefaultIfEmpty(float.MaxValue).Min());
                 Out.WriteLine("  vein " + type.Key + ": " + type.Count() + " nodes, " + type.Select(v => v.groupIndex).Distinct().Count() + " groups, amount "
                     + type.Sum(v => (long)v.amount) + " [" + string.Join(",", type.Select(v => v.amount).Distinct().Take(6)) + "], item " + type.First().productId
@@ -178,19 +185,6 @@ namespace GameHost
             DysonSphere sphere = GameMain.data.CreateDysonSphere(star.index);
             Out.WriteLine("dyson sphere of star " + star.id + ": sail " + sphere.energyGenPerSail + " per tick, shell " + sphere.energyGenPerShell
                 + " per tick (game base sail " + Configs.freeMode.solarSailEnergyPerTick + ")");
-        }
-    }
-}
-namespace GameHost
-{
-    public sealed partial class Host
-    {
-        void Cmd_land(string[] words)
-        {
-            PlanetData planet = GameMain.galaxy.PlanetById(int.Parse(words[1]));
-            while (!PlanetModelingManager.LoadingPlanetFactoryMain(planet))
-            {
-            }
         }
     }
 }

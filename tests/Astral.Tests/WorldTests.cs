@@ -65,7 +65,7 @@ namespace Astral.Tests
         [Fact]
         public void PhysicalVeinsGetTheirItemAndModelsOnTheSurfaceAndAnEmptyFactoryGetsItsMissingDeposits()
         {
-            string shown = game.Run("galaxy 4242", "start", "land 102", "veins 102", "land 102", "veins 102");
+            string shown = game.Run("galaxy 4242", "start", "veins 102 load", "veins 102 load");
             Assert.Contains("ASTRAL29F GEO physical | planet=102 nodes=8 factory=False", shown);
             Assert.Matches(@"vein 25: 6 nodes, 3 groups, .* item 8360, models 101-103, .* off surface 0,", shown);
             Assert.Matches(@"vein 27: 1 nodes, .* item 8368, models 119-119, .* off surface 0,", shown);
