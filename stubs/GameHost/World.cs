@@ -3,7 +3,6 @@
 // galaxy's rare deposits, the planet and star detail windows, placing a building, the miners at
 // work and a star's Dyson sphere.
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;

@@ -37,7 +37,7 @@ namespace Astral.Tests
         [Fact]
         public void GeneratedPlanetsGetTheirDepositsOnThePickedPlanetsTheSameForOneSeed()
         {
-            string first = game.Run("galaxy 4242", "start", "survey", "veins 303", "veins 203");
+            string first = game.Run("galaxy 4242", "start", "survey", "veins 401", "veins 203");
             var galaxy = GameMain.galaxy;
             var planets = galaxy.stars.SelectMany(s => s.planets).Where(p => p.data != null).ToArray();
             int[] with(string vein) => Regex.Matches(first, @"planet (\d+) \(.*: .*\b" + vein + @"\b").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
@@ -48,7 +48,8 @@ namespace Astral.Tests
             foreach (VeinData fluid in galaxy.PlanetById(203).data.veinPool.Where(v => (int)v.type >= 27))
                 Assert.Equal(Plugin("WorldChecks37D", "FluidAmount", galaxy.PlanetById(203).seed, (int)fluid.type, fluid.id), fluid.amount);
             Assert.True(float.Parse(Regex.Match(Row(first, "vein 25:"), "nearest other type ([0-9.]+)").Groups[1].Value) >= 2f);
-            string second = game.Run("galaxy 4242", "start", "survey", "veins 303", "veins 203");
+            Assert.Contains("vein 26: 6 nodes, 1 groups, amount 240000 [40000]", Row(first, "vein 26:"));
+            string second = game.Run("galaxy 4242", "start", "survey", "veins 401", "veins 203");
             Assert.Equal(first.Substring(first.IndexOf("game: seed")), second.Substring(second.IndexOf("game: seed")));
         }
 
