@@ -332,6 +332,9 @@ public partial class FactorySystem
             w.Write(minerPool[i].id);
             w.Write(minerPool[i].entityId);
             w.Write(minerPool[i].period);
+            w.Write(minerPool[i].veinCount);
+            for (int k = 0; k < minerPool[i].veinCount; k++)
+                w.Write(minerPool[i].veins[k]);
         }
     }
 
@@ -352,6 +355,10 @@ public partial class FactorySystem
             minerPool[i].id = r.ReadInt32();
             minerPool[i].entityId = r.ReadInt32();
             minerPool[i].period = r.ReadInt32();
+            minerPool[i].veinCount = r.ReadInt32();
+            minerPool[i].veins = new int[minerPool[i].veinCount];
+            for (int k = 0; k < minerPool[i].veinCount; k++)
+                minerPool[i].veins[k] = r.ReadInt32();
         }
     }
 }
@@ -534,6 +541,7 @@ public struct AssemblerComponent
             recipeId = 0;
             return;
         }
+        requires = recipe.Items;
         requireCounts = recipe.ItemCounts;
         needs = new int[requires.Length];
         SetTimeSpend(recipe);

@@ -1,6 +1,6 @@
 // The host's world commands (stand-in for a player looking at the game's world, not the real game):
 // the vein types and the game's vein tables, a planet's veins as the game holds them, a survey of the
-// galaxy's rare deposits, the planet and star detail windows, placing a building, the miners at
+// galaxy's rare deposits, the planet and star detail windows, building a miner, the miners at
 // work and a star's Dyson sphere.
 using System;
 using System.Linq;
@@ -36,18 +36,13 @@ namespace GameHost
             return planet;
         }
 
-        /// <summary>veins PLANET [load]: the planet's veins as the game holds them (its factory's, or
-        /// its raw data's before it has one), by type: nodes, groups, amount, mined item, models, the
-        /// state the vein is drawn with (VeinAnimStates), nodes off the surface and the nearest vein
-        /// of another type. With load, the planet's factory is loaded first, as when the player
-        /// arrives.</summary>
+        /// <summary>veins PLANET: the planet's veins as the game holds them (its factory's, or its raw
+        /// data's before it has one), by type: nodes, groups, amount, mined item, models, the state
+        /// the vein is drawn with (VeinAnimStates), nodes off the surface and the nearest vein of
+        /// another type.</summary>
         void Cmd_veins(string[] words)
         {
             PlanetData planet = Modelled(int.Parse(words[1]));
-            if (words.Length > 2)
-                while (!PlanetModelingManager.LoadingPlanetFactoryMain(planet))
-                {
-                }
             PlanetFactory factory = planet.factory;
             VeinData[] pool = factory != null ? factory.veinPool : planet.data.veinPool;
             int cursor = factory != null ? factory.veinCursor : planet.data.veinCursor;
@@ -145,10 +140,10 @@ namespace GameHost
 
         static Text Child(Component window, string name) => window.transform.Find(name).GetComponent<Text>();
 
-        /// <summary>place ITEM: the player builds the item on the local planet; a miner goes on the
-        /// first vein it can mine that no miner covers yet (vein miners: solid ores; oil miners: oil)
-        /// and covers the veins of that group within 3 units.</summary>
-        void Cmd_place(string[] words)
+        /// <summary>miner ITEM: the player builds a miner of the item on the local planet, on the
+        /// first vein it can mine that no miner covers yet (vein miners: solid ores; oil miners: oil);
+        /// it covers the veins of that group within 3 units.</summary>
+        void Cmd_miner(string[] words)
         {
             int itemId = int.Parse(words[1]);
             PlanetFactory factory = GameMain.data.localPlanet.factory;

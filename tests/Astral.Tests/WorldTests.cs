@@ -66,7 +66,7 @@ namespace Astral.Tests
         [Fact]
         public void PhysicalVeinsGetTheirItemAndModelsOnTheSurfaceAndAnEmptyFactoryGetsItsMissingDeposits()
         {
-            string shown = game.Run("galaxy 4242", "start", "veins 102 load", "veins 102 load");
+            string shown = game.Run("galaxy 4242", "start", "planet 102", "veins 102", "planet 102", "veins 102");
             Assert.Contains("ASTRAL29F GEO physical | planet=102 nodes=8 factory=False", shown);
             Assert.Matches(@"vein 25: 6 nodes, 3 groups, .* item 8360, models 101-103, .* off surface 0,", shown);
             Assert.Matches(@"vein 27: 1 nodes, .* item 8368, models 119-119, .* off surface 0,", shown);
@@ -103,9 +103,19 @@ namespace Astral.Tests
         [Fact]
         public void PlacedVeinMinersRunAtTheShorterPeriod()
         {
-            string shown = game.Run("galaxy 4242", "start", "place 2301", "place 2307", "frames 120", "miners");
+            string shown = game.Run("galaxy 4242", "start", "miner 2301", "miner 2307", "frames 120", "miners");
             Assert.Contains("miner 1 (item 2301): period 400000, veins 5, mined 3 of item 1001", shown);
             Assert.Contains("miner 2 (item 2307): period 600000, veins 1, mined 2 of item 1007", shown);
+        }
+
+        [Fact]
+        public void MinersOfASaveFromBeforeTheModTakeTheShorterPeriodWhenLoaded()
+        {
+            string run = GameFixture.NewRunDir();
+            var (_, before) = GameFixture.RunHost("--bare --no-patchers --run \"" + run + "\"", "galaxy 4242", "start", "miner 2301", "miners", "save old");
+            Assert.Contains("miner 1 (item 2301): period 600000, veins 5, mined 0", before);
+            var (_, after) = GameFixture.RunHost("--run \"" + run + "\"", "load old", "frames 120", "miners");
+            Assert.Contains("miner 1 (item 2301): period 400000, veins 5, mined 3 of item 1001", after);
         }
 
         [Fact]
