@@ -51,7 +51,7 @@ public class PlanetHashSystem
     public int[] hashPool = new int[0];
 }
 
-public class PlanetFactory
+public partial class PlanetFactory
 {
     public GameData gameData;
     public PlanetData planet;
@@ -259,7 +259,7 @@ public class PlanetFactory
     }
 }
 
-public class FactorySystem
+public partial class FactorySystem
 {
     public PlanetFactory factory;
     public PlanetData planet;
@@ -292,6 +292,11 @@ public class FactorySystem
         {
             if (labPool[i].id == i && !labPool[i].researchMode)
                 labPool[i].InternalUpdateAssemble(1f, productRegister, null);
+        }
+        for (int i = 1; i < minerCursor; i++)
+        {
+            if (minerPool[i].id == i)
+                minerPool[i].InternalUpdate(factory.veinPool, 1f);
         }
         GameTickLabResearchMode(time);
         for (int item = 1; item < productRegister.Length; item++)
@@ -340,6 +345,9 @@ public class FactorySystem
             w.Write(minerPool[i].id);
             w.Write(minerPool[i].entityId);
             w.Write(minerPool[i].period);
+            w.Write(minerPool[i].veinCount);
+            for (int k = 0; k < minerPool[i].veinCount; k++)
+                w.Write(minerPool[i].veins[k]);
         }
     }
 
@@ -360,6 +368,10 @@ public class FactorySystem
             minerPool[i].id = r.ReadInt32();
             minerPool[i].entityId = r.ReadInt32();
             minerPool[i].period = r.ReadInt32();
+            minerPool[i].veinCount = r.ReadInt32();
+            minerPool[i].veins = new int[minerPool[i].veinCount];
+            for (int k = 0; k < minerPool[i].veinCount; k++)
+                minerPool[i].veins[k] = r.ReadInt32();
         }
     }
 }
@@ -732,7 +744,7 @@ public struct LabComponent
     }
 }
 
-public struct MinerComponent
+public partial struct MinerComponent
 {
     public int id;
     public int entityId;
