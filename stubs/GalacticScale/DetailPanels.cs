@@ -1,8 +1,8 @@
 // Stand-in for GalacticScale's planet and star detail panels (PatchOnUIPlanetDetail,
 // PatchOnUIStarDetail); not the real mod. Its prefixes take the place of the game's
 // UIPlanetDetail.OnPlanetDataSet and UIStarDetail.OnStarDataSet: the same vein listing, under the
-// names of GalacticScale's vein table, with the group count of each vein type; the star panel also
-// names the star's binary companion.
+// names of GalacticScale's vein table (GSVeinType.insaneVeinTypes), with the group count of each
+// vein type; the star panel also names the star's binary companion.
 using System.Text;
 
 namespace GalacticScale
@@ -35,10 +35,10 @@ namespace GalacticScale
             return false;
         }
 
-        /// <summary>The vein's name in GalacticScale's table, else the game's.</summary>
+        /// <summary>The vein's name in GalacticScale's table, else "Vein" and its type.</summary>
         internal static string VeinName(int type)
         {
-            return GSVeinType.insaneVeinTypes.TryGetValue((EVeinType)type, out string name) ? name : Localization.Translate(LDB.veins.Select(type).Name);
+            return GSVeinType.insaneVeinTypes.TryGetValue((EVeinType)type, out string name) ? name : "Vein " + type;
         }
     }
 

@@ -52,12 +52,14 @@ namespace GalacticScale
             }
         }
 
-        /// <summary>Postfix on PlanetModelingManager.LoadingPlanetFactoryMain: once the local planet is
-        /// loaded, its vein labels are shown.</summary>
+        /// <summary>Postfix on PlanetModelingManager.LoadingPlanetFactoryMain: once a planet is loaded
+        /// (the player arrives), its vein labels are shown.</summary>
         internal static void PlanetLoaded(PlanetData planet, bool __result)
         {
-            if (__result && planet == GameMain.data?.localPlanet)
-                Config.UpdateVeinDetail(null);
+            if (!__result)
+                return;
+            Config.labelledPlanet = planet;
+            Config.UpdateVeinDetail(null);
         }
     }
 

@@ -13,9 +13,10 @@ namespace GalacticScale
     {
         public GSPreferences Preferences;
         public List<GSUI> Options { get; private set; } = new List<GSUI>();
-        /// <summary>The vein labels shown on the local planet: the vein's name (PatchOnUIPlanetDetail.VeinName)
-        /// and its group's position.</summary>
+        /// <summary>The vein labels shown on the planet the player is on: the vein's name
+        /// (PatchOnUIPlanetDetail.VeinName) and its group's position.</summary>
         public readonly List<string> VeinLabels = new List<string>();
+        internal PlanetData labelledPlanet;
 
         public GS2MainSettings(string preferencesFile)
         {
@@ -89,12 +90,12 @@ namespace GalacticScale
             return lines;
         }
 
-        /// <summary>Shows the vein labels of the local planet: one per vein group whose type's label is
-        /// on.</summary>
+        /// <summary>Shows the vein labels of the planet the player is on: one per vein group whose type's
+        /// label is on.</summary>
         public void UpdateVeinDetail(object value)
         {
             VeinLabels.Clear();
-            PlanetData planet = GameMain.data?.localPlanet;
+            PlanetData planet = labelledPlanet;
             if (planet == null)
                 return;
             Dictionary<int, bool> tips = VeinTips;

@@ -83,9 +83,9 @@ namespace GalacticScale
             {
                 settings = new GSVeinSettings();
                 int[] spots = LDB.themes.Select(theme)?.VeinSpot ?? new int[0];
-                for (int type = 1; type < spots.Length; type++)
-                    if (spots[type] > 0)
-                        settings.VeinTypes.Add(GSVeinType.Generate((EVeinType)type, spots[type], spots[type] + 1, 0.8f, 1.2f, 4, 8, false));
+                for (int type = 1; type <= spots.Length; type++)
+                    if (spots[type - 1] > 0)
+                        settings.VeinTypes.Add(GSVeinType.Generate((EVeinType)type, spots[type - 1], spots[type - 1] + 1, 0.8f, 1.2f, 4, 8, false));
                 themeSettings[theme] = settings;
             }
             gsPlanet.veinSettings = settings;
@@ -99,16 +99,18 @@ namespace GalacticScale
                     gsPlanet.veins.AddRange(generator.Draw(gsPlanet.random));
         }
 
-        /// <summary>The theme's vein arrays, one entry per vein type: spots (groups), counts (vein count
-        /// weight) and opacity (richness). The game's themes give the spots; a type with spots weighs
-        /// 1 in the other two.</summary>
+        /// <summary>The theme's vein arrays, indexed by vein type: spots (groups), counts (vein count
+        /// weight) and opacity (richness). The game's themes give the spots (VeinSpot[type - 1]); a
+        /// type with spots weighs 1 in the other two.</summary>
         public static void InitializeFromThemeProto(GSPlanet gsPlanet, ThemeProto theme, out int[] spots, out float[] counts, out float[] opacity)
         {
-            spots = (int[])(theme?.VeinSpot ?? new int[0]).Clone();
+            int[] veinSpot = theme?.VeinSpot ?? new int[0];
+            spots = new int[veinSpot.Length + 1];
             counts = new float[spots.Length];
             opacity = new float[spots.Length];
-            for (int type = 0; type < spots.Length; type++)
+            for (int type = 1; type < spots.Length; type++)
             {
+                spots[type] = veinSpot[type - 1];
                 counts[type] = spots[type] > 0 ? 1f : 0f;
                 opacity[type] = spots[type] > 0 ? 1f : 0f;
             }

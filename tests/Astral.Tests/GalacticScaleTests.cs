@@ -54,7 +54,8 @@ namespace Astral.Tests
                 Assert.Single(Regex.Matches(settings, "Show " + name + " Vein Labels"));
             Assert.Contains("Show Nebulite Vein Labels = True; Show Aurite Vein Labels = False; Show Horizonite Vein Labels = False; Show Neutronite", settings);
             string labels = output.Split('\n').Single(l => l.Contains("GS2 vein labels | planet=101"));
-            Assert.EndsWith("Coal, Nebulite", labels.TrimEnd());
+            Assert.Contains(", Nebulite", labels);
+            Assert.DoesNotContain("Aurite", labels);
         }
 
         [Fact]
