@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -7,8 +8,8 @@ using Xunit;
 namespace Astral.Tests
 {
     /// <summary>The plugin's parts for the optional galaxy generator GalacticScale: with the mod (child
-    /// hosts started with --with GalacticScale and its preferences file) and without it (the shared
-    /// game).</summary>
+    /// hosts started with --with GalacticScale and its saved preferences, each run once and read by
+    /// the tests that need it) and without it (the shared game).</summary>
     [Collection("game")]
     public class GalacticScaleTests
     {
@@ -16,9 +17,9 @@ namespace Astral.Tests
 
         public GalacticScaleTests(GameFixture game) => this.game = game;
 
-        /// <summary>Starts a host with the mod, its saved preferences holding the given lines, runs the
+        /// <summary>Starts a host with the mod, its preferences file holding the given lines, runs the
         /// commands and returns the output.</summary>
-        static string WithMod(string preferences, params string[] commands)
+        static Lazy<string> WithMod(string preferences, params string[] commands) => new Lazy<string>(() =>
         {
             string run = GameFixture.NewRunDir(), dir = Path.Combine(run, "BepInEx", "config", "GalacticScale");
             Directory.CreateDirectory(dir);
@@ -28,27 +29,32 @@ namespace Astral.Tests
             Assert.Contains("ASTRAL READY", output);
             Assert.DoesNotContain("command failed", output);
             return output;
-        }
+        });
+
+        static readonly Lazy<string> Gs2 = WithMod("", "galaxy 1234", "start", "key F9", "veins 601");
+        static readonly Lazy<string> Vanilla = WithMod("Generator=Vanilla", "galaxy 1234", "start");
+        static readonly Lazy<string> Labels = WithMod("veinTip22=false veinTip23=false", "galaxy 3 6", "start", "box", "box 2", "game");
+        static readonly Lazy<string> ForceRare = WithMod("ForceRare=true", "galaxy 1234", "start", "key F9", "planet 102", "detail planet 102", "detail star 1");
 
         [Fact]
-        public void GenerationAddsTheTargetVeinsToTheSettingsAndToTheThemeArrays()
+        public void GenerationAddsTheTargetVeinsToTheSettingsAndTheThemeArraysAndCapsZirconite()
         {
-            string gs2 = WithMod("", "galaxy 1234", "start", "key F9");
+            string gs2 = Gs2.Value;
             Assert.Contains("ASTRAL29E GEO | configured planet=101 name=Star 1 1 vein=21 groups=1", gs2);
             Assert.Contains("ASTRAL29E GEO | configured planet=101 name=Star 1 1 vein=22 groups=1", gs2);
             Assert.Contains("ASTRAL29E GEO | generated planet=101 nodes 21:16 22:16", gs2);
             Assert.Matches("star 1 planet 101 Star 1 1 expected 21,22 \\| 21 nodes=50 \\| 22 nodes=50", gs2);
             Assert.Contains("star 1 planet 102 Star 1 2 expected 21,22,25 | physical data not loaded/generated", gs2);
+            Assert.Contains("vein 26: 6 nodes, 1 groups, amount 240000 [40000]", gs2);
             // The vanilla generator places the theme arrays' groups: 21 and 22 only where the arrays grew.
-            string vanilla = WithMod("Generator=Vanilla", "galaxy 1234", "start");
-            Assert.DoesNotContain("configured planet", vanilla);
-            Assert.Matches("generated planet=101 nodes 21:[1-9]\\d* 22:[1-9]", vanilla);
+            Assert.DoesNotContain("configured planet", Vanilla.Value);
+            Assert.Matches("generated planet=101 nodes 21:[1-9]\\d* 22:[1-9]", Vanilla.Value);
         }
 
         [Fact]
         public void VeinLabelsAddEightOptionsOnceAndFollowTheSavedPreferences()
         {
-            string output = WithMod("veinTip22=false veinTip23=false", "galaxy 1234", "start");
+            string output = Labels.Value;
             string settings = output.Split('\n').Single(l => l.Contains("GalacticScale 2 | generator=GS2 | settings:"));
             foreach (string name in new[] { "Nebulite", "Aurite", "Horizonite", "Neutronite", "Germanite", "Zirconite", "Magma", "Mercury" })
                 Assert.Single(Regex.Matches(settings, "Show " + name + " Vein Labels"));
@@ -59,17 +65,45 @@ namespace Astral.Tests
         }
 
         [Fact]
-        public void TheVanillaGeneratorWithoutGalacticScaleStarsGeneratesSpecialVeinsSafely()
+        public void TheVanillaGeneratorWithoutGalacticScaleStarsAddsSpecialVeinsSafely()
         {
-            string output = WithMod("Generator=Vanilla", "galaxy 1234", "start");
-            Assert.DoesNotContain("GS2 binary", output);
-            Assert.Contains("game: seed=1234", output);
+            Assert.DoesNotContain("GS2 binary", Vanilla.Value);
+            Assert.Contains("game: seed=1234", Vanilla.Value);
+        }
+
+        [Fact]
+        public void TheModsStarAndPlanetDetailListVeinTypes25To28()
+        {
+            string output = ForceRare.Value;
+            string star = output.Substring(output.IndexOf("star detail 1:"));
+            string planet = output.Substring(output.IndexOf("planet detail 102:"), star.Length);
+            foreach (string row in new[] { "Germanite  ", "Zirconite  240000", "Magma  ", "Mercury  " })
+            {
+                Assert.Contains("resource-text: " + row, star);
+                Assert.Contains("resource-text: " + row, planet);
+            }
+        }
+
+        [Fact]
+        public void TheModsVeinNameTableNamesTheNewVeins()
+        {
+            string planet = ForceRare.Value.Substring(ForceRare.Value.IndexOf("planet detail 102:"));
+            string names = string.Join(",", Regex.Matches(planet, "resource-text: (\\w+)  ").Select(m => m.Groups[1].Value));
+            Assert.Contains("Coal,Oil,Nebulite,Aurite,Horizonite,Neutronite,Germanite,Zirconite,Magma,Mercury", names);
+        }
+
+        [Fact]
+        public void TheModsVeinTipsReach25To28()
+        {
+            string labels = ForceRare.Value.Split('\n').Single(l => l.Contains("GS2 vein labels | planet=102"));
+            foreach (string name in new[] { "Germanite", "Zirconite", "Magma", "Mercury" })
+                Assert.Contains(name, labels);
         }
 
         [Fact]
         public void AGalaxyWithoutABlackHoleOffersStartAnywayWhichStartsIt()
         {
-            string output = WithMod("", "galaxy 3 6", "start", "box", "box 2", "game");
+            string output = Labels.Value;
             Assert.Contains("start refused: Astral: Galactic Scale configuration", output);
             Assert.Contains("message box: Astral: Galactic Scale configuration [Back|Start anyway]", output);
             Assert.Contains("clicked Start anyway", output);
@@ -79,7 +113,7 @@ namespace Astral.Tests
         [Fact]
         public void ForceRareComesFromTheSettingsAndBinaryCompanionsCountForStarTypes()
         {
-            string output = WithMod("ForceRare=true", "galaxy 1234", "start", "key F9");
+            string output = ForceRare.Value;
             Assert.Contains("star 1 planet 102 Star 1 2 expected 21,22,23,24,25,26,27,28", output);
             // Star 64, a white dwarf, has a black-hole companion: its solid planets may hold Horizonite.
             Assert.Contains("GS2 binary | Star 64 (WhiteDwarf) + Star 64 B (BlackHole)", output);
