@@ -19,10 +19,12 @@ namespace Astral.Tests
         public void AnAssemblerKeepsItsRecipeAgainstOneAboveItsTierOrOfAnotherTypeAndStopsOnAForbiddenOne()
         {
             string shown = Play("place 2303 8", "recipe 1 51", "recipe 1 1", "craft 51 1", "craft 51 1 iterate",
-                "place 2305 51", "frames 1", "upgrade 2 2303", "insert 2 1301 10", "insert 2 1302 10", "frames 30", "buildings");
+                "place 2305 51", "frames 1", "upgrade 2 2303", "insert 2 1301 10", "insert 2 1302 10", "frames 30", "buildings", "place 2309 751", "place 2309 8");
             Assert.Equal(4, shown.Split("entity 1: item=2303 hp=1000/1000 power=8333 recipe=8 ").Length);
             Assert.Equal(2, shown.Split("craft 51: refused").Length - 1);
             Assert.Contains("entity 2: item=2303 hp=1000/1000 power=8333 recipe=51 speed=15000 replicating=False produced=0\n", shown.Substring(shown.LastIndexOf("entity 1:")));
+            Assert.Contains("assembler 3: item=2309 recipe=751 ", shown);
+            Assert.Contains("assembler 4: item=2309 recipe=0 ", shown);
         }
 
         [Fact]
