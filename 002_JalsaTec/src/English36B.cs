@@ -300,13 +300,15 @@ namespace JalsaTec
             return "\nRequires a tier "+required+(type==1||type==11||type==13?" furnace":" assembler")+" or higher.";
         }
         /// <summary>
-        /// Cuts everything from the first "\nAstral:" onward, so "Text\nAstral: …" gives "Text".
+        /// Cuts everything from the first "\nAstral:" (else the note of an earlier run) onward, so
+        /// "Text\nAstral: …" gives "Text".
         /// Null or empty input gives "".
         /// </summary>
         private static string WithoutLegacyNote(string text)
         {
             if(string.IsNullOrEmpty(text)) return "";
             int i=text.IndexOf("\nAstral:",StringComparison.Ordinal);
+            if(i<0) i=text.IndexOf("\nNormal-route industrial tier:",StringComparison.Ordinal);
             return L10n.English(i<0?text:text.Substring(0,i));
         }
 
@@ -321,11 +323,12 @@ namespace JalsaTec
                 if(ItemNames.TryGetValue(item.ID,out var name)) { item.Name=Text(name); changed=true; }
                 if(ItemCopy.TryGetValue(item.ID,out var copy)) { item.Description=Text(copy); changed=true; }
                 else if((item.Description??"").Contains("\nAstral:")) { item.Description=Text(WithoutLegacyNote(item.Description)); changed=true; }
-                if(oldDescription.Contains("\nAstral:"))
+                if(oldDescription.Contains("\nAstral:")||oldDescription.Contains("\nNormal-route industrial tier:"))
                 {
-                    // Both the English and Spanish labels of the legacy note are accepted. Group 1
-                    // holds only the digits of the route tier.
-                    var route=System.Text.RegularExpressions.Regex.Match(oldDescription,@"(?:normal route:|ruta normal:)\s*(\d+)");
+                    // Both the English and Spanish labels of the legacy note are accepted, and the
+                    // note written here by an earlier run (Sync runs this again), so it stays.
+                    // Group 1 holds only the digits of the route tier.
+                    var route=System.Text.RegularExpressions.Regex.Match(oldDescription,@"(?:normal route:|ruta normal:|Normal-route industrial tier:)\s*(\d+)");
                     var recipes=System.Text.RegularExpressions.Regex.Match(oldDescription,@"(?:recipe tiers:|recetas disponibles:)\s*([\d /]+)");
                     if(route.Success)
                     {
@@ -351,11 +354,12 @@ namespace JalsaTec
                     if(!RecipeNames.TryGetValue(r.ID,out var name))
                     {
                         // The fallback name comes from the first result. "Advanced" anywhere in
-                        // the old name, in any case, wins over a "Pro" suffix. A recipe with no
+                        // the old name, in any case, wins over a "Pro" suffix; an old name that is
+                        // already the result's label (an earlier run) takes no suffix. A recipe with no
                         // results becomes "Astral Production".
                         string baseName=r.Results!=null&&r.Results.Length>0?Label(r.Results[0]):"Astral Production";
                         string old=r.Name??"";
-                        if(old.IndexOf("Advanced",StringComparison.OrdinalIgnoreCase)>=0) baseName+=" — Advanced";
+                        if(old!=baseName&&old.IndexOf("Advanced",StringComparison.OrdinalIgnoreCase)>=0) baseName+=" — Advanced";
                         else if(old.EndsWith(" — Pro",StringComparison.OrdinalIgnoreCase)||old.EndsWith(" - Pro",StringComparison.OrdinalIgnoreCase)) baseName+=" — Pro";
                         name=baseName;
                     }

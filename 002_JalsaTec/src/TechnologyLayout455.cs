@@ -112,8 +112,9 @@ namespace JalsaTec
         /// Places every research of Lanes at its authored position and records its matrix band:
         /// the matrix of the last CubeResearch at or left of it, so 1983 at x 39 falls in the band
         /// of 1991 (x 29.5) and 8252. A drawn prerequisite that another prerequisite already
-        /// requires moves to PreTechsImplicit, so it stays required but draws no line; the entrance
-        /// link from 1900 to 1964 stays drawn. A second run changes nothing.
+        /// requires, or that the authored positions leave not left of its child (1985 at x 49 above
+        /// 1986 at x 42.5), moves to PreTechsImplicit, so it stays required but draws no line; the
+        /// entrance link from 1900 to 1964 stays drawn. A second run changes nothing.
         /// </summary>
         internal static void Apply()
         {
@@ -130,7 +131,7 @@ namespace JalsaTec
             {
                 TechProto tech; if (!map.TryGetValue(id, out tech)) continue;
                 var essential = EssentialParents(tech, map);
-                var redundant = (tech.PreTechs ?? new int[0]).Where(p => !essential.Contains(p) && !(id == 1964 && p == 1900)).ToArray();
+                var redundant = (tech.PreTechs ?? new int[0]).Where(p => (!essential.Contains(p) || map.TryGetValue(p, out var from) && from.Position.x >= tech.Position.x) && !(id == 1964 && p == 1900)).ToArray();
                 if (redundant.Length == 0) continue;
                 tech.PreTechs = tech.PreTechs.Where(p => !redundant.Contains(p)).ToArray();
                 tech.PreTechsImplicit = (tech.PreTechsImplicit ?? new int[0]).Concat(redundant).Distinct().ToArray();

@@ -27,6 +27,7 @@ namespace ProjectGenesis
             AddVeinPatches.Install(harmony);
             FastStartOptionPatches.Install(harmony);
             Compatibility.MoreMegaStructure.Install();
+            xiaoye97.LDBTool.PostAddDataAction += PlanetFocusPatches.WorkOutCosts;
             Logger.LogInfo("GenesisBook 3.2.3 | tabs, 9 lab matrices and patches installed");
         }
     }

@@ -28,5 +28,13 @@ namespace ProjectGenesis.Patches
     public static class PlanetFocusPatches
     {
         public static readonly System.Collections.Generic.Dictionary<int, long> ModelPowerCosts = new System.Collections.Generic.Dictionary<int, long>();
+
+        /// <summary>After the data load: each model's work power, as GenesisBook's own figure for it.</summary>
+        public static void WorkOutCosts()
+        {
+            foreach (ModelProto model in LDB.models.dataArray)
+                if (model.prefabDesc != null && model.prefabDesc.workEnergyPerTick > 0)
+                    ModelPowerCosts[model.ID] = model.prefabDesc.workEnergyPerTick;
+        }
     }
 }
