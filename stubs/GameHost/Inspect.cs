@@ -59,7 +59,8 @@ namespace GameHost
         }
 
         /// <summary>Replicator cells (tab*1000+row*100+column, tab 1 and up) shared by two recipes that a
-        /// tech unlocks, the cells such a recipe shares with one no tech unlocks, and entries in row 9.</summary>
+        /// tech unlocks, the cells such a recipe shares with one no tech unlocks, entries in row 9, and
+        /// entries on no cell of a tab (row or column out of range, or no tab).</summary>
         void InspectGrid()
         {
             var unlocked = new HashSet<int>(LDB.techs.dataArray.SelectMany(t => t.UnlockRecipes ?? new int[0]));
@@ -71,9 +72,12 @@ namespace GameHost
             }
             var nine = placed.Where(r => r.GridIndex % 1000 / 100 == 9).Select(r => "recipe " + r.ID)
                 .Concat(LDB.items.dataArray.Where(i => i.GridIndex >= 1000 && i.GridIndex % 1000 / 100 == 9).Select(i => "item " + i.ID)).ToList();
+            bool Off(int g) => g > 0 && (g < 1000 || g % 1000 / 100 < 1 || g % 100 < 1 || g % 100 > 17);
+            var off = LDB.recipes.dataArray.Where(r => Off(r.GridIndex)).Select(r => "recipe " + r.ID + "@" + r.GridIndex)
+                .Concat(LDB.items.dataArray.Where(i => Off(i.GridIndex)).Select(i => "item " + i.ID + "@" + i.GridIndex)).ToList();
             Out.WriteLine("grid: " + placed.Count + " recipes placed | shared cells: " + Shared(placed.Where(r => unlocked.Contains(r.ID)))
                 + " | with a recipe no tech unlocks: " + Shared(placed.Where(r => placed.Any(o => o.GridIndex == r.GridIndex && unlocked.Contains(o.ID) != unlocked.Contains(r.ID))))
-                + " | row 9: " + (nine.Count == 0 ? "none" : string.Join(",", nine)));
+                + " | row 9: " + (nine.Count == 0 ? "none" : string.Join(",", nine)) + " | off the grid: " + (off.Count == 0 ? "none" : string.Join(",", off)));
         }
 
         /// <summary>An icon: its sprite's and texture's names, size and centre pixel.</summary>

@@ -75,7 +75,7 @@ namespace Astral.Tests
                 if ((int)e.Key != 9301)
                     Assert.True((int)change.GetField("NewTicks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e.Value) >= old, "recipe " + e.Key);
             }
-            Assert.Contains("  TimeSpend = 180\n", game.Run("show recipe 9361"));
+            Assert.Contains("  TimeSpend = 180\n", game.Run("show recipe 9261"));
         }
 
         [Fact]
@@ -100,8 +100,8 @@ namespace Astral.Tests
         {
             string run = GameFixture.NewRunDir();
             Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.jose.modjose.genesistest.cfg"), "[Catalogo]\nOrdenEntrePestanas29 = 9361=6203\n");
-            var (_, output) = GameFixture.RunHost("--run \"" + run + "\"", "show recipe 9361", "inspect grid");
+            File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.jose.modjose.genesistest.cfg"), "[Catalogo]\nOrdenEntrePestanas29 = 9261=6203\n");
+            var (_, output) = GameFixture.RunHost("--run \"" + run + "\"", "show recipe 9261", "inspect grid");
             Assert.Contains("  GridIndex = 6203\n", output);
             Assert.Contains("| shared cells: none |", output);
             Assert.Contains("| row 9: none", output);
