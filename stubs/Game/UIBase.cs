@@ -100,6 +100,72 @@ public class UIRoot : MonoBehaviour
     {
         instance = this;
     }
+
+    /// <summary>
+    /// The game's UI as its scene holds it: "UI Root" with the 1920×1080 overlay canvas and, in it,
+    /// "In Game" with UIGame and one object per window (named as UIGame's field, closed). Each
+    /// window builds its tree when its component wakes; then UIGame's _Create runs the windows'
+    /// _OnCreate.
+    /// </summary>
+    public static UIRoot Create()
+    {
+        UIRoot root = new GameObject("UI Root", typeof(RectTransform)).AddComponent<UIRoot>();
+        GameObject canvas = new GameObject("Overlay Canvas", typeof(RectTransform), typeof(Canvas));
+        canvas.transform.SetParent(root.transform, false);
+        ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
+        root.overlayCanvas = canvas.GetComponent<Canvas>();
+        GameObject inGame = new GameObject("In Game", typeof(RectTransform));
+        RectTransform rect = (RectTransform)inGame.transform;
+        rect.SetParent(canvas.transform, false);
+        rect.anchorMin = Vector2.zero;
+        rect.anchorMax = Vector2.one;
+        rect.sizeDelta = Vector2.zero;
+        UIGame game = root.uiGame = inGame.AddComponent<UIGame>();
+        game.replicator = Window<UIReplicatorWindow>(rect, "replicator");
+        game.recipePicker = Window<UIRecipePicker>(rect, "recipePicker");
+        game.itemPicker = Window<UIItemPicker>(rect, "itemPicker");
+        game.assemblerWindow = Window<UIAssemblerWindow>(rect, "assemblerWindow");
+        game.labWindow = Window<UILabWindow>(rect, "labWindow");
+        game.techTree = Window<UITechTree>(rect, "techTree");
+        game.buildMenu = Window<UIBuildMenu>(rect, "buildMenu");
+        game.milestonePanel = Window<UIMilestonePanel>(rect, "milestonePanel");
+        game.planetDetail = Window<UIPlanetDetail>(rect, "planetDetail");
+        game.starDetail = Window<UIStarDetail>(rect, "starDetail");
+        game.productEntryList = Window<UIProductEntryList>(rect, "productEntryList");
+        // The item tip sits on the overlay canvas itself, above the windows.
+        game.itemTip = Window<UIItemTip>((RectTransform)canvas.transform, "itemTip");
+        game._Create();
+        return root;
+    }
+
+    private static T Window<T>(RectTransform parent, string name) where T : MonoBehaviour
+    {
+        GameObject go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        T window = go.AddComponent<T>();
+        go.SetActive(false);
+        return window;
+    }
+
+    /// <summary>A game begins: the in-game UI is initialised with its data and shown.</summary>
+    public void OnGameBegin()
+    {
+        uiGame._Init(GameMain.data);
+        uiGame._Open();
+    }
+
+    // The in-game UI runs with the engine's frames.
+    private void Update()
+    {
+        if (uiGame != null)
+            uiGame._Update();
+    }
+
+    private void LateUpdate()
+    {
+        if (uiGame != null)
+            uiGame._LateUpdate();
+    }
 }
 
 /// <summary>The in-game UI: owns the windows and drives their lifecycle.</summary>
