@@ -607,11 +607,12 @@ public struct LabComponent
     public int[] productCounts;
     public int[] produced;
 
-    // Switches the lab between matrix production (with a recipe) and research.
+    // Switches the lab between matrix production (with a recipe) and research; neither without
+    // a recipe.
     public void SetFunction(bool _researchMode, int _recpId, int _techId, SignData[] signPool)
     {
         researchMode = _researchMode;
-        matrixMode = !_researchMode;
+        matrixMode = false;
         recipeId = 0;
         techId = _techId;
         time = 0;
@@ -626,6 +627,7 @@ public struct LabComponent
         RecipeProto recipe = LDB.recipes.Select(_recpId);
         if (recipe == null)
             return;
+        matrixMode = true;
         recipeId = recipe.ID;
         timeSpend = recipe.TimeSpend * 10000;
         requires = recipe.Items;

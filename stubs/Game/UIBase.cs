@@ -102,7 +102,7 @@ public class UIRoot : MonoBehaviour
     }
 
     /// <summary>
-    /// The game's UI as its scene holds it: "UI Root" with the 1920×1080 overlay canvas and, in it,
+    /// The game's UI as its scene holds it: "UI Root" with the overlay canvas (1920 by the screen's height) and, in it,
     /// "In Game" with UIGame and one object per window (named as UIGame's field, closed). Each
     /// window builds its tree when its component wakes; then UIGame's _Create runs the windows'
     /// _OnCreate.
@@ -112,7 +112,7 @@ public class UIRoot : MonoBehaviour
         UIRoot root = new GameObject("UI Root", typeof(RectTransform)).AddComponent<UIRoot>();
         GameObject canvas = new GameObject("Overlay Canvas", typeof(RectTransform), typeof(Canvas));
         canvas.transform.SetParent(root.transform, false);
-        ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
+        ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920f, Screen.height);
         root.overlayCanvas = canvas.GetComponent<Canvas>();
         GameObject inGame = new GameObject("In Game", typeof(RectTransform));
         RectTransform rect = (RectTransform)inGame.transform;
@@ -134,6 +134,13 @@ public class UIRoot : MonoBehaviour
         game.productEntryList = Window<UIProductEntryList>(rect, "productEntryList");
         // The item tip sits on the overlay canvas itself, above the windows.
         game.itemTip = Window<UIItemTip>((RectTransform)canvas.transform, "itemTip");
+        // The icon atlas the windows draw from: one index per item and recipe, in catalog order.
+        GameMain.iconSet = new IconSet();
+        uint next = 1;
+        foreach (ItemProto item in LDB.items.dataArray)
+            GameMain.iconSet.itemIconIndex[item.ID] = next++;
+        foreach (RecipeProto recipe in LDB.recipes.dataArray)
+            GameMain.iconSet.recipeIconIndex[recipe.ID] = next++;
         game._Create();
         return root;
     }
@@ -195,26 +202,39 @@ public class UIGame : ManualBehaviour
 
     protected override void _OnCreate()
     {
-        foreach (ManualBehaviour window in Windows())
-            window._Create();
+        Each(window => window._Create());
     }
 
     protected override void _OnInit()
     {
-        foreach (ManualBehaviour window in Windows())
-            window._Init(data);
+        Each(window => window._Init(data));
     }
 
     protected override void _OnUpdate()
     {
-        foreach (ManualBehaviour window in Windows())
-            window._Update();
+        Each(window => window._Update());
     }
 
     protected override void _OnLateUpdate()
     {
+        Each(window => window._LateUpdate());
+    }
+
+    /// <summary>Runs the step on each window; a window that throws is logged, as the engine logs
+    /// an exception, and the others go on.</summary>
+    private void Each(System.Action<ManualBehaviour> step)
+    {
         foreach (ManualBehaviour window in Windows())
-            window._LateUpdate();
+        {
+            try
+            {
+                step(window);
+            }
+            catch (System.Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
     }
 }
 
@@ -299,5 +319,54 @@ public class UIMessageBox : MonoBehaviour
     {
         opened.Remove(this);
         Destroy(gameObject);
+    }
+}
+
+/// <summary>
+/// Builds the parts of the trees that the game's window prefabs hold: each part is anchored at its
+/// parent's top-left with a top-left pivot, so its position is the offset of its top-left corner
+/// (y runs negative downward).
+/// </summary>
+public static class UIPrefab
+{
+    public static readonly Font Font = new Font("game-font");
+
+    public static RectTransform Node(string name, Transform parent, float x, float y, float width, float height, params System.Type[] components)
+    {
+        System.Type[] all = new System.Type[components.Length + 1];
+        all[0] = typeof(RectTransform);
+        components.CopyTo(all, 1);
+        RectTransform rect = (RectTransform)new GameObject(name, all).transform;
+        rect.SetParent(parent, false);
+        rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0f, 1f);
+        rect.anchoredPosition = new Vector2(x, y);
+        rect.sizeDelta = new Vector2(width, height);
+        return rect;
+    }
+
+    public static Text Label(string name, Transform parent, float x, float y, float width, float height, string text)
+    {
+        Text label = Node(name, parent, x, y, width, height, typeof(Text)).GetComponent<Text>();
+        label.font = Font;
+        label.text = text;
+        return label;
+    }
+
+    public static Image Image(string name, Transform parent, float x, float y, float width, float height)
+    {
+        return Node(name, parent, x, y, width, height, typeof(Image)).GetComponent<Image>();
+    }
+
+    /// <summary>A game button: an image, the engine button and the UIButton wrapper, with its
+    /// caption in a child "text".</summary>
+    public static UIButton Button(string name, Transform parent, float x, float y, float width, float height, string caption)
+    {
+        RectTransform rect = Node(name, parent, x, y, width, height, typeof(Image), typeof(Button), typeof(UIButton));
+        UIButton button = rect.GetComponent<UIButton>();
+        button.button = rect.GetComponent<Button>();
+        button.button.targetGraphic = rect.GetComponent<Image>();
+        if (caption != null)
+            Label("text", rect, 0f, 0f, width, height, caption);
+        return button;
     }
 }

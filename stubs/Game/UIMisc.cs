@@ -7,9 +7,9 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// The tooltip of an item or recipe: name, description, where it is made, and the technology that
-/// unlocks it. A positive id is an item; a negative id, or isRecipe, names a recipe by its absolute
-/// id.
+/// The tooltip of an item or recipe: name, description, where it is made ("made in" row), and the
+/// technology that unlocks it, named by the game's text tag "\ICONTAG-;". A positive id is an item;
+/// a negative id, or isRecipe, names a recipe by its absolute id.
 /// </summary>
 public class UIItemTip : MonoBehaviour
 {
@@ -20,9 +20,24 @@ public class UIItemTip : MonoBehaviour
     public Text preTechText;
     public int showingItemId;
 
+    /// <summary>The tip's tree as its prefab holds it: a panel with its four lines.</summary>
+    private void Awake()
+    {
+        trans = (RectTransform)transform;
+        trans.anchorMin = trans.anchorMax = trans.pivot = new Vector2(0f, 1f);
+        nameText = UIPrefab.Label("name", trans, 10f, -8f, 270f, 24f, "");
+        descText = UIPrefab.Label("desc", trans, 10f, -36f, 270f, 90f, "");
+        produceFromText = UIPrefab.Label("made-in", trans, 10f, -130f, 270f, 24f, "");
+        preTechText = UIPrefab.Label("pre-tech", trans, 10f, -160f, 270f, 24f, "");
+    }
+
+    /// <summary>Lays the tip out for the item or recipe: 290×200 at (10, -100) of its canvas, left
+    /// of the windows, then its lines.</summary>
     public void SetTip(int itemId, bool isRecipe)
     {
         showingItemId = itemId;
+        trans.anchoredPosition = new Vector2(10f, -100f);
+        trans.sizeDelta = new Vector2(290f, 200f);
         RecipeProto recipe = isRecipe || itemId < 0 ? LDB.recipes.Select(Math.Abs(itemId)) : null;
         if (recipe == null)
         {
@@ -38,7 +53,8 @@ public class UIItemTip : MonoBehaviour
             descText.text = Localization.Translate(recipe.Description);
             produceFromText.text = recipe.madeFromString;
         }
-        preTechText.text = recipe == null || recipe.preTech == null ? "" : Localization.Translate(recipe.preTech.Name);
+        TechProto tech = recipe == null ? null : recipe.preTech;
+        preTechText.text = tech == null ? "" : string.IsNullOrEmpty(tech.IconTag) ? Localization.Translate(tech.Name) : "\\" + tech.IconTag + "-;";
         gameObject.SetActive(true);
     }
 }

@@ -191,10 +191,80 @@ namespace GameHost
                 line += " text=\"" + (text.text ?? "").Replace("\n", "\\n") + "\"";
             Image image = t.GetComponent<Image>();
             if (image != null && image.sprite != null)
-                line += " sprite=" + image.sprite.name;
+                line += " sprite=" + SpriteName(image.sprite);
             Out.WriteLine(line);
             for (int i = 0; i < t.childCount; i++)
                 Print(t.GetChild(i), depth + 1);
+        }
+
+        /// <summary>grid WINDOW: the cells a grid window (replicator, pickers) shows, by row:
+        /// column:id of each recipe or item in its cell array.</summary>
+        void Cmd_grid(string[] words)
+        {
+            Component window = Window(words[1]);
+            FieldInfo cells = window.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
+                .First(f => f.FieldType.IsArray && typeof(Proto).IsAssignableFrom(f.FieldType.GetElementType()));
+            Proto[] protos = ((Array)cells.GetValue(window)).Cast<Proto>().ToArray();
+            Out.WriteLine(words[1] + ": " + protos.Length / 17 + " rows of 17");
+            for (int row = 0; row < protos.Length / 17; row++)
+            {
+                var shown = Enumerable.Range(0, 17).Where(col => protos[row * 17 + col] != null).Select(col => (col + 1) + ":" + protos[row * 17 + col].ID);
+                Out.WriteLine("  row " + (row + 1) + ": " + string.Join(" ", shown));
+            }
+        }
+
+        /// <summary>lab ITEM: builds a laboratory of the item on the birth planet (its entity and
+        /// lab) and prints the lab's id.</summary>
+        void Cmd_lab(string[] words)
+        {
+            PlanetFactory factory = GameMain.data.localLoadedPlanetFactory;
+            FactorySystem system = factory.factorySystem;
+            int entity = factory.entityCursor++, lab = system.labCursor++;
+            if (entity >= factory.entityPool.Length)
+            {
+                Array.Resize(ref factory.entityPool, entity * 2);
+                Array.Resize(ref factory.entitySignPool, entity * 2);
+            }
+            if (lab >= system.labPool.Length)
+                Array.Resize(ref system.labPool, lab * 2);
+            factory.entityPool[entity] = new EntityData { id = entity, protoId = (short)int.Parse(words[1]), labId = lab };
+            system.labPool[lab] = new LabComponent { id = lab, entityId = entity };
+            Out.WriteLine("lab " + lab + ": item=" + words[1]);
+        }
+
+        /// <summary>screen HEIGHT: the game's screen height; the UI's overlay canvas follows it.</summary>
+        void Cmd_screen(string[] words)
+        {
+            Screen.height = int.Parse(words[1]);
+            Ui();
+            ((RectTransform)UIRoot.instance.overlayCanvas.transform).sizeDelta = new Vector2(1920f, Screen.height);
+            Out.WriteLine("screen height: " + Screen.height);
+        }
+
+        /// <summary>give ITEM COUNT: with the sandbox tools on, takes items into the player's package.</summary>
+        void Cmd_give(string[] words)
+        {
+            if (!GameMain.sandboxToolsEnabled)
+                throw new InvalidOperationException("the sandbox tools are off");
+            GameMain.mainPlayer.package.AddItem(int.Parse(words[1]), int.Parse(words[2]), 0, out int _);
+            Cmd_package(words);
+        }
+
+        /// <summary>hand ITEM: the player holds the item in hand (0: empty hand).</summary>
+        void Cmd_hand(string[] words)
+        {
+            GameMain.mainPlayer.inhandItemId = int.Parse(words[1]);
+            Out.WriteLine("in hand: " + GameMain.mainPlayer.inhandItemId);
+        }
+
+        /// <summary>A sprite's name; a sprite without one by its centre colour (#rrggbb).</summary>
+        static string SpriteName(Sprite sprite)
+        {
+            if (!string.IsNullOrEmpty(sprite.name) || sprite.texture == null)
+                return sprite.name;
+            Rect r = sprite.rect;
+            Color c = sprite.texture.GetPixelBilinear((r.x + r.width / 2f) / sprite.texture.width, (r.y + r.height / 2f) / sprite.texture.height);
+            return "#" + ((int)Math.Round(c.r * 255f)).ToString("x2") + ((int)Math.Round(c.g * 255f)).ToString("x2") + ((int)Math.Round(c.b * 255f)).ToString("x2");
         }
 
         static string Num(float v) => v.ToString("0.##", CultureInfo.InvariantCulture);
