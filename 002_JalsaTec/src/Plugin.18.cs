@@ -45,12 +45,14 @@ namespace JalsaTec {
   /// every later step sees the final recipes: 10, 11, 14, 15, 25, 29, 29D, 31, 33, 35B, 35C, 37
   /// (with 37H), 37B and 41. A later pass overrides an earlier one on the same recipe, for example
   /// 37B sets 9280 after 31 and 37. ApplyRecipes32 is left out: it retires the Pro alternatives
-  /// and the 9312-9322 components that later versions use again. Then ArrangeIndustry29B moves the
-  /// 29B ores off slot 818 and gives the retired 29B recipes cell 0 (RegisterIndustry29B's comments).
+  /// and the 9312-9322 components that later versions use again. Then the arrangements of 29, 29A,
+  /// 29B, 29D and 31 put the materials that AddMaterial29 parks off the grid on free cells, and
+  /// ArrangeIndustry29B moves the 29B ores off slot 818 and gives the retired 29B recipes cell 0
+  /// (RegisterIndustry29B's comments).
   /// </summary>
   void ApplyIndustryPolicy(){
    changedRecipes.Clear();
-   ApplySession10Recipes();ApplyBalance11();ApplyRecipes14();ApplyAlternatives15();ApplyAstral25Recipes();ApplyIndustry29Recipes();ApplyIndustry29D();ApplyRecipes31();ApplyRecipes33();ApplyRecipes35B();ApplyRecipes35C();ApplyRecipes37();ApplyUnitMatrices37B();ApplyRecipes410();ArrangeIndustry29B();
+   ApplySession10Recipes();ApplyBalance11();ApplyRecipes14();ApplyAlternatives15();ApplyAstral25Recipes();ApplyIndustry29Recipes();ApplyIndustry29D();ApplyRecipes31();ApplyRecipes33();ApplyRecipes35B();ApplyRecipes35C();ApplyRecipes37();ApplyUnitMatrices37B();ApplyRecipes410();ArrangeIndustry29();ArrangeActinides29A();ArrangeIndustry29B();ArrangeIndustry29D();ArrangeChemistry31();
    Logger.LogInfo("ASTRAL INDUSTRIA | política aplicada | recetas modificadas="+changedRecipes.Distinct().Count()+" | Pro="+stellarRecipes.Count);
   }
   /// <summary>
