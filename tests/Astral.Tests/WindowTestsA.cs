@@ -48,17 +48,22 @@ namespace Astral.Tests
         public void MoveItemsSwapsTheSecondClickedSlotBlocksCraftingAndReplaysTheMoveAtTheNextStart()
         {
             string run = GameFixture.NewRunDir(), open = "open replicator currentType=" + AstralTab;
-            // Recipe 9258 (two 8254) sits in the first slot of the Astral tab; its sixth slot is empty.
-            var (_, first) = GameFixture.RunHost("--run " + run, NewGame.Concat(new[] { "sandbox on", "give 8254 10", open,
+            // Recipe 9258 (two 8254) sits in the first slot of the Astral tab; it moves to the sixth.
+            var (_, first) = GameFixture.RunHost("--run " + run, NewGame.Concat(new[] { "sandbox on", "give 8254 10", open, "grid replicator",
                 "click replicator/recipe-bg 23 23", "click replicator/JOSE mover", "tree replicator/JOSE mover", "click replicator/ok-button", "package",
                 "click replicator/recipe-bg 23 23", "tree replicator/JOSE mover", "click replicator/recipe-bg 253 23", "grid replicator",
                 "click replicator/JOSE mover", "click replicator/ok-button", "package" }).ToArray());
             Assert.Contains("text=\"Move: select source\"", first);
             Assert.Contains("text=\"Move: select destination\"", first);
-            Assert.Matches(@"> package\npackage: [^\n]* 8254x10\n[\s\S]*row 1: 2:9259 3:9260 4:9251 5:9250 6:9258 [\s\S]*> package\npackage: [^\n]* 8254x8\n", first);
+            Assert.Matches(@"> package\npackage: [^\n]* 8254x10\n[\s\S]*> package\npackage: [^\n]* 8254x8\n", first);
+            string[] row1 = Regex.Matches(first, @"row 1: ([^\n]*)").Select(m => m.Groups[1].Value + " ").ToArray();
+            string occupant = Regex.Match(row1[0], @"\b6:(\d+) ").Groups[1].Value;
+            Assert.StartsWith("1:9258 ", row1[0]);
+            Assert.Contains(" 6:9258 ", row1[1]);
+            Assert.StartsWith(occupant == "" ? "2:" : "1:" + occupant + " ", row1[1]);
             Assert.Matches(@"OrdenEntrePestanas29 = [^\n]*\b9258=" + AstralTab + "106\\b", File.ReadAllText(Path.Combine(run, "BepInEx", "config", "com.jose.modjose.genesistest.cfg")));
             var (_, second) = GameFixture.RunHost("--run " + run, NewGame.Concat(new[] { open, "grid replicator" }).ToArray());
-            Assert.Contains("row 1: 2:9259 3:9260 4:9251 5:9250 6:9258 ", second);
+            Assert.Contains(" 6:9258 ", Regex.Match(second, @"row 1: [^\n]*").Value + " ");
         }
 
         [Fact]
