@@ -43,9 +43,9 @@ namespace GameHost
             return entity;
         }
 
-        /// <summary>lab research TECH | lab produce RECIPE: builds a lab (item 2901) researching the
+        /// <summary>laboratory research TECH | laboratory produce RECIPE: builds a lab (item 2901) researching the
         /// tech (queued as the current research) or making the recipe.</summary>
-        void Cmd_lab(string[] words)
+        void Cmd_laboratory(string[] words)
         {
             PlanetFactory factory = Factory;
             int entity = Build(factory, LDB.items.Select(2901), Vector3.zero);

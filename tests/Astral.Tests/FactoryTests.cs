@@ -69,8 +69,8 @@ namespace Astral.Tests
             File.WriteAllText(Path.Combine(config, "com.jose.modjose.genesistest.cfg"), "[Diagnostico]\nContadoresPorLaboratorio = true\n");
             File.WriteAllText(Path.Combine(config, "JOSE_Arbol", "cambios.json"), "{\"schema\":1,\"technologies\":[{\"id\":1991,\"name\":\"Convergencia multicolor\",\"description\":\"\","
                 + "\"x\":27,\"y\":-64,\"parents\":[1992,1311,1132],\"items\":[8252],\"points\":[1],\"hashes\":3600,\"unlocks\":[9312,9254]}]}");
-            var (code, shown) = GameFixture.RunHost("--run \"" + run + "\"", "galaxy 4242", "start", "frames 1", "lab research 1991", "insert 1 8252 25",
-                "lab produce 9254", "insert 2 8267 5", "insert 2 8268 5", "insert 2 8287 5", "frames 320", "buildings", "key F9", "quit");
+            var (code, shown) = GameFixture.RunHost("--run \"" + run + "\"", "galaxy 4242", "start", "frames 1", "laboratory research 1991", "insert 1 8252 25",
+                "laboratory produce 9254", "insert 2 8267 5", "insert 2 8268 5", "insert 2 8287 5", "frames 320", "buildings", "key F9", "quit");
             Assert.Equal(0, code);
             Assert.Contains("entity 1: item=2901 hp=0/0 power=0 research=1991 served=8252x5 matrices=16\n", shown);
             Assert.Contains("entity 2: item=2901 hp=0/0 power=0 recipe=9254 produced=1 ", shown);
@@ -107,8 +107,8 @@ namespace Astral.Tests
         [Fact]
         public void TheFirstExtraMatrixMadeReachesItsMilestoneOnceAndNotAgainAfterALoad()
         {
-            string shown = Play("lab produce 9254", "insert 1 8267 5", "insert 1 8268 5", "insert 1 8287 5", "frames 320", "milestones", "frames 300", "milestones", "buildings",
-                "save milestones", "load milestones", "lab produce 9254", "insert 2 8267 5", "insert 2 8268 5", "insert 2 8287 5", "frames 320", "buildings", "milestones");
+            string shown = Play("laboratory produce 9254", "insert 1 8267 5", "insert 1 8268 5", "insert 1 8287 5", "frames 320", "milestones", "frames 300", "milestones", "buildings",
+                "save milestones", "load milestones", "laboratory produce 9254", "insert 2 8267 5", "insert 2 8268 5", "insert 2 8287 5", "frames 320", "buildings", "milestones");
             string loaded = shown.Substring(shown.IndexOf("loaded milestones"));
             var reached = System.Text.RegularExpressions.Regex.Matches(shown, "milestone \\d+ \\(item 8252\\): reached at tick \\d+");
             Assert.Equal(2, reached.Count);
