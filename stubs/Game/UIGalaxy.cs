@@ -18,6 +18,31 @@ public class UIGalaxySelect : ManualBehaviour
     public GameDesc gameDesc;
     public GalaxyData galaxy;
 
+    /// <summary>Lays the screen out over its canvas, which covers the screen (1920 wide): the start
+    /// button at the bottom right, the seed field at the bottom left and under it the fast-start row
+    /// (fast-start-mode: a check box, which sets the option, and its label).</summary>
+    protected override void _OnCreate()
+    {
+        ((RectTransform)transform.parent).sizeDelta = new Vector2(1920f, Screen.height);
+        RectTransform screen = (RectTransform)transform;
+        screen.anchorMin = Vector2.zero;
+        screen.anchorMax = Vector2.one;
+        screen.sizeDelta = Vector2.zero;
+        startButtonRect.anchorMin = startButtonRect.anchorMax = startButtonRect.pivot = new Vector2(1f, 0f);
+        startButtonRect.anchoredPosition = new Vector2(-40f, 40f);
+        startButtonRect.sizeDelta = new Vector2(240f, 60f);
+        RectTransform seed = seedInput.rectTransform;
+        seed.anchorMin = seed.anchorMax = new Vector2(0f, 0f);
+        seed.pivot = new Vector2(0f, 0.5f);
+        seed.anchoredPosition = new Vector2(40f, 140f);
+        seed.sizeDelta = new Vector2(200f, 30f);
+        RectTransform fastStart = UIPrefab.Node("fast-start-mode", transform, 40f, 100f, 200f, 30f, typeof(Image), typeof(Button));
+        fastStart.anchorMin = fastStart.anchorMax = new Vector2(0f, 0f);
+        fastStart.pivot = new Vector2(0f, 0.5f);
+        fastStart.GetComponent<Button>().onClick.AddListener(() => gameDesc.isFastStartMode = !gameDesc.isFastStartMode);
+        UIPrefab.Label("fast-start-text", fastStart, 30f, 0f, 170f, 30f, "Fast start");
+    }
+
     protected override void _OnOpen()
     {
         gameDesc = new GameDesc();

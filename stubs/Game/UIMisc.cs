@@ -60,9 +60,9 @@ public class UIItemTip : MonoBehaviour
 }
 
 /// <summary>
-/// The build bar: categories of buildings, and for the current category a row of child slots
-/// (1 to 12; slot 0 is never used) filled from the static table protos[category, slot], which
-/// StaticLoad builds from each item's BuildIndex (category*100 + slot).
+/// The build bar: categories of buildings, and for the current category a row of nine child slots
+/// (slot 0 is never used) filled from the static table protos[category, slot] (slots 1 to 12),
+/// which StaticLoad builds from each item's BuildIndex (category*100 + slot).
 /// </summary>
 public class UIBuildMenu : ManualBehaviour
 {
@@ -89,9 +89,36 @@ public class UIBuildMenu : ManualBehaviour
         }
     }
 
-    /// <summary>No category is chosen at first, so the child row is hidden.</summary>
+    /// <summary>The bar at the bottom of the screen: its table is filled from the protos, then its
+    /// tree is built: one button per category (category-N, which selects it) and the child row
+    /// (child-group) of nine slots (slot-1 … slot-9: background, button, icon, count and name). No
+    /// category is chosen at first, so the child row is hidden.</summary>
     protected override void _OnCreate()
     {
+        StaticLoad();
+        RectTransform bar = (RectTransform)transform;
+        bar.anchorMin = bar.anchorMax = bar.pivot = new Vector2(0.5f, 0f);
+        bar.sizeDelta = new Vector2(600f, 160f);
+        for (int category = 1; category < protos.GetLength(0); category++)
+        {
+            int chosen = category;
+            UIPrefab.Button("category-" + category, bar, 10f + (category - 1) * 38f, -122f, 34f, 34f, null).button.onClick.AddListener(() => SetCurrentCategory(chosen));
+        }
+        RectTransform group = UIPrefab.Node("child-group", bar, 50f, 0f, 500f, 110f);
+        childGroup = group.gameObject;
+        childButtons = new UIButton[10];
+        childBgs = new Image[10];
+        childIcons = new Image[10];
+        childNumTexts = new Text[10];
+        childTips = new Text[10];
+        for (int i = 1; i <= 9; i++)
+        {
+            childButtons[i] = UIPrefab.Button("slot-" + i, group, 9f + (i - 1) * 54f, -40f, 50f, 50f, null);
+            childBgs[i] = childButtons[i].GetComponent<Image>();
+            childIcons[i] = UIPrefab.Image("icon", childButtons[i].transform, 5f, -5f, 40f, 40f);
+            childNumTexts[i] = UIPrefab.Label("count", childButtons[i].transform, 30f, -34f, 20f, 16f, "");
+            childTips[i] = UIPrefab.Label("tip", childButtons[i].transform, 0f, -52f, 50f, 16f, "");
+        }
         currentCategory = 0;
         childGroup.SetActive(false);
     }
@@ -118,7 +145,7 @@ public class UIBuildMenu : ManualBehaviour
 }
 
 /// <summary>The milestone panel: one item and one connecting line per milestone, placed at the
-/// milestone's position inside the scroll content.</summary>
+/// milestone's position inside the scroll content (y runs down from its top).</summary>
 public class UIMilestonePanel : ManualBehaviour
 {
     public RectTransform scrollViewConent;
@@ -128,8 +155,13 @@ public class UIMilestonePanel : ManualBehaviour
     private UIMilestoneItem[] items;
     private UIMilestoneLine[] lines;
 
+    /// <summary>The panel's tree: the scroll content (600 wide) and the item and line templates
+    /// (prefabs: outside the scene's tree); one slot per milestone.</summary>
     protected override void _OnCreate()
     {
+        scrollViewConent = UIPrefab.Node("content", transform, 0f, 0f, 600f, 700f);
+        itemPrefab = UIPrefab.Node("milestone-item", null, 0f, 0f, 80f, 80f, typeof(Image)).gameObject.AddComponent<UIMilestoneItem>();
+        linePrefab = UIPrefab.Node("milestone-line", null, 0f, 0f, 180f, 4f, typeof(Image)).gameObject.AddComponent<UIMilestoneLine>();
         items = new UIMilestoneItem[LDB.milestones.dataArray.Length];
         lines = new UIMilestoneLine[LDB.milestones.dataArray.Length];
     }
@@ -154,10 +186,14 @@ public class UIMilestoneItem : MonoBehaviour
 {
     public int milestoneId;
 
+    /// <summary>Shows the milestone's icon at its position.</summary>
     public void SetItem(int id)
     {
         milestoneId = id;
-        ((RectTransform)transform).anchoredPosition = LDB.milestones.Select(id).Position;
+        name = "milestone-" + id;
+        MilestoneProto proto = LDB.milestones.Select(id);
+        ((RectTransform)transform).anchoredPosition = new Vector2(proto.Position.x, -proto.Position.y);
+        GetComponent<Image>().sprite = proto.iconSprite;
     }
 }
 
@@ -169,6 +205,7 @@ public class UIMilestoneLine : MonoBehaviour
     public void SetLine(int id)
     {
         milestoneId = id;
+        name = "line-" + id;
         gameObject.SetActive(true);
         Refresh();
     }
@@ -176,7 +213,8 @@ public class UIMilestoneLine : MonoBehaviour
     /// <summary>Places the line at its milestone.</summary>
     public void Refresh()
     {
-        ((RectTransform)transform).anchoredPosition = LDB.milestones.Select(milestoneId).Position;
+        Vector2 position = LDB.milestones.Select(milestoneId).Position;
+        ((RectTransform)transform).anchoredPosition = new Vector2(position.x, -position.y);
     }
 }
 
@@ -186,6 +224,12 @@ public class UIVersionText : MonoBehaviour
     public Text textComp;
     /// <summary>The game's version string that the line shows.</summary>
     public string version = "";
+
+    // The line's text is the Text on the same object.
+    private void Awake()
+    {
+        textComp = GetComponent<Text>();
+    }
 
     public void Refresh()
     {
@@ -202,12 +246,15 @@ public class UIProductEntryList : ManualBehaviour
 {
     public int filterItemId;
     public readonly List<int> entries = new List<int>();
+    public Text listText;
 
     private int[][] rawMaterialTable;
     private int[][] endProductTable;
 
+    /// <summary>Builds the tables from every recipe, and the list ("list": the item ids listed).</summary>
     protected override void _OnCreate()
     {
+        listText = UIPrefab.Label("list", transform, 0f, 0f, 400f, 30f, "");
         rawMaterialTable = new int[12000][];
         endProductTable = new int[12000][];
         foreach (RecipeProto recipe in LDB.recipes.dataArray)
@@ -229,6 +276,12 @@ public class UIProductEntryList : ManualBehaviour
         table[item] = row;
     }
 
+    /// <summary>The list is filtered whenever the window opens.</summary>
+    protected override void _OnOpen()
+    {
+        FilterEntries();
+    }
+
     public void FilterEntries()
     {
         entries.Clear();
@@ -236,12 +289,15 @@ public class UIProductEntryList : ManualBehaviour
         {
             foreach (ItemProto item in LDB.items.dataArray)
                 entries.Add(item.ID);
-            return;
         }
-        entries.Add(filterItemId);
-        if (rawMaterialTable[filterItemId] != null)
-            entries.AddRange(rawMaterialTable[filterItemId]);
-        if (endProductTable[filterItemId] != null)
-            entries.AddRange(endProductTable[filterItemId]);
+        else
+        {
+            entries.Add(filterItemId);
+            if (rawMaterialTable[filterItemId] != null)
+                entries.AddRange(rawMaterialTable[filterItemId]);
+            if (endProductTable[filterItemId] != null)
+                entries.AddRange(endProductTable[filterItemId]);
+        }
+        listText.text = string.Join(" ", entries);
     }
 }

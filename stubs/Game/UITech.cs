@@ -1,6 +1,7 @@
 // Stand-in for the game's technology tree window and its nodes (not the real game). Written from
 // what the mod's code calls, patches and reaches by name; plain bodies, nothing is drawn.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -23,6 +24,28 @@ public class UITechTree : ManualBehaviour
     public bool otherPageAvailable;
 
     public Dictionary<int, UITechNode> nodes = new Dictionary<int, UITechNode>();
+
+    /// <summary>The window's tree: a graph group per page, the third page's button, and the node
+    /// template (a prefab: outside the scene's tree) with its title, progress, cost, unlock icons
+    /// and the connection group that holds its arrows.</summary>
+    protected override void _OnCreate()
+    {
+        graphGroup0 = UIPrefab.Node("graph-group-0", transform, 0f, -40f, 0f, 0f);
+        graphGroup1 = UIPrefab.Node("graph-group-1", transform, 0f, -40f, 0f, 0f);
+        pageBtn3 = UIPrefab.Button("page-3-button", transform, 200f, 0f, 90f, 30f, "3");
+        pageBtn3.button.onClick.AddListener(() => { page = 2; OnPageChanged(); });
+        RectTransform node = UIPrefab.Node("tech-node", null, 0f, 0f, 160f, 72f, typeof(Image));
+        nodePrefab = node.gameObject.AddComponent<UITechNode>();
+        nodePrefab.panelRect = node;
+        nodePrefab.titleText = UIPrefab.Label("title", node, 6f, -4f, 148f, 18f, "");
+        nodePrefab.progressText = UIPrefab.Label("progress", node, 6f, -24f, 148f, 16f, "");
+        nodePrefab.costText = UIPrefab.Label("cost", node, 6f, -40f, 148f, 16f, "");
+        nodePrefab.unlockIcons = new Image[4];
+        for (int i = 0; i < 4; i++)
+            nodePrefab.unlockIcons[i] = UIPrefab.Image("unlock-" + i, node, 6f + i * 20f, -56f, 16f, 16f);
+        nodePrefab.connGroup = UIPrefab.Node("conn-group", node, 0f, 0f, 0f, 0f);
+        nodePrefab.arrowPrefab = UIPrefab.Node("arrow", null, 0f, 0f, 0f, 0f, typeof(Image));
+    }
 
     protected override void _OnInit()
     {
@@ -118,6 +141,7 @@ public class UITechNode : MonoBehaviour
     public Image[] unlockIcons;
     public Text titleText;
     public Text progressText;
+    public Text costText;
     public int minWidth = 160;
 
     public void SetTechProto(TechProto proto)
@@ -138,9 +162,11 @@ public class UITechNode : MonoBehaviour
         UpdateInfoComplete();
     }
 
-    /// <summary>Shows the icons of the recipes the technology unlocks, one per icon slot.</summary>
+    /// <summary>Shows the research cost (item×points, from itemArray) and the icons of the
+    /// recipes the technology unlocks, one per icon slot.</summary>
     public void UpdateInfoComplete()
     {
+        costText.text = string.Join(" ", techProto.itemArray.Select((item, i) => item.ID + "x" + techProto.ItemPoints[i]));
         RecipeProto[] recipes = techProto.unlockRecipeArray;
         for (int i = 0; i < unlockIcons.Length; i++)
         {
@@ -160,14 +186,15 @@ public class UITechNode : MonoBehaviour
     }
 
     /// <summary>
-    /// Lays out one arrow per following technology: it leaves the panel's right edge, runs up to
-    /// 140 px across and ends at the child's panel. Arrows past the children are hidden.
+    /// Lays out one arrow per following technology, in the node's own space: it leaves the panel's
+    /// right edge, runs 140 px across to its bend, then up or down to the child's row. Arrows past
+    /// the children are hidden.
     /// </summary>
     public void UpdateConnDynamic()
     {
         TechProto[] children = techProto.postTechArray;
         float branch = 140f;
-        Vector2 start = panelRect.anchoredPosition + new Vector2(panelRect.sizeDelta.x, 0f);
+        Vector2 start = new Vector2(panelRect.sizeDelta.x, 0f);
         for (int i = 0; i < arrows.Length; i++)
         {
             UITechNode child = null;
@@ -175,9 +202,9 @@ public class UITechNode : MonoBehaviour
             arrows[i].gameObject.SetActive(shown);
             if (!shown)
                 continue;
-            Vector2 end = child.panelRect.anchoredPosition;
+            Vector2 end = child.panelRect.anchoredPosition - panelRect.anchoredPosition;
             arrows[i].anchoredPosition = start;
-            arrows[i].sizeDelta = new Vector2(Mathf.Min(branch, end.x - start.x), end.y - start.y);
+            arrows[i].sizeDelta = new Vector2(branch, end.y - start.y);
         }
     }
 }
