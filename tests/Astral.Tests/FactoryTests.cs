@@ -78,14 +78,18 @@ namespace Astral.Tests
         }
 
         [Fact]
-        public void PlacedAndUpgradedMachinesTakeTheirLinesSpeedPeriodAndPowerKeepingTheirHealthAndRetiredRecipesStayLocked()
+        public void PlacedAndUpgradedMachinesTakeTheirLinesSpeedPeriodAndPowerKeepingTheirHealthAndRetiredRecipesAndTechsStayHidden()
         {
-            string shown = Play("place 8284 0", "place 2303 8", "damage 2 500", "upgrade 2 2304", "miner 2307", "upgrade 3 8283", "unlock 9252", "unlock 8");
+            string shown = Play("place 8284 0", "place 2303 8", "damage 2 500", "upgrade 2 2304", "miner 2307", "upgrade 3 8283", "unlock 9252", "unlock 8",
+                "open techTree", "history research 1988", "tree techTree", "close techTree");
             Assert.Contains("assembler 1: item=8284 recipe=0 speed=60000 ", shown);
             Assert.Contains("entity 2: item=2304 hp=10500/21000 power=50000 recipe=8 speed=45000 ", shown);
             Assert.Contains("entity 3: item=8283 hp=0/0 power=0 period=300000\n", shown);
             Assert.Contains("recipe 9252: locked\n", shown);
             Assert.Contains("recipe 8: unlocked\n", shown);
+            Assert.Contains("tech-1988 on", shown);
+            Assert.DoesNotMatch("tech-(1203|1987) on", shown);
+            Assert.Contains("page-3-button off", shown);
         }
 
         [Fact]
