@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using GameHost;
 using Xunit;
 
 namespace Astral.Tests
@@ -43,9 +41,8 @@ namespace Astral.Tests
         [Fact]
         public void AnIdTakenInTheCatalogStopsRegisterAndFinishDoesNothing()
         {
-            string data = Data("items.json", text => text.Insert(text.IndexOf('[') + 1, "\n{\"ID\": 8250, \"Name\": \"Taken\"},")), run = GameFixture.NewRunDir();
-            var (code, output) = GameFixture.RunHost("--data \"" + data + "\" --run \"" + run + "\"", "show item 8250", "quit");
-            Assert.Equal(0, code);
+            string data = GameFixture.DataCopy("items.json", text => text.Insert(text.IndexOf('[') + 1, "\n{\"ID\": 8250, \"Name\": \"Taken\"},")), run = GameFixture.NewRunDir();
+            string output = GameFixture.RunHostOk("--data \"" + data + "\" --run \"" + run + "\"", "show item 8250", "quit");
             Assert.Contains("JOSE LAB FAIL PRE | System.InvalidOperationException: Item ocupado: 8250", output);
             Assert.Contains("  Name = Taken\n", output);
             Assert.DoesNotContain("ASTRAL INDUSTRIA", output);
@@ -55,22 +52,10 @@ namespace Astral.Tests
         [Fact]
         public void ACatalogThatBreaksARuleOfFinishFailsPost()
         {
-            string data = Data("veins.json", text => text.Replace("\"MiningItem\": 8250", "\"MiningItem\": 1001"));
-            var (code, output) = GameFixture.RunHost("--data \"" + data + "\" --run \"" + GameFixture.NewRunDir() + "\"", "quit");
-            Assert.Equal(0, code);
+            string data = GameFixture.DataCopy("veins.json", text => text.Replace("\"MiningItem\": 8250", "\"MiningItem\": 1001"));
+            string output = GameFixture.RunHostOk("--data \"" + data + "\" " + GameFixture.NewRun, "quit");
             Assert.Contains("JOSE LAB FAIL POST | System.InvalidOperationException: Falta Genesis Expansion09: veta 21", output);
             Assert.DoesNotContain("ASTRAL READY", output);
-        }
-
-        /// <summary>A copy of the base catalog with one file edited.</summary>
-        static string Data(string file, Func<string, string> edit)
-        {
-            string dir = GameFixture.NewRunDir();
-            Directory.CreateDirectory(dir);
-            foreach (string path in Directory.GetFiles(Host.DefaultDataDir))
-                File.Copy(path, Path.Combine(dir, Path.GetFileName(path)));
-            File.WriteAllText(Path.Combine(dir, file), edit(File.ReadAllText(Path.Combine(dir, file))));
-            return dir;
         }
     }
 }

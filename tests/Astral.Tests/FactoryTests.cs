@@ -64,14 +64,10 @@ namespace Astral.Tests
         [Fact]
         public void LabsResearchWithAndMakeTheExtraMatricesAndTheDiagnosticCountersCountThem()
         {
-            string run = GameFixture.NewRunDir(), config = Path.Combine(run, "BepInEx", "config");
-            Directory.CreateDirectory(Path.Combine(config, "JOSE_Arbol"));
-            File.WriteAllText(Path.Combine(config, "com.jose.modjose.genesistest.cfg"), "[Diagnostico]\nContadoresPorLaboratorio = true\n");
-            File.WriteAllText(Path.Combine(config, "JOSE_Arbol", "cambios.json"), "{\"schema\":1,\"technologies\":[{\"id\":1991,\"name\":\"Convergencia multicolor\",\"description\":\"\","
+            string run = GameFixture.NewRunDir("BepInEx/config/com.jose.modjose.genesistest.cfg", "[Diagnostico]\nContadoresPorLaboratorio = true\n", "BepInEx/config/JOSE_Arbol/cambios.json", "{\"schema\":1,\"technologies\":[{\"id\":1991,\"name\":\"Convergencia multicolor\",\"description\":\"\","
                 + "\"x\":27,\"y\":-64,\"parents\":[1992,1311,1132],\"items\":[8252],\"points\":[1],\"hashes\":3600,\"unlocks\":[9312,9254]}]}");
-            var (code, shown) = GameFixture.RunHost("--run \"" + run + "\"", "galaxy 4242", "start", "frames 1", "laboratory research 1991", "insert 1 8252 25",
+            string shown = GameFixture.RunHostOk("--run \"" + run + "\"", "galaxy 4242", "start", "frames 1", "laboratory research 1991", "insert 1 8252 25",
                 "laboratory produce 9254", "insert 2 8267 5", "insert 2 8268 5", "insert 2 8287 5", "frames 320", "buildings", "key F9", "quit");
-            Assert.Equal(0, code);
             Assert.Contains("entity 1: item=2901 hp=0/0 power=0 research=1991 served=8252x5 matrices=16\n", shown);
             Assert.Contains("entity 2: item=2901 hp=0/0 power=0 recipe=9254 produced=1 ", shown);
             Assert.Contains("| current=1991 | hash=2/2520 | matricesProducidasEnLabsSesion=1 | puntosMatrizConsumidosEnLabsSesion=20", shown);
@@ -99,9 +95,8 @@ namespace Astral.Tests
             Assert.Contains("tech 1203: not researched", shown);
             foreach (int tech in new[] { 1203, 1987, 1503, 1504 })
                 Assert.Contains("tech " + tech + ": researched", shown);
-            var (code, mega) = GameFixture.RunHost("--run \"" + GameFixture.NewRunDir() + "\" --with MoreMegaStructure", "galaxy 4242", "start", "frames 1",
+            string mega = GameFixture.RunHostOk(GameFixture.NewRun + " --with MoreMegaStructure", "galaxy 4242", "start", "frames 1",
                 "unlock 9340", "place 2305 9340", "history research 1967", "history recipe 9340", "unlock 338", "unlock 9340", "place 2305 9340", "quit");
-            Assert.Equal(0, code);
             Assert.Contains("assembler 1: item=2305 recipe=0 ", mega);
             Assert.Equal(2, mega.Split("recipe 9340: locked").Length - 1);
             Assert.Contains("recipe 9340: unlocked", mega);

@@ -1,10 +1,8 @@
 using System;
 using System.Collections;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using GameHost;
 using Xunit;
 
 namespace Astral.Tests
@@ -17,17 +15,6 @@ namespace Astral.Tests
         readonly GameFixture game;
 
         public FinishTests(GameFixture game) => this.game = game;
-
-        static Type Type(string name) => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name)).First(t => t != null);
-
-        /// <summary>Calls a static method, or an instance method of the plugin, of the started mod.</summary>
-        static object Call(string type, string method, params object[] args)
-        {
-            MethodInfo m = Type(type).GetMethod(method, BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-            return m.Invoke(m.IsStatic ? null : Type("JalsaTec.Plugin").GetField("Instance", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null), args);
-        }
-
-        static object Field(string type, string field) => Type(type).GetField(field, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);
 
         static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
@@ -47,15 +34,15 @@ namespace Astral.Tests
         {
             TechProto tech = LDB.techs.Select(1964);
             string desc = tech.Desc, conclusion = tech.Conclusion;
-            Call("JalsaTec.Plugin", "ApplyResearchBalance34B");
+            GameFixture.Call("JalsaTec.Plugin", "ApplyResearchBalance34B");
             Assert.Equal(36000L, tech.HashNeeded);
             Assert.Equal(new[] { 100 }, tech.PropertyItemCounts);
             // Before the step: 3600 hashes at 20 points of 6001 alone, so 20 × 5.
-            ((IDictionary)Field("JalsaTec.ResearchBalance34B", "Baselines")).Remove(1964);
+            ((IDictionary)GameFixture.Static("JalsaTec.ResearchBalance34B", "Baselines")).Remove(1964);
             tech.HashNeeded = 3600;
             tech.ItemPoints = new[] { 20 };
-            Call("JalsaTec.Plugin", "ApplyResearchBalance34B");
-            Call("JalsaTec.Plugin", "ApplyResearchBalance34B");
+            GameFixture.Call("JalsaTec.Plugin", "ApplyResearchBalance34B");
+            GameFixture.Call("JalsaTec.Plugin", "ApplyResearchBalance34B");
             Assert.Equal(36000L, tech.HashNeeded);
             Assert.Equal(new[] { 100 }, tech.PropertyItemCounts);
             Assert.Equal(1, Count(tech.Desc, " Coste total: 100 "));
@@ -67,7 +54,7 @@ namespace Astral.Tests
         [Fact]
         public void RecipeTimesFollowTheMatrixStageAndAreNeverShortened()
         {
-            foreach (DictionaryEntry e in (IDictionary)Field("JalsaTec.TrialTiming35", "Changes"))
+            foreach (DictionaryEntry e in (IDictionary)GameFixture.Static("JalsaTec.TrialTiming35", "Changes"))
             {
                 Type change = e.Value.GetType();
                 int old = (int)change.GetField("OldTicks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e.Value);
@@ -87,8 +74,8 @@ namespace Astral.Tests
             Assert.Equal(2, Count(shown, "\nNormal-route industrial tier: 3. Available recipe tiers: 3."));
             var recipes = LDB.recipes.dataArray.ToDictionary(r => r, r => r.Description);
             var items = LDB.items.dataArray.ToDictionary(i => i, i => i.Description);
-            Call("JalsaTec.TierAccess35B", "Configure");
-            Call("JalsaTec.TierAccess35B", "Configure");
+            GameFixture.Call("JalsaTec.TierAccess35B", "Configure");
+            GameFixture.Call("JalsaTec.TierAccess35B", "Configure");
             Assert.Equal(1, Count(LDB.recipes.Select(9402).Description, "Astral: requires assembler tier 3 or higher."));
             Assert.Equal(1, Count(LDB.items.Select(8364).Description, "Astral: minimum industrial tier for the normal route: 3."));
             foreach (var r in recipes) r.Key.Description = r.Value;
@@ -98,9 +85,7 @@ namespace Astral.Tests
         [Fact]
         public void TheCatalogReplaysASavedMoveAndLeavesNoSharedCellNorRowNine()
         {
-            string run = GameFixture.NewRunDir();
-            Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(run, "BepInEx", "config", "com.jose.modjose.genesistest.cfg"), "[Catalogo]\nOrdenEntrePestanas29 = 9261=6203\n");
+            string run = GameFixture.NewRunDir("BepInEx/config/com.jose.modjose.genesistest.cfg", "[Catalogo]\nOrdenEntrePestanas29 = 9261=6203\n");
             var (_, output) = GameFixture.RunHost("--run \"" + run + "\"", "show recipe 9261", "inspect grid");
             Assert.Contains("  GridIndex = 6203\n", output);
             Assert.Contains("| shared cells: none |", output);
@@ -136,8 +121,8 @@ namespace Astral.Tests
             Assert.Contains("icon tech 1991: sprite '' | texture '' 80x80 RGBA32", shown);
             Assert.Same(LDB.items.Select(8250).iconSprite, LDB.veins.Select(21).iconSprite);
             Assert.Same(LDB.recipes.Select(60).iconSprite, LDB.recipes.Select(9290).iconSprite);
-            Assert.Equal("P", Call("JalsaTec.RecipeBadges", "VariantLabel", 9290));
-            Assert.Equal("A", Call("JalsaTec.RecipeBadges", "VariantLabel", 61));
+            Assert.Equal("P", GameFixture.Call("JalsaTec.RecipeBadges", "VariantLabel", 9290));
+            Assert.Equal("A", GameFixture.Call("JalsaTec.RecipeBadges", "VariantLabel", 61));
         }
 
         [Fact]
@@ -162,11 +147,11 @@ namespace Astral.Tests
         [Fact]
         public void PowerBalanceClearsGenesisCostsAndWritesItsReport()
         {
-            var costs = (IDictionary)Field("ProjectGenesis.Patches.PlanetFocusPatches", "ModelPowerCosts");
+            var costs = (IDictionary)GameFixture.Static("ProjectGenesis.Patches.PlanetFocusPatches", "ModelPowerCosts");
             Assert.Empty(costs);
-            Call("ProjectGenesis.Patches.PlanetFocusPatches", "WorkOutCosts");
+            GameFixture.Call("ProjectGenesis.Patches.PlanetFocusPatches", "WorkOutCosts");
             Assert.NotEmpty(costs);
-            Call("JalsaTec.PowerBalance21", "Apply");
+            GameFixture.Call("JalsaTec.PowerBalance21", "Apply");
             Assert.Empty(costs);
             Assert.Equal(116667L, LDB.items.Select(8270).prefabDesc.workEnergyPerTick);
             game.Run("galaxy 4242", "start", "frames 1");
@@ -178,7 +163,7 @@ namespace Astral.Tests
         {
             Assert.Equal(300, LDB.items.Select(8273).StackSize);
             Assert.Equal(300, StorageComponent.itemStackCount[8273]);
-            Call("JalsaTec.Release42", "FuelDescriptions");
+            GameFixture.Call("JalsaTec.Release42", "FuelDescriptions");
             foreach (int id in new[] { 8368, 8301 })
             {
                 Assert.Equal(4500000L, LDB.items.Select(id).HeatValue);
@@ -197,7 +182,7 @@ namespace Astral.Tests
         [Fact]
         public void EachExtraMatrixHasOneFirstProductionMilestone()
         {
-            Call("JalsaTec.MatrixMilestones410", "Register");
+            GameFixture.Call("JalsaTec.MatrixMilestones410", "Register");
             string shown = game.Run("inspect milestones");
             Assert.Equal(16, Count(shown, "milestone "));
             Assert.Contains("milestone 10 | First Photonic Matrix | MST_ItemFirstProduction [8267,0,1] | journal 68267", shown);
@@ -206,7 +191,7 @@ namespace Astral.Tests
         [Fact]
         public void LabsTakeTheExtraMatricesAfterGenesisNine()
         {
-            int[] extra = (int[])Field("JalsaTec.Plugin", "ExtendedMatrices");
+            int[] extra = (int[])GameFixture.Static("JalsaTec.Plugin", "ExtendedMatrices");
             Assert.Equal(new[] { 6001, 6002, 6003, 6004, 6005, 6006, 6278, 6279, 6280 }.Concat(extra), LabComponent.matrixIds);
             Assert.Equal(LabComponent.matrixIds.Length, LabComponent.matrixPoints.Length);
         }

@@ -21,11 +21,8 @@ namespace Astral.Tests
         /// commands and returns the output.</summary>
         static Lazy<string> WithMod(string preferences, params string[] commands) => new Lazy<string>(() =>
         {
-            string run = GameFixture.NewRunDir(), dir = Path.Combine(run, "BepInEx", "config", "GalacticScale");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "Preferences.cfg"), preferences.Replace(' ', '\n'));
-            var (code, output) = GameFixture.RunHost("--with GalacticScale --run \"" + run + "\"", commands.Append("quit").ToArray());
-            Assert.Equal(0, code);
+            string run = GameFixture.NewRunDir("BepInEx/config/GalacticScale/Preferences.cfg", preferences.Replace(' ', '\n'));
+            string output = GameFixture.RunHostOk("--with GalacticScale --run \"" + run + "\"", commands.Append("quit").ToArray());
             Assert.Contains("ASTRAL READY", output);
             Assert.DoesNotContain("command failed", output);
             return output;

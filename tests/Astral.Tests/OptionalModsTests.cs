@@ -32,9 +32,8 @@ namespace Astral.Tests
         [Fact]
         public void MegaStructureRocketsGetStellarRoutesAndTheMegaTimesScaleWithTheDifficulty()
         {
-            var (code, output) = GameFixture.RunHost("--with MoreMegaStructure --run \"" + GameFixture.NewRunDir() + "\"",
+            string output = GameFixture.RunHostOk("--with MoreMegaStructure " + GameFixture.NewRun,
                 "show recipe 9340", "show tech 1967", "show recipe 234", "show recipe 72", "show item 1503", "galaxy", "difficulty Hard", "start", "show recipe 234", "quit");
-            Assert.Equal(0, code);
             Assert.Contains("JOSE21 MEGA | MoreMegaStructure detectado | cohetes estelares=9340,9341,9342,9343,9452,9453,9454 | tech=1967", output);
             Assert.Contains("ASTRAL37C COHETES | tech=1967 | estelares=9340<-338,9341<-341,9342<-342,9343<-83,9452<-339,9453<-340,9454<-372", output);
             Assert.Contains("JOSE21 MEGA FINAL | cohetes estelares=7 | recetas 234,235 capturadas para la dificultad", output);
@@ -45,36 +44,31 @@ namespace Astral.Tests
             string tech = Entry(output, "tech 1967");
             Assert.Contains("  UnlockRecipes = [9340,9341,9342,9343,9452,9453,9454]", tech);
             Assert.Contains("  PreTechs = [1998]", tech);
-            int megaTab = int.Parse(Regex.Match(Entry(output, "recipe 234"), "GridIndex = (\\d+)").Groups[1].Value) / 1000;
+            int megaTab = GameFixture.Number(Entry(output, "recipe 234"), "GridIndex = (\\d+)") / 1000;
             string carrierCell = Regex.Match(Entry(output, "recipe 72"), "GridIndex = (\\d+)").Groups[1].Value;
             Assert.Equal(megaTab, int.Parse(carrierCell) / 1000);
             Assert.Contains("  GridIndex = " + carrierCell + "\n", Entry(output, "item 1503"));
-            int normal = int.Parse(Regex.Match(Entry(output, "recipe 234"), "TimeSpend = (\\d+)").Groups[1].Value);
+            int normal = GameFixture.Number(Entry(output, "recipe 234"), "TimeSpend = (\\d+)");
             Assert.Contains("  TimeSpend = " + (int)Math.Round(normal * 1.5) + "\n", Entry(output, "recipe 234", true));
         }
 
         [Fact]
         public void VerticalStackingConfiguresTheFourAssemblerFamilies()
         {
-            var (code, output) = GameFixture.RunHost("--with AssemblerVerticalConstruction --run \"" + GameFixture.NewRunDir() + "\"", "quit");
-            Assert.Equal(0, code);
+            string output = GameFixture.RunHostOk("--with AssemblerVerticalConstruction " + GameFixture.NewRun, "quit");
             Assert.Contains("JOSE19 VERTICAL READY | AVC=1.0.0 | edificios configurados=14 | sin modificar la DLL externa", output);
         }
 
         [Fact]
         public void AStackingModWithARenamedSettingFieldOnlyWarnsAndTheLoadGoesOn()
         {
-            string run = GameFixture.NewRunDir(), plugins = Path.Combine(run, "BepInEx", "plugins");
-            Directory.CreateDirectory(plugins);
-            foreach (string file in Directory.GetFiles(Path.Combine(Host.ModsDir, "plugins")))
-                File.Copy(file, Path.Combine(plugins, Path.GetFileName(file)));
+            string run = GameFixture.NewRunDir(), plugins = GameFixture.PluginsCopy(run);
             using (var avc = AssemblyDefinition.ReadAssembly(Path.Combine(Host.ModsDir, "optional", "AssemblerVerticalConstruction.dll")))
             {
                 avc.MainModule.GetType("AssemblerVerticalConstruction.ModelSetting").Fields.Single(f => f.Name == "lapJoint").Name = "lapJointOffset";
                 avc.Write(Path.Combine(plugins, "AssemblerVerticalConstruction.dll"));
             }
-            var (code, output) = GameFixture.RunHost("--bare --run \"" + run + "\"", "quit");
-            Assert.Equal(0, code);
+            string output = GameFixture.RunHostOk("--bare --run \"" + run + "\"", "quit");
             Assert.Contains("JOSE19 VERTICAL NO APLICADO | System.InvalidOperationException: AVC: falta campo ModelSetting.lapJoint", output);
             Assert.Contains("ASTRAL READY", output);
         }

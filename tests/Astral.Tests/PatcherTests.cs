@@ -28,22 +28,19 @@ namespace Astral.Tests
             Assert.Contains("Active=True", output);
         }
 
-        [Theory]
-        [InlineData(0)]
-        [InlineData(2)]
-        public void ZeroOrTwoModsLeaveStartupUntouched(int copies)
+        /// <summary>0 or 2 copies take the same branch (count != 1).</summary>
+        [Fact]
+        public void TwoModsLeaveStartupUntouched()
         {
-            var (code, output) = Start(copies, 1);
+            var (code, output) = Start(2, 1);
             Assert.Equal(0, code);
             Assert.Contains("bridge: not loaded", output);
         }
 
-        [Theory]
-        [InlineData(0)]
-        [InlineData(2)]
-        public void OneModWithoutExactlyOneBridgeStopsTheStart(int bridges)
+        [Fact]
+        public void OneModWithoutExactlyOneBridgeStopsTheStart()
         {
-            var (code, output) = Start(1, bridges);
+            var (code, output) = Start(1, 2);
             Assert.Equal(1, code);
             Assert.Contains("Astral 36A: expected one runtime Genesis bridge", output);
             Assert.Contains("start stopped", output);

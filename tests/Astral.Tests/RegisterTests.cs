@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
-using GameHost;
 using Xunit;
 
 namespace Astral.Tests
@@ -43,7 +41,7 @@ namespace Astral.Tests
         [Fact]
         public void CoreItemsInTheAstralTabRecipesAndTheResearchOnTheRoot()
         {
-            int tab = int.Parse(Regex.Match(game.Log.ToString(), @"\| tab=(\d+)").Groups[1].Value);
+            int tab = game.AstralTab;
             Assert.Equal(new[] { tab, tab }, new[] { 8250, 8251 }.Select(id => I(id).GridIndex / 1000));
             Assert.Equal(new[] { EItemType.Resource, EItemType.Material, EItemType.Matrix }, Ids(8250, 8252).Select(id => I(id).Type));
             Made(new[] { 8250, 8251, 8252 }, new[] { 9250, 9251, 9254 });
@@ -128,8 +126,7 @@ namespace Astral.Tests
             // 1987 is there too, hidden: 37C merges it into 1988.
             Techs(Ids(1970, 1986).ToArray());
             Assert.NotNull(T(1987));
-            var retired = (HashSet<int>)System.AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "JalsaTec").GetType("JalsaTec.Plugin")
-                .GetField("RetiredItems", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+            var retired = (HashSet<int>)GameFixture.Static("JalsaTec.Plugin", "RetiredItems");
             Assert.Subset(retired, new HashSet<int> { 8372, 8373 });
             Assert.Equal(new[] { "Germanite", "Zirconite", "Magma", "Mercury" }, Ids(25, 28).Select(id => LDB.veins.Select(id).Name));
         }
@@ -198,24 +195,16 @@ namespace Astral.Tests
         /// <summary>Options for a child host on a copy of the base catalog with one entry added to a file.</summary>
         static string Data(string file, string entry)
         {
-            string dir = GameFixture.NewRunDir();
-            Directory.CreateDirectory(dir);
-            foreach (string path in Directory.GetFiles(Host.DefaultDataDir))
-                File.Copy(path, Path.Combine(dir, Path.GetFileName(path)));
-            string text = File.ReadAllText(Path.Combine(dir, file));
-            File.WriteAllText(Path.Combine(dir, file), text.Insert(text.IndexOf('[') + 1, entry.Replace('\'', '"') + ","));
-            return "--data \"" + dir + "\" --run \"" + GameFixture.NewRunDir() + "\"";
+            string dir = GameFixture.DataCopy(file, text => text.Insert(text.IndexOf('[') + 1, entry.Replace('\'', '"') + ","));
+            return "--data \"" + dir + "\" " + GameFixture.NewRun;
         }
 
         /// <summary>Starts a child host whose run folder holds the given cambios.json; returns what the
         /// commands showed and estado.txt.</summary>
         static (string shown, string state) Edited(string technologies, params string[] commands)
         {
-            string run = GameFixture.NewRunDir(), folder = Path.Combine(run, "BepInEx", "config", "JOSE_Arbol");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "cambios.json"), "{\"schema\":1,\"technologies\":[" + technologies.Replace('\'', '"') + "]}");
-            var (code, output) = GameFixture.RunHost("--run \"" + run + "\"", commands.Append("quit").ToArray());
-            Assert.Equal(0, code);
+            string run = GameFixture.NewRunDir("BepInEx/config/JOSE_Arbol/cambios.json", "{\"schema\":1,\"technologies\":[" + technologies.Replace('\'', '"') + "]}");
+            string folder = Path.Combine(run, "BepInEx", "config", "JOSE_Arbol"), output = GameFixture.RunHostOk("--run \"" + run + "\"", commands.Append("quit").ToArray());
             Assert.True(File.Exists(Path.Combine(folder, "catalogo-base.json")));
             return (output, File.ReadAllText(Path.Combine(folder, "estado.txt")));
         }

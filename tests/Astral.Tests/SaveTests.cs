@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Xunit;
@@ -19,12 +18,7 @@ namespace Astral.Tests
 
         public SaveTests(GameFixture game) => this.game = game;
 
-        static FieldInfo Field(string type, string field) => AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "JalsaTec")
-            .GetType("JalsaTec." + type).GetField(field, BindingFlags.Static | BindingFlags.NonPublic);
-
-        static object Plugin(string type, string field) => Field(type, field).GetValue(null);
-
-        static int Refunds => ((System.Collections.ICollection)Plugin("IngredientMigration37G", "Pending")).Count;
+        static int Refunds => ((System.Collections.ICollection)GameFixture.Static("JalsaTec.IngredientMigration37G", "Pending")).Count;
 
         string SaveFile(string name) => Path.Combine(game.Host.RunDir, "saves", name);
 
@@ -46,13 +40,13 @@ namespace Astral.Tests
         public void ASaveKeepsTheDifficultyAndForceRareOfTheGameItWasWrittenIn()
         {
             game.Run("galaxy 4242", "difficulty Hard", "start");
-            Field("ResourceBalance45", "SavedForceRare").SetValue(null, true);
+            GameFixture.Field("JalsaTec.ResourceBalance45", "SavedForceRare").SetValue(null, true);
             game.Run("save hard", "galaxy 4242", "difficulty Normal", "start");
-            Assert.Equal(1, Plugin("Difficulty29B", "Current"));
+            Assert.Equal(1, GameFixture.Static("JalsaTec.Difficulty29B", "Current"));
             string shown = game.Run("load hard");
             Assert.Contains("loaded hard", shown);
-            Assert.Equal(2, Plugin("Difficulty29B", "Current"));
-            Assert.Equal(true, Plugin("ResourceBalance45", "SavedForceRare"));
+            Assert.Equal(2, GameFixture.Static("JalsaTec.Difficulty29B", "Current"));
+            Assert.Equal(true, GameFixture.Static("JalsaTec.ResourceBalance45", "SavedForceRare"));
         }
 
         [Fact]
@@ -61,12 +55,12 @@ namespace Astral.Tests
             game.Run("galaxy 4242", "start", "save old");
             Section("old", 2913, 0, 1, 1101, 5, 0);
             game.Run("load old");
-            Assert.Equal(0, Plugin("Difficulty29B", "Current"));
+            Assert.Equal(0, GameFixture.Static("JalsaTec.Difficulty29B", "Current"));
             Assert.Equal(1, Refunds);
-            Assert.Null(Plugin("ResourceBalance45", "SavedForceRare"));
+            Assert.Null(GameFixture.Static("JalsaTec.ResourceBalance45", "SavedForceRare"));
             Section("old", 2912, 2);
             game.Run("load old");
-            Assert.Equal(2, Plugin("Difficulty29B", "Current"));
+            Assert.Equal(2, GameFixture.Static("JalsaTec.Difficulty29B", "Current"));
             Assert.Equal(0, Refunds);
         }
 
@@ -87,10 +81,10 @@ namespace Astral.Tests
         {
             game.Run("galaxy 4242", "difficulty Hard", "start", "frames 1", "save other", "galaxy 4242", "difficulty Normal");
             File.Delete(SaveFile("other") + ".mods");
-            Field("ResourceBalance45", "SavedForceRare").SetValue(null, true);
+            GameFixture.Field("JalsaTec.ResourceBalance45", "SavedForceRare").SetValue(null, true);
             game.Run("load other");
-            Assert.Equal(1, Plugin("Difficulty29B", "Current"));
-            Assert.Null(Plugin("ResourceBalance45", "SavedForceRare"));
+            Assert.Equal(1, GameFixture.Static("JalsaTec.Difficulty29B", "Current"));
+            Assert.Null(GameFixture.Static("JalsaTec.ResourceBalance45", "SavedForceRare"));
         }
 
         [Fact]
@@ -140,7 +134,7 @@ namespace Astral.Tests
             Directory.CreateDirectory(Path.Combine(run, "saves"));
             File.Copy(SaveFile("plain"), Path.Combine(run, "saves", "plain"));
             int port = FreePort();
-            var host = Task.Run(() => GameFixture.RunHost("--run \"" + GameFixture.NewRunDir() + "\"", "galaxy 4242", "difficulty Hard", "start", "mp host " + port,
+            var host = Task.Run(() => GameFixture.RunHost(GameFixture.NewRun, "galaxy 4242", "difficulty Hard", "start", "mp host " + port,
                 "mp receive 1", "mp send JalsaTec.AstralDifficultyPacket29B Schema=2912 Mode=0 ForceRare=False Build=0.9.0", "mp receive 2", "mp serve"));
             var (_, client) = GameFixture.RunHost("--run \"" + run + "\"", "mp join " + port, "mp receive 3",
                 "mp send JalsaTec.AstralDifficultyPacket29B Schema=2911 Mode=-1 ForceRare=False Build=1.0.0", "load plain", "frames 1");
@@ -159,11 +153,10 @@ namespace Astral.Tests
         [Fact]
         public async Task AClientWithoutTheModIsRefused()
         {
-            string run = GameFixture.NewRunDir(), plugins = Directory.CreateDirectory(Path.Combine(run, "BepInEx", "plugins")).FullName;
-            foreach (string file in Directory.GetFiles(Path.Combine(GameHost.Host.ModsDir, "plugins")).Where(f => !f.EndsWith("JalsaTec.dll")))
-                File.Copy(file, Path.Combine(plugins, Path.GetFileName(file)));
+            string run = GameFixture.NewRunDir();
+            GameFixture.PluginsCopy(run, "JalsaTec.dll");
             int port = FreePort();
-            var host = Task.Run(() => GameFixture.RunHost("--run \"" + GameFixture.NewRunDir() + "\"", "mp host " + port, "mp serve"));
+            var host = Task.Run(() => GameFixture.RunHost(GameFixture.NewRun, "mp host " + port, "mp serve"));
             var (_, client) = GameFixture.RunHost("--bare --run \"" + run + "\"", "mp join " + port);
             Assert.Contains("mp: join refused: com.jose.modjose.genesistest 1.0.0 on the host, none on the client", client);
             Assert.Contains("mp: clients connected 1, left 1", (await host).output);

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -15,20 +14,16 @@ namespace Astral.Tests
 
         public SessionTests(GameFixture game) => this.game = game;
 
-        /// <summary>A static field of one of the started plugin's classes.</summary>
-        static object Plugin(string type, string field) => AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "JalsaTec")
-            .GetType("JalsaTec." + type).GetField(field, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null);
-
         [Fact]
         public void ANewGameWithASeedTakesTheDifficultyChosenForItAndBeginsTheWorld()
         {
             string shown = game.Run("galaxy 4242", "difficulty Hard");
-            Assert.Null(Plugin("ResourceBalance45", "SavedForceRare"));
+            Assert.Null(GameFixture.Static("JalsaTec.ResourceBalance45", "SavedForceRare"));
             shown += game.Run("start");
             Assert.Contains("Astral difficulty: Hard", shown);
             Assert.Contains("game: seed=4242 stars=64", shown);
             Assert.Contains("ASTRAL DIFFICULTY | mode=2 factor=1.5", shown);
-            Assert.Equal(false, Plugin("ResourceBalance45", "SavedForceRare"));
+            Assert.Equal(false, GameFixture.Static("JalsaTec.ResourceBalance45", "SavedForceRare"));
             game.Run("galaxy 4242", "difficulty Normal", "start");
         }
 
@@ -49,7 +44,7 @@ namespace Astral.Tests
             foreach (int vein in new[] { 21, 22 })
             {
                 Assert.Single(Regex.Matches(shown, "ASTRAL34C STARTER \\| planet=101 vein=" + vein + " "));
-                Assert.True(int.Parse(Regex.Match(shown, "planet 101 .*vein " + vein + ": (\\d+) nodes").Groups[1].Value) >= 50);
+                Assert.True(GameFixture.Number(shown, "planet 101 .*vein " + vein + ": (\\d+) nodes") >= 50);
             }
             Assert.DoesNotMatch("ASTRAL34C STARTER \\| planet=102", shown);
         }
@@ -110,7 +105,7 @@ namespace Astral.Tests
         [Fact]
         public void WithGalacticScaleAGalaxyWithoutTheRareStarsStartsOnlyWhenThePlayerStartsAnyway()
         {
-            var (_, output) = GameFixture.RunHost("--with GalacticScale --run \"" + GameFixture.NewRunDir() + "\"", "galaxy 2 3", "start", "box 2", "game");
+            var (_, output) = GameFixture.RunHost("--with GalacticScale " + GameFixture.NewRun, "galaxy 2 3", "start", "box 2", "game");
             Assert.Contains("start refused: Astral: Galactic Scale configuration", output);
             Assert.Contains("clicked Start anyway", output);
             Assert.Contains("game: seed=2 stars=3", output);

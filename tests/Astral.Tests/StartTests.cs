@@ -27,16 +27,14 @@ namespace Astral.Tests
         [Fact]
         public void WithoutThePatcherTheBridgeStaysInactiveAndThePluginDoesNotLoad()
         {
-            var (code, output) = GameFixture.RunHost("--no-patchers --run \"" + GameFixture.NewRunDir() + "\"", "quit");
-            Assert.Equal(0, code);
+            string output = GameFixture.RunHostOk("--no-patchers " + GameFixture.NewRun, "quit");
             Assert.Contains("plugin com.jose.modjose.genesistest did not load: InvalidOperationException: Astral 36A: falta el puente de Astral", output);
         }
 
         [Fact]
         public void QuitRemovesThePluginsPatches()
         {
-            var (code, output) = GameFixture.RunHost("--run \"" + GameFixture.NewRunDir() + "\"", "quit");
-            Assert.Equal(0, code);
+            string output = GameFixture.RunHostOk(GameFixture.NewRun, "quit");
             Assert.Contains("patches installed", output);
             Assert.Contains("destroyed com.jose.modjose.genesistest, methods still patched by it: 0", output);
         }

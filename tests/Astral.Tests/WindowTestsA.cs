@@ -19,8 +19,6 @@ namespace Astral.Tests
         /// <summary>A new game (fast start) with the commands; the fast-start option goes back off.</summary>
         string Run(params string[] commands) => game.Run(NewGame.Concat(commands).Append("faststart off").ToArray());
 
-        int AstralTab => int.Parse(Regex.Match(game.Log.ToString(), @"patches installed.*\| tab=(\d+)").Groups[1].Value);
-
         /// <summary>The tab buttons from left to right; they must stand 70 apart.</summary>
         static string[] Tabs(string tree)
         {
@@ -33,12 +31,12 @@ namespace Astral.Tests
         public void TheReplicatorHasEightRowsBadgesOrderedTabsVisibleUsesAndLogsTheAstralSlots()
         {
             string shown = Run("open replicator", "grid replicator", "tree replicator", "click replicator/recipe-bg 69 69");
-            string uses = game.Run("tree replicator/used-in", "open replicator currentType=" + AstralTab, "close replicator");
+            string uses = game.Run("tree replicator/used-in", "open replicator currentType=" + game.AstralTab, "close replicator");
             Assert.Contains("replicator: 8 rows of 17", shown);
             Assert.Contains("text=\"VIII\"", shown);
             Assert.DoesNotContain("text=\"IX\"", shown);
             Assert.Matches("JOSE variante on [^\n]* sprite=#63e3f8", shown);
-            Assert.Equal(new[] { "type1", "tab" + AstralTab, "type2" }, Tabs(shown).Take(3));
+            Assert.Equal(new[] { "type1", "tab" + game.AstralTab, "type2" }, Tabs(shown).Take(3));
             // Recipe 6 makes item 1106; of the recipes that use it, 714 is still locked.
             Assert.Equal(new[] { "30", "642", "9370" }, Regex.Matches(uses, @"recipe-(\d+)").Select(m => m.Groups[1].Value));
             Assert.Contains("JOSE UI | id=9258 | slot=0 | present=True", game.Log.ToString());
@@ -47,7 +45,7 @@ namespace Astral.Tests
         [Fact]
         public void MoveItemsSwapsTheSecondClickedSlotBlocksCraftingAndReplaysTheMoveAtTheNextStart()
         {
-            string run = GameFixture.NewRunDir(), open = "open replicator currentType=" + AstralTab;
+            string run = GameFixture.NewRunDir(), open = "open replicator currentType=" + game.AstralTab;
             // Recipe 9258 (two 8254) sits in the first slot of the Astral tab; it moves to the sixth.
             var (_, first) = GameFixture.RunHost("--run " + run, NewGame.Concat(new[] { "sandbox on", "give 8254 10", open, "grid replicator",
                 "click replicator/recipe-bg 23 23", "click replicator/JOSE mover", "tree replicator/JOSE mover", "click replicator/ok-button", "package",
@@ -61,7 +59,7 @@ namespace Astral.Tests
             Assert.StartsWith("1:9258 ", row1[0]);
             Assert.Contains(" 6:9258 ", row1[1]);
             Assert.StartsWith(occupant == "" ? "2:" : "1:" + occupant + " ", row1[1]);
-            Assert.Matches(@"OrdenEntrePestanas29 = [^\n]*\b9258=" + AstralTab + "106\\b", File.ReadAllText(Path.Combine(run, "BepInEx", "config", "com.jose.modjose.genesistest.cfg")));
+            Assert.Matches(@"OrdenEntrePestanas29 = [^\n]*\b9258=" + game.AstralTab + "106\\b", File.ReadAllText(Path.Combine(run, "BepInEx", "config", "com.jose.modjose.genesistest.cfg")));
             var (_, second) = GameFixture.RunHost("--run " + run, NewGame.Concat(new[] { open, "grid replicator" }).ToArray());
             Assert.Contains(" 6:9258 ", Regex.Match(second, @"row 1: [^\n]*").Value + " ");
         }
@@ -74,7 +72,7 @@ namespace Astral.Tests
             string picked = game.Run("click recipePicker/icons 391 69", "factory", "close assemblerWindow");
             Assert.Contains("row 2: 9:8\n", tier1);
             Assert.Contains("row 2: 9:8 13:123\n", tier5);
-            Assert.Equal(new[] { "type1", "tab" + AstralTab, "type2" }, Tabs(tier1).Take(3));
+            Assert.Equal(new[] { "type1", "tab" + game.AstralTab, "type2" }, Tabs(tier1).Take(3));
             Assert.Contains("assembler 2: item=2305 recipe=8 ", picked);
         }
 
@@ -101,7 +99,7 @@ namespace Astral.Tests
         {
             string panel = Run("screen 300", "open itemPicker currentType=2", "hover itemPicker/icons 391 115", "tree itemTip");
             string scrolled = game.Run("scroll itemTip/viewport -1", "tree itemTip/content", "screen 1080");
-            string rows = game.Run("hover itemPicker/icons 207 115", "tree itemTip/made-in", "open itemPicker currentType=" + AstralTab,
+            string rows = game.Run("hover itemPicker/icons 207 115", "tree itemTip/made-in", "open itemPicker currentType=" + game.AstralTab,
                 "hover itemPicker/icons 437 23", "tree itemTip", "close itemPicker");
             // Chemical plant 2309: 19 new recipes in 5 rows of 4, 4 rows visible in a 300-high screen.
             Assert.Contains("label on pos=7,-5 size=174,24 text=\"New recipes: 19\"", panel);

@@ -17,10 +17,6 @@ namespace Astral.Tests
 
         public WorldTests(GameFixture game) => this.game = game;
 
-        /// <summary>Calls a static method of one of the started plugin's classes.</summary>
-        static object Plugin(string type, string method, params object[] args) => AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "JalsaTec")
-            .GetType("JalsaTec." + type).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
-
         static string Row(string shown, string start) => shown.Split('\n').First(l => l.TrimStart().StartsWith(start));
 
         [Fact]
@@ -41,12 +37,12 @@ namespace Astral.Tests
             var galaxy = GameMain.galaxy;
             var planets = galaxy.stars.SelectMany(s => s.planets).Where(p => p.data != null).ToArray();
             int[] with(string vein) => Regex.Matches(first, @"planet (\d+) \(.*: .*\b" + vein + @"\b").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
-            Assert.Equal(planets.Where(p => (bool)Plugin("Germanium403", "FromTheme", p)).Select(p => p.id), with("25x6"));
-            Assert.Equal((int[])Plugin("Zirconite441", "Targets", galaxy), with("26x6"));
+            Assert.Equal(planets.Where(p => (bool)GameFixture.Call("JalsaTec.Germanium403", "FromTheme", p)).Select(p => p.id), with("25x6"));
+            Assert.Equal((int[])GameFixture.Call("JalsaTec.Zirconite441", "Targets", galaxy), with("26x6"));
             Assert.DoesNotContain(with("26x6"), id => galaxy.PlanetById(id).star.id == 1);
             Assert.Equal(planets.Where(p => p.type == EPlanetType.Vocano).Select(p => p.id), with("27x1").Where(id => galaxy.PlanetById(id).type == EPlanetType.Vocano));
             foreach (VeinData fluid in galaxy.PlanetById(203).data.veinPool.Where(v => (int)v.type >= 27))
-                Assert.Equal(Plugin("WorldChecks37D", "FluidAmount", galaxy.PlanetById(203).seed, (int)fluid.type, fluid.id), fluid.amount);
+                Assert.Equal(GameFixture.Call("JalsaTec.WorldChecks37D", "FluidAmount", galaxy.PlanetById(203).seed, (int)fluid.type, fluid.id), fluid.amount);
             Assert.True(float.Parse(Regex.Match(Row(first, "vein 25:"), "nearest other type ([0-9.]+)").Groups[1].Value) >= 2f);
             Assert.Contains("vein 26: 6 nodes, 1 groups, amount 240000 [40000]", Row(first, "vein 26:"));
             string second = game.Run("galaxy 4242", "start", "survey", "veins 401", "veins 203");
@@ -56,9 +52,7 @@ namespace Astral.Tests
         [Fact]
         public void ForceRarePutsEveryRareDepositOnTheForcedPlanet()
         {
-            string run = GameFixture.NewRunDir();
-            Directory.CreateDirectory(Path.Combine(run, "BepInEx", "config", "GalacticScale"));
-            File.WriteAllText(Path.Combine(run, "BepInEx", "config", "GalacticScale", "Preferences.cfg"), "ForceRare=true\n");
+            string run = GameFixture.NewRunDir("BepInEx/config/GalacticScale/Preferences.cfg", "ForceRare=true\n");
             var (_, output) = GameFixture.RunHost("--with GalacticScale --run \"" + run + "\"", "galaxy 4242", "start", "survey 1");
             Assert.Matches(@"planet 102 \(.*\): 21x\d+ 22x\d+ 23x\d+ 24x\d+ 25x\d+ 26x6 27x\d+ 28x\d+", output);
         }
