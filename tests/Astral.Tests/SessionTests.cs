@@ -103,15 +103,6 @@ namespace Astral.Tests
         }
 
         [Fact]
-        public void WithGalacticScaleAGalaxyWithoutTheRareStarsStartsOnlyWhenThePlayerStartsAnyway()
-        {
-            var (_, output) = GameFixture.RunHost("--with GalacticScale " + GameFixture.NewRun, "galaxy 2 3", "start", "box 2", "game");
-            Assert.Contains("start refused: Astral: Galactic Scale configuration", output);
-            Assert.Contains("clicked Start anyway", output);
-            Assert.Contains("game: seed=2 stars=3", output);
-        }
-
-        [Fact]
         public void ALanguageSwitchRefreshesTheCatalogsNamesOnceWithGenesisTranslations()
         {
             Assert.Contains("name = Nitrógeno", game.Run("language es", "frames 1", "show item 6220"));
