@@ -16,10 +16,7 @@ namespace GalacticScale
             __instance.typeText.text = planet.type.ToString();
             long[] amounts = new long[25];
             int[] groups = new int[amounts.Length];
-            VeinData[] pool = planet.data.veinPool;
-            for (int i = 1; i < planet.data.veinCursor; i++)
-                if (pool[i].id == i)
-                    amounts[(int)pool[i].type] += pool[i].amount;
+            AddVeins(planet, amounts);
             foreach (VeinGroup group in planet.veinGroups)
                 if (group.count > 0 && (int)group.type < groups.Length)
                     groups[(int)group.type]++;
@@ -33,6 +30,15 @@ namespace GalacticScale
             }
             __instance.resourceText.text = text.ToString();
             return false;
+        }
+
+        // Adds the planet's live veins' amounts by type.
+        internal static void AddVeins(PlanetData planet, long[] amounts)
+        {
+            VeinData[] pool = planet.data.veinPool;
+            for (int i = 1; i < planet.data.veinCursor; i++)
+                if (pool[i].id == i)
+                    amounts[(int)pool[i].type] += pool[i].amount;
         }
 
         /// <summary>The vein's name in GalacticScale's table, else "Vein" and its type.</summary>
@@ -51,14 +57,8 @@ namespace GalacticScale
             __instance.typeText.text = star.type + (gsStar?.BinaryCompanion == null ? "" : " + " + gsStar.BinaryCompanion + " (" + GS2.GetGSStar(gsStar.BinaryCompanion).Type + ")");
             long[] amounts = new long[25];
             foreach (PlanetData planet in star.planets)
-            {
-                if (planet.data == null)
-                    continue;
-                VeinData[] pool = planet.data.veinPool;
-                for (int i = 1; i < planet.data.veinCursor; i++)
-                    if (pool[i].id == i)
-                        amounts[(int)pool[i].type] += pool[i].amount;
-            }
+                if (planet.data != null)
+                    PatchOnUIPlanetDetail.AddVeins(planet, amounts);
             var text = new StringBuilder();
             for (int type = 1; type < 25; type++)
             {

@@ -83,10 +83,7 @@ public class UIPlanetDetail : ManualBehaviour
         nameText.text = _planet.name;
         typeText.text = _planet.type.ToString();
         long[] amounts = new long[25];
-        VeinData[] pool = _planet.data.veinPool;
-        for (int i = 1; i < _planet.data.veinCursor; i++)
-            if (pool[i].id == i)
-                amounts[(int)pool[i].type] += pool[i].amount;
+        AddVeins(_planet, amounts);
         StringBuilder text = new StringBuilder();
         for (int type = 1; type < 25; type++)
         {
@@ -96,6 +93,15 @@ public class UIPlanetDetail : ManualBehaviour
             text.Append(Localization.Translate(LDB.veins.Select(type).Name)).Append("  ").Append(value).Append('\n');
         }
         resourceText.text = text.ToString();
+    }
+
+    // Adds the planet's live veins' amounts by type.
+    internal static void AddVeins(PlanetData planet, long[] amounts)
+    {
+        VeinData[] pool = planet.data.veinPool;
+        for (int i = 1; i < planet.data.veinCursor; i++)
+            if (pool[i].id == i)
+                amounts[(int)pool[i].type] += pool[i].amount;
     }
 
     // While open, the panel follows the planet's veins as they are mined.
@@ -131,14 +137,8 @@ public class UIStarDetail : ManualBehaviour
         long[] amounts = new long[25];
         // Only planets whose data is loaded have a vein pool.
         foreach (PlanetData planet in _star.planets)
-        {
-            if (planet.data == null)
-                continue;
-            VeinData[] pool = planet.data.veinPool;
-            for (int i = 1; i < planet.data.veinCursor; i++)
-                if (pool[i].id == i)
-                    amounts[(int)pool[i].type] += pool[i].amount;
-        }
+            if (planet.data != null)
+                UIPlanetDetail.AddVeins(planet, amounts);
         StringBuilder text = new StringBuilder();
         for (int type = 1; type < 25; type++)
         {
