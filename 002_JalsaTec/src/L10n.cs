@@ -44,15 +44,17 @@ namespace MellatiaLocalization
         /// </summary>
         internal static string English(string key)
         {
+            TryInstallGenesisJson();
             return key != null && english.TryGetValue(key, out string text) ? text : key;
         }
 
         /// <summary>
-        /// The Chinese text for English text, or the English text when there is none. It needs no
-        /// install, so it works from the first line of Awake.
+        /// The Chinese text for English text, or the English text when there is none. It reads the
+        /// translation files first, so it works from the first line of Awake.
         /// </summary>
         internal static string Chinese(string en)
         {
+            TryInstallGenesisJson();
             return en != null && chinese.TryGetValue(en, out string text) ? text : en;
         }
 

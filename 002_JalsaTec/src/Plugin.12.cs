@@ -223,7 +223,7 @@ namespace JalsaTec
             foreach (int id in new[] { PrecisionTech, UniversalEfficiencyTech })
                 if (LDB.techs.Exist(id)) throw new InvalidOperationException("Tecnología JOSE ocupada: " + id);
             if (LDB.recipes.Exist(9330)) throw new InvalidOperationException("Receta 9330 ocupada");
-            AddRecipe(9330, "Componente de esfera - Avanzada", 1818, 9, false, new[] { 1125, 6503, 1501, 8266 }, new[] { 2, 1, 2, 1 },
+            AddRecipe(9330, "Componente de esfera - Avanzada", 1813, 9, false, new[] { 1125, 6503, 1501, 8266 }, new[] { 2, 1, 2, 1 },
                 1502, 4, 360);
             // 9330 is then kept in the unlock list of 1996 only.
             RecipeOwners[9330] = 1996;

@@ -143,7 +143,7 @@ namespace JalsaTec
         internal const int PetroCrystal29 = 8301;
         internal const int NebCon29 = 8350; internal const int Insulator29 = 8351; internal const int Additive29 = 8352; internal const int Glass29 = 8353; internal const int HorizonMetal29 = 8354; internal const int NeutronMetal29 = 8355;
         private static readonly Dictionary<int,int> TimeBases29 = new Dictionary<int,int>();
-        internal static readonly int[] SlowRecipes29 = { 13, 9369 };
+        internal static readonly int[] SlowRecipes29 = { 27, 9369 };
         internal const int ThoriumCeramic29A = 8356; internal const int ActinicGlass29A = 8357; internal const int IrradiationCell29A = 8358; internal const int RadiometricCircuit29A = 8359;
         private const int JoseRoot13 = 1964;
         private static readonly string[] TreeFields13 = { "PreTechs", "PreTechsImplicit", "PreItem", "Items", "ItemPoints", "HashNeeded", "LevelCoef1", "LevelCoef2", "UnlockRecipes", "UnlockFunctions", "UnlockValues", "AddItems", "AddItemCounts", "IconPath", "Desc", "Conclusion", "Position" };

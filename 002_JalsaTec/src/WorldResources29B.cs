@@ -128,9 +128,9 @@ internal static class WorldResources29B
     // Cells are as wide as the clash distance of 2, so the 27 surrounding cells hold every
     // possible clash. Only veins of another type count.
     for(int x=-1;x<=1&&ok;x++)for(int y=-1;y<=1&&ok;y++)for(int z=-1;z<=1&&ok;z++) if(grid.TryGetValue(Cell(q+new Vector3(x*2,y*2,z*2)),out var bucket))foreach(int j in bucket) if(j!=i&&pool[j].type!=pool[i].type&&(pool[j].pos-q).sqrMagnitude<4f){ok=false;break;}
-    // A vein moves only to a free spot at or above the radius. The grid is updated so later veins
-    // test against its new place. If all eight spots clash, it stays put.
-    if(ok){if(k>0 && q.magnitude>=p.radius){grid[Cell(start)].Remove(i);pool[i].pos=q;if(!grid.TryGetValue(Cell(q),out var b))grid[Cell(q)]=b=new List<int>(); b.Add(i);}break;}
+    // A vein moves only to a free spot at or above the radius; a free spot below it is skipped. The
+    // grid is updated so later veins test against its new place. If no spot fits, it stays put.
+    if(ok&&(k==0||q.magnitude>=p.radius)){if(k>0){grid[Cell(start)].Remove(i);pool[i].pos=q;if(!grid.TryGetValue(Cell(q),out var b))grid[Cell(q)]=b=new List<int>(); b.Add(i);}break;}
    }
   }
  }
@@ -170,5 +170,5 @@ internal static class WorldResources29B
  /// <summary>
  /// The label is created once and found by name afterwards. With no planet the text is empty.
  /// </summary>
- private static void PlanetCaption(UIPlanetDetail __instance){PlanetData p=(PlanetData)SelectedPlanet.GetValue(__instance);Transform t=__instance.transform.Find("astral-geology");Text label;if(t==null){GameObject o=new GameObject("astral-geology",typeof(RectTransform),typeof(Text));o.transform.SetParent(__instance.transform,false);Text txt=o.GetComponent<Text>();txt.font=__instance.typeText.font;txt.fontSize=14;txt.color=new Color(.55f,.9f,1f);txt.raycastTarget=false;RectTransform r=txt.rectTransform;r.anchorMin=r.anchorMax=new Vector2(0,0);r.pivot=new Vector2(0,0);r.anchoredPosition=new Vector2(20,12);r.sizeDelta=new Vector2(450,40);label=txt;}else label=t.GetComponent<Text>();label.text=L10n.Text((p==null?"":(Loaded(p).Any(v=>(int)v.type==25)?"Germanite · ":"")+(Loaded(p).Any(v=>(int)v.type==26)?"Zirconite · ":"")+(Loaded(p).Any(v=>(int)v.type==27)?"Magma · ":"")+(Loaded(p).Any(v=>(int)v.type==28)?"Mercury":"")));}
+ private static void PlanetCaption(UIPlanetDetail __instance){PlanetData p=(PlanetData)SelectedPlanet.GetValue(__instance);Transform t=__instance.transform.Find("astral-geology");Text label;if(t==null){GameObject o=new GameObject("astral-geology",typeof(RectTransform),typeof(Text));o.transform.SetParent(__instance.transform,false);Text txt=o.GetComponent<Text>();txt.font=__instance.typeText.font;txt.fontSize=14;txt.color=new Color(.55f,.9f,1f);txt.raycastTarget=false;RectTransform r=txt.rectTransform;r.anchorMin=r.anchorMax=new Vector2(0,0);r.pivot=new Vector2(0,0);r.anchoredPosition=new Vector2(20,12);r.sizeDelta=new Vector2(450,40);label=txt;}else label=t.GetComponent<Text>();label.text=L10n.Text(p==null?"":string.Join(" · ",new[]{"Germanite","Zirconite","Magma","Mercury"}.Where((name,i)=>Loaded(p).Any(v=>(int)v.type==25+i))));}
 }

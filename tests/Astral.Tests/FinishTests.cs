@@ -54,7 +54,8 @@ namespace Astral.Tests
         [Fact]
         public void RecipeTimesFollowTheMatrixStageAndAreNeverShortened()
         {
-            foreach (DictionaryEntry e in (IDictionary)GameFixture.Static("JalsaTec.TrialTiming35", "Changes"))
+            var changes = (IDictionary)GameFixture.Static("JalsaTec.TrialTiming35", "Changes");
+            foreach (DictionaryEntry e in changes)
             {
                 Type change = e.Value.GetType();
                 int old = (int)change.GetField("OldTicks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e.Value);
@@ -63,6 +64,8 @@ namespace Astral.Tests
                     Assert.True((int)change.GetField("NewTicks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e.Value) >= old, "recipe " + e.Key);
             }
             Assert.Contains("  TimeSpend = 180\n", game.Run("show recipe 9261"));
+            // The titanium route (27, 720 ticks) is slowed 1.5 times before the stages.
+            Assert.Equal(1080, (int)changes[27].GetType().GetField("OldTicks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(changes[27]));
         }
 
         [Fact]
@@ -90,7 +93,10 @@ namespace Astral.Tests
             Assert.Contains("  GridIndex = 6203\n", output);
             Assert.Contains("| shared cells: none |", output);
             Assert.Contains("| row 9: none", output);
-            Assert.Contains("| shared cells: none |", game.Run("inspect grid"));
+            string grid = game.Run("inspect grid");
+            Assert.Contains("| shared cells: none |", grid);
+            Assert.DoesNotContain("recipe 9330@", grid);
+            Assert.Equal(1713, LDB.recipes.Select(9330).GridIndex);
         }
 
         /// <summary>Entering a game runs the text steps again (Sync).</summary>

@@ -113,6 +113,15 @@ namespace Astral.Tests
         }
 
         [Fact]
+        public void ATranslationFileBesideGenesisBookGivesTheModsTextsInChineseAndSpanish()
+        {
+            string run = GameFixture.NewRunDir("BepInEx/plugins/astral-zh.json", "[{\"key\":\"Nebulite Assembler\",\"zh\":\"星云装配机\",\"es\":\"Ensambladora de nebulita\"}]");
+            string shown = GameFixture.RunHostOk("--run \"" + run + "\"", "language zh", "frames 1", "show item 8270", "language es", "frames 1", "show item 8270");
+            Assert.Contains("name = 星云装配机", shown);
+            Assert.Contains("name = Ensambladora de nebulita", shown);
+        }
+
+        [Fact]
         public void AfterAFailedLoadTheFirstFrameOfAGameShowsTheReasonOnce()
         {
             string empty = Directory.CreateDirectory(GameFixture.NewRunDir()).FullName;

@@ -43,7 +43,8 @@ namespace Astral.Tests
             Assert.Equal(planets.Where(p => p.type == EPlanetType.Vocano).Select(p => p.id), with("27x1").Where(id => galaxy.PlanetById(id).type == EPlanetType.Vocano));
             foreach (VeinData fluid in galaxy.PlanetById(203).data.veinPool.Where(v => (int)v.type >= 27))
                 Assert.Equal(GameFixture.Call("JalsaTec.WorldChecks37D", "FluidAmount", galaxy.PlanetById(203).seed, (int)fluid.type, fluid.id), fluid.amount);
-            Assert.True(float.Parse(Regex.Match(Row(first, "vein 25:"), "nearest other type ([0-9.]+)").Groups[1].Value) >= 2f);
+            foreach (string shownPlanet in new[] { first, game.Run("veins 502") })
+                Assert.True(float.Parse(Regex.Match(Row(shownPlanet, "vein 25:"), "nearest other type ([0-9.]+)").Groups[1].Value) >= 2f);
             Assert.Contains("vein 26: 6 nodes, 1 groups, amount 240000 [40000]", Row(first, "vein 26:"));
             string second = game.Run("galaxy 4242", "start", "survey", "veins 401", "veins 203");
             Assert.Equal(first.Substring(first.IndexOf("game: seed")), second.Substring(second.IndexOf("game: seed")));
@@ -88,6 +89,7 @@ namespace Astral.Tests
         {
             string shown = game.Run("galaxy 4242", "start", "detail planet 102", "detail star 1");
             Assert.Contains("astral-geology: Germanite · Magma · Mercury", shown);
+            Assert.Contains("astral-geology: Germanite · Magma\n", game.Run("detail planet 304"));
             Assert.Matches(@"resource-text: Germanite  \d+\n", shown);
             Assert.Matches(@"resource-text: Magma  6\.0000/s", shown);
             Assert.Matches(@"resource-text: Mercury  6\.0000/s", shown);
