@@ -1,6 +1,7 @@
-// Stand-in for the game's buildings on a planet, vein miners at work and Dyson spheres (part of
-// GameData, PlanetFactory, FactorySystem and MinerComponent) in Assembly-CSharp. Not the real game
-// code: the plain work the plugin's patches expect of the game, with plain bodies.
+// Stand-in for the game's buildings on a planet, the click build tool's check of a vein collector,
+// vein miners at work and Dyson spheres (part of GameData, PlanetFactory, BuildTool_Click,
+// FactorySystem and MinerComponent) in Assembly-CSharp. Not the real game code: the plain work the
+// plugin's patches expect of the game, with plain bodies.
 using System;
 using UnityEngine;
 
@@ -43,6 +44,43 @@ public partial class PlanetFactory
                 veinPool[vein].minerCount++;
         }
         return id;
+    }
+}
+
+public enum EBuildCondition
+{
+    Ok = 0,
+    NeedResource = 1
+}
+
+// A building about to be placed: its prefab and, for a miner, the veins it would take.
+public class BuildPreview
+{
+    public PrefabDesc desc;
+    public int[] parameters = new int[0];
+    public EBuildCondition condition;
+}
+
+public class BuildTool_Click
+{
+    public PlanetFactory factory;
+    public BuildPreview[] buildPreviews = new BuildPreview[0];
+
+    // The build check of each preview: an oil extractor stands only over oil, a vein miner only over
+    // ores; a preview that fails gets NeedResource and the check fails.
+    public bool CheckBuildConditions()
+    {
+        bool ok = true;
+        foreach (BuildPreview preview in buildPreviews)
+        {
+            bool oilExtractor = preview.desc.minerType == EMinerType.Oil;
+            preview.condition = preview.parameters.Length == 0 ? EBuildCondition.NeedResource : EBuildCondition.Ok;
+            foreach (int vein in preview.parameters)
+                if ((factory.veinPool[vein].type == EVeinType.Oil) != oilExtractor)
+                    preview.condition = EBuildCondition.NeedResource;
+            ok &= preview.condition == EBuildCondition.Ok;
+        }
+        return ok;
     }
 }
 

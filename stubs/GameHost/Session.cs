@@ -88,14 +88,15 @@ namespace GameHost
             GameDesc desc = galaxySelect.gameDesc;
             int boxes = UIMessageBox.opened.Count;
             DSPGame.StartGame(desc);
+            // The clock also ticks a game that a refusal box starts later (Start anyway).
+            if (clock == null)
+                clock = new GameObject("Game Clock").AddComponent<GameClock>();
             if (!GameMain.isRunning || GameMain.data.gameDesc != desc)
             {
                 Out.WriteLine("start refused" + (UIMessageBox.opened.Count > boxes ? ": " + UIMessageBox.opened.Last().title : ""));
                 return;
             }
             galaxySelect._Close();
-            if (clock == null)
-                clock = new GameObject("Game Clock").AddComponent<GameClock>();
             Cmd_game(words);
         }
 
@@ -115,13 +116,15 @@ namespace GameHost
         }
 
         /// <summary>planet ID: loads the planet as the game does when the player reaches it (its
-        /// terrain and veins, then its factory) and shows its veins by type: nodes and amount.</summary>
+        /// terrain and veins, then its factory), makes it the local planet and shows its veins by
+        /// type: nodes and amount.</summary>
         void Cmd_planet(string[] words)
         {
             PlanetData planet = GameMain.galaxy.PlanetById(int.Parse(words[1]));
             while (!PlanetModelingManager.LoadingPlanetFactoryMain(planet))
             {
             }
+            GameMain.data.localPlanet = planet;
             var veins = planet.factory.veinPool.Take(planet.factory.veinCursor).Where((v, i) => i > 0 && v.id == i);
             Out.WriteLine("planet " + planet.id + " (" + planet.type + "): " + string.Join(", ", veins.GroupBy(v => (int)v.type).OrderBy(g => g.Key)
                 .Select(g => "vein " + g.Key + ": " + g.Count() + " nodes, amount " + g.Sum(v => (long)v.amount))));

@@ -17,13 +17,13 @@ namespace GameHost
     {
         Transform hovered;
 
-        /// <summary>The in-game UI: made on first use (the scene's UI root, then the game's
-        /// begin).</summary>
+        /// <summary>The in-game UI: made on first use (the scene's UI root), its windows inited at
+        /// the first use once a game has begun.</summary>
         UIGame Ui()
         {
             if (UIRoot.instance == null)
                 UIRoot.Create();
-            if (!UIRoot.instance.uiGame.inited)
+            if (!UIRoot.instance.uiGame.inited && GameMain.isRunning)
                 UIRoot.instance.OnGameBegin();
             return UIRoot.instance.uiGame;
         }

@@ -140,21 +140,33 @@ namespace GameHost
 
         static Text Child(Component window, string name) => window.transform.Find(name).GetComponent<Text>();
 
-        /// <summary>miner ITEM: the player builds a miner of the item on the local planet, on the
-        /// first vein it can mine that no miner covers yet (vein miners: solid ores; oil miners: oil);
-        /// it covers the veins of that group within 3 units.</summary>
+        /// <summary>miner ITEM [TYPE]: the player places a miner of the item on the local planet, on the
+        /// first vein (of that type) that no miner covers yet and that the game's build check accepts
+        /// (an oil miner takes that vein, a vein miner the veins of its group within 3 units); with a
+        /// type, the check's refusal is printed.</summary>
         void Cmd_miner(string[] words)
         {
             int itemId = int.Parse(words[1]);
             PlanetFactory factory = GameMain.data.localPlanet.factory;
             PrefabDesc desc = LDB.items.Select(itemId).prefabDesc;
-            VeinData vein = factory.veinPool.Take(factory.veinCursor).Where((v, i) => i > 0 && v.id == i && v.minerCount == 0 && v.amount > 0
-                && (desc.minerType == EMinerType.Oil) == (v.type == EVeinType.Oil)).First();
-            int[] covered = desc.minerType == EMinerType.Oil ? new[] { vein.id } : factory.veinPool.Take(factory.veinCursor)
-                .Where((v, i) => i > 0 && v.id == i && v.groupIndex == vein.groupIndex && (v.pos - vein.pos).magnitude < 3f).Select(v => v.id).ToArray();
-            int entity = factory.BuildEntity(itemId, vein.pos, covered);
-            Out.WriteLine("placed " + itemId + " on planet " + factory.planet.id + ": entity " + entity + ", miner " + factory.entityPool[entity].minerId
-                + " on veins " + string.Join(",", covered) + " (type " + (int)vein.type + ")");
+            var tool = new BuildTool_Click { factory = factory };
+            foreach (VeinData vein in factory.veinPool.Take(factory.veinCursor).Where((v, i) => i > 0 && v.id == i && v.minerCount == 0 && v.amount > 0
+                && (words.Length < 3 || (int)v.type == int.Parse(words[2]))))
+            {
+                int[] covered = desc.minerType == EMinerType.Oil ? new[] { vein.id } : factory.veinPool.Take(factory.veinCursor)
+                    .Where((v, i) => i > 0 && v.id == i && v.groupIndex == vein.groupIndex && (v.pos - vein.pos).magnitude < 3f).Select(v => v.id).ToArray();
+                tool.buildPreviews = new[] { new BuildPreview { desc = desc, parameters = covered } };
+                if (tool.CheckBuildConditions())
+                {
+                    int entity = factory.BuildEntity(itemId, vein.pos, covered);
+                    Out.WriteLine("placed " + itemId + " on planet " + factory.planet.id + ": entity " + entity + ", miner " + factory.entityPool[entity].minerId
+                        + " on veins " + string.Join(",", covered) + " (type " + (int)vein.type + ")");
+                    return;
+                }
+                if (words.Length > 2)
+                    break;
+            }
+            Out.WriteLine("miner refused: " + (tool.buildPreviews.Length > 0 ? tool.buildPreviews[0].condition.ToString() : "no free vein"));
         }
 
         /// <summary>miners: the local planet's miners: period, veins, what they mined.</summary>

@@ -30,7 +30,7 @@ namespace Astral.Tests
 
         static readonly Lazy<string> Gs2 = WithMod("", "galaxy 1234", "start", "key F9", "veins 601");
         static readonly Lazy<string> Vanilla = WithMod("Generator=Vanilla", "galaxy 1234", "start");
-        static readonly Lazy<string> Labels = WithMod("veinTip22=false veinTip23=false", "galaxy 3 6", "start", "box", "box 2", "game");
+        static readonly Lazy<string> Labels = WithMod("veinTip22=false veinTip23=false", "galaxy 3 6", "start", "box", "box 2", "frames 3", "game");
         static readonly Lazy<string> ForceRare = WithMod("ForceRare=true", "galaxy 1234", "start", "key F9", "planet 102", "detail planet 102", "detail star 1");
 
         [Fact]
@@ -104,7 +104,7 @@ namespace Astral.Tests
             Assert.Contains("start refused: Astral: Galactic Scale configuration", output);
             Assert.Contains("message box: Astral: Galactic Scale configuration [Back|Start anyway]", output);
             Assert.Contains("clicked Start anyway", output);
-            Assert.Contains("game: seed=3 stars=6", output);
+            Assert.Matches("game: seed=3 stars=6 .* tick=3 ", output);
         }
 
         [Fact]

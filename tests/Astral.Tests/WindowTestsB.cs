@@ -99,6 +99,7 @@ namespace Astral.Tests
             Assert.Contains("ModoSiguientePartida = 2", File.ReadAllText(Path.Combine(run, "BepInEx", "config", "com.jose.modjose.genesistest.cfg")));
             Assert.Contains("/tooltip\ntooltip on pos=100,70", shown);
             Assert.Contains("text=\"Dificultad Astral: Difícil\"", shown);
+            Assert.DoesNotContain("Exception", shown);
         }
     }
 }

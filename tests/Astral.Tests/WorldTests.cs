@@ -97,11 +97,14 @@ namespace Astral.Tests
         }
 
         [Fact]
-        public void PlacedVeinMinersRunAtTheShorterPeriod()
+        public void PlacedVeinMinersRunAtTheShorterPeriodAndTheBuildCheckTakesMagmaAsOil()
         {
             string shown = game.Run("galaxy 4242", "start", "miner 2301", "miner 2307", "frames 120", "miners");
             Assert.Contains("miner 1 (item 2301): period 400000, veins 5, mined 3 of item 1001", shown);
             Assert.Contains("miner 2 (item 2307): period 600000, veins 1, mined 2 of item 1007", shown);
+            shown = game.Run("planet 102", "miner 2301 27", "miner 2307 27");
+            Assert.Contains("miner refused: NeedResource", shown);
+            Assert.Matches(@"placed 2307 on planet 102: .* \(type 27\)", shown);
         }
 
         [Fact]
