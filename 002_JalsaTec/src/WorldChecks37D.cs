@@ -73,7 +73,6 @@ namespace JalsaTec {
         }
         /// <summary>
         /// The seed the player confirmed with "Start anyway". int.MinValue means none.
-        /// This sentinel means no seed has been accepted.
         /// </summary>
         private static int acceptedSeed = int.MinValue;
     }

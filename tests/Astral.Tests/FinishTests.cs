@@ -153,12 +153,8 @@ namespace Astral.Tests
         [Fact]
         public void PowerBalanceClearsGenesisCostsAndWritesItsReport()
         {
-            var costs = (IDictionary)GameFixture.Static("ProjectGenesis.Patches.PlanetFocusPatches", "ModelPowerCosts");
-            Assert.Empty(costs);
-            GameFixture.Call("ProjectGenesis.Patches.PlanetFocusPatches", "WorkOutCosts");
-            Assert.NotEmpty(costs);
-            GameFixture.Call("JalsaTec.PowerBalance21", "Apply");
-            Assert.Empty(costs);
+            // GenesisBook works out its costs when the data load ends, before Finish clears them.
+            Assert.Empty((IDictionary)GameFixture.Static("ProjectGenesis.Patches.PlanetFocusPatches", "ModelPowerCosts"));
             Assert.Equal(116667L, LDB.items.Select(8270).prefabDesc.workEnergyPerTick);
             game.Run("galaxy 4242", "start", "frames 1");
             Assert.Contains("8270 Nebulite Assembler | Genesis=variante Jose | JOSE21=7.00002 MW", game.Run("inspect config JOSE_Energia_21.txt"));

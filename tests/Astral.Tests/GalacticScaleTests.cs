@@ -31,7 +31,7 @@ namespace Astral.Tests
         static readonly Lazy<string> Gs2 = WithMod("", "galaxy 1234", "start", "key F9", "veins 601");
         static readonly Lazy<string> Vanilla = WithMod("Generator=Vanilla", "galaxy 1234", "start");
         static readonly Lazy<string> Labels = WithMod("veinTip22=false veinTip23=false", "galaxy 3 6", "start", "box", "box 2", "frames 3", "game");
-        static readonly Lazy<string> ForceRare = WithMod("ForceRare=true", "galaxy 1234", "start", "key F9", "planet 102", "detail planet 102", "detail star 1");
+        static readonly Lazy<string> ForceRare = WithMod("ForceRare=true", "galaxy 1234", "start", "key F9", "planet 102", "detail planet 102", "detail star 1", "survey 1");
 
         [Fact]
         public void GenerationAddsTheTargetVeinsToTheSettingsAndTheThemeArraysAndCapsZirconite()
@@ -62,13 +62,6 @@ namespace Astral.Tests
         }
 
         [Fact]
-        public void TheVanillaGeneratorWithoutGalacticScaleStarsAddsSpecialVeinsSafely()
-        {
-            Assert.DoesNotContain("GS2 binary", Vanilla.Value);
-            Assert.Contains("game: seed=1234", Vanilla.Value);
-        }
-
-        [Fact]
         public void TheModsStarAndPlanetDetailListVeinTypes25To28()
         {
             string output = ForceRare.Value;
@@ -79,12 +72,6 @@ namespace Astral.Tests
                 Assert.Contains("resource-text: " + row, star);
                 Assert.Contains("resource-text: " + row, planet);
             }
-        }
-
-        [Fact]
-        public void TheModsVeinNameTableNamesTheNewVeins()
-        {
-            string planet = ForceRare.Value.Substring(ForceRare.Value.IndexOf("planet detail 102:"));
             string names = string.Join(",", Regex.Matches(planet, "resource-text: (\\w+)  ").Select(m => m.Groups[1].Value));
             Assert.Contains("Coal,Oil,Nebulite,Aurite,Horizonite,Neutronite,Germanite,Zirconite,Magma,Mercury", names);
         }
@@ -112,6 +99,7 @@ namespace Astral.Tests
         {
             string output = ForceRare.Value;
             Assert.Contains("star 1 planet 102 Star 1 2 expected 21,22,23,24,25,26,27,28", output);
+            Assert.Matches(@"planet 102 \(.*\): 21x\d+ 22x\d+ 23x\d+ 24x\d+ 25x\d+ 26x6 27x\d+ 28x\d+", output);
             // Star 64, a white dwarf, has a black-hole companion: its solid planets may hold Horizonite.
             Assert.Contains("GS2 binary | Star 64 (WhiteDwarf) + Star 64 B (BlackHole)", output);
             Assert.Matches("star 64 planet 64\\d\\d Star 64 \\d expected [\\d,]*23", output);

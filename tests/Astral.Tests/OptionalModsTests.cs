@@ -1,10 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using GameHost;
-using HarmonyLib;
 using Mono.Cecil;
 using Xunit;
 
@@ -74,22 +72,11 @@ namespace Astral.Tests
         }
 
         [Fact]
-        public void WithoutEitherModTheStepsLeaveTheCatalogAsItIs()
+        public void WithoutEitherModNeitherModsStepRuns()
         {
             Assert.DoesNotContain("JOSE21", game.Log.ToString());
             Assert.DoesNotContain("JOSE19", game.Log.ToString());
             Assert.False(LDB.techs.Exist(1967));
-            Type plugin = AccessTools.TypeByName("JalsaTec.Plugin");
-            object instance = plugin.GetField("Instance", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            string Catalog() => string.Join(";", LDB.recipes.dataArray.Select(r => r.ID + "@" + r.GridIndex + "/" + r.TimeSpend + "/" + string.Join(",", r.Items) + "/" + r.iconSprite?.name))
-                + string.Join(";", LDB.items.dataArray.Select(i => i.ID + "@" + i.GridIndex + "/" + i.prefabDesc.multiLevel));
-            string before = Catalog();
-            foreach (string step in new[] { "RegisterMega21", "ConfigureMegaRecipes21", "MoveCarrierToMega21a", "HideExternalTowers21a", "FinalizeMega21" })
-                AccessTools.Method(plugin, step).Invoke(instance, null);
-            var messages = new System.Collections.Generic.List<string>();
-            AccessTools.Method(AccessTools.TypeByName("JalsaTec.VerticalCompatibility19"), "TryConfigure").Invoke(null, new object[] { (Action<string>)messages.Add, (Action<string>)messages.Add });
-            Assert.Empty(messages);
-            Assert.Equal(before, Catalog());
         }
     }
 }

@@ -51,14 +51,6 @@ namespace Astral.Tests
         }
 
         [Fact]
-        public void ForceRarePutsEveryRareDepositOnTheForcedPlanet()
-        {
-            string run = GameFixture.NewRunDir("BepInEx/config/GalacticScale/Preferences.cfg", "ForceRare=true\n");
-            var (_, output) = GameFixture.RunHost("--with GalacticScale --run \"" + run + "\"", "galaxy 4242", "start", "survey 1");
-            Assert.Matches(@"planet 102 \(.*\): 21x\d+ 22x\d+ 23x\d+ 24x\d+ 25x\d+ 26x6 27x\d+ 28x\d+", output);
-        }
-
-        [Fact]
         public void PhysicalVeinsGetTheirItemAndModelsOnTheSurfaceAndAnEmptyFactoryGetsItsMissingDeposits()
         {
             string shown = game.Run("galaxy 4242", "start", "planet 102", "veins 102", "planet 102", "veins 102");
