@@ -149,9 +149,10 @@ namespace GameHost
             int itemId = int.Parse(words[1]);
             PlanetFactory factory = GameMain.data.localPlanet.factory;
             PrefabDesc desc = LDB.items.Select(itemId).prefabDesc;
+            int type = words.Length > 2 ? int.Parse(words[2]) : -1;
             var tool = new BuildTool_Click { factory = factory };
             foreach (VeinData vein in factory.veinPool.Take(factory.veinCursor).Where((v, i) => i > 0 && v.id == i && v.minerCount == 0 && v.amount > 0
-                && (words.Length < 3 || (int)v.type == int.Parse(words[2]))))
+                && (type < 0 || (int)v.type == type)))
             {
                 int[] covered = desc.minerType == EMinerType.Oil ? new[] { vein.id } : factory.veinPool.Take(factory.veinCursor)
                     .Where((v, i) => i > 0 && v.id == i && v.groupIndex == vein.groupIndex && (v.pos - vein.pos).magnitude < 3f).Select(v => v.id).ToArray();
@@ -163,7 +164,7 @@ namespace GameHost
                         + " on veins " + string.Join(",", covered) + " (type " + (int)vein.type + ")");
                     return;
                 }
-                if (words.Length > 2)
+                if (type >= 0)
                     break;
             }
             Out.WriteLine("miner refused: " + (tool.buildPreviews.Length > 0 ? tool.buildPreviews[0].condition.ToString() : "no free vein"));

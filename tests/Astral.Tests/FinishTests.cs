@@ -55,17 +55,16 @@ namespace Astral.Tests
         public void RecipeTimesFollowTheMatrixStageAndAreNeverShortened()
         {
             var changes = (IDictionary)GameFixture.Static("JalsaTec.TrialTiming35", "Changes");
+            static int Ticks(object change, string field) => (int)change.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(change);
             foreach (DictionaryEntry e in changes)
             {
-                Type change = e.Value.GetType();
-                int old = (int)change.GetField("OldTicks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e.Value);
                 // Release45 gives 9301 the time of recipe 70 afterwards.
                 if ((int)e.Key != 9301)
-                    Assert.True((int)change.GetField("NewTicks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(e.Value) >= old, "recipe " + e.Key);
+                    Assert.True(Ticks(e.Value, "NewTicks") >= Ticks(e.Value, "OldTicks"), "recipe " + e.Key);
             }
             Assert.Contains("  TimeSpend = 180\n", game.Run("show recipe 9261"));
             // The titanium route (27, 720 ticks) is slowed 1.5 times before the stages.
-            Assert.Equal(1080, (int)changes[27].GetType().GetField("OldTicks", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(changes[27]));
+            Assert.Equal(1080, Ticks(changes[27], "OldTicks"));
         }
 
         [Fact]
