@@ -189,7 +189,7 @@ namespace JalsaTec
                 tech.Items = edit.items;
                 tech.ItemPoints = edit.points;
                 tech.HashNeeded = edit.hashes;
-                tech.UnlockRecipes = edit.hidden ? new int[0] : edit.unlocks;
+                tech.UnlockRecipes = edit.hidden ? new int[0] : edit.unlocks.Where(r => !rewardOwners.ContainsKey(r) || rewardOwners[r] == edit.id).ToArray();
             }
             // Links are cleared and rebuilt. Every Preload finishes before any Preload2 starts.
             foreach (var t in LDB.techs.dataArray) { t.postTechArray = null; t.Preload(); }

@@ -275,7 +275,7 @@ namespace JalsaTec
             foreach (var r in recipes.Where(r => r.ID == 122 || r.ID == 2103))
             {
                 var used = new HashSet<int>(LDB.recipes.dataArray.Where(x => x.ID != r.ID && x.GridIndex / 1000 == 2 && x.GridIndex % 1000 / 100 == 9).Select(x => x.GridIndex));
-                r.GridIndex = Enumerable.Range(1,9).SelectMany(m=>Enumerable.Range(1,17).Select(n=>2000+m*100+n)).First(g=>!used.Contains(g));
+                r.GridIndex = Enumerable.Range(9,1).SelectMany(m=>Enumerable.Range(1,17).Select(n=>2000+m*100+n)).First(g=>!used.Contains(g));
                 if (!r.Explicit) LDB.items.Select(r.Results[0]).GridIndex = r.GridIndex;
             }
         }

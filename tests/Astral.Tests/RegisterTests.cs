@@ -173,12 +173,15 @@ namespace Astral.Tests
         public void TheTreeEditorAppliesAValidChangeFileAndAddsANewTech()
         {
             var (shown, state) = Edited("{'id':1962,'name':'Rama editada','description':'','x':60,'y':-90,'parents':[1901],'items':[6001],'points':[30],'hashes':7200,'unlocks':[9312]},"
-                + "{'id':1967,'isNew':true,'name':'Nueva','description':'','x':31,'y':-60,'parents':[1991],'items':[8252],'points':[10],'hashes':36000,'unlocks':[]}", "show tech 1962", "show tech 1967");
+                + "{'id':1967,'isNew':true,'name':'Nueva','description':'','x':31,'y':-60,'parents':[1991],'items':[8252],'points':[10],'hashes':36000,'unlocks':[9312]}", "show tech 1962", "show tech 1967", "show recipe 9312");
             Assert.StartsWith("APLICADO: 2", state);
             Assert.Contains("  name = Rama editada\n", shown);
             Assert.Contains("  HashNeeded = 7200\n", shown);
             Assert.Contains("  IconTag = jose-editor-1967\n", shown);
             Assert.Contains("  PreTechs = [1991]\n", shown);
+            // 1962's rewards are not edited, so the recipe that the new 1967 claims leaves its list.
+            Assert.Contains("  UnlockRecipes = []\n", shown);
+            Assert.Contains("  preTech = 1967\n", shown);
         }
 
         [Fact]
