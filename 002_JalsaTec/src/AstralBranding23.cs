@@ -110,7 +110,7 @@ internal static class AstralBranding23 {
  /// The two ranges join into 1964–1999. This set must match the Desc and Conclusion check in Apply
  /// so every rewritten tech is refreshed.
  /// </summary>
- private static bool NamesForRefresh(int id){return (id>=1964 && id<=1987) || (id>=1988 && id<=1999) || id==2920 || id==2921;}
+ private static bool IsRewrittenTech(int id){return (id>=1964 && id<=1987) || (id>=1988 && id<=1999) || id==2920 || id==2921;}
  internal static void Apply(){
   foreach(ItemProto item in LDB.items.dataArray){
    // The brand check runs on the displayed translation, read before Name is overwritten.
@@ -152,7 +152,7 @@ internal static class AstralBranding23 {
    // wording.
    if((tech.ID>=1964 && tech.ID<=1987) || (tech.ID>=1988 && tech.ID<=1999) || tech.ID==2920 || tech.ID==2921){ tech.Desc=Tr(Clean(Localization.Translate(tech.Desc??""))); tech.Conclusion=Tr(Clean(Localization.Translate(tech.Conclusion??""))); }
    // Covers every tech whose Name, Desc or Conclusion was written above.
-   if(NamesForRefresh(tech.ID) || OldBrand.IsMatch(current))tech.RefreshTranslation();
+   if(IsRewrittenTech(tech.ID) || OldBrand.IsMatch(current))tech.RefreshTranslation();
   }
  }
 }}

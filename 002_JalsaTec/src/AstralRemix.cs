@@ -148,22 +148,22 @@ namespace JalsaTec
         {
             HashSet<int> occupied = new HashSet<int>(LDB.items.dataArray.Where(i => i != null).Select(i => i.GridIndex).Concat(LDB.recipes.dataArray.Where(r => r != null).Select(r => r.GridIndex)));
             if (preferred > 0 && !occupied.Contains(preferred)) return preferred;
-            return Enumerable.Range(1, 8).Reverse().SelectMany(row => Enumerable.Range(1, 17).Reverse().Select(col => tab * 1000 + row * 100 + col)).First(g => !occupied.Contains(g));
+            return Enumerable.Range(1, EightRows403.Rows).Reverse().SelectMany(row => Enumerable.Range(1, EightRows403.Columns).Reverse().Select(col => tab * 1000 + row * 100 + col)).First(g => !occupied.Contains(g));
         }
         internal static void ApplyCatalog()
         {
             int[] itemIds = { 2207, 1120, 6234, 6235 };
             // An item is moved when its cell fails the grid check, its row is past 8, or another
             // item shares the cell. Item 2207 goes to tab 2 and the others go to tab 1.
-            for (int i = 0; i < itemIds.Length; i++) { int id = itemIds[i]; ItemProto item = LDB.items.Select(id); if (item == null) continue; if (!(Plugin.CatalogGrid21a(item.GridIndex) && item.GridIndex % 1000 / 100 <= 8) || LDB.items.dataArray.Any(other => other != null && other.ID != id && other.GridIndex == item.GridIndex)) item.GridIndex = FreeCell(id == 2207 ? 2 : 1); }
+            for (int i = 0; i < itemIds.Length; i++) { int id = itemIds[i]; ItemProto item = LDB.items.Select(id); if (item == null) continue; if (!(Plugin.CatalogGrid21a(item.GridIndex) && item.GridIndex % 1000 / 100 <= EightRows403.Rows) || LDB.items.dataArray.Any(other => other != null && other.ID != id && other.GridIndex == item.GridIndex)) item.GridIndex = FreeCell(id == 2207 ? 2 : 1); }
             // Hydrogen must also be on tab 1 and must not share a cell with any recipe.
             ItemProto hydrogen = LDB.items.Select(1120); if (hydrogen != null && (hydrogen.GridIndex / 1000 != 1 || LDB.recipes.dataArray.Any(r => r != null && r.GridIndex == hydrogen.GridIndex))) hydrogen.GridIndex = FreeCell(1);
 
             Inputs(9296, new[] { 8353, 8262, 8363, 8376 }, new[] { 2, 2, 1, 1 });
             Inputs(9298, new[] { 8365, 8369, 8376, 1302 }, new[] { 2, 1, 2, 4 });
-            RecipeProto plant = LDB.recipes.Select(9432);
+            RecipeProto frameMaterial = LDB.recipes.Select(9432);
             // The input is appended only when absent, so reapplying does not add it twice.
-            if (plant != null && !plant.Items.Contains(8363)) Inputs(plant.ID, plant.Items.Concat(new[] { 8363 }).ToArray(), plant.ItemCounts.Concat(new[] { 2 }).ToArray());
+            if (frameMaterial != null && !frameMaterial.Items.Contains(8363)) Inputs(frameMaterial.ID, frameMaterial.Items.Concat(new[] { 8363 }).ToArray(), frameMaterial.ItemCounts.Concat(new[] { 2 }).ToArray());
 
             foreach (RecipeProto r in LDB.recipes.dataArray.Where(r => r != null && IsPro(r)))
             {
@@ -172,11 +172,11 @@ namespace JalsaTec
                 if (!ProTicks.TryGetValue(r.ID, out int ticks)) { ticks = FastTicks(r.TimeSpend); ProTicks[r.ID] = ticks; }
                 r.TimeSpend = ticks; Difficulty29B.SyncExecutionTime(r);
                 // Keeps the trial-timing record in step with the new tick count.
-                if (TrialTiming35.Changes.TryGetValue(r.ID, out TrialTiming35.Change item)) item.NewTicks = ticks;
+                if (TrialTiming35.Changes.TryGetValue(r.ID, out TrialTiming35.Change change)) change.NewTicks = ticks;
             }
-            RecipeProto processor = LDB.recipes.Select(9301), stator = LDB.recipes.Select(70);
+            RecipeProto advancedSail = LDB.recipes.Select(9301), sail = LDB.recipes.Select(70);
             // Recipe 9301 is outside IsPro, so the loop above never overrides its copied time.
-            if (processor != null && stator != null) { processor.TimeSpend = stator.TimeSpend; Difficulty29B.SyncExecutionTime(processor); if (TrialTiming35.Changes.TryGetValue(processor.ID, out TrialTiming35.Change item)) item.NewTicks = processor.TimeSpend; }
+            if (advancedSail != null && sail != null) { advancedSail.TimeSpend = sail.TimeSpend; Difficulty29B.SyncExecutionTime(advancedSail); if (TrialTiming35.Changes.TryGetValue(advancedSail.ID, out TrialTiming35.Change change)) change.NewTicks = advancedSail.TimeSpend; }
 
             int[] fuel = { 9460, 9461 };
             // Without a plugin instance the target is tab 1. 600 ticks at 60 ticks per second is

@@ -310,8 +310,8 @@ internal static class BeltAppearance
         // Direction 1 is used for paths longer than PathBatches, so changing that constant also
         // moves this threshold. A path of length 30 at speed 10 gives a head batch of 1 + 2 × 2 =
         // 5.
-        int directBase = path.pathLength > PathBatches ? 1 : 0;
-        int head = directBase + Tier(path.headSpeed) * 2;
+        int direction = path.pathLength > PathBatches ? 1 : 0;
+        int head = direction + Tier(path.headSpeed) * 2;
         int next = AddPathNode(traffic, head, __0, 0, path.pointPos[4],
             path.pointRot[4] * Quaternion.Euler(0f, 180f, 0f), path.headSpeed);
         int second = head;
@@ -320,7 +320,7 @@ internal static class BeltAppearance
         // from the end.
         if (path.outputPath == null)
         {
-            second = directBase + Tier(path.rearSpeed) * 2;
+            second = direction + Tier(path.rearSpeed) * 2;
             int rearIndex = path.pathLength - 6;
             secondNext = AddPathNode(traffic, second, __0,
                 (head + 1) * 10000000 + next, path.pointPos[rearIndex],
@@ -336,10 +336,10 @@ internal static class BeltAppearance
     private static int AddPathNode(CargoTraffic traffic, int batch, int pathId, int next,
                                    Vector3 position, Quaternion rotation, int speed)
     {
-        PathRenderingBatch routing = PathBatchesField(traffic)[batch];
+        PathRenderingBatch pathBatch = PathBatchesField(traffic)[batch];
         // Uses the no-refresh variant while the traffic defers buffer refreshes.
         return DeferredRefresh(traffic)
-            ? routing.AddNodeNoRefresh(pathId, next, position, rotation, speed)
-            : routing.AddNode(pathId, next, position, rotation, speed);
+            ? pathBatch.AddNodeNoRefresh(pathId, next, position, rotation, speed)
+            : pathBatch.AddNode(pathId, next, position, rotation, speed);
     }
 }

@@ -59,14 +59,14 @@ namespace JalsaTec{internal static partial class BuildMenu40{
     private static void ApplyPages(){
         ItemProto[,] protos=Protos.GetValue(null)as ItemProto[,];
         if(protos==null)return;
-        foreach(KeyValuePair<int,List<ItemProto>> category in Pages){
-            int category1=category.Key;if(category1>=protos.GetLength(0))continue;
-            int page;Selected.TryGetValue(category1,out page);
-            ItemProto[] visible=Page(category.Value,page);
+        foreach(KeyValuePair<int,List<ItemProto>> entry in Pages){
+            int category=entry.Key;if(category>=protos.GetLength(0))continue;
+            int page;Selected.TryGetValue(category,out page);
+            ItemProto[] visible=Page(entry.Value,page);
             // The whole row is cleared, including slot 0 and slots outside Slots, so no stock
             // entry stays beside the page.
-            for(int i=0;i<protos.GetLength(1);i++)protos[category1,i]=null;
-            for(int i=0;i<visible.Length;i++)if(Slots[i]<protos.GetLength(1))protos[category1,Slots[i]]=visible[i];
+            for(int i=0;i<protos.GetLength(1);i++)protos[category,i]=null;
+            for(int i=0;i<visible.Length;i++)if(Slots[i]<protos.GetLength(1))protos[category,Slots[i]]=visible[i];
         }
     }
     private static void BeforeCategory(UIBuildMenu __instance,int __0){

@@ -39,7 +39,7 @@ namespace JalsaTec
         internal static int NativeState(int id)
         {
             // Maps each extended matrix id to a native lab state; any id not listed uses 6.
-            return id==8268||id==8370?5:id==8299?2:id==8267?3:id==8282?7:6;
+            return id==Plugin.Gravity||id==Plugin.CyberMatrix29B?5:id==Plugin.OverchargedGravity25?2:id==Plugin.Photon?3:id==Plugin.Singularity?7:6;
         }
         internal static int NativeMask(int id)
         {
@@ -274,13 +274,13 @@ namespace JalsaTec
         }
         internal static void Build(IEnumerable<RecipeProto> recipes,int minimum,out int[][] raw,out int[][] end)
         {
-            RecipeProto[] old=recipes.Where(r=>r!=null && !Plugin.RetiredRecipes.Contains(r.ID) && r.Items!=null && r.Results!=null).ToArray();
+            RecipeProto[] valid=recipes.Where(r=>r!=null && !Plugin.RetiredRecipes.Contains(r.ID) && r.Items!=null && r.Results!=null).ToArray();
             // The size is at least minimum, or the largest item id plus one. For example, max id
             // 9500 with minimum 12000 gives 12000. With no recipes, DefaultIfEmpty keeps Max from
             // throwing.
-            int size=Math.Max(minimum,(old.SelectMany(r=>r.Items.Concat(r.Results)).DefaultIfEmpty(0).Max()+1));
+            int size=Math.Max(minimum,(valid.SelectMany(r=>r.Items.Concat(r.Results)).DefaultIfEmpty(0).Max()+1));
             Dictionary<int,HashSet<int>> rawTmp=new Dictionary<int,HashSet<int>>(),endTmp=new Dictionary<int,HashSet<int>>();
-            foreach(RecipeProto proto in old)foreach(int result in proto.Results)foreach(int input in proto.Items)
+            foreach(RecipeProto proto in valid)foreach(int result in proto.Results)foreach(int input in proto.Items)
             {
                 if(result<=0||input<=0)continue;
                 HashSet<int> set;if(!rawTmp.TryGetValue(result,out set))rawTmp[result]=set=new HashSet<int>();set.Add(input);

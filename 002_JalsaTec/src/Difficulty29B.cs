@@ -9,11 +9,9 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using L10n = MellatiaLocalization.L10n;
 using O = UnityEngine.Object;
-using X = System.Exception;
 
 namespace JalsaTec
 {
-    // §9.1: exactly three factors, seed-suffix UI, load-to-save identity and MP host lock.
     // Legacy recipe/building data are scaled as an index-aligned factor lattice.
     // Modern recipes run directly from ProductionEntry, so SyncExecutionTime is also mandatory.
 
@@ -52,7 +50,7 @@ namespace JalsaTec
         }
         internal static void RefreshMegaNormal()
         {
-            // §29.2A: Mega Assembler gearing depends on the explicitly selected
+            // Mega Assembler gearing depends on the explicitly selected
             // difficulty.  Preserve 1.1/1.25/1.5, but under Normal capture those
             // three recipe speeds as the active baseline before factoring them.
             // Outside Normal the live TimeSpend is already scaled, so reading it would corrupt the
@@ -142,7 +140,7 @@ namespace JalsaTec
         }
         private static void NewWorld()
         {
-            // §45: reset the per-world resource suppression/production
+            // Reset the per-world resource suppression/production
             // counters before Phase B runs and captures its pristine baseline.
             ResourceBalance45.BeginWorld();
             NewWorldPending = true;
@@ -160,7 +158,7 @@ namespace JalsaTec
         [HarmonyPostfix, HarmonyPriority(Priority.Last), HarmonyAfter("org.LoShin.GenesisBook", "dsp.galactic-scale.2")]
         private static void Open(UIGalaxySelect __instance)
         {
-            // §33.2 rehearsal: recreating this control on every _OnOpen left an
+            // Recreating this control on every _OnOpen left an
             // uncertain owner/root. Adopt the one surviving instance and refresh it;
             // a fresh instance is the explicit CreateNew branch below.
             RectTransform existing = __instance.GetComponentsInChildren<RectTransform>(true)
@@ -181,7 +179,7 @@ namespace JalsaTec
             rt.anchoredPosition = new Vector2(32, 32);
             rt.sizeDelta = new Vector2(225, 40);
             go.GetComponent<Image>().color = new Color(.13f, .38f, .49f, .98f);
-            // §37: same DSP-owned checkbox geometry as the weak-resource toggle.
+            // Same DSP-owned checkbox geometry as the weak-resource toggle.
             DifficultyLayout37G.Place(__instance, rt);
 
             var caption = new GameObject("caption", typeof(RectTransform), typeof(Text));

@@ -403,8 +403,8 @@ namespace JalsaTec
                         r.Name=Text(pair.Value+rn.Substring(pair.Key.Length));
                         // Names ending in "Advanced" are described as alternative routes, and all
                         // others as the standard route. The description is replaced either way.
-                        bool add=rn.EndsWith("Advanced",StringComparison.Ordinal);
-                        r.Description=Text((add?"An alternative production route using Genesis materials.":"Standard production route.")+TierNote(r));
+                        bool advanced=rn.EndsWith("Advanced",StringComparison.Ordinal);
+                        r.Description=Text((advanced?"An alternative production route using Genesis materials.":"Standard production route.")+TierNote(r));
                         changed=true;
                         break;
                     }
@@ -413,11 +413,11 @@ namespace JalsaTec
             }
             foreach(var t in LDB.techs.dataArray)
             {
-                bool stagedResearch=false;
-                if(TechNames.TryGetValue(t.ID,out var name)) { t.Name=Text(name); stagedResearch=true; }
+                bool changed=false;
+                if(TechNames.TryGetValue(t.ID,out var name)) { t.Name=Text(name); changed=true; }
                 // Catalog tech copy serves as both the description and the conclusion. IDs with
                 // copy but no catalog name keep their existing name.
-                if(TechCopy.TryGetValue(t.ID,out var copy)) { t.Desc=Text(copy); t.Conclusion=Text(copy); stagedResearch=true; }
+                if(TechCopy.TryGetValue(t.ID,out var copy)) { t.Desc=Text(copy); t.Conclusion=Text(copy); changed=true; }
                 // Techs 2901–2911 are all named "Drive Engine", with level = ID − 2900. Levels 1–2
                 // cover flight and 3–5 set speed to level × 1000, so 2904 gives 4000 m/s. Level 6
                 // unlocks warp and later levels raise warp speed. The 5000 m/s in the warp texts
@@ -427,7 +427,7 @@ namespace JalsaTec
                     t.Name=Text("Drive Engine");
                     int level=t.ID-2900;
                     copy=level<=2?"Develop mecha flight and interplanetary cruising.":level<=5?"Increase maximum cruising speed to "+(level*1000)+" m/s.":level==6?"Unlock mecha warp travel. Maximum non-warp cruising speed remains 5000 m/s.":"Increase mecha warp speed. Maximum non-warp cruising speed remains 5000 m/s.";
-                    t.Desc=Text(copy); t.Conclusion=Text(copy); stagedResearch=true;
+                    t.Desc=Text(copy); t.Conclusion=Text(copy); changed=true;
                 }
                 // Only published, visible techs below 2000 get an access summary. It lists each
                 // distinct tier note of the recipes they unlock; unknown recipe IDs and tier-I
@@ -445,7 +445,7 @@ namespace JalsaTec
                         t.Desc=Text(copy);
                         // The conclusion mirrors the description, including the access block.
                         t.Conclusion=t.Desc;
-                        stagedResearch=true;
+                        changed=true;
                     }
                 }
                 // Icon tags with a "jose-" prefix are registered under the tag itself with the
@@ -460,7 +460,7 @@ namespace JalsaTec
                         TagLabels[t.IconTag]=label;
                     }
                 }
-                if(stagedResearch) t.RefreshTranslation();
+                if(changed) t.RefreshTranslation();
             }
             // Ore deposits 21–28 take the name of their mined item, and their description is that
             // name plus " deposit".

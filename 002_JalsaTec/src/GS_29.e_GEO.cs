@@ -73,11 +73,11 @@ namespace JalsaTec
             PlanetData p = (PlanetData)PlanetField.GetValue(gsPlanet);
             object settings = SettingsField.GetValue(gsPlanet);
             if (settings == null) return;
-            FieldInfo vFi = AccessTools.Field(settings.GetType(), "VeinTypes");
-            IList vList = (IList)vFi.GetValue(settings);
+            FieldInfo veinTypesField = AccessTools.Field(settings.GetType(), "VeinTypes");
+            IList vList = (IList)veinTypesField.GetValue(settings);
             // Records whether vein type 3 or 4 is already configured. The value is passed to
             // Germanium403.IsTarget.
-            bool clone = false, sharedFire = vList.Cast<object>().Any(v => {
+            bool clone = false, siliconOrTitanium = vList.Cast<object>().Any(v => {
                 int t = (int)(EVeinType)AccessTools.Field(v.GetType(), "type").GetValue(v);
                 return t == 3 || t == 4;
             });
@@ -88,14 +88,14 @@ namespace JalsaTec
                 // instance; remove the inherited 26 generator from a copy for every other world.
                 settings = AccessTools.Method(settings.GetType(), "Clone").Invoke(settings, null);
                 SettingsField.SetValue(gsPlanet, settings);
-                vList = (IList)vFi.GetValue(settings);
+                vList = (IList)veinTypesField.GetValue(settings);
                 clone = true;
                 for (int i = vList.Count - 1; i >= 0; i--)
                     if ((int)(EVeinType)AccessTools.Field(vList[i].GetType(), "type").GetValue(vList[i]) == 26)
                         vList.RemoveAt(i);
             }
             // 25 comes only from Germanium403.IsTarget here, not from the theme check in Targets.
-            int[] targets = Targets(p).Where(id => id != 25).Concat(Germanium403.IsTarget(p, sharedFire) ? new[] { 25 } : new int[0]).Distinct().ToArray();
+            int[] targets = Targets(p).Where(id => id != 25).Concat(Germanium403.IsTarget(p, siliconOrTitanium) ? new[] { 25 } : new int[0]).Distinct().ToArray();
             if (targets.Length == 0) return;
             foreach (int id in targets)
             {
@@ -108,7 +108,7 @@ namespace JalsaTec
                 {
                     settings = AccessTools.Method(settings.GetType(), "Clone").Invoke(settings, null);
                     SettingsField.SetValue(gsPlanet, settings);
-                    vList = (IList)vFi.GetValue(settings);
+                    vList = (IList)veinTypesField.GetValue(settings);
                     clone = true;
                 }
                 if (id == 26)
@@ -140,7 +140,7 @@ namespace JalsaTec
             // Only the Zirconite planet keeps any 26 entries. With a null planet nothing is
             // zeroed.
             if (p != null && p.id != Zirconite441.Planet(p)) { spots[26] = 0; counts[26] = 0; opacity[26] = 0; }
-            // spots[3] and spots[4] play the same role as sharedFire in Inject.
+            // spots[3] and spots[4] play the same role as siliconOrTitanium in Inject.
             foreach (int id in Targets(p).Where(id => id != 25).Concat(Germanium403.IsTarget(p, spots[3] > 0 || spots[4] > 0) ? new[] { 25 } : new int[0]))
             {
                 // Max keeps any larger theme value, while 26 is always set to exactly 1.
@@ -184,12 +184,12 @@ namespace JalsaTec
             if (old <= 0 || points == null || points.Length == 0) return;
             // Keep the integer progress ledger exact by scaling with a whole factor that divides
             // every entry of the item-point row.
-            int crc = points.Aggregate(Gcd);
+            int gcd = points.Aggregate(Gcd);
             // The ceiling is 144000 hashes, and factor can never exceed the gcd. Example: old=1200
             // and points {4,6} give gcd 2, desired 2400 and factor 2. HashNeeded becomes 2400 and
             // points become {2,3}, so HashNeeded times each point is unchanged. The checked
             // multiply throws on overflow instead of wrapping.
-            long desired = Math.Max(old, Math.Min(144000L, checked(old * crc)));
+            long desired = Math.Max(old, Math.Min(144000L, checked(old * gcd)));
             long factor = Math.Max(1L, desired / old);
             while (factor > 1 && points.Any(p => p % factor != 0)) factor--;
             if (factor <= 1) return;
@@ -231,11 +231,11 @@ namespace JalsaTec
             int type = (int)r.Type;
             // Smelt and types 11 and 13 use MachineLines row 1. Assemble and types 9 and 10 use
             // row 0.
-            bool assembler = r.Type == ERecipeType.Smelt || type == 11 || type == 13;
-            if (!assembler && r.Type != ERecipeType.Assemble && type != 9 && type != 10) return null;
+            bool smelter = r.Type == ERecipeType.Smelt || type == 11 || type == 13;
+            if (!smelter && r.Type != ERecipeType.Assemble && type != 9 && type != 10) return null;
             // The tier is clamped to 1-5, so the index into the row stays within 0-4.
             int tier = Math.Max(1, Math.Min(5, TierAccess35B.Required(r)));
-            int id = Plugin.MachineLines[assembler ? 1 : 0][tier - 1];
+            int id = Plugin.MachineLines[smelter ? 1 : 0][tier - 1];
             ItemProto item = LDB.items.Select(id);
             return item == null ? null : MellatiaLocalization.L10n.Text(item.name + " or higher");
         }

@@ -63,7 +63,7 @@ namespace JalsaTec
                     RecipeProto selected=pool[i].recipeId>0?LDB.recipes.Select(pool[i].recipeId):null; if(selected!=null) pool[i].recipeType=selected.Type;
                     // Only these four machines have their speed reset from the prefab set in
                     // Configure.
-                    int id=f.entityPool[e].protoId; if(id==8284||id==8285||id==2317||id==2309){PrefabDesc d=LDB.items.Select(id).prefabDesc; pool[i].speed=d.assemblerSpeed;}
+                    int id=f.entityPool[e].protoId; if(id==8284||id==8285||id==2317||id==2309){pool[i].speed=LDB.items.Select(id).prefabDesc.assemblerSpeed;}
                 }
                 for(int i=1;i<f.entityCursor;i++) if(f.entityPool[i].id==i) RefreshHealth(f,i);
             }

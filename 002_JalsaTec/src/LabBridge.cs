@@ -11,10 +11,10 @@ namespace JalsaTec{internal static class LabBridge{
  internal static void Install(Harmony h,bool diagnosticCounters=false){
   // Genesis lab patches are required. Its own colour and effect methods are bound so the wrappers
   // below can still call them.
-  var rl=AccessTools.TypeByName("ProjectGenesis.Patches.ResearchLabPatches");if(rl==null)throw new InvalidOperationException("Faltan parches de laboratorios Genesis3.2.4.");
-  genesisColor=(Func<int,int,int>)Delegate.CreateDelegate(typeof(Func<int,int,int>),AccessTools.Method(rl,"FactorySystem_GameTickLabResearchMode_FixTechShaderStates_Method"));
-  genesisEffect=(Action<LabMatrixEffect,TechProto>)Delegate.CreateDelegate(typeof(Action<LabMatrixEffect,TechProto>),AccessTools.Method(rl,"LabMatrixEffect_Patch_Method"));
-  h.PatchAll(typeof(MatrixCallSites));h.PatchAll(typeof(LabUiCreate));h.PatchAll(typeof(LabUiUpdate));h.PatchAll(typeof(LabUiOpen));LabLayout26.Install(h,rl);h.PatchAll(typeof(LabImport));h.PatchAll(typeof(LabFunction));if(diagnosticCounters){h.PatchAll(typeof(LabResearchProbe));h.PatchAll(typeof(LabProductionProbe));}}
+  var labPatches=AccessTools.TypeByName("ProjectGenesis.Patches.ResearchLabPatches");if(labPatches==null)throw new InvalidOperationException("Faltan parches de laboratorios Genesis3.2.4.");
+  genesisColor=(Func<int,int,int>)Delegate.CreateDelegate(typeof(Func<int,int,int>),AccessTools.Method(labPatches,"FactorySystem_GameTickLabResearchMode_FixTechShaderStates_Method"));
+  genesisEffect=(Action<LabMatrixEffect,TechProto>)Delegate.CreateDelegate(typeof(Action<LabMatrixEffect,TechProto>),AccessTools.Method(labPatches,"LabMatrixEffect_Patch_Method"));
+  h.PatchAll(typeof(MatrixCallSites));h.PatchAll(typeof(LabUiCreate));h.PatchAll(typeof(LabUiUpdate));h.PatchAll(typeof(LabUiOpen));LabLayout26.Install(h,labPatches);h.PatchAll(typeof(LabImport));h.PatchAll(typeof(LabFunction));if(diagnosticCounters){h.PatchAll(typeof(LabResearchProbe));h.PatchAll(typeof(LabProductionProbe));}}
  /// <summary>
  /// Returns the first matrix id plus the item's position in matrixIds; ids not in the list pass
  /// through. With first id F, the item at index 10 maps to F+10.
@@ -55,18 +55,18 @@ namespace JalsaTec{internal static class LabBridge{
   /// Records the served count of matrix 8252 before research on tech 1991. A value of -1 tells the
   /// postfix to skip.
   /// </summary>
-  [HarmonyPrefix]static void Prefix(ref LabComponent __instance,out int __state){__state=-1;if(!Plugin.Ready||__instance.techId!=1991)return;int i=Array.IndexOf(LabComponent.matrixIds,8252);__state=i<0||__instance.matrixServed==null||i>=__instance.matrixServed.Length?-1:__instance.matrixServed[i];}
+  [HarmonyPrefix]static void Prefix(ref LabComponent __instance,out int __state){__state=-1;if(!Plugin.Ready||__instance.techId!=Plugin.Research)return;int i=Array.IndexOf(LabComponent.matrixIds,Plugin.Matrix);__state=i<0||__instance.matrixServed==null||i>=__instance.matrixServed.Length?-1:__instance.matrixServed[i];}
   /// <summary>
   /// The drop in served count is what was consumed. Interlocked keeps the shared total consistent
   /// if ticks run in parallel.
   /// </summary>
-  [HarmonyPostfix]static void Postfix(ref LabComponent __instance,int __state){if(__state<0)return;int i=Array.IndexOf(LabComponent.matrixIds,8252);int add=__state-__instance.matrixServed[i];if(add>0)System.Threading.Interlocked.Add(ref Plugin.ResearchPointsConsumed,add);}}
+  [HarmonyPostfix]static void Postfix(ref LabComponent __instance,int __state){if(__state<0)return;int i=Array.IndexOf(LabComponent.matrixIds,Plugin.Matrix);int add=__state-__instance.matrixServed[i];if(add>0)System.Threading.Interlocked.Add(ref Plugin.ResearchPointsConsumed,add);}}
  [HarmonyPatch(typeof(LabComponent),"InternalUpdateAssemble")] static class LabProductionProbe{
   [HarmonyPrefix]static void Prefix(ref LabComponent __instance,out int __state){__state=Plugin.Ready&&__instance.recipeId==9254&&__instance.produced!=null?__instance.produced[0]:-1;}
   [HarmonyPostfix]static void Postfix(ref LabComponent __instance,int __state){if(__state<0)return;int add=__instance.produced[0]-__state;if(add>0)System.Threading.Interlocked.Add(ref Plugin.MatrixProduced,add);}}
  internal static void ExtendCatalog(){
   // Runs once only: a list that already contains 8252, or that does not have nine entries, throws.
-  if(LabComponent.matrixIds.Length!=9||LabComponent.matrixIds.Contains(8252))throw new InvalidOperationException("Se esperaban las9 matrices originales de Genesis. No se fuerza un registro incompatible.");
+  if(LabComponent.matrixIds.Length!=9||LabComponent.matrixIds.Contains(Plugin.Matrix))throw new InvalidOperationException("Se esperaban las9 matrices originales de Genesis. No se fuerza un registro incompatible.");
   // matrixShaderStates has n+1 entries, indexed from 1. Each new slot copies the state of the
   // native matrix chosen by NativeState, while matrixPoints grows with zeros.
   LabComponent.matrixIds=LabComponent.matrixIds.Concat(Plugin.ExtendedMatrices).ToArray();Array.Resize(ref LabComponent.matrixPoints,LabComponent.matrixIds.Length);int n=LabComponent.matrixIds.Length;Array.Resize(ref LabComponent.matrixShaderStates,n+1);for(int i=10;i<=n;i++)LabComponent.matrixShaderStates[i]=LabComponent.matrixShaderStates[MatrixVisuals42.NativeState(LabComponent.matrixIds[i-1])];}

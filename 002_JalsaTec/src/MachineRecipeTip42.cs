@@ -114,7 +114,7 @@ namespace JalsaTec
 
             const int iconSize = 32;
             int columns = Columns(recipes.Length), rows = Rows(recipes.Length);
-            float width = 188f, original = __instance.trans.sizeDelta.x, originalHeight = __instance.trans.sizeDelta.y;
+            float width = 188f, originalWidth = __instance.trans.sizeDelta.x, originalHeight = __instance.trans.sizeDelta.y;
             RectTransform parentRect = __instance.trans.parent as RectTransform;
             float canvasHeight = parentRect == null ? Screen.height : parentRect.rect.height;
             // Visible rows are capped at 8 and by canvas height, with at least 1. A 1080-high
@@ -134,7 +134,7 @@ namespace JalsaTec
                 panel.proto = proto; panel.revision = revision; panel.history = GameMain.history; panel.unlocks = unlocks; panel.height = panelHeight;
                 panel.root = new GameObject("astral-new-recipes", typeof(RectTransform), typeof(Image));
                 // Sits 6 px right of the tip's width before widening.
-                Rect(panel.root, __instance.trans, new Vector2(original + 6f, 0f), new Vector2(width, panelHeight));
+                Rect(panel.root, __instance.trans, new Vector2(originalWidth + 6f, 0f), new Vector2(width, panelHeight));
                 panel.root.GetComponent<Image>().color = new Color(.025f, .075f, .10f, .98f);
                 panel.root.GetComponent<Image>().raycastTarget = false;
                 string header = T("New recipes") + ": " + recipes.Length;
@@ -172,9 +172,9 @@ namespace JalsaTec
                     }
                 }
             }
-            else panel.root.GetComponent<RectTransform>().anchoredPosition = new Vector2(original + 6f, 0f);
+            else panel.root.GetComponent<RectTransform>().anchoredPosition = new Vector2(originalWidth + 6f, 0f);
             // Keep the existing tip's own left edge. Widen it to the right and avoid overlapping the game's panel.
-            __instance.trans.sizeDelta = new Vector2(original + width + 6f, Mathf.Max(originalHeight, panelHeight));
+            __instance.trans.sizeDelta = new Vector2(originalWidth + width + 6f, Mathf.Max(originalHeight, panelHeight));
             // Offsetting by pivot times growth keeps the left and bottom edges fixed. Extra height
             // grows upward.
             __instance.trans.anchoredPosition += new Vector2((width + 6f) * __instance.trans.pivot.x, Mathf.Max(0f, panelHeight - originalHeight) * __instance.trans.pivot.y);

@@ -129,7 +129,7 @@ namespace JalsaTec
                 // Types 27 and 28 get one fluid node with a seeded amount, type 26 gets 6 nodes of
                 // DepositAmount, and every other type gets 12 nodes of 60000.
                 int amount = id == 26 ? Zirconite441.DepositAmount(p) : id >= 27 ? WorldChecks37D.FluidAmount(p.seed, id, id) : 60000;
-                Zirconite441.EnsureRawType(p, id, id >= 27 ? 1 : id == 26 ? 6 : 12, amount);
+                Zirconite441.EnsureRawType(p, id, id >= 27 ? 1 : id == 26 ? Zirconite441.Nodes : 12, amount);
             }
         }
         /// <summary>
@@ -272,7 +272,7 @@ namespace JalsaTec
         {
             int count = player.package.GetItemCount(item);
             // An excess is removed from the tail of the package, and a shortfall is added.
-            if (count > target) { int add = count - target, inc; player.package.TakeTailItems(ref item, ref add, out inc, false); }
+            if (count > target) { int excess = count - target, inc; player.package.TakeTailItems(ref item, ref excess, out inc, false); }
             else if (count < target) player.TryAddItemToPackage(item, target - count, 0, false);
         }
         // Matrices de investigación científica de Genesis: la inicial y la de Cálculo comprobado.
@@ -289,9 +289,9 @@ namespace JalsaTec
         // Cada ronda añade las tecnologías cuyos prerrequisitos ya están completos.
         internal static int[] EligibleTechs31(TechProto[] technologies, HashSet<int> completed)
         {
-            var rounds = new HashSet<int>(completed); var unlocked = new List<int>();
+            var done = new HashSet<int>(completed); var unlocked = new List<int>();
             // A tech is eligible only when all explicit and implicit prerequisites are already in
-            // rounds. Techs added earlier in the same pass count, and the list comes out in
+            // done. Techs added earlier in the same pass count, and the list comes out in
             // dependency order, which FinishPending relies on. Passes stop when one adds nothing,
             // and never exceed the tech count.
             for (int round = 0; round < technologies.Length; round++)
@@ -299,10 +299,10 @@ namespace JalsaTec
                 bool changed = false;
                 foreach (var t in technologies)
                 {
-                    if (t == null || t.ID >= 2930 || rounds.Contains(t.ID) || !t.Published || t.IsHiddenTech ||
+                    if (t == null || t.ID >= 2930 || done.Contains(t.ID) || !t.Published || t.IsHiddenTech ||
                         CompletionSteps36F(t) == 0 || !CostWithinStart36F(t.Items) ||
-                        !(t.PreTechs ?? new int[0]).Concat(t.PreTechsImplicit ?? new int[0]).All(rounds.Contains)) continue;
-                    rounds.Add(t.ID); unlocked.Add(t.ID); changed = true;
+                        !(t.PreTechs ?? new int[0]).Concat(t.PreTechsImplicit ?? new int[0]).All(done.Contains)) continue;
+                    done.Add(t.ID); unlocked.Add(t.ID); changed = true;
                 }
                 if (!changed) break;
             }
@@ -320,17 +320,17 @@ namespace JalsaTec
         }
         internal static void Frame(UIReplicatorWindow __instance)
         {
-            var clean = __instance.recipeBg?.rectTransform; if (clean == null) return;
+            var background = __instance.recipeBg?.rectTransform; if (background == null) return;
             // Corners and the group position are taken before any frame is resized. The group is
             // moved back afterwards, since moving its parents would shift it.
-            var group = __instance.recipeGroup; var position = group.position; var corners = new UnityEngine.Vector3[4]; clean.GetWorldCorners(corners);
+            var group = __instance.recipeGroup; var position = group.position; var corners = new UnityEngine.Vector3[4]; background.GetWorldCorners(corners);
             foreach (var image in __instance.GetComponentsInChildren<UnityEngine.UI.Image>(true))
             {
                 // Only sliced sprites with a border, covering at least 95% of the recipe
                 // background's width and 80% of its height, are treated as frames.
                 if (image == __instance.recipeBg || image.sprite == null || image.sprite.border.sqrMagnitude < 0.01F) continue;
                 var rect = image.rectTransform;
-                if (rect.rect.width < clean.rect.width * 0.95F || rect.rect.height < clean.rect.height * 0.8F) continue;
+                if (rect.rect.width < background.rect.width * 0.95F || rect.rect.height < background.rect.height * 0.8F) continue;
                 var local = rect.InverseTransformPoint(corners[0]);
                 // Grow is the distance needed for the frame bottom to sit 12 units below the
                 // background's bottom-left corner. Example: a frame yMin of -200 and a corner at
@@ -338,11 +338,11 @@ namespace JalsaTec
                 float grow = rect.rect.yMin + 12F - local.y;
                 // This also rejects NaN. Frames needing more than 150 are left alone.
                 if (!(grow > 0.5F) || grow > 150F) continue;
-                var outer = rect.TransformPoint(new UnityEngine.Vector3(rect.rect.xMin, rect.rect.yMax, 0));
+                var topLeft = rect.TransformPoint(new UnityEngine.Vector3(rect.rect.xMin, rect.rect.yMax, 0));
                 rect.SetSizeWithCurrentAnchors(UnityEngine.RectTransform.Axis.Vertical, rect.rect.height + grow);
                 // The frame is moved back so its top-left corner stays fixed and it only extends
                 // downward.
-                rect.position += outer - rect.TransformPoint(new UnityEngine.Vector3(rect.rect.xMin, rect.rect.yMax, 0));
+                rect.position += topLeft - rect.TransformPoint(new UnityEngine.Vector3(rect.rect.xMin, rect.rect.yMax, 0));
             }
             group.position = position;
         }
@@ -384,7 +384,7 @@ namespace JalsaTec
         {
             if (p?.data?.veinPool == null || p.type == EPlanetType.Gas) return;
             if (p.factory == null) WorldResources29B.Convert(p);
-            int selected = 0; var pool = p.data.veinPool;
+            int repaired = 0; var pool = p.data.veinPool;
             for (int i = 1; i < p.data.veinCursor; i++)
             {
                 // Only live slots count: those whose id equals the slot index and whose amount is
@@ -401,24 +401,24 @@ namespace JalsaTec
                 if (id >= 27 && p.factory == null && pool[i].minerCount == 0) pool[i].amount = WorldChecks37D.FluidAmount(p.seed, id, i);
                 // Sin fábrica, cada yacimiento se coloca a la altura de la superficie.
                 if (p.factory == null && pool[i].pos.sqrMagnitude > 1F) { var n = pool[i].pos.normalized; float h = p.data.QueryHeight(n); if (h > 1F) { pool[i].pos = n * h; } }
-                selected++;
+                repaired++;
             }
             // Groups are summarized only when at least one node was touched.
-            if (selected > 0) p.SummarizeVeinGroups();
-            UnityEngine.Debug.Log($"ASTRAL29F GEO physical | planet={p.id} nodes={selected} factory={p.factory != null}");
+            if (repaired > 0) p.SummarizeVeinGroups();
+            UnityEngine.Debug.Log($"ASTRAL29F GEO physical | planet={p.id} nodes={repaired} factory={p.factory != null}");
         }
         // Reutilizable para un planeta ya cargado cuyo modelIndex no coincide con el mineral.
         internal static int RepairModels(VeinData[] pool, int cursor)
         {
-            int selected = 0;
+            int repaired = 0;
             if (pool == null) return 0;
             for (int i = 1; i < Math.Min(cursor, pool.Length); i++)
             {
                 if (pool[i].id != i || (int)pool[i].type < 25 || (int)pool[i].type > 28) continue;
                 var vein = LDB.veins.Select((int)pool[i].type); if (vein == null) continue;
-                pool[i].modelIndex = unchecked((short)(vein.ModelIndex + i % Math.Max(1, vein.ModelCount))); pool[i].productId = vein.MiningItem; selected++;
+                pool[i].modelIndex = unchecked((short)(vein.ModelIndex + i % Math.Max(1, vein.ModelCount))); pool[i].productId = vein.MiningItem; repaired++;
             }
-            return selected;
+            return repaired;
         }
         // Fábricas aún vacías a las que les falta un yacimiento objetivo: se siembra un grupo
         // nuevo junto a un yacimiento existente.
@@ -443,17 +443,17 @@ namespace JalsaTec
                 // is added.
                 short group = (short)Math.Max(1, factory.veinGroups?.Length ?? 1);
                 Array.Resize(ref factory.veinGroups, group + 1); factory.veinGroups[group].type = (EVeinType)(byte)id;
-                int count = id >= 27 ? 1 : id == 26 ? 6 : 8; var sum = UnityEngine.Vector3.zero;
+                int count = id >= 27 ? 1 : id == 26 ? Zirconite441.Nodes : 8; var sum = UnityEngine.Vector3.zero;
                 for (int i = 0; i < count; i++)
                 {
                     // Each type sits at its own distance along the tangent, and nodes are spaced
                     // 2.5 apart. Example: type 26, node 2 gives 18 + 16 + 5 = 39.
                     var direction = (host.pos + tangent * (18 + (id - 25) * 16 + i * 2.5F)).normalized;
                     float height = p.data == null ? host.pos.magnitude : p.data.QueryHeight(direction); if (height < p.radius) height = p.radius + .2F;
-                    var item = new VeinData { type = (EVeinType)(byte)id, groupIndex = group, pos = direction * height,
+                    var node = new VeinData { type = (EVeinType)(byte)id, groupIndex = group, pos = direction * height,
                         amount = id >= 27 ? WorldChecks37D.FluidAmount(p.seed, id, factory.veinCursor) : id == 26 ? Zirconite441.DepositAmount(p) : 60000, productId = vein.MiningItem,
                         modelIndex = unchecked((short)(vein.ModelIndex + i % Math.Max(1, vein.ModelCount))) };
-                    factory.AddVeinData(item); sum += item.pos;
+                    factory.AddVeinData(node); sum += node.pos;
                 }
                 // The group is centred on the average node position, and the planet shares the
                 // factory's group array.

@@ -18,17 +18,17 @@ namespace JalsaTec
     {
         private void ApplyScience35B()
         {
-            var stellar = LDB.techs.Select(1202);
-            stellar.Items = new[] { 6003, Matrix };
-            stellar.ItemPoints = new[] { 120, 100 };
+            var standard = LDB.techs.Select(1202);
+            standard.Items = new[] { 6003, Matrix };
+            standard.ItemPoints = new[] { 120, 100 };
             // Copies, so the override arrays never share storage with Items and ItemPoints.
-            stellar.PropertyOverrideItems = (int[])stellar.Items.Clone();
-            stellar.PropertyItemCounts = (int[])stellar.ItemPoints.Clone();
-            stellar.PropertyOverrideItemArray = new IDCNT[0];
+            standard.PropertyOverrideItems = (int[])standard.Items.Clone();
+            standard.PropertyItemCounts = (int[])standard.ItemPoints.Clone();
+            standard.PropertyOverrideItemArray = new IDCNT[0];
             // Distinct keeps repeat runs from adding duplicate prerequisites.
-            stellar.PreTechs = stellar.PreTechs.Concat(new[] { Research, 1124 }).Distinct().ToArray();
-            stellar.Desc = Text("Nivel III: requiere ciencia amarilla y multicolor. Abre procesadores y fabricación industrial avanzada.");
-            stellar.Conclusion = stellar.Desc;
+            standard.PreTechs = standard.PreTechs.Concat(new[] { Research, 1124 }).Distinct().ToArray();
+            standard.Desc = Text("Nivel III: requiere ciencia amarilla y multicolor. Abre procesadores y fabricación industrial avanzada.");
+            standard.Conclusion = standard.Desc;
 
             foreach (var id in new[] { 1994, 1965 })
             {
@@ -56,7 +56,7 @@ namespace JalsaTec
             AddMaterial29(Salts29, "Sales petroquímicas", "Fracción mineral recuperada de petróleo para maquinaria y sellado industrial.", "sales-petroquimicas.png", 9344, 3, false, new[] { 1007, 1005 }, new[] { 2, 1 }, 3, 240, 1971);
             AddMaterial29(PetroCrystal29, "Cristal de petróleo", "Cristal técnico de sales y alquitrán, para maquinaria estándar y circuitos.", "cristal-petroleo.png", 9345, 2, false, new[] { Salts29, 1114 }, new[] { 3, 1 }, 2, 360, 1972);
             AddMaterial29(NebCon29, "Concentrado de nebulita", "Mineral triturado para aislamiento, vidrio y resonadores.", "nebulita-concentrada29.png", 9360, 1, true, new[] { Mineral, 1005 }, new[] { 2, 1 }, 2, 120, 1);
-            AddMaterial29(Insulator29, "Cerámica aislante nebulítica", "Aislante cerámico para logística, almacenamiento y producción.", "ceramica-aislante29.png", 9361, 1, false, new[] { NebCon29, 1005 }, new[] { 1, 2 }, 2, 120, 1964);
+            AddMaterial29(Insulator29, "Cerámica aislante nebulítica", "Aislante cerámico para logística, almacenamiento y producción.", "ceramica-aislante29.png", 9361, 1, false, new[] { NebCon29, 1005 }, new[] { 1, 2 }, 2, 120, JoseRoot13);
             AddMaterial29(Additive29, "Aditivo sulfurado", "Aditivo consumible que mejora rutas alternativas de metalurgia y carbono.", "aditivo-sulfurado29.png", 9362, 2, false, new[] { 6207, 8255 }, new[] { 2, 1 }, 3, 180, 1973);
             AddMaterial29(Glass29, "Vidrio fotoconductor", "Vidrio nebulítico conductor para prismas, lentes y circuitos ópticos.", "vidrio-fotoconductor29.png", 9363, 1, false, new[] { 1110, NebCon29 }, new[] { 2, 1 }, 2, 180, 1970);
             AddMaterial29(HorizonMetal29, "Lingote de horizonte", "Derivado sencillo de horizontita para rutas tempranas eficientes de motores.", "lingote-horizonte29.png", 9364, 1, false, new[] { Plugin.HorizonOre }, new[] { 1 }, 1, 120, 1974);
@@ -86,7 +86,7 @@ namespace JalsaTec
             foreach (var id in Enumerable.Range(1970, 6))
             {
                 if (LDB.techs.Exist(id)) throw new InvalidOperationException("Astral29: ciencia ocupada " + id);
-                RegisterTech(id, "Industria Astral", new[] { 1964 }, new[] { 8267 }, new int[0]);
+                RegisterTech(id, "Industria Astral", new[] { JoseRoot13 }, new[] { Photon }, new int[0]);
             }
         }
 
@@ -180,25 +180,25 @@ namespace JalsaTec
             RecipeOwners[9360] = 1;
             // 9302 and 9303 move to techs 1974 and 1975 below.
             LDB.techs.Select(StellarTech).UnlockRecipes = LDB.techs.Select(StellarTech).UnlockRecipes.Where(id => id != 9302 && id != 9303).ToArray();
-            var main = LDB.techs.Select(1964);
+            var main = LDB.techs.Select(JoseRoot13);
             // Foundry and 9272 move to tech 1971 below.
             main.UnlockRecipes = main.UnlockRecipes.Where(i => i != FoundryRecipe && i != 9272).Concat(new[] { 9361 }).Distinct().ToArray();
-            RecipeOwners[9361] = 1964;
+            RecipeOwners[9361] = JoseRoot13;
             main.Desc = Text("Ciencia fotónica, aleación y placas auríticas y cerámica aislante. Coste total: 20 matrices azules. La maquinaria aurítica se investiga en Petroquímica de materiales.");
             main.Conclusion = main.Desc;
-            ConfigureTech14(1970, "Óptica fotoconductora", new[] { 1964 }, new[] { 8267 }, new[] { 40 }, new[] { 9363, 9368 }, 21, y + 6, "Vidrio fotoconductor y rutas de lentes y prismas eficientes.");
-            ConfigureTech14(1971, "Petroquímica de materiales", new[] { 1964, 1102 }, new[] { 8267, 6002 }, new[] { 50, 30 }, new[] { 9344, FoundryRecipe, 9272 }, 25, y + 6, "Sales de refinería y maquinaria aurítica de nivel II.");
-            ConfigureTech14(1972, "Cristalización petroquímica", new[] { 1971, 1932 }, new[] { 8267, 6002 }, new[] { 80, 60 }, new[] { 9345 }, 29, y + 6, "Cristales técnicos para maquinaria estándar.");
-            ConfigureTech14(1973, "Aditivos sulfurados", new[] { 1992, 1932, 1402 }, new[] { 8268 }, new[] { 60 }, new[] { 9362, 9370, 9371 }, 33, y + 6, "Aditivo consumible para aleación de titanio y grafito; conserva las rutas normales.");
-            ConfigureTech14(1974, "Conducción de horizonte", new[] { 1964, 1701 }, new[] { 8267, 6001 }, new[] { 30, 50 }, new[] { 9302, 9366 }, 21, y - 22, "Derivado de horizontita y motores eficientes sin aleación de titanio.");
-            ConfigureTech14(1975, "Mecánica neutrónica", new[] { 1964, InitialTech }, new[] { 8267, 6001 }, new[] { 30, 50 }, new[] { 9303, 9367 }, 21, y - 28, "Derivado de neutronita y componentes mecánicos básicos eficientes.");
-            var fracturing = LDB.techs.Select(1992);
-            fracturing.PreTechs = fracturing.PreTechs.Concat(new[] { 1970 }).Distinct().ToArray();
-            NativeScience29(1602, new[] { 6001, 8267 }, new[] { 80, 60 }, new[] { 1601, 1964 }, new int[0]);
-            NativeScience29(1603, new[] { 6001, 6002, 8267 }, new[] { 120, 100, 80 }, null, null);
-            NativeScience29(1202, new[] { 6003, 8267 }, new[] { 120, 100 }, new[] { 1201, 1972 }, new[] { 1942 });
-            NativeScience29(1607, new[] { 6003, 8267 }, new[] { 120, 80 }, null, null);
-            NativeScience29(1203, new[] { 8298, 8299 }, new[] { 100, 100 }, new[] { PrecisionTech }, new int[0]);
+            ConfigureTech14(1970, "Óptica fotoconductora", new[] { JoseRoot13 }, new[] { Photon }, new[] { 40 }, new[] { 9363, 9368 }, 21, y + 6, "Vidrio fotoconductor y rutas de lentes y prismas eficientes.");
+            ConfigureTech14(1971, "Petroquímica de materiales", new[] { JoseRoot13, 1102 }, new[] { Photon, 6002 }, new[] { 50, 30 }, new[] { 9344, FoundryRecipe, 9272 }, 25, y + 6, "Sales de refinería y maquinaria aurítica de nivel II.");
+            ConfigureTech14(1972, "Cristalización petroquímica", new[] { 1971, 1932 }, new[] { Photon, 6002 }, new[] { 80, 60 }, new[] { 9345 }, 29, y + 6, "Cristales técnicos para maquinaria estándar.");
+            ConfigureTech14(1973, "Aditivos sulfurados", new[] { 1992, 1932, 1402 }, new[] { Gravity }, new[] { 60 }, new[] { 9362, 9370, 9371 }, 33, y + 6, "Aditivo consumible para aleación de titanio y grafito; conserva las rutas normales.");
+            ConfigureTech14(1974, "Conducción de horizonte", new[] { JoseRoot13, 1701 }, new[] { Photon, 6001 }, new[] { 30, 50 }, new[] { 9302, 9366 }, 21, y - 22, "Derivado de horizontita y motores eficientes sin aleación de titanio.");
+            ConfigureTech14(1975, "Mecánica neutrónica", new[] { JoseRoot13, InitialTech }, new[] { Photon, 6001 }, new[] { 30, 50 }, new[] { 9303, 9367 }, 21, y - 28, "Derivado de neutronita y componentes mecánicos básicos eficientes.");
+            var optics = LDB.techs.Select(1992);
+            optics.PreTechs = optics.PreTechs.Concat(new[] { 1970 }).Distinct().ToArray();
+            NativeScience29(1602, new[] { 6001, Photon }, new[] { 80, 60 }, new[] { 1601, JoseRoot13 }, new int[0]);
+            NativeScience29(1603, new[] { 6001, 6002, Photon }, new[] { 120, 100, 80 }, null, null);
+            NativeScience29(1202, new[] { 6003, Photon }, new[] { 120, 100 }, new[] { 1201, 1972 }, new[] { 1942 });
+            NativeScience29(1607, new[] { 6003, Photon }, new[] { 120, 80 }, null, null);
+            NativeScience29(1203, new[] { EclipsedPhoton25, OverchargedGravity25 }, new[] { 100, 100 }, new[] { PrecisionTech }, new int[0]);
             var advancedAssembler = LDB.techs.Select(1203);
             advancedAssembler.Position = new Vector2(53f, y - 9f);
             ApplyActinideScience29A(y);

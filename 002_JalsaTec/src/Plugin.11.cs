@@ -214,7 +214,7 @@ namespace JalsaTec
 
             // The José branch sits 12 units below the lowest visible native tech.
             float y = LDB.techs.dataArray.Where(t => t.ID < JoseRoot13 && t.Published && !t.IsHiddenTech).Min(t => t.Position.y) - 12f;
-            int[] joseRow = { JoseRoot13, 1992, 1991, 1993, 1994, 1995, 1996, 1997, 1988, 1998, 1999, 1989, 1965, 1966 };
+            int[] joseRow = { JoseRoot13, 1992, Research, 1993, 1994, 1995, 1996, StellarTech, PrecisionTech, SingularityTech, EquipmentTech, UniversalEfficiencyTech, 1965, 1966 };
             foreach (var tech in joseTechs)
             {
                 tech.UnlockRecipes = tech.ID == JoseRoot13 ? root.UnlockRecipes :

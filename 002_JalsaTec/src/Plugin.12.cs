@@ -15,10 +15,10 @@ namespace JalsaTec
             ConfigureTech14(1970, "Óptica fotoconductora", new[] { JoseRoot13 }, new[] { Photon }, new[] { 40 }, new[] { 9363 }, 21, y + 6, "Vidrio fotoconductor para óptica inicial. La lente Advanced se investiga con química mercurial.");
             ConfigureTech14(1973, "Aditivos sulfurados", new[] { 1971, 1932, 1402 }, new[] { Photon, 6002 }, new[] { 60, 30 }, new[] { 9362, 9370, 9371 }, 25, y + 12, "Química sulfurada previa a la ciencia gravitónica.");
             // 1992 gains 1973 as a prerequisite, so the sulfur chemistry comes before it.
-            TechProto split = LDB.techs.Select(1992);
+            TechProto optics = LDB.techs.Select(1992);
             // Concat followed by Distinct adds 1973 without making a duplicate, even when this
             // runs more than once.
-            split.PreTechs = split.PreTechs.Concat(new[] { 1973 }).Distinct().ToArray();
+            optics.PreTechs = optics.PreTechs.Concat(new[] { 1973 }).Distinct().ToArray();
             ConfigureTech14(Research, "Convergencia multicolor", new[] { 1992, 1124 }, new[] { Photon, Gravity, 6003 }, new[] { 60, 100, 60 }, new[] { 9312, 9254 }, 33, y, "Fotónica y gravitónica con sustrato de vidrio de titanio: requiere industria interplanetaria, no matriz de información.");
             ConfigureTech14(1980, "Mineralogía de semiconductores", new[] { 1970, 2902 }, new[] { Photon, 6002 }, new[] { 120, 80 }, new[] { 9400, 9442 }, 29, y - 48, "Germanio del secundario natal y circuitos para industria posterior.");
             ConfigureTech14(1981, "Metalurgia geotérmica", new[] { 1980, 1402 }, new[] { Gravity, 6003 }, new[] { 120, 100 }, new[] { 9404, 9441 }, 33, y - 48, "Magma para cerámica y vidrio; dos líneas industriales planetarias.");
@@ -120,16 +120,16 @@ namespace JalsaTec
 
         private void PolishTree36A()
         {
-            TechProto split = LDB.techs.Select(1996);
-            int[] parentsA = Parents32(split);
+            TechProto orbital = LDB.techs.Select(1996);
+            int[] parentsA = Parents32(orbital);
             // This checks before any overwrite, so a changed tree fails loudly instead of quietly
             // dropping a requirement.
             if (!parentsA.Contains(1502)) throw new InvalidOperationException("Astral36A: falta requisito orbital 1502");
-            split.PreTechs = new[] { 1502 };
+            orbital.PreTechs = new[] { 1502 };
             // The other parents become implicit prerequisites, so none is lost. Only 1502 is drawn
             // as a visible link.
-            split.PreTechsImplicit = parentsA.Where(i => i != 1502).ToArray();
-            split.Position = (Vector2)genesisTree13[1503]["Position"];
+            orbital.PreTechsImplicit = parentsA.Where(i => i != 1502).ToArray();
+            orbital.Position = (Vector2)genesisTree13[1503]["Position"];
             TechProto mk2 = LDB.techs.Select(1901);
             mk2.IsHiddenTech = false; mk2.Name = Text("Laboratorio Mk.II");
             mk2.Position = LDB.techs.Select(1995).Position + new Vector2(4, 2);
@@ -165,18 +165,18 @@ namespace JalsaTec
         }
         private void ApplyScience37()
         {
-            TechProto sustitute = LDB.techs.Select(StellarTech);
+            TechProto stellar = LDB.techs.Select(StellarTech);
             // These prerequisites replace the ones set in ApplyScience31 for this tech; they are
             // not merged.
-            sustitute.PreTechs = new[] { 1983, 1981, 1977 };
-            sustitute.PreTechsImplicit = new[] { 1124 };
-            sustitute.Items = new[] { Matrix, 6003 };
-            sustitute.ItemPoints = new[] { 120, 80 };
-            sustitute.PropertyOverrideItems = (int[])sustitute.Items.Clone();
-            sustitute.PropertyItemCounts = (int[])sustitute.ItemPoints.Clone();
+            stellar.PreTechs = new[] { 1983, 1981, 1977 };
+            stellar.PreTechsImplicit = new[] { 1124 };
+            stellar.Items = new[] { Matrix, 6003 };
+            stellar.ItemPoints = new[] { 120, 80 };
+            stellar.PropertyOverrideItems = (int[])stellar.Items.Clone();
+            stellar.PropertyItemCounts = (int[])stellar.ItemPoints.Clone();
             // The item array is emptied so only the two parallel override arrays above describe
             // the cost.
-            sustitute.PropertyOverrideItemArray = new IDCNT[0];
+            stellar.PropertyOverrideItemArray = new IDCNT[0];
             foreach (int id in new[] { 1984, 1985 })
             {
                 TechProto t = LDB.techs.Select(id);
@@ -186,19 +186,19 @@ namespace JalsaTec
                 t.PropertyItemCounts = (int[])t.ItemPoints.Clone();
                 t.PropertyOverrideItemArray = new IDCNT[0];
             }
-            TechProto driverGates = LDB.techs.Select(1968);
-            driverGates.PreTechs = driverGates.PreTechs.Concat(new[] { 1985 }).Distinct().ToArray();
-            TechProto land = LDB.techs.Select(1984);
-            land.PreTechs = land.PreTechs.Concat(new[] { StellarTech }).Distinct().ToArray();
+            TechProto horizon = LDB.techs.Select(1968);
+            horizon.PreTechs = horizon.PreTechs.Concat(new[] { 1985 }).Distinct().ToArray();
+            TechProto cyberControl = LDB.techs.Select(1984);
+            cyberControl.PreTechs = cyberControl.PreTechs.Concat(new[] { StellarTech }).Distinct().ToArray();
             // These are techs that unlock any non-explicit recipe producing 1113. A missing recipe
             // id is skipped.
             int[] desired = LDB.techs.dataArray
                 .Where(t => (t.UnlockRecipes ?? new int[0]).Any(id => { RecipeProto r = LDB.recipes.Select(id); return r != null && r.Results.Contains(1113) && !r.Explicit; }))
                 .Select(t => t.ID).ToArray();
-            TechProto alloy = LDB.techs.Select(Research);
+            TechProto research = LDB.techs.Select(Research);
             // Those techs become implicit prerequisites of Research. A null list is treated as
             // empty, and Distinct avoids repeats.
-            alloy.PreTechsImplicit = (alloy.PreTechsImplicit ?? new int[0]).Concat(desired).Distinct().ToArray();
+            research.PreTechsImplicit = (research.PreTechsImplicit ?? new int[0]).Concat(desired).Distinct().ToArray();
         }
         private void RegisterSession10()
         {
@@ -208,7 +208,7 @@ namespace JalsaTec
                 if (LDB.items.Exist(id)) throw new InvalidOperationException("Objeto Sesión 10 ocupado: " + id);
             for (int id = 9312; id <= 9322; id++)
                 if (LDB.recipes.Exist(id)) throw new InvalidOperationException("Receta Sesión 10 ocupada: " + id);
-            AddSession10(Prism, "Sustrato prismático", 212, 4, new[] { 8257, Alloy, 8263 }, new[] { 2, 1, 1 }, 2, 180, 1941, false);
+            AddSession10(Prism, "Sustrato prismático", 212, 4, new[] { 8257, Alloy, 8263 }, new[] { 2, 1, 1 }, 2, 180, InitialTech, false);
             // Gas items are flagged as fluids; the components below are not.
             AddSession10(Argon, "Argón", 213, 2, new[] { 8278, 1000 }, new[] { 1, 2 }, 6, 180, StellarTech, true);
             AddSession10(Neon, "Neón", 214, 2, new[] { 8279, 1000 }, new[] { 1, 2 }, 4, 240, StellarTech, true);

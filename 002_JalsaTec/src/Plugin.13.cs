@@ -109,7 +109,7 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
         for (int i = 0; i < extraTechs.Count; i++)
         {
             var t = extraTechs[i];
-            float y = technology.Position.y; int[] ids = [1992,1991,1993,1994,1995,1996,1997,1988,1998,1999,1989]; int j = Array.IndexOf(ids, t.ID);
+            float y = technology.Position.y; int[] ids = [1992,Research,1993,1994,1995,1996,StellarTech,PrecisionTech,SingularityTech,EquipmentTech,UniversalEfficiencyTech]; int j = Array.IndexOf(ids, t.ID);
             // Four techs per row, 8 units apart, each row 6 below the anchor. For example, j = 5
             // gives x = 25 and y - 6. An ID missing from ids gives j = -1, which lands at x = 9 on
             // the anchor row.
@@ -128,7 +128,7 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
     {
         // The order sets priority. Each press queues at most one tech: the first one that is
         // neither unlocked nor blocked.
-        int[] order = [JoseRoot13, 1992, 1991, 1993, 1995, 1996, StellarTech, 1994, 1965, 1966, PrecisionTech,
+        int[] order = [JoseRoot13, 1992, Research, 1993, 1995, 1996, StellarTech, 1994, 1965, 1966, PrecisionTech,
             SingularityTech, EquipmentTech, UniversalEfficiencyTech];
         foreach (int techId in order)
         {

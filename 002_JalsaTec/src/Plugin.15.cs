@@ -20,10 +20,10 @@ namespace JalsaTec
         internal sealed class Baseline { internal long OldHashes, NewHashes; internal int CostMultiplier; }
 
         /// <summary>
-        /// Returns 5 when every item is 6001, 6 when all are 6001, 6002 or 8267, and 7 otherwise.
+        /// Returns 5 when every item is 6001, 6 when all are 6001, 6002 or Photon, and 7 otherwise.
         /// An empty array gives 5.
         /// </summary>
-        internal static int Multiplier(int[] items) => items.All(id => id == 6001) ? 5 : items.All(id => id == 6001 || id == 6002 || id == 8267) ? 6 : 7;
+        internal static int Multiplier(int[] items) => items.All(id => id == 6001) ? 5 : items.All(id => id == 6001 || id == 6002 || id == Plugin.Photon) ? 6 : 7;
         private static int Gcd(int a, int b) { while (b != 0) { int r = a % b; a = b; b = r; } return a; }
         /// <summary>
         /// HashNeeded is a divisor of gcd(counts)×3600 nearest to max×360, so

@@ -64,7 +64,7 @@ namespace JalsaTec {
   /// BeltAppearance, the colour keeps its strongest channel as brightness and takes the tint's
   /// hue, with alpha kept: (0.4, 0.2, 0.1) tinted (0, 1, 0) gives (0, 0.4, 0).
   /// </summary>
-  static Material Xj(Material source,Color tint){Material copy=new Material(source);if(copy.HasProperty("_Color")){Color c=source.GetColor("_Color");float l=Math.Max(c.r,Math.Max(c.g,c.b));copy.SetColor("_Color",new Color(tint.r*l,tint.g*l,tint.b*l,c.a));}return copy;}
+  static Material TintedCopy(Material source,Color tint){Material copy=new Material(source);if(copy.HasProperty("_Color")){Color c=source.GetColor("_Color");float l=Math.Max(c.r,Math.Max(c.g,c.b));copy.SetColor("_Color",new Color(tint.r*l,tint.g*l,tint.b*l,c.a));}return copy;}
   /// <summary>
   /// Runs only with MoreMegaStructure. Which tower entries it hides is not named by any caller,
   /// comment or table in the plugin, so nothing is hidden yet.

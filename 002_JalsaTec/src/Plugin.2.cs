@@ -127,9 +127,8 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
         // sprite field is written by reflection, and pairs without a sprite are skipped.
         for (var i = 0; i < BaseAlternatives.Length; i++) { var sprite = LDB.recipes.Select(BaseAlternatives[i]).iconSprite; if (sprite == null) continue; icons.SetValue(stellarRecipes[i], sprite); icons.SetValue(LDB.recipes.Select(RareAlternatives[i]), sprite); RecipeBadges.Register(stellarRecipes[i].ID, true); RecipeBadges.Register(RareAlternatives[i], false); }
         RecipeBadges.Register(9273, false); RecipeBadges.Register(9274, false); RecipeBadges.Register(SailRecipe, false); RecipeBadges.Register(UniversalRecipe, true); RecipeBadges.Register(9330, false);
-        var tints = EquipmentColors;
         // Each tint is isolated so one failing machine only logs a warning.
-        for (var i = 0; i < AdvancedEquipment.Length; i++) try { TintMachine(AdvancedEquipment[i], tints[i]); } catch (Exception error) { Logger.LogWarning("JOSE 10d tinte " + AdvancedEquipment[i] + ": " + error.Message); }
+        for (var i = 0; i < AdvancedEquipment.Length; i++) try { TintMachine(AdvancedEquipment[i], EquipmentColors[i]); } catch (Exception error) { Logger.LogWarning("JOSE 10d tinte " + AdvancedEquipment[i] + ": " + error.Message); }
         for (var family = 0; family < MachineLines.Length; family++) for (var tier = 0; tier < MachineLines[family].Length; tier++)
         {
             var item = MachineLines[family][tier];
@@ -149,8 +148,8 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
         var mineral = RequireRecipe410(9250, Mineral);
         ChangeRecipe(mineral.ID, new[] { 1005, Aurorite }, new[] { 5, 2 }, 0);
         mineral.TimeSpend = 180;
-        var teraEdict = RequireRecipe410(9371, 1109);
-        teraEdict.GridIndex = 0; teraEdict.Handcraft = false; teraEdict.Explicit = true;
+        var graphite = RequireRecipe410(9371, 1109);
+        graphite.GridIndex = 0; graphite.Handcraft = false; graphite.Explicit = true;
     }
 
     private static RecipeProto RequireRecipe410(int recipe, int output)
@@ -174,7 +173,7 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
 
     private void ApplyProgression410()
     {
-        var ziggurat = RequireRecipe410(9371, 1109); ziggurat.GridIndex = 0; RecipeOwners.Remove(9371);
+        var graphite = RequireRecipe410(9371, 1109); graphite.GridIndex = 0; RecipeOwners.Remove(9371);
         // 9371 is removed from every unlock list, so no research grants it.
         foreach (var tech in LDB.techs.dataArray) tech.UnlockRecipes = (tech.UnlockRecipes ?? new int[0]).Where(id => id != 9371).ToArray();
         Gate410(1602, 1702); Gate410(1983, 1202); Gate410(1985, 1126); Gate410(EquipmentTech, 1943);
@@ -240,26 +239,26 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
 
     private void ApplyScience35C()
     {
-        var ok = LDB.techs.Select(1996); var advanced = Parents32(ok);
+        var orbital = LDB.techs.Select(1996); var advanced = Parents32(orbital);
         var lower = Parents32(LDB.techs.Select(1503)).Concat(Parents32(LDB.techs.Select(1504)));
-        ok.Name = Text("Producción orbital");
-        ok.Items = new[] { 6278, Matrix };
-        ResearchBalance34B.Configure(ok, new[] { 300, 300 });
+        orbital.Name = Text("Producción orbital");
+        orbital.Items = new[] { 6278, Matrix };
+        ResearchBalance34B.Configure(orbital, new[] { 300, 300 });
         // Items is cloned so the override list does not share the same array.
-        ok.PropertyOverrideItems = (int[])ok.Items.Clone(); ok.PropertyItemCounts = new[] { 300, 300 }; ok.PropertyOverrideItemArray = new IDCNT[0];
+        orbital.PropertyOverrideItems = (int[])orbital.Items.Clone(); orbital.PropertyItemCounts = new[] { 300, 300 }; orbital.PropertyOverrideItemArray = new IDCNT[0];
         // Keep Orbital while hiding only its two replaced technologies from the
         // tree and completion statistics.
-        ok.PreTechs = new[] { Research };
+        orbital.PreTechs = new[] { Research };
         // 1996 inherits the prerequisites of both replaced techs and of its own former parents.
         // Excluding itself, 1503, 1504 and Research avoids self-reference and duplicating the
         // explicit prerequisite.
-        ok.PreTechsImplicit = advanced.Concat(lower).Where(id => id is not 1503 and not 1504 and not 1996 and not Research).Distinct().ToArray();
-        ok.PreItem = new int[0];
-        ok.UnlockRecipes = new[] { 70, 71, 72, SailRecipe };
-        ok.IsLabTech = true; ok.Published = true; ok.IsHiddenTech = false;
-        ok.Desc = Text("Desbloquea juntas ambas recetas de velas solares, el eyector electromagnético y el receptor de rayos. Sus ingredientes se fabrican con maquinaria hasta nivel II. Coste total: 300 matrices naranjas y 300 multicolores.");
-        ok.Conclusion = ok.Desc;
-        foreach (var recipe in ok.UnlockRecipes) RecipeOwners[recipe] = 1996;
+        orbital.PreTechsImplicit = advanced.Concat(lower).Where(id => id is not 1503 and not 1504 and not 1996 and not Research).Distinct().ToArray();
+        orbital.PreItem = new int[0];
+        orbital.UnlockRecipes = new[] { 70, 71, 72, SailRecipe };
+        orbital.IsLabTech = true; orbital.Published = true; orbital.IsHiddenTech = false;
+        orbital.Desc = Text("Desbloquea juntas ambas recetas de velas solares, el eyector electromagnético y el receptor de rayos. Sus ingredientes se fabrican con maquinaria hasta nivel II. Coste total: 300 matrices naranjas y 300 multicolores.");
+        orbital.Conclusion = orbital.Desc;
+        foreach (var recipe in orbital.UnlockRecipes) RecipeOwners[recipe] = 1996;
         foreach (var old in new[] { 1503, 1504 })
         {
             foreach (var tech in LDB.techs.dataArray.Where(t => t.ID != old && t.ID != 1996))
@@ -274,7 +273,7 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
             value.PreTechs = value.PreTechsImplicit = new int[0]; value.postTechArray = null;
         }
         // The four recipes are stripped from every other tech so that only 1996 unlocks them.
-        foreach (var tech in LDB.techs.dataArray.Where(t => t.ID != 1996)) tech.UnlockRecipes = (tech.UnlockRecipes ?? new int[0]).Except(ok.UnlockRecipes).ToArray();
+        foreach (var tech in LDB.techs.dataArray.Where(t => t.ID != 1996)) tech.UnlockRecipes = (tech.UnlockRecipes ?? new int[0]).Except(orbital.UnlockRecipes).ToArray();
         foreach (var item in LDB.items.dataArray.Where(item => item.PreTechOverride is 1503 or 1504)) item.PreTechOverride = 1996;
         var cyber = LDB.techs.Select(1901);
         cyber.Items = new[] { 6004, CyberMatrix29B };

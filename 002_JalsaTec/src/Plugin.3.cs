@@ -206,13 +206,13 @@ namespace JalsaTec
             // on up to 2000 across the five tiers.
             for(int i=0;i<5;i++){PrefabDesc a=LDB.items.Select(MachineLines[0][i]).prefabDesc,s=LDB.items.Select(MachineLines[1][i]).prefabDesc;a.assemblerRecipeType=(ERecipeType)18;s.assemblerRecipeType=(ERecipeType)19;a.assemblerSpeed=s.assemblerSpeed=(int)Math.Round(MainSpeeds[i]*10000);a.workEnergyPerTick=assembler[i];s.workEnergyPerTick=smelter[i];a.idleEnergyPerTick=s.idleEnergyPerTick=400*(i+1);}
             for(int i=0;i<5;i++)LDB.items.Select(MachineLines[2][i]).prefabDesc.beltSpeed=beltSpeed[i];
-            PrefabDesc r=LDB.items.Select(8275).prefabDesc,old=LDB.items.Select(2014).prefabDesc;r.inserterSTT=5000;r.workEnergyPerTick=12000;r.idleEnergyPerTick=150;r.inserterGrade=old.inserterGrade;r.inserterCanStack=old.inserterCanStack;r.inserterStackSize=old.inserterStackSize;
+            PrefabDesc arm=LDB.items.Select(8275).prefabDesc,old=LDB.items.Select(2014).prefabDesc;arm.inserterSTT=5000;arm.workEnergyPerTick=12000;arm.idleEnergyPerTick=150;arm.inserterGrade=old.inserterGrade;arm.inserterCanStack=old.inserterCanStack;arm.inserterStackSize=old.inserterStackSize;
         }
         /// <summary>
         /// One tinted copy is made per source material, shared between the LOD and main arrays. The
         /// arrays themselves are overwritten in place.
         /// </summary>
-        void TintMachine(int id,Color tint){PrefabDesc p=LDB.items.Select(id).prefabDesc;Dictionary<Material,Material> palette=new Dictionary<Material,Material>();Material[] Copy(Material[] mats){for(int i=0;i<mats.Length;i++)mats[i]=palette.TryGetValue(mats[i],out Material c)?c:palette[mats[i]]=Xj(mats[i],tint);return mats;}if(p.lodMaterials!=null)p.lodMaterials=p.lodMaterials.Select(Copy).ToArray();p.materials=Copy(p.materials);}
+        void TintMachine(int id,Color tint){PrefabDesc p=LDB.items.Select(id).prefabDesc;Dictionary<Material,Material> palette=new Dictionary<Material,Material>();Material[] Copy(Material[] mats){for(int i=0;i<mats.Length;i++)mats[i]=palette.TryGetValue(mats[i],out Material c)?c:palette[mats[i]]=TintedCopy(mats[i],tint);return mats;}if(p.lodMaterials!=null)p.lodMaterials=p.lodMaterials.Select(Copy).ToArray();p.materials=Copy(p.materials);}
 
         static bool UsesOriginalAppearance(int id){return id==2303||id==2302||id==2305||id==2315||id==8272||id==8270||id==2001||id==8273||id==8274||(id>=2011&&id<=2014);}
         internal static Color BeltTierColor(int tier){return TierColors[tier];}

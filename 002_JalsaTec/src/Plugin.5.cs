@@ -68,11 +68,11 @@ public sealed partial class Plugin:BaseUnityPlugin,crecheng.DSPModSave.IModCanSa
  // Clone keeps the property arrays from sharing storage with Items and ItemPoints, so a later edit
  // to one set leaves the other unchanged.
  var c=LDB.techs.Select(SingularityTech);c.PreTechs=c.PreTechs.Concat(new[]{1985}).Distinct().ToArray();c.Items=new[]{EclipsedPhoton25,OverchargedGravity25,CyberMatrix29B};c.ItemPoints=new[]{100,100,100};c.PropertyOverrideItems=(int[])c.Items.Clone();c.PropertyItemCounts=(int[])c.ItemPoints.Clone();ApplyScience29D();
- int[] singularitized={71,72,82,83,111,112,117,120,122,419,522,775};
+ int[] zirconAlloyCandidates={71,72,82,83,111,112,117,120,122,419,522,775};
  // Each listed recipe that now needs ZirconAlloy29B adds 1981 as an implicit prerequisite of the
  // first tech that unlocks it. Tech 1981 itself is skipped so it never depends on itself. Recipes
  // that are missing are ignored.
- foreach(int id in singularitized){RecipeProto r=LDB.recipes.Select(id);if(r==null||!r.Items.Contains(ZirconAlloy29B))continue;var t=LDB.techs.dataArray.FirstOrDefault(q=>q.UnlockRecipes.Contains(id));if(t!=null&&t.ID!=1981)t.PreTechsImplicit=(t.PreTechsImplicit??new int[0]).Concat(new[]{1981}).Distinct().ToArray();}
+ foreach(int id in zirconAlloyCandidates){RecipeProto r=LDB.recipes.Select(id);if(r==null||!r.Items.Contains(ZirconAlloy29B))continue;var t=LDB.techs.dataArray.FirstOrDefault(q=>q.UnlockRecipes.Contains(id));if(t!=null&&t.ID!=1981)t.PreTechsImplicit=(t.PreTechsImplicit??new int[0]).Concat(new[]{1981}).Distinct().ToArray();}
  }
  /// <summary>
  /// Recipes 9400–9421 get grid slots as category*1000+row*100+col, with rows 1–9 and columns 1–17,

@@ -18,7 +18,7 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
  void Report(){
   Logger.LogInfo(GSGeneration29E.Diagnostic());
   foreach(var id in new[]{2310,8285})Logger.LogInfo($"ASTRAL COLLIDER | item={id} | family={(int)LDB.items.Select(id).prefabDesc.assemblerRecipeType}");
-  foreach(var g in LDB.recipes.dataArray.Where(r=>r.Type==(ERecipeType)5&&!RetiredRecipes.Contains(r.ID)))Logger.LogInfo($"ASTRAL PARTICLE RECIPE | id={g.ID} | unlocked={GameMain.history.RecipeUnlocked(g.ID)} | tech={g.preTech?.ID??0}");
+  foreach(var g in LDB.recipes.dataArray.Where(r=>r.Type==ERecipeType.Particle&&!RetiredRecipes.Contains(r.ID)))Logger.LogInfo($"ASTRAL PARTICLE RECIPE | id={g.ID} | unlocked={GameMain.history.RecipeUnlocked(g.ID)} | tech={g.preTech?.ID??0}");
   Logger.LogInfo($"ASTRAL DIAGNOSTICO | contadores por laboratorio={diagnosticLabCounters}; si están desactivados, los contadores de muestra no representan la producción real.");
   foreach(int id in new[]{1992,1993})Logger.LogInfo($"JOSE EXPANSION TECH | id={id} | unlocked={GameMain.history.TechUnlocked(id)}");
   foreach(var r in recipes)Logger.LogInfo($"JOSE RECIPE | id={r.ID} | icon={r.iconSprite!=null} | unlocked={GameMain.history.RecipeUnlocked(r.ID)} | execution={RecipeProto.recipeExecuteData.ContainsKey(r.ID)} | grid={r.GridIndex} | type={(int)r.Type} | hand={r.Handcraft}");
@@ -26,7 +26,7 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
   var icons=GameMain.iconSet;if(icons!=null&&icons.itemIconIndex!=null&&icons.recipeIconIndex!=null){foreach(var id in MachineLines.SelectMany(x=>x).Concat(new[]{HorizonOre,NeutronOre,Singularity}))Logger.LogInfo($"JOSE ATLAS | item={id} | index={icons.itemIconIndex[id]}");foreach(var id in BaseAlternatives.Concat(RareAlternatives).Concat(Enumerable.Range(9290,11)).Concat(new[]{9306}))Logger.LogInfo($"JOSE ATLAS | recipe={id} | index={icons.recipeIconIndex[id]}");}
   // Pool slot 0 is skipped, and entries whose id differs are unused. Points read 0 when the matrix
   // index is outside matrixServed.
-  var research=GameMain.history.TechState(Research);Logger.LogInfo($"JOSE RESEARCH | tech1991={GameMain.history.TechUnlocked(Research)} | current={GameMain.history.currentTech} | hash={research.hashUploaded}/{research.hashNeeded} | matricesProducidasEnLabsSesion={MatrixProduced} | puntosMatrizConsumidosEnLabsSesion={ResearchPointsConsumed}");var factory=GameMain.data.localLoadedPlanetFactory;if(factory!=null){var component=factory.factorySystem;int priorCore=Array.IndexOf(LabComponent.matrixIds,Matrix);for(int id=1;id<component.labCursor;id++){ref var lab=ref component.labPool[id];if(lab.id!=id)continue;Logger.LogInfo($"JOSE LAB STATE | id={id} | research={lab.researchMode} | recipe={lab.recipeId} | tech={lab.techId} | matrizPuntos={(lab.matrixServed!=null&&priorCore<lab.matrixServed.Length?lab.matrixServed[priorCore]:0)}");}}
+  var research=GameMain.history.TechState(Research);Logger.LogInfo($"JOSE RESEARCH | tech1991={GameMain.history.TechUnlocked(Research)} | current={GameMain.history.currentTech} | hash={research.hashUploaded}/{research.hashNeeded} | matricesProducidasEnLabsSesion={MatrixProduced} | puntosMatrizConsumidosEnLabsSesion={ResearchPointsConsumed}");var factory=GameMain.data.localLoadedPlanetFactory;if(factory!=null){var factorySystem=factory.factorySystem;int matrixIndex=Array.IndexOf(LabComponent.matrixIds,Matrix);for(int id=1;id<factorySystem.labCursor;id++){ref var lab=ref factorySystem.labPool[id];if(lab.id!=id)continue;Logger.LogInfo($"JOSE LAB STATE | id={id} | research={lab.researchMode} | recipe={lab.recipeId} | tech={lab.techId} | matrizPuntos={(lab.matrixServed!=null&&matrixIndex<lab.matrixServed.Length?lab.matrixServed[matrixIndex]:0)}");}}
  }
  internal void Probe(UIReplicatorWindow w){
   // Reads the window's private fields by name. Only the mod's own tab is inspected.
@@ -123,11 +123,11 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
  }
  void PolishTree38(){
   AlignLaboratory37H();AlignConstruction38A();
-  TechProto root=LDB.techs.Select(1901),horizon=LDB.techs.Select(1968),sail=LDB.techs.Select(PrecisionTech);root.Position=new Vector2(horizon.Position.x+4f,horizon.Position.y-8f);
-  int[] promote={1902,1903,1962,1904,1152};Vector2[] at={new Vector2(sail.Position.x+8f,root.Position.y),new Vector2(sail.Position.x+16f,root.Position.y),new Vector2(root.Position.x+8f,root.Position.y-4f),new Vector2(root.Position.x+8f,root.Position.y-8f),new Vector2(root.Position.x+16f,root.Position.y-8f)};
+  TechProto root=LDB.techs.Select(1901),horizon=LDB.techs.Select(1968),precision=LDB.techs.Select(PrecisionTech);root.Position=new Vector2(horizon.Position.x+4f,horizon.Position.y-8f);
+  int[] promote={1902,1903,1962,1904,1152};Vector2[] at={new Vector2(precision.Position.x+8f,root.Position.y),new Vector2(precision.Position.x+16f,root.Position.y),new Vector2(root.Position.x+8f,root.Position.y-4f),new Vector2(root.Position.x+8f,root.Position.y-8f),new Vector2(root.Position.x+16f,root.Position.y-8f)};
   for(int i=0;i<promote.Length;i++){var t=LDB.techs.Select(promote[i]);if(t!=null)t.Position=at[i];}
-  var combatParent=LDB.techs.Select(1996);
-  var antimatter=LDB.techs.Select(1990);antimatter.Position=combatParent.Position+new Vector2(4f,-4f);
+  var orbitalProduction=LDB.techs.Select(1996);
+  var orbitalConstruction=LDB.techs.Select(1990);orbitalConstruction.Position=orbitalProduction.Position+new Vector2(4f,-4f);
   var feature409=new[]{JoseRoot13,JoseRoot13+1,JoseRoot13+2,JoseRoot13+3,JoseRoot13+4,JoseRoot13+5,JoseRoot13+6,JoseRoot13+7,JoseRoot13+8,JoseRoot13+9,JoseRoot13+10,JoseRoot13+11,JoseRoot13+12,JoseRoot13+13,JoseRoot13+14,JoseRoot13+15,JoseRoot13+16,JoseRoot13+17,JoseRoot13+18,JoseRoot13+19,JoseRoot13+20,JoseRoot13+21,JoseRoot13+22,JoseRoot13+23,JoseRoot13+24,JoseRoot13+25,JoseRoot13+26,JoseRoot13+27,JoseRoot13+28,JoseRoot13+29,JoseRoot13+30,JoseRoot13+31,JoseRoot13+32,JoseRoot13+33,JoseRoot13+34,JoseRoot13+35,1202,1901};
   foreach(int id in feature409){var t=LDB.techs.Select(id);if(t==null||t.PreTechsMax)continue;
    // Keep one drawn link: a fixed override, or else the nearest prerequisite to the left within

@@ -26,10 +26,10 @@ namespace JalsaTec
                 t.PreTechs = (t.PreTechs ?? new int[0]).Select(id => id == 1203 || id == 1987 ? PrecisionTech : id).Distinct().ToArray();
                 t.PreTechsImplicit = (t.PreTechsImplicit ?? new int[0]).Select(id => id == 1203 || id == 1987 ? PrecisionTech : id).Distinct().ToArray();
             }
-            TechProto critical = LDB.techs.Select(PrecisionTech), bridge = LDB.techs.Select(1901);
+            TechProto precision = LDB.techs.Select(PrecisionTech), lab = LDB.techs.Select(1901);
             LDB.techs.Select(1202).Position = LDB.techs.Select(Research).Position + new Vector2(4f, 4f);
-            bridge.Position = LDB.techs.Select(1995).Position + new Vector2(4f, 2f);
-            LDB.techs.Select(1902).Position = critical.Position + new Vector2(4f, 2f);
+            lab.Position = LDB.techs.Select(1995).Position + new Vector2(4f, 2f);
+            LDB.techs.Select(1902).Position = precision.Position + new Vector2(4f, 2f);
             // Every tech's postTechArray is cleared after its prerequisites change, so none keeps
             // successors computed from the old links.
             foreach (TechProto t in LDB.techs.dataArray) t.postTechArray = null;
@@ -169,7 +169,7 @@ namespace JalsaTec
             NativeScience29(1603, new[] { Gravity, 6278 }, new[] { 120, 100 }, null, null);
             TechProto chip = LDB.techs.Select(1603); chip.PreTechs = chip.PreTechs.Concat(new[] { 1992 }).Distinct().ToArray();
             ConfigureTech14(1995, "Industria nebulítica", new[] { 1985, 1981, 1202, 1603 }, new[] { CyberMatrix29B, 6004 }, new[] { 150, 120 }, new[] { 9280, 9281, 9283 }, 65f, y + 6f, "Nivel IV de ensambladores, hornos y cintas. Recompensa industrial de la ciencia cibernética; requiere fabricar sus matrices y alcanzar la etapa morada.");
-            ConfigureTech14(1988, "Fabricación de precisión estelar", new[] { 1969, 1995, 1943 }, new[] { OverchargedGravity25, 6005 }, new[] { 80, 80 }, new[] { 9282, 9284 }, 89f, y + 6f, "Nivel V de hornos y cintas, con matriz de confinamiento estelar y verde. El ensamblador preciso se investiga en su tecnología de fabricación.");
+            ConfigureTech14(PrecisionTech, "Fabricación de precisión estelar", new[] { 1969, 1995, 1943 }, new[] { OverchargedGravity25, 6005 }, new[] { 80, 80 }, new[] { 9282, 9284 }, 89f, y + 6f, "Nivel V de hornos y cintas, con matriz de confinamiento estelar y verde. El ensamblador preciso se investiga en su tecnología de fabricación.");
             NativeScience29(1203, new[] { OverchargedGravity25, 6005 }, new[] { 80, 80 }, new[] { PrecisionTech }, new int[0]);
             TechProto precision = LDB.techs.Select(1987); precision.Items = new[] { OverchargedGravity25, 6005 }; precision.ItemPoints = new[] { 100, 100 };
             // The property override arrays are cloned from the new costs so they match them
@@ -177,8 +177,8 @@ namespace JalsaTec
             precision.PropertyOverrideItems = (int[])precision.Items.Clone(); precision.PropertyItemCounts = (int[])precision.ItemPoints.Clone(); precision.PropertyOverrideItemArray = new IDCNT[0];
             TechProto optics = LDB.techs.Select(1968); optics.Items = new[] { EclipsedPhoton25, 6005 }; optics.ItemPoints = new[] { 100, 40 };
             optics.PropertyOverrideItems = (int[])optics.Items.Clone(); optics.PropertyItemCounts = (int[])optics.ItemPoints.Clone(); optics.PropertyOverrideItemArray = new IDCNT[0];
-            TechProto foundry = LDB.techs.Select(1969); foundry.Desc = Text("Desbloquea la matriz de confinamiento estelar, además de gases nobles y estructuras neutrónicas. Requiere explorar otros sistemas.");
-            foundry.Conclusion = foundry.Desc; LDB.techs.Select(1985).Desc = Text("Desbloquea la matriz cibernética. Su producción permite investigar industria nebulítica de nivel IV y después avanzar hacia ciencia mercurial.");
+            TechProto confinement = LDB.techs.Select(1969); confinement.Desc = Text("Desbloquea la matriz de confinamiento estelar, además de gases nobles y estructuras neutrónicas. Requiere explorar otros sistemas.");
+            confinement.Conclusion = confinement.Desc; LDB.techs.Select(1985).Desc = Text("Desbloquea la matriz cibernética. Su producción permite investigar industria nebulítica de nivel IV y después avanzar hacia ciencia mercurial.");
             LDB.techs.Select(1985).Conclusion = LDB.techs.Select(1985).Desc;
             // This must run after RecipeOwners is filled. It drops retired recipes, and drops any
             // owned recipe from every tech except its owner, so each owned recipe has exactly one

@@ -44,16 +44,16 @@ namespace JalsaTec
             {
                 var r = LDB.recipes.Select(recipesToFix[i]);
                 ItemProto it = LDB.items.Select(Mega42[i]);
-                int old = r.GridIndex;
+                int cell = r.GridIndex;
                 // Catalogue cells are coded as page*1000 + row*100 + column, so 2305 is page 2,
                 // row 3, column 5. A cell is kept only if it is on page 2, in row 8 or lower,
                 // passes CatalogGrid21a and is not taken. Otherwise the first free cell is scanned
                 // row by row from 2101 to 2817. First throws if all 136 cells are taken.
-                if (old / 1000 != 2 || old % 1000 / 100 > 8 || !CatalogGrid21a(old) || occupied.Contains(old))
-                    old = Enumerable.Range(1, 8).SelectMany(row => Enumerable.Range(1, 17).Select(col => 2000 + row * 100 + col)).First(g => !occupied.Contains(g));
+                if (cell / 1000 != 2 || cell % 1000 / 100 > 8 || !CatalogGrid21a(cell) || occupied.Contains(cell))
+                    cell = Enumerable.Range(1, 8).SelectMany(row => Enumerable.Range(1, 17).Select(col => 2000 + row * 100 + col)).First(g => !occupied.Contains(g));
                 // Reserve the chosen cell so the next recipe in this loop cannot land on it too.
-                occupied.Add(old);
-                r.GridIndex = it.GridIndex = old;
+                occupied.Add(cell);
+                r.GridIndex = it.GridIndex = cell;
                 it.BuildIndex = new[] { 1201, 1202, 1203, 1205, 1204, 1206 }[i];
                 it.CanBuild = true; it.BuildMode = 1;
                 var t = LDB.techs.Select(formulaTech[i]);
@@ -99,8 +99,8 @@ namespace JalsaTec
             opticalItem.recipes = new List<RecipeProto> { optical };
 
             // 6) Replicator optimization techs.
-            ConfigureReplicator42(2930, new[] { Matrix, 8370 }, new[] { 1985 }, .5, 72000, new UnityEngine.Vector2(17, -8));
-            ConfigureReplicator42(2931, new[] { 8298, 8370, 8299 }, new[] { 2930, 1995, 1997, 1969 }, .25, 144000, new UnityEngine.Vector2(21, -8));
+            ConfigureReplicator42(2930, new[] { Matrix, CyberMatrix29B }, new[] { 1985 }, .5, 72000, new UnityEngine.Vector2(17, -8));
+            ConfigureReplicator42(2931, new[] { EclipsedPhoton25, CyberMatrix29B, OverchargedGravity25 }, new[] { 2930, 1995, StellarTech, 1969 }, .25, 144000, new UnityEngine.Vector2(21, -8));
 
             // 7) Techs 1142 and 1949 require 1303; former prerequisites become implicit.
             foreach (int id in new[] { 1142, 1949 })
@@ -206,9 +206,9 @@ namespace JalsaTec
         private void RegisterIndustry29D()
         {
             ActinideAlternative29A(9430, "Turbina electromagnética — Advanced", new[] { 1203, 8259 }, new[] { 1, 1 }, 1204, 4, 180, 1992, 4);
-            ActinideAlternative29A(9431, "Componente mecánico avanzado — Pro", new[] { ZirconAlloy29B, 6501, 8365 }, new[] { 1, 2, 1 }, 6502, 6, 300, 1987, 4);
+            ActinideAlternative29A(9431, "Componente mecánico avanzado — Pro", new[] { ZirconAlloy29B, 6501, Controller29B }, new[] { 1, 2, 1 }, 6502, 6, 300, 1987, 4);
             RecipeBadges.Register(9431, true);
-            ActinideAlternative29A(9432, "Material de estructura — Pro", new[] { ZirconAlloy29B, 1124, 8366 }, new[] { 1, 2, 1 }, 1125, 4, 360, 1987, 4);
+            ActinideAlternative29A(9432, "Material de estructura — Pro", new[] { ZirconAlloy29B, 1124, Refractory29B }, new[] { 1, 2, 1 }, 1125, 4, 360, 1987, 4);
             RecipeBadges.Register(9432, true);
 
             // Last picks the most recently registered entry when an id appears more than once.
@@ -284,23 +284,23 @@ namespace JalsaTec
         {
             LDB.recipes.Select(9409).ResultCounts = new[] { 4 };
             LDB.recipes.Select(9307).ResultCounts = new[] { 2 }; LDB.recipes.Select(9322).ResultCounts = new[] { 2 };
-            ChangeRecipe(9408, new[] { 8371, 8262 }, new[] { 1, 1 }, 240);
+            ChangeRecipe(9408, new[] { NeuroChip29B, 8262 }, new[] { 1, 1 }, 240);
             LDB.recipes.Select(9408).ResultCounts = new[] { 1 };
-            ChangeRecipe(9334, new[] { 8377, 8378, 8286, 8297 }, new[] { 1, 1, 1, 1 }, 240);
+            ChangeRecipe(9334, new[] { ZrCoat31, Tritium31, 8286, Containment }, new[] { 1, 1, 1, 1 }, 240);
             LDB.recipes.Select(9334).ResultCounts = new[] { 1 };
-            ChangeRecipe(9280, new[] { 2304, 6502, 8371, 8366 }, new[] { 1, 8, 4, 4 }, 0);
-            ChangeRecipe(9417, new[] { 8271, 8366, 8377, 8371 }, new[] { 1, 8, 6, 4 }, 0);
+            ChangeRecipe(9280, new[] { 2304, 6502, NeuroChip29B, Refractory29B }, new[] { 1, 8, 4, 4 }, 0);
+            ChangeRecipe(9417, new[] { 8271, Refractory29B, ZrCoat31, NeuroChip29B }, new[] { 1, 8, 6, 4 }, 0);
 
             ChangeRecipe(9309, new[] { 2307, 8280, 8286 }, new[] { 1, 2, 2 }, 0);
             ChangeRecipe(9310, new[] { 2308, 8281, 8286 }, new[] { 1, 2, 2 }, 0);
-            ChangeRecipe(9311, new[] { 2310, 8286, 8297 }, new[] { 1, 4, 6 }, 0);
+            ChangeRecipe(9311, new[] { 2310, 8286, Containment }, new[] { 1, 4, 6 }, 0);
         }
 
         private void ApplyRecipes35B()
         {
             // If ApplyRelease42 runs afterwards, it strips 6501 from recipes 46 and 116.
-            ChangeRecipe(46, new[] { 8269, 6501, 1302, 8301, 8351 }, new[] { 1, 4, 6, 6, 4 }, 0);
-            ChangeRecipe(116, new[] { 8253, 6501, 1302, 8301, 8260 }, new[] { 1, 4, 6, 6, 4 }, 0);
+            ChangeRecipe(46, new[] { Assembler, 6501, 1302, PetroCrystal29, Insulator29 }, new[] { 1, 4, 6, 6, 4 }, 0);
+            ChangeRecipe(116, new[] { Foundry, 6501, 1302, PetroCrystal29, 8260 }, new[] { 1, 4, 6, 6, 4 }, 0);
             var r124 = LDB.recipes.Select(124);
             // The guard appends 2309 only once and keeps Items and ItemCounts the same length.
             if (!r124.Items.Contains(2309)) { r124.Items = r124.Items.Concat(new[]{2309}).ToArray(); r124.ItemCounts = r124.ItemCounts.Concat(new[]{1}).ToArray(); }

@@ -44,7 +44,7 @@ namespace JalsaTec
 
         internal static readonly int[] ExtendedMatrices =
         {
-            Plugin.Matrix,Plugin.Photon,Plugin.Gravity,Plugin.Singularity,8298,8299,8370
+            Plugin.Matrix,Plugin.Photon,Plugin.Gravity,Plugin.Singularity,Plugin.EclipsedPhoton25,Plugin.OverchargedGravity25,Plugin.CyberMatrix29B
         };
 
         private const int StellarTech = 1997;
@@ -153,9 +153,9 @@ namespace JalsaTec
         private const int Prism = 8287;private const int Argon = 8288;private const int Neon = 8289;private const int Xenon = 8290;private const int Diamond = 8291;private const int Lattice = 8292;private const int Magnet = 8293;private const int Armor = 8294;private const int Superconductor = 8295;private const int GasCell = 8296;private const int Containment = 8297;
         internal static readonly double[] MainSpeeds = { 1.5,3,4.5,7,10 };
         internal const int Aurorite = 8254; internal const int Photon = 8267; internal const int Gravity = 8268; internal const int Assembler = 8269;
-        internal static readonly int[] JoseMatrices = { Matrix,8298,8299 };
+        internal static readonly int[] JoseMatrices = { Matrix,EclipsedPhoton25,OverchargedGravity25 };
         private static readonly Dictionary<int,string> IconNames = new Dictionary<int,string>{
-            {8250,"IconMineral.png"},{8251,"IconAlloy.png"},{8252,"IconMatrix_of_silicon.png"},{6012,"IconMiner_of_silicon.png"},
+            {Mineral,"IconMineral.png"},{Alloy,"IconAlloy.png"},{Matrix,"IconMatrix_of_silicon.png"},{6012,"IconMiner_of_silicon.png"},
             {6013,"IconFoundry_of_silicon.png"},{6014,"IconProcessor_of_silicon.png"},{804,"IconLab2Model.png"},{Foundry,"IconFoundryModel.png"}};
 
         internal static TechProto CloneDriveStage20(TechProto template, int level)

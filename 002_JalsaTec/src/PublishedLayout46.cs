@@ -13,7 +13,7 @@ namespace JalsaTec
             RecipeProto anchor=LDB.recipes.Select(9267);
             // Recipe 9455 goes one row below 9267, only when 9267's row digit is 1 to 7, e.g. 2304
             // -> 2404.
-            if(anchor!=null&&anchor.GridIndex%1000/100>=1&&anchor.GridIndex%1000/100<8) LayoutEditor.Move(9455,anchor.GridIndex+100);
+            if(anchor!=null&&anchor.GridIndex%1000/100>=1&&anchor.GridIndex%1000/100<8) LayoutEditor.Move(Plugin.ResonatorAdvanced40,anchor.GridIndex+100);
         }
     }
 }

@@ -57,11 +57,11 @@ namespace JalsaTec
 
         internal static void FuelDescriptions()
         {
-            int[] fuels = { 8368, 8301 };
+            int[] fuels = { Plugin.Magma29B, Plugin.PetroCrystal29 };
             foreach (int id in fuels)
             {
                 ItemProto item = LDB.items.Select(id); if (item == null) continue;
-                string sentence = id == 8368 ? "Thermal fuel: 4.5 MJ. Cannot fuel Icarus." : "Combustible petroleum crystal: 4.5 MJ.";
+                string sentence = id == Plugin.Magma29B ? "Thermal fuel: 4.5 MJ. Cannot fuel Icarus." : "Combustible petroleum crystal: 4.5 MJ.";
                 // The sentence is appended only when absent, so calling this again does not repeat
                 // it. A null description becomes a newline followed by the sentence.
                 if (!(item.Description ?? "").Contains(sentence)) item.Description = RegisterLocalizedFuel(item.Description + "\n" + sentence);

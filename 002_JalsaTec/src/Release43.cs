@@ -8,27 +8,27 @@ namespace JalsaTec
     {
         internal static void ApplyCatalog()
         {
-            RecipeProto deuterium = LDB.recipes.Select(9298);
-            if (deuterium != null)
+            RecipeProto processor = LDB.recipes.Select(9298);
+            if (processor != null)
             {
-                List<int> items = deuterium.Items.ToList();
-                List<int> counts = deuterium.ItemCounts.ToList();
+                List<int> items = processor.Items.ToList();
+                List<int> counts = processor.ItemCounts.ToList();
                 // Adds the ingredient only if it is absent, so repeated calls don't duplicate it.
-                if (!items.Contains(8376))
+                if (!items.Contains(Plugin.GeCircuit31))
                 {
-                    items.Add(8376);
+                    items.Add(Plugin.GeCircuit31);
                     counts.Add(1);
                 }
-                deuterium.Items = items.ToArray();
-                deuterium.ItemCounts = counts.ToArray();
+                processor.Items = items.ToArray();
+                processor.ItemCounts = counts.ToArray();
             }
-            RecipeProto batch = LDB.recipes.Select(9370);
-            if (batch != null)
+            RecipeProto advancedTitanium = LDB.recipes.Select(9370);
+            if (advancedTitanium != null)
             {
                 // These recipes have their inputs replaced outright, so repeating this gives the
                 // same result.
-                batch.Items = new[] { 1106, 1116, 8352 };
-                batch.ItemCounts = new[] { 2, 2, 2 };
+                advancedTitanium.Items = new[] { 1106, 1116, 8352 };
+                advancedTitanium.ItemCounts = new[] { 2, 2, 2 };
             }
             RecipeProto ray = LDB.recipes.Select(794);
             if (ray != null)
@@ -42,7 +42,7 @@ namespace JalsaTec
                 // The name is registered for every language before RefreshTranslation reads it.
                 AstralLocalization.Register("Nebulite Ceramic", "Nebulite Ceramic",
                     "Nebulite Ceramic", "Nebulite Ceramic");
-                ((Proto)ceramic).Name = "Nebulite Ceramic";
+                ceramic.Name = "Nebulite Ceramic";
                 ceramic.RefreshTranslation();
             }
             SailLifetime43.Configure();
@@ -86,7 +86,7 @@ namespace JalsaTec
             if (Changes.Count == 0)
             {
                 // Up to three more sail-lifetime techs, lowest level first, with ID breaking ties.
-                IEnumerable<TechProto> additional = ((ProtoSet<TechProto>)LDB.techs)
+                IEnumerable<TechProto> additional = LDB.techs
                     .dataArray.Where(t => t.ID != 2920 && t.ID != 2921
                         && (t.UnlockFunctions ?? new int[0]).Contains(12))
                     .OrderBy(t => t.Level).ThenBy(t => t.ID).Take(3);

@@ -1,4 +1,4 @@
-using X = System.Exception;
+using System;
 using HarmonyLib;
 namespace JalsaTec
 {
@@ -11,7 +11,7 @@ namespace JalsaTec
             // Errors go to the plugin's failure report instead of breaking the window's icon
             // refresh.
             try { if (Plugin.Instance != null) Plugin.Instance.Probe(__instance); }
-            catch (X ex) { Plugin.Instance.Fail("UI", ex); }
+            catch (Exception ex) { Plugin.Instance.Fail("UI", ex); }
         }
     }
 }

@@ -27,8 +27,8 @@ namespace JalsaTec{[HarmonyPatch(typeof(PlayerMove_Sail),"GameTick")]internal st
   for(int index=0;index<body.Count;index++){var instruction=body[index];
    // The .02 constant opens an acceleration block. inAcc stays true until the next UseSailEnergy
    // call, so the 7 and max_acc matches only count inside a block.
-   if(instruction.opcode==OpCodes.Ldc_R8&&instruction.operand is double dv0&&dv0==.02){instruction.operand=dv0*AccelerationFactor;inAcc=true;targetCount++;}
-   if(inAcc&&instruction.opcode==OpCodes.Ldc_R8&&instruction.operand is double dv&&dv==7){instruction.operand=dv*AccelerationFactor;accCount++;}
+   if(instruction.opcode==OpCodes.Ldc_R8&&instruction.operand is double target&&target==.02){instruction.operand=target*AccelerationFactor;inAcc=true;targetCount++;}
+   if(inAcc&&instruction.opcode==OpCodes.Ldc_R8&&instruction.operand is double acceleration&&acceleration==7){instruction.operand=acceleration*AccelerationFactor;accCount++;}
    if(inAcc&&instruction.opcode==OpCodes.Ldfld&&Equals(instruction.operand,maxAcc)){acceleratorCalls.Add(index);callCount++;}
    // Each energy call must follow a literal 1.0. That literal is replaced with
    // AccelerationEnergyFactor, which keeps the boosted acceleration at the native energy cost, and
@@ -36,7 +36,7 @@ namespace JalsaTec{[HarmonyPatch(typeof(PlayerMove_Sail),"GameTick")]internal st
    if(instruction.Calls(spend)){if(!inAcc||index==0||body[index-1].opcode!=OpCodes.Ldc_R8||!Equals(body[index-1].operand,1d))throw new InvalidOperationException("JOSE18: patrón de energía de aceleración inesperado.");body[index-1].operand=AccelerationEnergyFactor();energyCount++;inAcc=false;}
    // The brake constant is matched only after both energy calls, so an earlier .008 is never
    // scaled. For example, .008 × 1.2 = .0096.
-   if(energyCount==2&&instruction.opcode==OpCodes.Ldc_R8&&instruction.operand is double rv2&&rv2==.008){instruction.operand=rv2*BrakeFactor;brakeCount++;}
+   if(energyCount==2&&instruction.opcode==OpCodes.Ldc_R8&&instruction.operand is double brake&&brake==.008){instruction.operand=brake*BrakeFactor;brakeCount++;}
    if(instruction.opcode==OpCodes.Ldfld&&Equals(instruction.operand,maxSpeed))maxCount++;}
   if(!(targetCount==2&&accCount==4&&callCount==4&&energyCount==2&&brakeCount==1)||!(maxCount==1))throw new InvalidOperationException("JOSE18: IL de vuelo incompatible: "+targetCount+","+accCount+","+callCount+","+energyCount+","+brakeCount+","+maxCount);
   // Calls are inserted in a second pass because inserting during the scan would shift the indexes

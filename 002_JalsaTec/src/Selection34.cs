@@ -8,7 +8,7 @@ internal static void Install(Harmony h){foreach(string c in new[]{"_OnOpen","Set
 /// Index 18 is column 1, row 1, giving (45, -45), so the 48-pixel highlight overhangs its 46-pixel
 /// cell by one pixel.
 /// </summary>
-internal static Vector2 CellPosition(int index){return new Vector2((index%17)*46-1,-(index/17)*46+1);}
+internal static Vector2 CellPosition(int index){return new Vector2((index%EightRows403.Columns)*46-1,-(index/EightRows403.Columns)*46+1);}
 /// <summary>
 /// Top-left anchor and pivot match CellPosition's coordinates, and a negative index falls back to
 /// cell 0.

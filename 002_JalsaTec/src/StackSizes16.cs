@@ -7,7 +7,7 @@ namespace JalsaTec{
   /// Mapped ids copy the stack size of a reference item, with a minimum of 1. Unmapped ids, or a
   /// missing reference, give 100.
   /// </summary>
-  internal static int DefaultForAstral(int id){int traceId=id==8269?2303:id==8270?2303:id==8253||id==8271?2302:id==8272?2302:id==8273?2003:id==8274?2003:id==8275?2014:id==8283?2307:id==8284||id==8372||id==8373?2308:id==8285?2310:0;return traceId==0?100:Math.Max(1,LDB.items.Select(traceId)?.StackSize??100);}
+  internal static int DefaultForAstral(int id){int referenceId=id==8269?2303:id==8270?2303:id==8253||id==8271?2302:id==8272?2302:id==8273?2003:id==8274?2003:id==8275?2014:id==8283?2307:id==8284||id==8372||id==8373?2308:id==8285?2310:0;return referenceId==0?100:Math.Max(1,LDB.items.Select(referenceId)?.StackSize??100);}
   internal static int StackLimit(int id){return Math.Max(1,LDB.items.Select(id)?.StackSize??1);}
   /// <summary>
   /// Only ids 8250–8377 are overwritten, and ids outside the cache bounds are skipped. lastCache

@@ -300,8 +300,8 @@ namespace JalsaTec
             int chemical = CommonAPI.Systems.TabSystem.GetTabId("org.LoShin.GenesisBook:org.LoShin.GenesisBookTab2");
             int defenseTab = CommonAPI.Systems.TabSystem.GetTabId("org.LoShin.GenesisBook:org.LoShin.GenesisBookTab3");
             // The tab code of the first such recipe becomes mega, or 0 when none exists.
-            var backup = LDB.recipes.dataArray.FirstOrDefault(r => r.ID < 9000 && ((r.Results ?? new int[0]).Contains(9488)) && Plugin.CatalogGrid21a(r.GridIndex));
-            Apply(plugin.AstralTab29, chemical, plugin.matrixTab, backup == null ? 0 : backup.GridIndex / 1000, defenseTab, plugin.FuelTab29);
+            var megaRecipe = LDB.recipes.dataArray.FirstOrDefault(r => r.ID < 9000 && ((r.Results ?? new int[0]).Contains(9488)) && Plugin.CatalogGrid21a(r.GridIndex));
+            Apply(plugin.AstralTab29, chemical, plugin.matrixTab, megaRecipe == null ? 0 : megaRecipe.GridIndex / 1000, defenseTab, plugin.FuelTab29);
         }
 
         internal static void Apply(int astral, int chemical, int matrices, int mega, int defense, int fuel)

@@ -58,7 +58,7 @@ namespace JalsaTec {
             // the computed tier, including the machine tier of 5.
             if (new[] {60,61,62,31,32,33,35,9290,9291,9292,9293}.Contains(r.ID)) return 1;
             if (new[] {709,29,9296,9294,9295,9297}.Contains(r.ID)) return 2;
-            if (r.ID == 9368 || r.ID == 9455 || r.ID == 9330) return 3;
+            if (r.ID == 9368 || r.ID == Plugin.ResonatorAdvanced40 || r.ID == 9330) return 3;
             if (r.ID == 9301) return 2;
             if (r.ID == 9432) return 4;
             return required;
@@ -73,22 +73,22 @@ namespace JalsaTec {
             string seriesState = RecipeBadges.VariantLabel(r.ID);
             if (seriesState == "N") return required;
             required = Math.Max(required, seriesState == "P" ? 3 : 2);
-            foreach (RecipeProto member in ((ProtoSet<RecipeProto>)LDB.recipes).dataArray.Where(n => n != null && !Plugin.RetiredRecipes.Contains(n.ID) && n.Results != null && n.Results.Intersect(r.Results).Any() && RecipeBadges.VariantLabel(n.ID) == "N")) required = Math.Max(required, BaseRequired(member));
+            foreach (RecipeProto member in LDB.recipes.dataArray.Where(n => n != null && !Plugin.RetiredRecipes.Contains(n.ID) && n.Results != null && n.Results.Intersect(r.Results).Any() && RecipeBadges.VariantLabel(n.ID) == "N")) required = Math.Max(required, BaseRequired(member));
             return required;
         }
         internal static void RebuildMinimum() {
             // Sized to the largest recipe id plus one, but never below 16000, so indexing by any
             // recipe id stays in range.
-            Minimum = new int[Math.Max(16000, ((ProtoSet<RecipeProto>)LDB.recipes).dataArray.Max(r => r.ID) + 1)];
-            foreach (RecipeProto r in ((ProtoSet<RecipeProto>)LDB.recipes).dataArray) {
+            Minimum = new int[Math.Max(16000, LDB.recipes.dataArray.Max(r => r.ID) + 1)];
+            foreach (RecipeProto r in LDB.recipes.dataArray) {
                 int required = Required(r); Minimum[r.ID] = required;
                 // Same table as Configure, but descriptions are left untouched.
                 if (required > 1 && (r.Type == ERecipeType.Smelt || r.Type == ERecipeType.Assemble || r.Type == Craft || r.Type == Component || r.Type == Alloy || r.Type == Kiln)) r.Handcraft = false;
             }
         }
         internal static void Configure() {
-            Minimum = new int[Math.Max(16000, ((ProtoSet<RecipeProto>)LDB.recipes).dataArray.Max(r => r.ID) + 1)];
-            foreach (RecipeProto r in ((ProtoSet<RecipeProto>)LDB.recipes).dataArray) {
+            Minimum = new int[Math.Max(16000, LDB.recipes.dataArray.Max(r => r.ID) + 1)];
+            foreach (RecipeProto r in LDB.recipes.dataArray) {
                 int required = Required(r); Minimum[r.ID] = required;
                 if (required > 1 && (r.Type == ERecipeType.Smelt || r.Type == ERecipeType.Assemble || r.Type == Craft || r.Type == Component || r.Type == Alloy || r.Type == Kiln)) {
                     r.Handcraft = false;
@@ -98,10 +98,10 @@ namespace JalsaTec {
                 }
             }
             foreach (var pair in Outputs) {
-                ItemProto item = ((ProtoSet<ItemProto>)LDB.items).Select(pair.Key); if (item == null) continue;
+                ItemProto item = LDB.items.Select(pair.Key); if (item == null) continue;
                 // Distinct tiers of the non-retired recipes that produce this item, in ascending
                 // order. For example, recipes at tiers 3, 1 and 3 give "1 / 3".
-                int[] machineTiers = ((ProtoSet<RecipeProto>)LDB.recipes).dataArray.Where(r => !Plugin.RetiredRecipes.Contains(r.ID) && ((r.Results ?? new int[0]).Contains(pair.Key))).Select(r => Minimum[r.ID]).Distinct().OrderBy(x => x).ToArray();
+                int[] machineTiers = LDB.recipes.dataArray.Where(r => !Plugin.RetiredRecipes.Contains(r.ID) && ((r.Results ?? new int[0]).Contains(pair.Key))).Select(r => Minimum[r.ID]).Distinct().OrderBy(x => x).ToArray();
                 string line = "Astral: minimum industrial tier for the normal route: " + pair.Value + ". Available recipe tiers: " + string.Join(" / ", machineTiers) + ".";
                 if (!(item.Description ?? "").Contains(line)) item.Description += "\n" + line;
             }
@@ -115,11 +115,11 @@ namespace JalsaTec {
         internal static bool AllowedForMachine(int recipe, int proto) {
             // These machines are checked only by Supports, never by tier. A recipe id of 0 or less
             // (clearing the recipe) is always accepted.
-            if (Cosmic46.IsMachine(proto)) return recipe <= 0 || Cosmic46.Supports(proto, ((ProtoSet<RecipeProto>)LDB.recipes).Select(recipe));
-            if (recipe > 0 && (proto == 2309 || proto == 2317)) { RecipeProto candidate = ((ProtoSet<RecipeProto>)LDB.recipes).Select(recipe); return candidate != null && (proto == 2309 ? candidate.Type == ERecipeType.Chemical : (candidate.Type == ERecipeType.Chemical || candidate.Type == ERecipeType.Refine || candidate.Type == Photon)); }
+            if (Cosmic46.IsMachine(proto)) return recipe <= 0 || Cosmic46.Supports(proto, LDB.recipes.Select(recipe));
+            if (recipe > 0 && (proto == 2309 || proto == 2317)) { RecipeProto candidate = LDB.recipes.Select(recipe); return candidate != null && (proto == 2309 ? candidate.Type == ERecipeType.Chemical : (candidate.Type == ERecipeType.Chemical || candidate.Type == ERecipeType.Refine || candidate.Type == Photon)); }
             // Clearing, ids outside the table, and protos with no tier all pass.
             int tier = MachineTier(proto); if (recipe <= 0 || recipe >= Minimum.Length || tier == 0) return true;
-            RecipeProto r = ((ProtoSet<RecipeProto>)LDB.recipes).Select(recipe); if (r == null) return false;
+            RecipeProto r = LDB.recipes.Select(recipe); if (r == null) return false;
             if (Array.IndexOf(Plugin.MachineLines[1], proto) < 0 && r.Type != ERecipeType.Assemble && r.Type != Craft && r.Type != Component) return false;
             if (Array.IndexOf(Plugin.MachineLines[1], proto) >= 0 && r.Type != ERecipeType.Smelt && r.Type != Alloy && r.Type != Kiln) return false;
             return Minimum[recipe] <= tier;
@@ -203,7 +203,7 @@ namespace JalsaTec {
         static void Filter(UIRecipePicker __instance) {
             Delegate callback = PickerCallback.GetValue(__instance) as Delegate;
             UIAssemblerWindow window = callback?.Target as UIAssemblerWindow;
-            if ((UnityEngine.Object)window == (UnityEngine.Object)null) return;
+            if (window == null) return;
             PlanetFactory factory = WindowFactory.GetValue(window) as PlanetFactory; int assembler = (int)WindowId.GetValue(window, null);
             if (factory?.factorySystem?.assemblerPool == null || assembler <= 0 || assembler >= factory.factorySystem.assemblerPool.Length) return;
             int proto = Proto(factory, factory.factorySystem.assemblerPool[assembler].entityId);

@@ -39,7 +39,7 @@ internal static class TrialTiming35{
    foreach(int recipeId in tech.UnlockRecipes??new int[0])if(!unlockFor.ContainsKey(recipeId))unlockFor[recipeId]=tech.ID;
   HashSet<int> mineItems=new HashSet<int>((LDB.veins?.dataArray??new VeinProto[0]).Select(v=>v.MiningItem));
   foreach(RecipeProto r in LDB.recipes.dataArray){
-   if(r.ID==9455)continue;
+   if(r.ID==Plugin.ResonatorAdvanced40)continue;
    // A recorded recipe gets its time back before any filter below, so it stays changed even if it
    // would now be skipped.
    Change frozen;if(Changes.TryGetValue(r.ID,out frozen)){r.TimeSpend=frozen.NewTicks;Difficulty29B.SyncExecutionTime(r);continue;}

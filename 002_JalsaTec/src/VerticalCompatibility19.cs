@@ -103,7 +103,7 @@ namespace JalsaTec
                     // and no yaw transposes.
                     ids.SetValue(cloned, set.ToList()); turns.SetValue(cloned, set.Select(_ => false).ToList()); lap.SetValue(cloned, (Vector3)lap.GetValue(source));
                     // Only 8253 gets a taller step; a template y of 4 becomes 5.
-                    if (id == 8253) { Vector3 lap253 = (Vector3)lap.GetValue(source); lap253.y *= 1.25f; lap.SetValue(cloned, lap253); }
+                    if (id == 8253) { Vector3 tallerLap = (Vector3)lap.GetValue(source); tallerLap.y *= 1.25f; lap.SetValue(cloned, tallerLap); }
                     _ = ports.GetValue(cloned);
                     prepared.Add(Tuple.Create(id, cloned, desc));
                 }
@@ -120,8 +120,7 @@ namespace JalsaTec
                 desc.lapJoint = (Vector3)Field(st, "lapJoint").GetValue(setting);
                 desc.multiLevelAlternativeIds = others; desc.multiLevelAlternativeYawTransposes = others.Select(_ => false).ToArray();
             }
-            int count = prepared.Count;
-            return count;
+            return prepared.Count;
         }
     }
 }

@@ -23,7 +23,7 @@ internal static class WorldResources29B
  /// The mask keeps the seed non-negative before the modulo. Candidates are sorted by id, so the
  /// pick is repeatable for a given seed.
  /// </summary>
- private static int LegacyGermaniumPlanet(PlanetData p) { PlanetData[] cs=Secondary(p); return cs.Length==0?0:cs[(p.galaxy.seed & 0x7fffffff)%cs.Length].id; }
+ private static int LegacyGermaniumPlanet(PlanetData p) { PlanetData[] candidates=Secondary(p); return candidates.Length==0?0:candidates[(p.galaxy.seed & 0x7fffffff)%candidates.Length].id; }
  internal static bool Magma(PlanetData p)
  {
   return p?.galaxy!=null && p.star!=null && p.id!=p.galaxy.birthPlanetId && p.type!=EPlanetType.Gas && (p.type==EPlanetType.Vocano || p.id==LegacyGermaniumPlanet(p));
@@ -41,7 +41,7 @@ internal static class WorldResources29B
   List<VeinProto> added=new List<VeinProto>(); foreach(int id in new[]{25,26,27,28}){
    // Copies every writable field from the donor, 7 for fluids and 21 for ores, then replaces the
    // identity, item and icon tag.
-   VeinProto p=new VeinProto(); VeinProto donor=vs.Select(id>=27?7:21); foreach(FieldInfo f in typeof(VeinProto).GetFields(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic)) if(!f.IsInitOnly)f.SetValue(p,f.GetValue(donor)); p.ID=id; p.Name=id==25?"Germanita":id==26?"Circonita":id==27?"Magma":"Mercurio"; p.Description=p.Name; p.MiningItem=id==25?8360:id==26?8361:id==27?8368:8367; p.IconTag="astral-vein-"+id;
+   VeinProto p=new VeinProto(); VeinProto donor=vs.Select(id>=27?7:21); foreach(FieldInfo f in typeof(VeinProto).GetFields(BindingFlags.Instance|BindingFlags.Public|BindingFlags.NonPublic)) if(!f.IsInitOnly)f.SetValue(p,f.GetValue(donor)); p.ID=id; p.Name=id==25?"Germanita":id==26?"Circonita":id==27?"Magma":"Mercurio"; p.Description=p.Name; p.MiningItem=id==25?Plugin.GermaniumOre29B:id==26?Plugin.ZirconOre29B:id==27?Plugin.Magma29B:Plugin.Mercury29B; p.IconTag="astral-vein-"+id;
    AstralLocalization.Register(p.Name,p.Name,p.Name,p.Name); added.Add(p);
   }
   // OnAfterDeserialize rebuilds the lookup so Select finds the appended ids.
@@ -98,7 +98,7 @@ internal static class WorldResources29B
  }
  internal static IEnumerable<VeinData> Loaded(PlanetData p)
  {
-  VeinData[] a=p?.factory?.veinPool?? p?.data?.veinPool; int c=p?.factory?.veinCursor??p?.data?.veinCursor??0; return Active(a,c);
+  return Active(p?.factory?.veinPool?? p?.data?.veinPool,p?.factory?.veinCursor??p?.data?.veinCursor??0);
  }
  /// <summary>
  /// Slot 0 is skipped. A slot counts only when its id matches its index and its amount is above
@@ -144,7 +144,7 @@ internal static class WorldResources29B
    if(generate!=null)h.Patch(generate,postfix:new HarmonyMethod(typeof(WorldResources29B),"Generated"){priority=Priority.Last});
   }
   foreach(MethodInfo m in new[]{AccessTools.Method(typeof(UIPlanetDetail),"OnPlanetDataSet"),AccessTools.Method(typeof(UIStarDetail),"OnStarDataSet")})h.Patch(m,transpiler:new HarmonyMethod(typeof(WorldResources29B),"Bounds"){priority=Priority.Last});
-  foreach(string spec in new[]{"GalacticScale.PatchOnUIPlanetDetail:OnPlanetDataSet7Prefix","GalacticScale.PatchOnUIStarDetail:OnStarDataSet2"}){string[] match=spec.Split(':');Type t=AccessTools.TypeByName(match[0]);MethodInfo m=t==null?null:AccessTools.Method(t,match[1]);if(m!=null)h.Patch(m,transpiler:new HarmonyMethod(typeof(WorldResources29B),"Bounds"){priority=Priority.Last});}
+  foreach(string spec in new[]{"GalacticScale.PatchOnUIPlanetDetail:OnPlanetDataSet7Prefix","GalacticScale.PatchOnUIStarDetail:OnStarDataSet2"}){string[] parts=spec.Split(':');Type t=AccessTools.TypeByName(parts[0]);MethodInfo m=t==null?null:AccessTools.Method(t,parts[1]);if(m!=null)h.Patch(m,transpiler:new HarmonyMethod(typeof(WorldResources29B),"Bounds"){priority=Priority.Last});}
   Type bootstrap=AccessTools.TypeByName("Astral.GenesisBridge.BridgeBootstrap");Type add=bootstrap!=null&&(bool)bootstrap.GetField("Active").GetValue(null)?AccessTools.TypeByName("Astral.GenesisBridge.AddVeinPatches"):AccessTools.TypeByName("ProjectGenesis.Patches.AddVeinPatches"); h.Patch(AccessTools.Method(add,"RefVeinDataToAnimDataState"),prefix:new HarmonyMethod(typeof(WorldResources29B),"ColorRef"));h.Patch(AccessTools.Method(add,"VeinDataToAnimDataState"),prefix:new HarmonyMethod(typeof(WorldResources29B),"ColorValue"));
   h.Patch(AccessTools.Method(typeof(UIPlanetDetail),"OnPlanetDataSet"),postfix:new HarmonyMethod(typeof(WorldResources29B),"PlanetCaption"));
  }
