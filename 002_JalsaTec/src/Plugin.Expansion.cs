@@ -174,5 +174,5 @@ public sealed partial class Plugin : BaseUnityPlugin, IModCanSave, IMultiplayerM
         target.lodMaterials = lod;
     }
 
-    bool lg(ItemProto x) => !items.Contains(x);
+    bool NotOurs(ItemProto x) => !items.Contains(x);
 }

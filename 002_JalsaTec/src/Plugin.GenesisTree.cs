@@ -224,7 +224,7 @@ namespace JalsaTec
                 tech.PreTechs = (tech.PreTechs ?? new int[0]).Select(id => id == InitialTech ? JoseRoot13 : id).Distinct().ToArray();
                 int i = Array.IndexOf(joseRow, tech.ID);
                 // Four columns per row, 8 units apart, with rows 7 units apart. For example, index
-                // 5 (1994) gives x = 9 + 8 = 17 and y - 7.
+                // 5 (1995) gives x = 9 + 8 = 17 and y - 7.
                 tech.Position = new Vector2(9 + 8 * (i % 4), y - 7 * (i / 4)); tech.Published = true; tech.IsHiddenTech = false; tech.postTechArray = null;
             }
             // RetiredTechs is cleared before the Apply steps run again on the restored tree.
